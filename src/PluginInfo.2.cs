@@ -1,0 +1,9 @@
+namespace OlympianArsenal
+{
+    internal static class PluginInfo
+    {
+        public const string Guid = "com.olympianarsenal.valheim";
+        public const string Name = "OlympianArsenal";
+        public const string Version = "2.2.5";
+    }
+}

@@ -1,0 +1,4 @@
+namespace OlympianArsenal.Runtime
+{
+    internal enum FlightEnd { Arrived, Cancelled, Interrupted }
+}

@@ -1,0 +1,4 @@
+namespace OlympianArsenal.Runtime
+{
+    public enum ThrowPhase { InHand, Flying, Stuck, Returning, Falling, Lying }
+}
