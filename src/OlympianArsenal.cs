@@ -36,7 +36,7 @@ namespace OlympianArsenal.Runtime {
     public enum MjolnirRestPose { Side, Upright }
     public enum MjolnirPullPose { Grappling, Falling }
     public enum MjolnirImpactLook { RockBurst, ShockRing, LightningBurst }
-    internal enum FlightEnd { Arrived, Cancelled, Interrupted }
+    internal enum FlightEnd { Arrived, Cancelled, Interrupted, GaveUp }
 
     public enum ThrowPhase { InHand, Flying, Stuck, Returning, Falling, Lying }
 

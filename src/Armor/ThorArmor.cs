@@ -447,7 +447,7 @@ namespace OlympianArsenal.Armor
             if (d.IsCloak && (bool)skin)
             {
                 Safe(d, "cloth", () => RageCloth.Prepare(item.ItemPrefab, skin,
-                    SheetObj, SheetCloth));
+                    SheetObj, SheetCloth, false));
             }
         }
 

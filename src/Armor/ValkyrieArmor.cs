@@ -359,9 +359,9 @@ namespace OlympianArsenal.Armor
                     shared.m_helmetHideBeard = ItemDrop.ItemData.HelmetHairType.Default;
                 }
                 // The dropped item's model.
-                ArmorDrops.Apply(item.ItemPrefab, isHelmet: d.Item == "Helmet", lookKey: d.LookKey,
+                ArmorDrops.Apply(item.ItemPrefab, helmet: d.Item == "Helmet", lookKey: d.LookKey,
                     obj: "valkyrie_drop_" + d.Item.ToLowerInvariant() + ".obj",
-                    surfaces: q => Surfaces(itemName, q), debugName: d.Name);
+                    surfacesFor: q => Surfaces(itemName, q), who: d.Name);
             });
         }
 

@@ -155,7 +155,7 @@ namespace OlympianArsenal.DebugTools
             Vector3 at = AimPoint(p);
             for (int i = 0; i < count; i++)
             {
-                SkyBolt.Show(at + Ring(i, count, 2.5f), ground, cue: i == 0, style);
+                SkyBolt.Show(at + Ring(i, count, 2.5f), ground, thunderClap: i == 0, style);
             }
             string fired = ground ? "ground burst" : "style " + (style ?? SkyBolt.BoltStyle?.Value ?? SkyBolt.Style.B);
             context?.AddString($"oly_fx: sky bolt ({fired}) x{count} at {at}");

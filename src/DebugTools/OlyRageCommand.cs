@@ -45,13 +45,13 @@ internal class OlyRageCommand : ConsoleCommand
                 break;
             case "empty": RageMeter.SetBar(0f); break;
             case "start":
-                if (!RageMeter.TryStart(player) && context != null)
+                if (!RageMeter.TryStart(player, quiet: false) && context != null)
                     context.AddString("oly_rage: can't start (full set worn? enough points? 2 s guard?)");
                 break;
             case "stop":
                 // Stop is called only while Rage is active, so stopping an idle meter does
                 // nothing.
-                if (RageMeter.Active) RageMeter.Stop(player);
+                if (RageMeter.Active) RageMeter.Stop(player, quiet: false);
                 break;
             case "roar":
                 float radius = RageSettings.RoarRadius(RageMeter.SetLevel);

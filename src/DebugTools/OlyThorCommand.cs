@@ -46,13 +46,13 @@ internal class OlyThorCommand : ConsoleCommand
                 break;
             case "empty": ThorMeter.SetBar(0f); break;
             case "start":
-                if (!ThorMeter.TryStart(player) && context != null)
+                if (!ThorMeter.TryStart(player, quiet: false) && context != null)
                     context.AddString(
                         "oly_thor: can't start"
                         + " (full set worn? enough points? 2 s guard?)");
                 break;
             case "stop":
-                if (ThorMeter.Active) ThorMeter.Stop(player);
+                if (ThorMeter.Active) ThorMeter.Stop(player, quiet: false);
                 break;
             case "cloud":
                 // oly_thor cloud [sphere] [soft]: each number given is handed

@@ -161,12 +161,12 @@ namespace OlympianArsenal.Runtime
 
         /// <summary>A setting synchronized with the server.</summary>
         public static ConfigEntry<T> Synced<T>(ConfigFile cfg, string section, string key, T def,
-            string desc, AcceptableValueBase range = null, bool advanced = false)
+            string desc, AcceptableValueBase range = null, bool advanced = false, bool synced = true)
         {
             Map(section, key, out string fileSection, out string fileKey);
             var attrs = new ConfigurationManagerAttributes();
             Sort(attrs, typeof(T), fileSection, fileKey, advanced);
-            var entry = cfg.BindConfig(fileSection, fileKey, def, desc, synced: true,
+            var entry = cfg.BindConfig(fileSection, fileKey, def, desc, synced: synced,
                 order: NextOrder(), acceptableValues: range, configAttributes: attrs);
             return Carry(cfg, entry, section, key);
         }

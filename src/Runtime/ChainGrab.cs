@@ -225,7 +225,7 @@ namespace OlympianArsenal.Runtime
                 }
                 foreach (AudioSource src in g.GetComponentsInChildren<AudioSource>(true))
                     src.maxDistance = Mathf.Min(src.maxDistance, SoundRange);
-            }, ttl, networked: true);
+            }, ttl);
             if (!sfx)
                 Jotunn.Logger.LogWarning("Chain grab: " + baseName + " can't be used; the grab is quieter");
             if (!sfx) return new EffectList();
@@ -306,7 +306,7 @@ namespace OlympianArsenal.Runtime
             hitCol = null;
             float reach = Reach.Value;
             float cone = AimCone.Value;
-            int n = Targeting.InSphere(p, eye, reach + 3f, s_chars, s_cols, enemiesOnly: true);
+            int n = Targeting.InSphere(p, eye, reach + 3f, s_chars, s_cols, skipTamed: true);
             Character best = null;
             float bestScore = float.MaxValue;
             for (int i = 0; i < n; i++)
@@ -364,7 +364,7 @@ namespace OlympianArsenal.Runtime
             if (!col || !col.enabled || Projectile.FindHitObject(col) != ch.gameObject) col = ch.GetCollider();
 
             float skillFactor = p.GetRandomSkillFactor(w.m_shared.m_skillType);
-            HitData hit = HitBuilder.Area(a, p, w, ch, col, center, skillFactor, DamageMult.Value);
+            HitData hit = HitBuilder.Area(a, p, w, ch, col, center, skillFactor, DamageMult.Value, a.m_staggerMultiplier);
             Vector3 delta = ch.transform.position - p.transform.position;
             delta.y = 0f;
             float gap = delta.magnitude;

@@ -214,7 +214,7 @@ namespace OlympianArsenal.Runtime
 
         private static DashPath.Result Plan(Player p) =>
             DashPath.Plan(p, Forward(p), Distance.Value, WallGap.Value, MinRoom.Value, MaxDrop.Value,
-                effectOnly: false, airOk: false, onFly: false);
+                false, false, false);
 
         private static string CanStart(Player p, ItemDrop.ItemData w)
         {
@@ -302,7 +302,7 @@ namespace OlympianArsenal.Runtime
             if (Plugin.TraceAttacks != null && Plugin.TraceAttacks.Value)
                 Jotunn.Logger.LogInfo(string.Format(
                     "Lightning dash: {0:0.0} m planned", len) +
-                    (path.Why != DashPath.StopReason.None
+                    (path.Why != DashPath.Stop.None
                         ? $", stopped by {path.Why} at {path.StopAt:0.0} m" : "") +
                     (path.Moved ? ", end moved off a creature" : ""));
         }

@@ -332,7 +332,7 @@ namespace OlympianArsenal.Runtime
             {
                 h.PullAbandoned();
             }
-            if (how != FlightEnd.Ended || !p || !h)
+            if (how != FlightEnd.Arrived || !p || !h)
             {
                 return;
             }

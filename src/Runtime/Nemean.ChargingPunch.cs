@@ -69,7 +69,7 @@ internal static class ChargingPunch
 
     public static void BindConfig(ConfigFile cfg)
     {
-        ChargeUnlock = Unlock.Bind(cfg, Section, "Charging punch", defaultLevel: 1, "The secondary attack: dash forward behind your fists and end in one big hit on what is in front of you.");
+        ChargeUnlock = Unlock.Bind(cfg, Section, "Charging punch", level: 1, "The secondary attack: dash forward behind your fists and end in one big hit on what is in front of you.");
         Stamina = Cfg.Synced(cfg, Section, "Stamina", 30f, "Stamina per use.", new AcceptableValueRange<float>(0, 100));
         Cooldown = Cfg.Synced(cfg, Section, "Cooldown seconds", 5f, "Seconds before the next Charging punch, from the dash's start.", new AcceptableValueRange<float>(0, 120));
         Distance = Cfg.Synced(cfg, Section, "Distance", 5f, "How far (m) the dash goes at the most (level 1).", new AcceptableValueRange<float>(2, 15));
@@ -78,11 +78,11 @@ internal static class ChargingPunch
         Stagger = Cfg.Synced(cfg, Section, "Stagger", 4f, "Stagger multiplier of the closing hit.", new AcceptableValueRange<float>(0, 100));
         Knockback = Cfg.Synced(cfg, Section, "Knockback", 3f, "Push of the closing hit, times the fists' own.", new AcceptableValueRange<float>(0, 20));
         HitRadius = Cfg.Synced(cfg, Section, "Hit radius", 1.8f, "Radius (m) of the closing hit, in front of you.", new AcceptableValueRange<float>(0.5f, 5));
-        LongerUnlock = Unlock.Bind(cfg, Section, "Longer dash", defaultLevel: 2, "Level unlock: the charge goes further and hits harder.");
+        LongerUnlock = Unlock.Bind(cfg, Section, "Longer dash", level: 2, "Level unlock: the charge goes further and hits harder.");
         LongerDistance = Cfg.Synced(cfg, Section, "Longer dash distance", 7f, "Dash distance (m) with Longer dash.", new AcceptableValueRange<float>(2, 15));
         LongerDamage = Cfg.Synced(cfg, Section, "Longer dash damage", 2.5f, "The closing hit with Longer dash, times a punch's damage.", new AcceptableValueRange<float>(0, 20));
-        UnstoppableUnlock = Unlock.Bind(cfg, Section, "Unstoppable", defaultLevel: 3, "Level unlock: while you charge, hits can't stagger you or push you back (you still take their damage).");
-        BulldozerUnlock = Unlock.Bind(cfg, Section, "Bulldozer", defaultLevel: 4, "Level unlock: smaller enemies on the way are scooped up and carried ahead of your fists (big ones and bosses stop the charge), and it ends in a chain lash: one lion head left, one right.");
+        UnstoppableUnlock = Unlock.Bind(cfg, Section, "Unstoppable", level: 3, "Level unlock: while you charge, hits can't stagger you or push you back (you still take their damage).");
+        BulldozerUnlock = Unlock.Bind(cfg, Section, "Bulldozer", level: 4, "Level unlock: smaller enemies on the way are scooped up and carried ahead of your fists (big ones and bosses stop the charge), and it ends in a chain lash: one lion head left, one right.");
         ScoopDamage = Cfg.Synced(cfg, Section, "Bulldozer scoop damage", 0.5f, "The hit when an enemy is scooped up, times a punch's damage.", new AcceptableValueRange<float>(0, 10));
         LashDamage = Cfg.Synced(cfg, Section, "Chain lash damage", 2f, "The chain lash at the end, times a punch's damage.", new AcceptableValueRange<float>(0, 20));
         LashHeadSize = Cfg.Synced(cfg, Section, "Chain lash head size", 0.7f,

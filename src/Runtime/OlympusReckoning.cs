@@ -41,8 +41,7 @@ namespace OlympianArsenal.Runtime
             AreaAttackOverride.Sphere(a, centre, radius);
 
             float skill = p.GetRandomSkillFactor(w.m_shared.m_skillType);
-            int n = Targeting.InSphere(p, centre, radius, s_chars, s_cols,
-                onlyAlive: true, includePlayers: false);
+            int n = Targeting.InSphere(p, centre, radius, s_chars, s_cols);
             var hits = new List<Character>(n);
             var sum = Vector3.zero;
             float adrenaline = 0f;
@@ -95,7 +94,7 @@ namespace OlympianArsenal.Runtime
                 Character target = null;
                 foreach (Character c in targets)
                     if (c && !c.IsDead() && Stronger(c, target)) target = c;
-                if (target) SkyBolt.Strike(p, w, target, lightning, needOpenSky, followTarget: true);
+                if (target) SkyBolt.Strike(p, w, target, lightning, needOpenSky, thunderClap: true);
             }, StormDelay);
         }
 

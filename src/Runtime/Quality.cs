@@ -7,6 +7,7 @@ namespace OlympianArsenal.Runtime
     internal static class Quality
     {
         public const int Max = 4;
+        public const int MaxQuality = Max;
 
         public static int Clamp(int q)
         {

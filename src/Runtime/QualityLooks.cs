@@ -22,10 +22,10 @@ namespace OlympianArsenal.Runtime
 
         public static void BindConfig(ConfigFile cfg)
         {
-            UpgradeLooks = Cfg.Local(cfg, "Looks", "Upgrade looks", defaultValue: true,
+            UpgradeLooks = Cfg.Local(cfg, "Looks", "Upgrade looks", def: true,
                 "Show each item's upgrade level on the model, from level 1 to 4: Mjolnir's lightning and runes, the Leviathan Axe's ice edge, the Blades of Chaos' heated edge and glowing chain, the Blade of Olympus' lit blade, the Huldra Pick's bronze runes, the Guardian Shield's steel from grimy teal-grey to near-black with glowing gold runes, the Draupnir Spear's gold rings below its head (one more per level), the Talon Bow's blue runes waking from the grip outward, and the Valkyrie armor's polish from green bronze to gold. "
                 + "Off = every level looks like level 1. Only your own view changes.");
-            GlowPerUpgrade = Cfg.Local(cfg, "Looks", "Glow per upgrade", defaultValue: 0.25f,
+            GlowPerUpgrade = Cfg.Local(cfg, "Looks", "Glow per upgrade", def: 0.25f,
                 "With Upgrade looks on: extra glow per upgrade level (0.25 = level 4 glows 1.75x as bright as level 1).",
                 new AcceptableValueRange<float>(0f, 2f));
             UpgradeLooks.SettingChanged += (_, __) => OnLooksChanged();
@@ -91,7 +91,7 @@ namespace OlympianArsenal.Runtime
         /// what the look acts on. One leaf per parent, shared by everything added thereafter.
         /// </summary>
         public static void Attach(Transform under, string key, Renderer[] renderers,
-            Light[] lights = null, ParticleSystem[] systems = null, Func<int, float> particleScale = null, int showFrom = 0)
+            Light[] lights = null, ParticleSystem[] systems = null, Func<int, float> particleScale = null, int showFrom = 0, int showTo = 0)
         {
             if (!under || string.IsNullOrEmpty(key))
             {
@@ -123,6 +123,7 @@ namespace OlympianArsenal.Runtime
                 }
                 comp.m_key = key;
                 if (showFrom > 0) { comp.m_showFrom = Quality.Clamp(showFrom); }
+                if (showTo > 0) { comp.m_showTo = Quality.Clamp(showTo); }
 
                 // Only what sits under the attach point the parent is in.
                 Transform top = CopyRoot(under);
@@ -160,7 +161,7 @@ namespace OlympianArsenal.Runtime
             catch (Exception e) { Jotunn.Logger.LogError("quality looks '" + key + "': Attach under " + Path(under) + " failed: " + e); }
         }
 
-        public static void ApplyTo(string key, int q, Renderer[] renderers)
+        public static void ApplyTo(string key, int q, params Renderer[] renderers)
         {
             if (!Enabled || renderers == null) { return; } // looks off: the prefab's own models are left untouched
             Material[] mats = Get(key, q);

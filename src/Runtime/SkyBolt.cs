@@ -31,13 +31,13 @@ namespace OlympianArsenal.Runtime
 
         public static void Register()
         {
-            s_boltA = Effects.BuildEffect(PrefabA, "lightningAOE", (bolt) => TrimBolt(bolt, groundUp: false), 6f, owned: true);
-            s_boltB = Effects.BuildEffect(PrefabB, "lightningAOE", (bolt) => TrimBolt(bolt, groundUp: true), 6f, owned: true);
+            s_boltA = Effects.BuildEffect(PrefabA, "lightningAOE", (bolt) => TrimBolt(bolt, groundUp: false), 6f);
+            s_boltB = Effects.BuildEffect(PrefabB, "lightningAOE", (bolt) => TrimBolt(bolt, groundUp: true), 6f);
             s_ground = Effects.BuildEffect(GroundPrefab, "fx_himminafl_hit", (row) =>
             {
                 Effects.RemoveChildren(row, "poff_ring");
                 SparesEffectLayer(row);
-            }, 0f, owned: true);
+            }, 0f);
             s_thunder = Effects.SelfCleaning(ThunderPrefab);
 
             Jotunn.Logger.LogInfo($"sky bolt effects: A={(bool)s_boltA} B={(bool)s_boltB} ground={(bool)s_ground} " +

@@ -54,10 +54,10 @@ namespace OlympianArsenal.Runtime
 
             float big = Mathf.Clamp(bigScale, 1f, 3f);
 
-            var ring = Effects.BuildEffect(RingPrefab, RingBase, (go) => TrimRing(go, RingScale), 4f, owned: true);
-            var ringL4 = Effects.BuildEffect(RingL4Prefab, RingBase, (go) => TrimRing(go, RingScale * big), 4f, owned: true);
-            var gust = Effects.BuildEffect(GustPrefab, RingBase, (go) => TrimRing(go, GustScale), 2f, owned: true);
-            var galeRing = Effects.BuildEffect(GaleRingPrefab, RingBase, (go) => TrimRing(go, RingScale * GaleScale), 4f, owned: true);
+            var ring = Effects.BuildEffect(RingPrefab, RingBase, (go) => TrimRing(go, RingScale), 4f);
+            var ringL4 = Effects.BuildEffect(RingL4Prefab, RingBase, (go) => TrimRing(go, RingScale * big), 4f);
+            var gust = Effects.BuildEffect(GustPrefab, RingBase, (go) => TrimRing(go, GustScale), 2f);
+            var galeRing = Effects.BuildEffect(GaleRingPrefab, RingBase, (go) => TrimRing(go, RingScale * GaleScale), 4f);
 
             s_slam = Build(ring, SlamWindSound);
             s_slamL4 = Build(ringL4 ? ringL4 : ring, SlamWindSound);

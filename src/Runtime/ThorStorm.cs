@@ -94,7 +94,7 @@ namespace OlympianArsenal.Runtime
             HitData hit = HitBuilder.Elemental(p, ch,
                 new HitData.DamageTypes { m_lightning = l }, dir, 0f,
                 w != null && w.m_shared != null ? w.m_shared.m_skillType : Skills.SkillType.None,
-                false, false, -1, Quality.Of(w));
+                false, false, -1, (short)Quality.Of(w));
             hit.m_ranged = true;
             if (w != null) hit.m_itemWorldLevel = (byte)w.m_worldLevel;
             Send(ch, hit);
@@ -152,7 +152,7 @@ namespace OlympianArsenal.Runtime
                     HitData hit = HitBuilder.Elemental(p, ch,
                         new HitData.DamageTypes { m_lightning = boltCap }, dir, ThorSettings.BlastPush,
                         w != null && w.m_shared != null ? w.m_shared.m_skillType : Skills.SkillType.None,
-                        false, false, -1, Quality.Of(w));
+                        false, false, -1, (short)Quality.Of(w));
                     if (!ch.IsBoss()) hit.m_staggerMultiplier = 100f;
                     Send(ch, hit);
                 }
@@ -231,7 +231,7 @@ namespace OlympianArsenal.Runtime
                 HitData hit = HitBuilder.Elemental(p, target,
                     new HitData.DamageTypes { m_lightning = l }, dir, 0f,
                     w.m_shared != null ? w.m_shared.m_skillType : Skills.SkillType.None,
-                    false, false, -1, Quality.Of(w));
+                    false, false, -1, (short)Quality.Of(w));
                 hit.m_ranged = true;
                 hit.m_itemWorldLevel = (byte)w.m_worldLevel;
                 Send(target, hit);

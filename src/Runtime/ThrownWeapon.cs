@@ -287,7 +287,7 @@ public abstract class ThrownWeapon : MonoBehaviour
         if (range <= 0f || len < 0.5f || m_ownerPlayer == null || m_item == null)
             return 0;
         d /= len;
-        Targeting.InCapsule(m_ownerPlayer, from, hand, range, s_seekFound);
+        Targeting.InCapsule(m_ownerPlayer, from, hand, range, s_seekFound, null);
         // Sorts by each target's projection onto the path, so targets are visited in the order the
         // weapon passes them on its way to the hand.
         s_seekFound.Sort((a, b) => Vector3.Dot(a.GetCenterPoint() - from, d)

@@ -1,0 +1,42 @@
+// The host's part: what the game, BepInEx and Jotunn do to start the mod, and no more.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace OlympianArsenal.Example
+{
+    public static class Host
+    {
+        /// <summary>
+        /// Builds the stand-in world, loads the plug-ins found in <paramref name="pluginDir"/> (by
+        /// default the host's own folder, which holds OlympianArsenal.dll and Assets/), raises
+        /// Jotunn's prefab event as the game start does, spawns the local player and runs frames.
+        /// </summary>
+        public static Player Start(string pluginDir = null, string bepInExRoot = null)
+        {
+            pluginDir ??= AppContext.BaseDirectory;
+            Paths.SetRoot(bepInExRoot ?? Path.Combine(pluginDir, "BepInEx"));
+            World.Build();
+            Chainloader.LoadPlugins(pluginDir, new GameObject("BepInEx_Manager"));
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            Player player = World.SpawnPlayer(Vector3.zero);
+            EngineLoop.Frames(3);
+            return player;
+        }
+
+        public static void Main()
+        {
+            Start();
+            string line;
+            while ((line = System.Console.ReadLine()) != null)
+            {
+                System.Console.Out.WriteLine("> " + line);
+                Terminal.m_instance?.TryRunCommand(line);
+                EngineLoop.Frames(3);
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for BepInEx's PluginInfo: a loaded plug-in's metadata, file and instance.
+namespace BepInEx
+{
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public string Location { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+
+        public override string ToString() => Metadata?.Name + " " + Metadata?.Version;
+    }
+}

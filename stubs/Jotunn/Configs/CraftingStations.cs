@@ -1,0 +1,11 @@
+// Stand-in for Jotunn's CraftingStations: the prefab names of the game's crafting stations.
+namespace Jotunn.Configs
+{
+    public static class CraftingStations
+    {
+        public static string None => string.Empty;
+        public static string Workbench => "piece_workbench";
+        public static string Forge => "forge";
+        public static string BlackForge => "blackforge";
+    }
+}

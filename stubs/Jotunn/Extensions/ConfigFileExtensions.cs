@@ -1,0 +1,22 @@
+// Stand-in for Jotunn's ConfigFile extension: BindConfig, which binds a setting with menu
+// attributes and marks it as synchronized with the server.
+using BepInEx.Configuration;
+
+namespace Jotunn.Extensions
+{
+    public static class ConfigFileExtensions
+    {
+        private const string SyncedTag = " [Synced with Server]";
+
+        public static ConfigEntry<T> BindConfig<T>(this ConfigFile configFile, string section, string key, T defaultValue,
+            string description, bool synced = true, int? order = null, AcceptableValueBase acceptableValues = null,
+            ConfigurationManagerAttributes configAttributes = null)
+        {
+            configAttributes ??= new ConfigurationManagerAttributes();
+            configAttributes.IsAdminOnly = synced;
+            if (order.HasValue) configAttributes.Order = order;
+            string text = synced ? description + SyncedTag : description;
+            return configFile.Bind(section, key, defaultValue, new ConfigDescription(text, acceptableValues, configAttributes));
+        }
+    }
+}

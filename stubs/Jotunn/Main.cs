@@ -1,0 +1,13 @@
+// Stand-in for Jotunn's Main: the library's own plug-in entry, known to other plug-ins by its GUID.
+using BepInEx;
+
+namespace Jotunn
+{
+    [BepInPlugin(ModGuid, ModName, Version)]
+    public class Main : BaseUnityPlugin
+    {
+        public const string ModGuid = "com.jotunn.jotunn";
+        public const string ModName = "Jotunn";
+        public const string Version = "2.0.0";
+    }
+}

@@ -1,0 +1,82 @@
+// Stand-in for Jotunn's ItemManager: puts custom items (with their recipes) and status effects
+// into the game's ObjectDB and ZNetScene.
+using System;
+using System.Collections.Generic;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace Jotunn.Managers
+{
+    public class ItemManager
+    {
+        private static ItemManager s_instance;
+        public static ItemManager Instance => s_instance ??= new ItemManager();
+
+        /// <summary>Raised after the custom items are in ObjectDB.</summary>
+        public static event Action OnItemsRegistered;
+
+        internal readonly List<CustomItem> Items = new List<CustomItem>();
+        internal readonly List<CustomStatusEffect> StatusEffects = new List<CustomStatusEffect>();
+
+        internal static void RaiseItemsRegistered() => PrefabManager.Invoke(OnItemsRegistered, nameof(OnItemsRegistered));
+
+        /// <summary>Adds the item prefab to ObjectDB.m_items and ZNetScene, and its recipe to ObjectDB.m_recipes.</summary>
+        public bool AddItem(CustomItem customItem)
+        {
+            if (customItem == null || !customItem.ItemPrefab || !customItem.ItemDrop)
+            {
+                Logger.LogError("Failed to add a custom item: it has no prefab or no ItemDrop");
+                return false;
+            }
+            string name = customItem.ItemPrefab.name;
+            foreach (CustomItem other in Items)
+            {
+                if (other.ItemPrefab && other.ItemPrefab.name == name)
+                {
+                    Logger.LogWarning($"Failed to add custom item {name}: one of that name was already added");
+                    return false;
+                }
+            }
+            ObjectDB db = ObjectDB.instance;
+            if (db && db.GetItemPrefab(name) && db.GetItemPrefab(name) != customItem.ItemPrefab)
+            {
+                Logger.LogWarning($"Failed to add custom item {name}: the game already has an item of that name");
+                return false;
+            }
+
+            Items.Add(customItem);
+            PrefabManager.Instance.AddPrefab(customItem.ItemPrefab);
+            if (db)
+            {
+                if (!db.m_items.Contains(customItem.ItemPrefab)) db.m_items.Add(customItem.ItemPrefab);
+                Recipe recipe = customItem.Recipe?.Recipe;
+                if (recipe && !db.m_recipes.Contains(recipe)) db.m_recipes.Add(recipe);
+                db.UpdateRegisters();
+            }
+            return true;
+        }
+
+        /// <summary>Adds the status effect to ObjectDB.m_StatusEffects; false when one of its name is there.</summary>
+        public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
+        {
+            StatusEffect se = customStatusEffect?.StatusEffect;
+            if (!se)
+            {
+                Logger.LogError("Failed to add a custom status effect: it is null");
+                return false;
+            }
+            foreach (CustomStatusEffect other in StatusEffects)
+            {
+                if (other.StatusEffect && other.StatusEffect.name == se.name)
+                {
+                    Logger.LogWarning($"Failed to add status effect {se.name}: one of that name was already added");
+                    return false;
+                }
+            }
+            StatusEffects.Add(customStatusEffect);
+            ObjectDB db = ObjectDB.instance;
+            if (db && !db.m_StatusEffects.Contains(se)) db.m_StatusEffects.Add(se);
+            return true;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for UnityEngine's Component: something attached to a GameObject.
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine's Font: a named font asset.
+namespace UnityEngine
+{
+    public sealed class Font : Object
+    {
+        public Font() { name = ""; }
+
+        public Font(string name) { this.name = name; }
+    }
+}

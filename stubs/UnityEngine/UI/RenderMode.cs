@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine's RenderMode: how a Canvas is drawn.
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+}

@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine's VerticalWrapMode: legacy text vertical overflow.
+namespace UnityEngine
+{
+    public enum VerticalWrapMode { Truncate, Overflow }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's FootStep: footstep effects by ground material.
+using UnityEngine;
+public class FootStep : MonoBehaviour
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's IDestructible: anything that takes a HitData.
+public interface IDestructible
+{
+}

@@ -1,0 +1,13 @@
+// Stand-in for the game's Recipe: what an item costs and where it is made.
+using UnityEngine;
+
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public CraftingStation m_repairStation;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}

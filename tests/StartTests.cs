@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using OlympianArsenal.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace OlympianArsenal.Tests
+{
+    public class StartTests
+    {
+        private static readonly string[] Items =
+        {
+            "OLY_BladeOfOlympus", "OLY_BladesOfChaos", "OLY_LeviathanAxe", "OLY_Mjolnir", "OLY_HuldraPick",
+            "OLY_GuardianShield", "OLY_Draupnir", "OLY_TalonBow", "OLY_NemeanCestus", "OLY_RunicQuiver",
+            "OLY_ValkyrieChest", "OLY_ValkyrieLegs", "OLY_ValkyrieHelmet",
+            "OLY_RageChest", "OLY_RageLegs", "OLY_RageHelmet", "OLY_RageCloak",
+            "OLY_ThorChest", "OLY_ThorLegs", "OLY_ThorHood", "OLY_ThorCloak",
+        };
+
+        [Fact]
+        public void LoadsAndWritesItsSettings()
+        {
+            string log = Run(out string root);
+            Assert.Contains("OlympianArsenal 2.3.1 loaded from " + AppContext.BaseDirectory.TrimEnd('/'), log);
+            Assert.DoesNotContain("failed to register", log);
+            string cfg = File.ReadAllText(Path.Combine(root, "config", "com.olympianarsenal.valheim.cfg"));
+            Assert.Contains("[Debug]", cfg);
+            Assert.Contains("Trace attacks = false", cfg);
+        }
+
+        [Fact]
+        public void RegistersEveryItemWithItsRecipe()
+        {
+            Run(out _);
+            foreach (string name in Items)
+            {
+                Assert.True(ObjectDB.instance.GetItemPrefab(name), name + " is in ObjectDB");
+                Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item && r.m_item.name == name);
+            }
+        }
+
+        internal static string Run(out string root)
+        {
+            root = Path.Combine(Path.GetTempPath(), "oly-" + Guid.NewGuid().ToString("N"));
+            TextWriter was = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { Host.Start(bepInExRoot: root); }
+            finally { Console.SetOut(was); }
+            return log.ToString();
+        }
+    }
+}
