@@ -37,6 +37,8 @@ namespace OlympianArsenal.Runtime {
     public enum MjolnirPullPose { Grappling, Falling }
     public enum MjolnirImpactLook { RockBurst, ShockRing, LightningBurst }
     internal enum FlightEnd { Arrived, Cancelled, Interrupted, GaveUp }
+    /// <summary>Which cap a planted Draupnir spear counts against: the weapon's own throws, or the specials' extra spears.</summary>
+    internal enum DraupnirSpearKind { Melee, Extra }
 
     public enum ThrowPhase { InHand, Flying, Stuck, Returning, Falling, Lying }
 

@@ -43,11 +43,11 @@ namespace OlympianArsenal.Tests
         internal static string Run(out string root)
         {
             root = Path.Combine(Path.GetTempPath(), "oly-" + Guid.NewGuid().ToString("N"));
-            TextWriter was = Console.Out;
+            TextWriter was = System.Console.Out;
             var log = new StringWriter();
-            Console.SetOut(log);
+            System.Console.SetOut(log);
             try { Host.Start(bepInExRoot: root); }
-            finally { Console.SetOut(was); }
+            finally { System.Console.SetOut(was); }
             return log.ToString();
         }
     }

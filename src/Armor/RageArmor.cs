@@ -9,6 +9,7 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using OlympianArsenal.Runtime;
 using UnityEngine;
+using Logger = Jotunn.Logger;
 
 namespace OlympianArsenal.Armor
 {

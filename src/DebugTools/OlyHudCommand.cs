@@ -64,13 +64,13 @@ namespace OlympianArsenal.DebugTools
                 // Compass bearing, not trig angle: clockwise from north, so 0 is north, 90 is east,
                 // 180 is south. Vector3 itself is x+ east, z+ north, hence the swap.
                 float rad = pinBearing * Mathf.Deg2Rad;
-                Vector3 at = p.transform.position + new Vector3(Mathf.Sin(rad), 0f, Mathf.Cos(rad)) * pinRange;
+                Vector3 spot = p.transform.position + new Vector3(Mathf.Sin(rad), 0f, Mathf.Cos(rad)) * pinRange;
                 string label = args[1] == "-" ? "" : args[1].Replace('_', ' ');
                 Minimap.PinType type = args.Length >= 5 && args[4] == "tomb" ? Minimap.PinType.Death
                     : args.Length >= 5 && args[4] == "home" ? Minimap.PinType.Bed
                     : args.Length >= 5 && args[4] == "player" ? Minimap.PinType.Player
                     : Minimap.PinType.Icon3;
-                s_testPins.Add(Minimap.instance.AddPin(at, type, label, save: false, isChecked: false, ownerID: 0L, new Splatform.PlatformUserID()));
+                s_testPins.Add(Minimap.instance.AddPin(spot, type, label, save: false, isChecked: false, ownerID: 0L, new Splatform.PlatformUserID()));
                 context?.AddString($"oly_hud: pin '{label}' at {pinBearing:0} deg, {pinRange:0} m");
                 return;
             }

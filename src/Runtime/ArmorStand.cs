@@ -4,7 +4,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using OlympianArsenal.Assets;
 using UnityEngine;
 
 namespace OlympianArsenal.Runtime;

@@ -291,7 +291,7 @@ namespace OlympianArsenal.Runtime
             bool flyTo = big || holdPull;
             Vector3 hitPoint = ch.GetCenterPoint();
             // The chain goes out on seeing the target; the hit lands once it has flown the distance.
-            ChainGrabLook.Throw(p, ch.GetZDOID(), hitPoint, flyTo ? ChainGrabLook.Mode.HoldToFly : ChainGrabLook.Mode.Pull);
+            ChainGrabLook.Throw(p, ch.GetZDOID(), hitPoint, flyTo ? ChainGrabLook.Mode.PullTo : ChainGrabLook.Mode.Yank);
             float wait = Mathf.Max(0.06f, Vector3.Distance(p.GetCenterPoint(), hitPoint) / SoundRange);
             ArsenalQueue.Add(() => Hook(p, w, a, ch, col, big, flyTo), wait);
         }

@@ -317,7 +317,7 @@ internal static class Controls
     }
 
     /// <summary>EpicLoot's bound ability hotkeys: the keys in its config (null when unreadable or not yet bound).</summary>
-    private static Dictionary<string, string>? EpicLootAbilityKeys(PluginInfo info)
+    private static Dictionary<string, string>? EpicLootAbilityKeys(BepInEx.PluginInfo info)
     {
         ConfigFile? cfg = info?.Instance ? info.Instance.Config : null;
         if (cfg == null)

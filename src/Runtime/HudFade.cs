@@ -20,6 +20,16 @@ internal static class HudFade
     /// <summary>A Guardian rune came off cooldown — the power bar is worth looking at for a bit.</summary>
     public static void RuneReady() => s_runePopUntil = Time.time + After;
 
+    /// <summary>Until when the quiver's arrow row stays up with no bow in hand.</summary>
+    public static float ArrowRowUntil = -999f;
+
+    /// <summary>An arrow was switched: the row and the side it sits on stay up for a busy window.</summary>
+    public static void ArrowSwitched()
+    {
+        ArrowRowUntil = s_rightPopUntil = Time.time + After;
+        Busy(false);
+    }
+
     /// <summary>Health without a dot — gone if it has sat still a while and is nowhere near low.</summary>
     private const float FadeOut = 0.6f, FadeIn = 0.15f, HealthStill = 12f;
     /// <summary>Set from outside while a cooldown is running on the health bar; cleared every tick.</summary>

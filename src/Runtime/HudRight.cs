@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
-using OlympianArsenal.Structures;
 using OlympianArsenal.Weapons;
 using TMPro;
 using UnityEngine;

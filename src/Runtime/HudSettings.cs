@@ -32,6 +32,10 @@ namespace OlympianArsenal.Runtime {
 
     public enum ClockMode { Hours12, Hours24 }
     public enum FadedLook { Hidden, Faint }
+    // The quiver's arrow row: shown or not, and where (null = shown, Default).
+    public static ConfigEntry<bool> ArrowRow;
+    public static ConfigEntry<ArrowPlace> ArrowRowPlace;
+    public enum ArrowPlace { Default, AboveHealth, UnderMinimap, RightEdge }
 
     public static void BindConfig(ConfigFile cfg) {
       // Off keeps the game's HUD (and the vanilla compass) exactly as

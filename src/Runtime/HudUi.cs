@@ -129,5 +129,8 @@ namespace OlympianArsenal.Runtime {
 
     // The bright centre of an ability orb: its colour, lifted towards white.
     public static Color Hot(Color c) => Color.Lerp(c, Color.white, 0.7f);
+
+    // A metal rim lit in a colour: the colour, dulled a little towards the pewter.
+    public static Color Metal(Color c) => Color.Lerp(c, Pewter, 0.3f);
   }
 }

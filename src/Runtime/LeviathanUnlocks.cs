@@ -37,6 +37,7 @@ internal static class LeviathanUnlocks
 
     /// <summary>The name hashes of the frost strike status effects, indexed by quality 1 to 4.</summary>
     private static readonly int[] s_strikeHashes = new int[5];
+    internal static int StrikeHash(int q) => s_strikeHashes[Quality.Clamp(q)];
 
     /// <summary>Binds the level unlocks and the frost burst's settings.</summary>
     public static void BindConfig(ConfigFile cfg, string s)

@@ -65,7 +65,7 @@ namespace OlympianArsenal.Runtime
             {
                 Id = "Nemean1",
                 NameToken = "$oly_special_lionsrebound",
-                WeaponId = (int)ArsenalWeaponId.NemeanCestus,
+                WeaponId = WeaponIds.NemeanCestus,
                 Slot = 1,
                 IsOurs = OlympianArsenal.Weapons.NemeanCestus.IsOurs,
                 Unlock = ReboundUnlock,
@@ -80,7 +80,7 @@ namespace OlympianArsenal.Runtime
                 Icon = SpecialAttacks.Icon("OLY_NemeanCestus")
             };
             SpecialController.Register(s_def);
-            UnlockTooltips.Register((int)ArsenalWeaponId.NemeanCestus, TooltipLine);
+            UnlockTooltips.Register(WeaponIds.NemeanCestus, TooltipLine);
         }
 
         private static Vector3 Forward(Player p)
@@ -134,7 +134,7 @@ namespace OlympianArsenal.Runtime
             to = to.sqrMagnitude > 0.0001f ? to.normalized : Forward(p);
             p.transform.rotation = Quaternion.LookRotation(to, Vector3.up); // point-blank, facing the enemy
             Hit(p, w, a, c, col, BiteDamage.Value, 1f, true, 0f);
-            NemeanShots.Mark(p, NemeanShots.Shots.ReboundBite, c.GetCenterPoint(), c, 0f);
+            NemeanShots.Mark(p, NemeanShots.Rebound, c.GetCenterPoint(), c, 0f);
             Launch(p, -to);
             // The other head bites while you are in flight, then the first one rips free.
             Character target = c;

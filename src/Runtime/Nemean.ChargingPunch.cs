@@ -106,7 +106,7 @@ internal static class ChargingPunch
         {
             Id = "NemeanCharge",
             NameToken = "$oly_special_chargingpunch",
-            WeaponId = Weapon.NemeanCestus,
+            WeaponId = WeaponIds.NemeanCestus,
             Slot = 3,
             IsOurs = NemeanCestus.IsOurs,
             Unlock = ChargeUnlock,
@@ -119,7 +119,7 @@ internal static class ChargingPunch
             Icon = SpecialAttacks.Icon("OLY_NemeanCestus"),
         };
         SpecialController.Register(s_def);
-        UnlockTooltips.Register(Weapon.NemeanCestus, TooltipLine);
+        UnlockTooltips.Register(WeaponIds.NemeanCestus, TooltipLine);
     }
 
     /// <summary>

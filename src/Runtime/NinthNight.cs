@@ -53,7 +53,7 @@ namespace OlympianArsenal.Runtime
             {
                 Id = "Draupnir2",
                 NameToken = "$oly_special_ninth",
-                WeaponId = (int)ArsenalWeaponId.Draupnir,
+                WeaponId = WeaponIds.Draupnir,
                 Slot = 2,
                 IsOurs = OlympianArsenal.Weapons.Draupnir.IsOurs,
                 Unlock = RainUnlock,
@@ -66,7 +66,7 @@ namespace OlympianArsenal.Runtime
                 Icon = SpecialAttacks.Icon("OLY_Draupnir")
             };
             SpecialController.Register(s_def);
-            UnlockTooltips.Register((int)ArsenalWeaponId.Draupnir, TooltipLine);
+            UnlockTooltips.Register(WeaponIds.Draupnir, TooltipLine);
         }
 
         private static void OnHit(Player p, ItemDrop.ItemData w, Attack a)

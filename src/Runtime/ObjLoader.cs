@@ -133,6 +133,35 @@ namespace OlympianArsenal.Runtime
             return mesh;
         }
 
+        // A copy of the mesh that shows from both sides: every vertex once more with its
+        // normal turned, every triangle once more wound the other way, sub-meshes kept.
+        public static Mesh TwoSided(Mesh mesh)
+        {
+            Vector3[] pos = mesh.vertices, nrm = mesh.normals;
+            Vector2[] uv = mesh.uv;
+            int n = pos.Length;
+            var outPos = new List<Vector3>(pos); outPos.AddRange(pos);
+            var outUv = new List<Vector2>(uv.Length == n ? uv : new Vector2[n]); outUv.AddRange(uv.Length == n ? uv : new Vector2[n]);
+            var outNormal = new List<Vector3>(nrm.Length == n ? nrm : new Vector3[n]);
+            for (int i = 0; i < n; i++) outNormal.Add(nrm.Length == n ? -nrm[i] : Vector3.zero);
+            var copy = new Mesh { name = mesh.name + "_2sided" };
+            if (outPos.Count > 65535) copy.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            copy.SetVertices(outPos);
+            copy.SetUVs(0, outUv);
+            copy.SetNormals(outNormal);
+            copy.subMeshCount = mesh.subMeshCount;
+            for (int m = 0; m < mesh.subMeshCount; m++)
+            {
+                int[] tri = mesh.GetTriangles(m);
+                var both = new List<int>(tri);
+                for (int i = 0; i + 2 < tri.Length; i += 3) { both.Add(tri[i] + n); both.Add(tri[i + 2] + n); both.Add(tri[i + 1] + n); }
+                copy.SetTriangles(both, m, false);
+            }
+            copy.RecalculateBounds();
+            copy.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            return copy;
+        }
+
         public static Texture2D LoadTexture(string path, bool linear = false, bool compressBig = false)
         {
             // Mips on, point filtering, anisotropy off, repeating.

@@ -123,6 +123,15 @@ namespace OlympianArsenal.Runtime
             return null;
         }
 
+        /// <summary>Would a press of this slot start the drawn weapon's special now: on, unlocked, ready and not refused.</summary>
+        public static bool WouldStart(Player p, int slot)
+        {
+            var w = p ? p.GetCurrentWeapon() : null;
+            var d = Find(w, slot);
+            return d != null && d.Unlock.On.Value && d.Unlock.At(w) && CooldownLeft(d) <= 0f
+                && (d.Throws || HookInstalled) && d.CanStart?.Invoke(p, w) == null;
+        }
+
         public static float CooldownLeft(SpecialDef d)
         {
             return d != null && s_readyAt.TryGetValue(d.Id, out var t) ? Mathf.Max(0f, t - Time.time) : 0f;

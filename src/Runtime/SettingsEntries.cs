@@ -38,7 +38,7 @@ internal static class SettingsEntries
     {
         try
         {
-            if (Chainloader.PluginInfos.TryGetValue("com.olympianarsenal.valheim", out PluginInfo info) &&
+            if (Chainloader.PluginInfos.TryGetValue("com.olympianarsenal.valheim", out BepInEx.PluginInfo info) &&
                 info.Instance)
             {
                 s_file = info.Instance.Config;

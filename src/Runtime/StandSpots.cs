@@ -89,8 +89,8 @@ namespace OlympianArsenal.Runtime {
     // The second place copies the weapon place's hover text, name and supported types.
     private static void AddSlots(ArmorStand stand) {
       List<ArmorStand.ArmorStandSlot> slots = stand.m_slots;
-      foreach (ArmorStand.ArmorStandSlot s in slots)
-        if (IsOurSlot(s)) return;                  // already made
+      foreach (ArmorStand.ArmorStandSlot have in slots)
+        if (IsOurSlot(have)) return;               // already made
       if (slots.Count > SecondIndex) return;       // modded stand with more places than vanilla's
       int weapon = WeaponIndex(stand);
       ArmorStand.ArmorStandSlot src = weapon >= 0 ? slots[weapon] : null;

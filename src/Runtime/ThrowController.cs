@@ -32,6 +32,12 @@ internal static class ThrowController
     public static bool IsAwayFor(Humanoid h) => s_item != null && h == s_player;
     public static ThrowDef AwayDef => s_item == null ? null : s_def;
     public static ThrownWeapon AwayProjectile => s_item == null || !s_proj ? null : s_proj;
+    /// <summary>The drawn weapon throws on its own throw key, which the pad's throw button stands for.</summary>
+    public static bool PadThrowDrawn(Player p)
+    {
+        var cur = p ? p.GetCurrentWeapon() : null;
+        return cur != null && ThrowRegistry.TryGet(cur, out ThrowDef d) && d.ThrowButton != null;
+    }
 
     // True for a moment after a catch, until the throw key is let go.
     public static bool CatchLocked => s_catchLockUntil > 0f;

@@ -40,6 +40,11 @@ namespace OlympianArsenal.Runtime
                 this.Craft = craft;
                 this.PerLevel = perLevel;
             }
+
+            public Row(string item, int craft) : this(item, craft, 0) { }
+
+            /// <summary>One upgrade level's material and its amount.</summary>
+            public Row(string item, float amount) : this(item, Mathf.RoundToInt(amount), 0) { }
         }
 
         internal sealed class Path
@@ -55,6 +60,11 @@ namespace OlympianArsenal.Runtime
             public string Level2;
             public string Level3;
             public string Level4;
+            /// <summary>A level's default written as rows instead of a list.</summary>
+            public Row[] Upgrade2 { set { this.Level2 = List(value); } }
+            public Row[] Upgrade3 { set { this.Level3 = List(value); } }
+            public Row[] Upgrade4 { set { this.Level4 = List(value); } }
+            private static string List(Row[] rows) => string.Join(", ", Array.ConvertAll(rows, r => r.Item + ":" + r.Craft));
             /// <summary>Where each level's default materials are hunted, for the tooltip and the config description. Null = no mention.</summary>
             public string Where2;
             public string Where3;

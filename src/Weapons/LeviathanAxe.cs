@@ -29,7 +29,7 @@ namespace OlympianArsenal.Weapons
 
         private static ConfigEntry<float> _slash, _slashPerLevel, _frost, _frostPerLevel, _chop, _chopPerLevel;
         private static ConfigEntry<float> _throwStamina, _throwSpeed;
-        internal static ConfigEntry<float> ReturnSpeed, ReturnDamage, AutoRecallSeconds, AutoRecallDistance, ReturnCurve;
+        internal static ConfigEntry<float> ReturnSpeed, ReturnDamage, AutoRecallSeconds, AutoRecallDistance, ReturnCurve, RecallSeek;
         internal static ConfigEntry<bool> ReachForAxe, FrostAura;
         internal static ConfigEntry<float> GlowIntensity;
         private static readonly Color FrostLight = new Color(0.55f, 0.82f, 1f);           // Bone Mace blue
@@ -81,6 +81,7 @@ namespace OlympianArsenal.Weapons
             AutoRecallSeconds = Cfg.Synced(cfg, "Leviathan Axe", "Auto recall after", 60f, "Seconds after which a lodged axe flies back by itself.");
             AutoRecallDistance = Cfg.Synced(cfg, "Leviathan Axe", "Auto recall distance", 80f, "Metres after which the axe flies back by itself.");
             ReturnCurve = Cfg.Synced(cfg, "Leviathan Axe", "Return curve", 1f, "How the recalled axe swings in: positive comes in from your right, negative from your left, 0 flies straight back.", new AcceptableValueRange<float>(-2f, 2f));
+            RecallSeek = Cfg.Synced(cfg, "Leviathan Axe", "Recall seek range", 4f, "On the way back the axe swerves to enemies within this many metres of its path and strikes them, up to its level in hits; 0 = it flies straight back.", new AcceptableValueRange<float>(0f, 10f));
             ReachForAxe = Cfg.Local(cfg, "Leviathan Axe", "Reach for the axe", true, "Hold the arm out towards the returning axe to catch it.");
             RuneGlowLevel = Cfg.Local(cfg, "Leviathan Axe", "Rune glow", 1.2f, "Brightness of the glowing runes and knots on the head and wing; changes live (0 = off).", new AcceptableValueRange<float>(0f, 3f));
             RuneGlowLevel.SettingChanged += (_, __) =>

@@ -78,8 +78,11 @@ namespace OlympianArsenal.Weapons
         /// <summary>Total size, the baked one on top of the tweakable one.</summary>
         internal static float Size => BaseScale * (ModelScale != null ? ModelScale.Value : 1f);
 
-        internal static readonly UpgradeCosts.Path Costs = new UpgradeCosts.Path(LookKey)
+        internal static readonly UpgradeCosts.Path Costs = new UpgradeCosts.Path
         {
+            Prefab = Prefab, Weapon = Section, WeaponId = 3,
+            Classic = new[] { new UpgradeCosts.Row("Iron", 20, 6), new UpgradeCosts.Row("FineWood", 8, 0), new UpgradeCosts.Row("Thunderstone", 2, 1), new UpgradeCosts.Row("DeerHide", 4, 0) },
+            Craft = "Iron:20, FineWood:8, Thunderstone:2, DeerHide:4",
             Upgrade2 = new[]
             {
                 new UpgradeCosts.Row("Wood", 9f),

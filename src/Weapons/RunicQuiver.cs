@@ -66,26 +66,15 @@ namespace OlympianArsenal.Weapons
         /// Upgrade cost table, used for the recipe rows, the per-level costs and the upgrade
         /// tooltip.
         /// </summary>
-        internal static readonly UpgradeCosts.Path Costs = new(
-            new[] { 140, 140, 220, 220, 400, 400 },
-            new[] {
-                new PieceReq("Resin",               140, 0, 1),
-                new PieceReq("Copper",              140, 0, 1),
-                new PieceReq("Iron",                220, 0, 1),
-                new PieceReq("BlackMetal",          220, 0, 1),
-                new PieceReq("FineWood",            15,  3, 0),
-                new PieceReq("YggdrasilWood",       4,   5, 0),
-            },
-            new[] {
-                new PieceReq("IronNails",            220, 0, 1),
-                new PieceReq("BlackMetal",           220, 0, 1),
-                new PieceReq("FineWood",             15,  3, 0),
-                new PieceReq("YggdrasilWood",        4,   5, 0),
-                new PieceReq("OLY_DwarfBinding",     2,   0, 2),
-                new PieceReq("OLY_AscensionMetal",   2,   0, 1),
-            },
-            new[] { new ItemDrop.ItemData.RequirementData() }
-        );
+        internal static readonly UpgradeCosts.Path Costs = new()
+        {
+            Prefab = Prefab, Weapon = Section, WeaponId = 23,
+            Classic = new[] { new UpgradeCosts.Row("FineWood", 15, 3), new UpgradeCosts.Row("Iron", 10, 4), new UpgradeCosts.Row("Resin", 10, 0), new UpgradeCosts.Row("Copper", 5, 0) },
+            Craft = "FineWood:15, Iron:10, Resin:10, Copper:5",
+            Level2 = "IronNails:20, FineWood:3, Iron:4",
+            Level3 = "BlackMetal:10, FineWood:6",
+            Level4 = "YggdrasilWood:5, BlackMetal:12",
+        };
 
         private const string EquipTimeFrom = "ArmorIronChest";
         /// <summary>

@@ -55,7 +55,7 @@ namespace OlympianArsenal.Weapons
         internal static GameObject ItemPrefab { get; private set; }
         internal static bool HasModel { get; private set; }
 
-        internal static readonly Quaternion MeshInHand = FpRotation.Work;
+        internal static readonly Quaternion MeshInHand = Quaternion.identity;
 
         // v1.8.0: the bow's hold is MEASURED from the actual vanilla bow (Valheim_bow_item
         // .fbx, found by probing every fbx in the install; `oly_tune talon` shows it
@@ -88,10 +88,34 @@ namespace OlympianArsenal.Weapons
         internal static ConfigEntry<Vector3> ModelOffset, ModelEuler;
         internal static ConfigEntry<float> ModelScale;
 
-        public static readonly Dictionary<string, string> English;
-        internal static readonly UpgradeCosts.Path Costs;
-        private static readonly Color IronTint;
-        private static readonly Color BronzeTint;
+        public static readonly Dictionary<string, string> English = new Dictionary<string, string>
+        {
+            { "item_oly_talonbow", Section },
+            { "item_oly_talonbow_description", "A forest bow strung with talon cord. Its runes wake as it is upgraded." },
+            { "se_oly_talonbow", "Powers" },
+            { "oly_talon_now_swift", "Swift draw: a full pull takes {0}% less time" },
+            { "oly_talon_later_swift", "swift draw" },
+            { "oly_talon_now_steady", "Steady aim: a full pull takes {0}% less time in all, and holding it costs no stamina" },
+            { "oly_talon_later_steady", "steady aim" },
+            { "oly_talon_marked", "Rune mark: it takes more damage from every player" },
+            { "se_oly_talonmark", "Rune mark" },
+        };
+        internal static readonly UpgradeCosts.Path Costs = new UpgradeCosts.Path
+        {
+            Prefab = Prefab, Weapon = Section, WeaponId = 15,
+            Classic = new[]
+            {
+                new UpgradeCosts.Row("FineWood", 10, 3), new UpgradeCosts.Row("Silver", 10, 4),
+                new UpgradeCosts.Row("Feathers", 10, 4), new UpgradeCosts.Row("DeerHide", 4, 0),
+            },
+            Craft = "FineWood:10, Silver:10, Feathers:10, DeerHide:4",
+            Level2 = "Silver:6, FineWood:4, Feathers:6",
+            Level3 = "BlackMetal:10, LinenThread:6, Feathers:8",
+            Level4 = "YggdrasilWood:10, Eitr:8, Feathers:10",
+            Where2 = "$oly_where_mountains", Where3 = "$oly_where_plains", Where4 = "$oly_where_mistlands",
+        };
+        private static readonly Color IronTint = new Color(0.86f, 0.9f, 0.98f);
+        private static readonly Color BronzeTint = new Color(1f, 0.78f, 0.5f);
 
         // arrow speed feeds the Spirit Hawk BEFORE the prefab registers (the pull speed
         // bakes into ObjectDB clones at fire time - C.10)

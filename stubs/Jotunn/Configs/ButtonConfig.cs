@@ -14,8 +14,5 @@ namespace Jotunn.Configs
 
         /// <summary>The localization token of the button's key hint.</summary>
         public string HintToken { get; set; }
-
-        /// <summary>The key the button reads now: the setting's value.</summary>
-        public KeyCode Key => Config != null ? Config.Value : KeyCode.None;
     }
 }

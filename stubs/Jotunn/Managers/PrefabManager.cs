@@ -85,7 +85,7 @@ namespace Jotunn.Managers
             return clone;
         }
 
-        /// <summary>A new cube prefab (mesh, renderer, box collider) with a ZNetView when asked.</summary>
+        /// <summary>A new prefab shaped as Jotunn makes it (mesh filter, renderer, box collider), with a ZNetView when asked.</summary>
         public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
         {
             if (string.IsNullOrEmpty(name))
@@ -93,9 +93,11 @@ namespace Jotunn.Managers
                 Logger.LogWarning("Failed to create an empty prefab: no name");
                 return null;
             }
-            GameObject prefab = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            prefab.name = name;
+            var prefab = new GameObject(name);
             prefab.transform.SetParent(Container.transform, false);
+            prefab.AddComponent<MeshFilter>();
+            prefab.AddComponent<MeshRenderer>();
+            prefab.AddComponent<BoxCollider>();
             if (addZNetView)
             {
                 ZNetView view = prefab.AddComponent<ZNetView>();
@@ -161,29 +163,20 @@ namespace Jotunn.Managers
         /// <summary>Finds prefabs and assets by name: Jotunn's own, then ZNetScene and ObjectDB, then every loaded object.</summary>
         public static class Cache
         {
-            public static T GetPrefab<T>(string name) where T : Object => GetPrefab(typeof(T), name) as T;
-
-            public static Object GetPrefab(Type type, string name)
+            public static T GetPrefab<T>(string name) where T : Object
             {
-                if (string.IsNullOrEmpty(name) || type == null) return null;
-                if (type == typeof(GameObject)) return FindGameObject(name);
-                if (typeof(Component).IsAssignableFrom(type))
+                if (string.IsNullOrEmpty(name)) return null;
+                if (typeof(T) == typeof(GameObject)) return FindGameObject(name) as T;
+                if (typeof(Component).IsAssignableFrom(typeof(T)))
                 {
                     GameObject go = FindGameObject(name);
-                    Component c = go ? go.GetComponent(type) : null;
-                    if (c) return c;
+                    Component c = go ? go.GetComponent(typeof(T)) : null;
+                    if (c) return c as T;
                 }
-                Object best = null;
-                foreach (Object o in Resources.FindObjectsOfTypeAll(type))
-                {
-                    if (o && o.name == name)
-                    {
-                        best = o;
-                        break;
-                    }
-                }
-                if (!best && type == typeof(Shader)) best = Shader.Find(name);
-                return best;
+                foreach (T o in Resources.FindObjectsOfTypeAll<T>())
+                    if (o && o.name == name) return o;
+                if (typeof(T) == typeof(Shader)) return Shader.Find(name) as T;
+                return null;
             }
 
             private static GameObject FindGameObject(string name)

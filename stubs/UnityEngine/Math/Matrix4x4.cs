@@ -64,12 +64,7 @@ namespace UnityEngine
         }
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-        }
 
         public Vector3 lossyScale => new Vector3(
             ((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
@@ -144,16 +139,6 @@ namespace UnityEngine
             lhs.m20 * v.x + lhs.m21 * v.y + lhs.m22 * v.z + lhs.m23 * v.w,
             lhs.m30 * v.x + lhs.m31 * v.y + lhs.m32 * v.z + lhs.m33 * v.w);
 
-        /// <summary>Full projective transform of a point (divides by w).</summary>
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            float x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-            float y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-            float z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            w = 1f / w;
-            return new Vector3(x * w, y * w, z * w);
-        }
 
         /// <summary>Affine transform of a point (ignores the projective row).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
@@ -168,7 +153,7 @@ namespace UnityEngine
 
         public Matrix4x4 inverse => Inverse(this);
 
-        public static Matrix4x4 Inverse(Matrix4x4 m)
+        private static Matrix4x4 Inverse(Matrix4x4 m)
         {
             float[] a = new float[16];
             for (int i = 0; i < 16; i++) a[i] = m[i];

@@ -23,7 +23,13 @@ namespace UnityEngine
             }
         }
 
-        public int length => m_keys.Length;
+        /// <summary>A straight line from (timeStart, valueStart) to (timeEnd, valueEnd).</summary>
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
+            float slope = (valueEnd - valueStart) / (timeEnd - timeStart);
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
+        }
 
         public float Evaluate(float time)
         {

@@ -21,7 +21,7 @@ namespace UnityEngine
                 {
                     s_all.RemoveAll(c => c == null);
                     foreach (Camera c in s_all)
-                        if (c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c;
+                        if (c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy && c.CompareTag("MainCamera")) return c;
                 }
                 return null;
             }

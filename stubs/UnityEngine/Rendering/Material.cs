@@ -7,11 +7,11 @@ namespace UnityEngine
     public class Material : Object
     {
         private Shader m_shader;
-        private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
-        private readonly Dictionary<string, Vector4> m_vectors = new Dictionary<string, Vector4>();
-        private readonly Dictionary<string, Texture> m_textures = new Dictionary<string, Texture>();
-        private readonly List<string> m_keywords = new List<string>();
-        private readonly Dictionary<string, string> m_tags = new Dictionary<string, string>();
+        private Dictionary<string, float> m_floats = new Dictionary<string, float>();
+        private Dictionary<string, Vector4> m_vectors = new Dictionary<string, Vector4>();
+        private Dictionary<string, Texture> m_textures = new Dictionary<string, Texture>();
+        private List<string> m_keywords = new List<string>();
+        private Dictionary<string, string> m_tags = new Dictionary<string, string>();
         private int m_renderQueue = -1;
 
         public Material(Shader shader)
@@ -136,21 +136,24 @@ namespace UnityEngine
 
         // ---- copies ------------------------------------------------------------------------
 
-        internal void CopyFrom(Material source)
+        private void CopyFrom(Material source)
         {
             m_shader = source.m_shader;
-            m_floats.Clear();
-            foreach (var kv in source.m_floats) m_floats[kv.Key] = kv.Value;
-            m_vectors.Clear();
-            foreach (var kv in source.m_vectors) m_vectors[kv.Key] = kv.Value;
-            m_textures.Clear();
-            foreach (var kv in source.m_textures) m_textures[kv.Key] = kv.Value;
-            m_keywords.Clear();
-            m_keywords.AddRange(source.m_keywords);
-            m_tags.Clear();
-            foreach (var kv in source.m_tags) m_tags[kv.Key] = kv.Value;
+            m_floats = new Dictionary<string, float>(source.m_floats);
+            m_vectors = new Dictionary<string, Vector4>(source.m_vectors);
+            m_textures = new Dictionary<string, Texture>(source.m_textures);
+            m_keywords = new List<string>(source.m_keywords);
+            m_tags = new Dictionary<string, string>(source.m_tags);
             m_renderQueue = source.m_renderQueue;
             globalIlluminationFlags = source.globalIlluminationFlags;
+        }
+
+        /// <summary>Instantiate's copy: values, keywords and tags of its own.</summary>
+        protected internal override Object CloneObject()
+        {
+            var copy = (Material)base.CloneObject();
+            copy.CopyFrom(this);
+            return copy;
         }
     }
 }

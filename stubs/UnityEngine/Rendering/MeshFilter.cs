@@ -4,7 +4,8 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         private Mesh m_mesh;
-        private bool m_own;
+        // Whether the mesh is this filter's own copy (a copied filter makes its own again).
+        [System.NonSerialized] private bool m_own;
 
         public Mesh sharedMesh
         {

@@ -74,9 +74,12 @@ namespace UnityEngine
         internal RotationData m_rotation = new RotationData();
         internal VelocityData m_velocity = new VelocityData();
 
-        private List<Particle> m_particles = new List<Particle>();
-        private bool m_playing;
-        private bool m_emitting;
+        // Particles and play state are not saved with the object, as in Unity.
+        [NonSerialized] private readonly List<Particle> m_particles = new List<Particle>();
+        [NonSerialized] private bool m_playing;
+        [NonSerialized] private bool m_emitting;
+        [NonSerialized] private bool m_wasActive;
+        private bool m_hasRenderer;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -131,10 +134,27 @@ namespace UnityEngine
             return GetComponentsInChildren<ParticleSystem>(true);
         }
 
-        /// <summary>Plays on becoming active when the main module says playOnAwake, as Unity does.</summary>
-        internal void OnBecameActive()
+        /// <summary>A new system brings its ParticleSystemRenderer (Unity requires one); it plays on becoming
+        /// active when the main module says playOnAwake, and stops and clears when deactivated.</summary>
+        internal override void ApplyState()
         {
-            if (m_main.playOnAwake && !m_playing) Play(false);
+            if (m_Destroyed || gameObject == null) return;
+            if (!m_hasRenderer)
+            {
+                m_hasRenderer = true;
+                if (GetComponent<ParticleSystemRenderer>() == null) gameObject.AddComponent<ParticleSystemRenderer>();
+            }
+            bool active = gameObject.activeInHierarchy;
+            if (active == m_wasActive) return;
+            m_wasActive = active;
+            if (active)
+            {
+                if (m_main.playOnAwake) Play(false);
+            }
+            else
+            {
+                Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
+            }
         }
 
         // ---- particles ---------------------------------------------------------------------
@@ -182,27 +202,6 @@ namespace UnityEngine
             size = Math.Min(Math.Min(size, particles.Length), Math.Max(0, m_main.maxParticles));
             m_particles.Clear();
             for (int i = 0; i < size; i++) m_particles.Add(particles[i]);
-        }
-
-        // ---- copies ------------------------------------------------------------------------
-
-        internal void CopyParticleSystemFrom(ParticleSystem src)
-        {
-            m_main = (MainData)src.m_main.Copy();
-            m_emission = new EmissionData
-            {
-                enabled = src.m_emission.enabled,
-                rateOverTime = src.m_emission.rateOverTime,
-                rateOverDistance = src.m_emission.rateOverDistance,
-                bursts = new List<Burst>(src.m_emission.bursts),
-            };
-            m_shape = (ShapeData)src.m_shape.Copy();
-            m_subEmitters = new SubEmittersData { enabled = src.m_subEmitters.enabled, systems = new List<ParticleSystem>(src.m_subEmitters.systems) };
-            m_rotation = (RotationData)src.m_rotation.Copy();
-            m_velocity = (VelocityData)src.m_velocity.Copy();
-            m_particles = new List<Particle>(src.m_particles);
-            m_playing = src.m_playing;
-            m_emitting = src.m_emitting;
         }
     }
 }

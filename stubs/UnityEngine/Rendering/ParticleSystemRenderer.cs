@@ -11,21 +11,5 @@ namespace UnityEngine
         public float maxParticleSize { get; set; } = 0.5f;
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-
-        internal override void CopyRendererFrom(Renderer src)
-        {
-            base.CopyRendererFrom(src);
-            if (src is ParticleSystemRenderer p)
-            {
-                renderMode = p.renderMode;
-                mesh = p.mesh;
-                alignment = p.alignment;
-                sortMode = p.sortMode;
-                minParticleSize = p.minParticleSize;
-                maxParticleSize = p.maxParticleSize;
-                velocityScale = p.velocityScale;
-                lengthScale = p.lengthScale;
-            }
-        }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine's Renderer: materials (shared and per-instance), property blocks, shadows and bounds.
+using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
@@ -7,9 +8,10 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] m_materials = new Material[0];
-        // Slots whose material this renderer instanced through .material / .materials.
-        private readonly HashSet<Material> m_instanced = new HashSet<Material>();
-        private readonly Dictionary<int, MaterialPropertyBlock> m_blocks = new Dictionary<int, MaterialPropertyBlock>();
+        // Materials this renderer instanced through .material / .materials (a copy instances its own).
+        [NonSerialized] private readonly HashSet<Material> m_instanced = new HashSet<Material>();
+        // Property blocks are not saved with the object, as in Unity.
+        [NonSerialized] private readonly Dictionary<int, MaterialPropertyBlock> m_blocks = new Dictionary<int, MaterialPropertyBlock>();
         private Bounds? m_localBounds;
 
         public bool enabled { get; set; } = true;
@@ -120,28 +122,6 @@ namespace UnityEngine
                 Mathf.Abs(m.m10) * e.x + Mathf.Abs(m.m11) * e.y + Mathf.Abs(m.m12) * e.z,
                 Mathf.Abs(m.m20) * e.x + Mathf.Abs(m.m21) * e.y + Mathf.Abs(m.m22) * e.z);
             return new Bounds(c, ext * 2f);
-        }
-
-        // ---- copies ------------------------------------------------------------------------
-
-        internal virtual void CopyRendererFrom(Renderer src)
-        {
-            m_materials = (Material[])src.m_materials.Clone();
-            m_instanced.Clear();
-            m_blocks.Clear();
-            foreach (var kv in src.m_blocks)
-            {
-                var b = new MaterialPropertyBlock();
-                kv.Value.CopyTo(b);
-                m_blocks[kv.Key] = b;
-            }
-            m_localBounds = src.m_localBounds;
-            enabled = src.enabled;
-            shadowCastingMode = src.shadowCastingMode;
-            receiveShadows = src.receiveShadows;
-            lightProbeUsage = src.lightProbeUsage;
-            reflectionProbeUsage = src.reflectionProbeUsage;
-            sortingOrder = src.sortingOrder;
         }
     }
 }

@@ -23,19 +23,6 @@ namespace UnityEngine
 
         // Unity measures a skinned renderer's bounds from its root bone.
         internal override Matrix4x4 BoundsMatrix => (rootBone != null ? rootBone : transform).localToWorldMatrix;
-
-        internal override void CopyRendererFrom(Renderer src)
-        {
-            base.CopyRendererFrom(src);
-            if (src is SkinnedMeshRenderer s)
-            {
-                sharedMesh = s.sharedMesh;
-                m_bones = (Transform[])s.m_bones.Clone();
-                rootBone = s.rootBone;
-                quality = s.quality;
-                updateWhenOffscreen = s.updateWhenOffscreen;
-            }
-        }
     }
 
     public enum SkinQuality

@@ -60,18 +60,5 @@ namespace UnityEngine
             }
             return result;
         }
-
-        internal void CopyTextureFrom(Texture src)
-        {
-            m_width = src.m_width;
-            m_height = src.m_height;
-            m_pixels = (Color32[])src.m_pixels.Clone();
-            m_linear = src.m_linear;
-            filterMode = src.filterMode;
-            wrapModeU = src.wrapModeU;
-            wrapModeV = src.wrapModeV;
-            anisoLevel = src.anisoLevel;
-            mipMapBias = src.mipMapBias;
-        }
     }
 }

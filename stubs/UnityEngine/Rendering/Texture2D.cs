@@ -138,6 +138,37 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++) m_pixels[i] = Stored(colors[i]);
         }
 
+        /// <summary>Raw pixel bytes in the texture's format, rows from the bottom (mip 0 only here).</summary>
+        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+        {
+            CheckReadable();
+            if (data == null) throw new ArgumentNullException(nameof(data));
+            if (mipLevel != 0) throw new ArgumentException("This stand-in keeps mip level 0 only.", nameof(mipLevel));
+            byte[] bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(new ReadOnlySpan<T>(data, sourceDataStartIndex, data.Length - sourceDataStartIndex)).ToArray();
+            int bpp;
+            switch (format)
+            {
+                case TextureFormat.Alpha8: bpp = 1; break;
+                case TextureFormat.RGB24: bpp = 3; break;
+                case TextureFormat.RGBA32:
+                case TextureFormat.ARGB32: bpp = 4; break;
+                default: throw new InvalidOperationException($"SetPixelData is not supported for {format} here.");
+            }
+            if (bytes.Length < m_pixels.Length * bpp)
+                throw new ArgumentException($"Texture2D.SetPixelData: not enough data provided (need {m_pixels.Length * bpp} bytes, got {bytes.Length}).");
+            for (int i = 0; i < m_pixels.Length; i++)
+            {
+                int o = i * bpp;
+                switch (format)
+                {
+                    case TextureFormat.Alpha8: m_pixels[i] = new Color32(255, 255, 255, bytes[o]); break;
+                    case TextureFormat.RGB24: m_pixels[i] = new Color32(bytes[o], bytes[o + 1], bytes[o + 2], 255); break;
+                    case TextureFormat.RGBA32: m_pixels[i] = new Color32(bytes[o], bytes[o + 1], bytes[o + 2], bytes[o + 3]); break;
+                    default: m_pixels[i] = new Color32(bytes[o + 1], bytes[o + 2], bytes[o + 3], bytes[o]); break;
+                }
+            }
+        }
+
         private void CheckLength(int n)
         {
             if (n != m_pixels.Length)
@@ -184,14 +215,6 @@ namespace UnityEngine
             format = newFormat;
             for (int i = 0; i < pixels.Length; i++) m_pixels[i] = Stored(pixels[i]);
             if (markNonReadable) m_readable = false;
-        }
-
-        internal void CopyFrom(Texture2D src)
-        {
-            CopyTextureFrom(src);
-            format = src.format;
-            mipChain_ = src.mipChain_;
-            m_readable = src.m_readable;
         }
     }
 }

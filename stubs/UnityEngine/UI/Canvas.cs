@@ -8,6 +8,7 @@ namespace UnityEngine
         public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
 
         /// <summary>True when no Canvas sits above this one.</summary>
         public bool isRootCanvas

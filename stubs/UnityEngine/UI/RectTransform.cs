@@ -8,40 +8,42 @@ namespace UnityEngine
         private Vector2 m_sizeDelta = new Vector2(100f, 100f);
         private Vector2 m_pivot = new Vector2(0.5f, 0.5f);
         private Vector2 m_anchoredPosition;
-        // The localPosition last written from m_anchoredPosition; a different localPosition means
-        // it was set directly, and anchoredPosition is then read back from it.
-        private Vector3 m_pushed;
-        private bool m_hasPushed;
+        // The localPosition last placed from m_anchoredPosition. A localPosition set to anything
+        // else (directly, by a reparent that keeps the world position, or taken over from a plain
+        // Transform) is read back into m_anchoredPosition.
+        private Vector3 m_placed;
+
+        private RectTransform() { }
 
         public Vector2 anchorMin
         {
             get => m_anchorMin;
-            set { Vector2 ap = anchoredPosition; m_anchorMin = value; m_anchoredPosition = ap; Reposition(); }
+            set { Begin(); m_anchorMin = value; Reposition(); }
         }
 
         public Vector2 anchorMax
         {
             get => m_anchorMax;
-            set { Vector2 ap = anchoredPosition; m_anchorMax = value; m_anchoredPosition = ap; Reposition(); }
+            set { Begin(); m_anchorMax = value; Reposition(); }
         }
 
         public Vector2 pivot
         {
             get => m_pivot;
-            set { Vector2 ap = anchoredPosition; m_pivot = value; m_anchoredPosition = ap; Reposition(); }
+            set { Begin(); m_pivot = value; Reposition(); }
         }
 
         public Vector2 sizeDelta
         {
-            get { DriveByCanvas(); return m_sizeDelta; }
-            set { Vector2 ap = anchoredPosition; m_sizeDelta = value; m_anchoredPosition = ap; Reposition(); }
+            get { Begin(); return m_sizeDelta; }
+            set { Begin(); m_sizeDelta = value; Reposition(); }
         }
 
         /// <summary>Where the pivot sits relative to the anchors' reference point.</summary>
         public Vector2 anchoredPosition
         {
-            get { Sync(); return m_anchoredPosition; }
-            set { Sync(); m_anchoredPosition = value; Reposition(); }
+            get { Begin(); return m_anchoredPosition; }
+            set { Begin(); m_anchoredPosition = value; Reposition(); }
         }
 
         /// <summary>The lower left corner relative to the lower left anchor.</summary>
@@ -49,15 +51,14 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 ap = anchoredPosition, sd = sizeDelta;
-                return new Vector2(ap.x - sd.x * m_pivot.x, ap.y - sd.y * m_pivot.y);
+                Begin();
+                return new Vector2(m_anchoredPosition.x - m_sizeDelta.x * m_pivot.x, m_anchoredPosition.y - m_sizeDelta.y * m_pivot.y);
             }
             set
             {
-                Vector2 ap = anchoredPosition, sd = sizeDelta;
                 Vector2 d = value - offsetMin;
-                m_sizeDelta = sd - d;
-                m_anchoredPosition = ap + new Vector2(d.x * (1f - m_pivot.x), d.y * (1f - m_pivot.y));
+                m_sizeDelta -= d;
+                m_anchoredPosition += new Vector2(d.x * (1f - m_pivot.x), d.y * (1f - m_pivot.y));
                 Reposition();
             }
         }
@@ -67,15 +68,14 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 ap = anchoredPosition, sd = sizeDelta;
-                return new Vector2(ap.x + sd.x * (1f - m_pivot.x), ap.y + sd.y * (1f - m_pivot.y));
+                Begin();
+                return new Vector2(m_anchoredPosition.x + m_sizeDelta.x * (1f - m_pivot.x), m_anchoredPosition.y + m_sizeDelta.y * (1f - m_pivot.y));
             }
             set
             {
-                Vector2 ap = anchoredPosition, sd = sizeDelta;
                 Vector2 d = value - offsetMax;
-                m_sizeDelta = sd + d;
-                m_anchoredPosition = ap + new Vector2(d.x * m_pivot.x, d.y * m_pivot.y);
+                m_sizeDelta += d;
+                m_anchoredPosition += new Vector2(d.x * m_pivot.x, d.y * m_pivot.y);
                 Reposition();
             }
         }
@@ -85,7 +85,7 @@ namespace UnityEngine
         {
             get
             {
-                DriveByCanvas();
+                Begin();
                 Vector2 parentSize = ParentRect().size;
                 float w = parentSize.x * (m_anchorMax.x - m_anchorMin.x) + m_sizeDelta.x;
                 float h = parentSize.y * (m_anchorMax.y - m_anchorMin.y) + m_sizeDelta.y;
@@ -96,8 +96,11 @@ namespace UnityEngine
         /// <summary>Fills the array with the rect's corners in world space: bottom left, top left, top right, bottom right.</summary>
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
-            if (fourCornersArray == null || fourCornersArray.Length < 4) return;
-            Sync();
+            if (fourCornersArray == null || fourCornersArray.Length < 4)
+            {
+                Debug.LogError("Calling GetWorldCorners with an array that is null or has less than 4 elements.");
+                return;
+            }
             Rect r = rect;
             fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
             fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
@@ -105,9 +108,39 @@ namespace UnityEngine
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
 
+        // A reparent keeping the local values (worldPositionStays false) keeps the anchored
+        // position and re-places this rect in the new parent's rect; one keeping the world
+        // position keeps that and reads the anchored position back from it.
+        internal override void ParentChanged()
+        {
+            if (m_LocalPosition == m_placed) Reposition();
+            else TakeLocalPosition();
+        }
+
+        internal override void LocalPoseChanged()
+        {
+            if (m_LocalPosition != m_placed) TakeLocalPosition();
+        }
+
+        private void TakeLocalPosition()
+        {
+            Vector2 reference = AnchorReference();
+            m_anchoredPosition = new Vector2(m_LocalPosition.x - reference.x, m_LocalPosition.y - reference.y);
+            m_placed = m_LocalPosition;
+            // Children's reference points do not depend on where this rect sits, so they stay.
+        }
+
+        // Reads back a local position that was written without a hook (taken over from a plain
+        // Transform) before the anchored values are used.
+        private void Begin()
+        {
+            if (DriveByCanvas()) return;
+            if (m_LocalPosition != m_placed) TakeLocalPosition();
+        }
+
         private Rect ParentRect()
         {
-            RectTransform p = parent as RectTransform;
+            RectTransform p = m_Parent as RectTransform;
             return p != null ? p.rect : new Rect(0f, 0f, 0f, 0f);
         }
 
@@ -120,40 +153,24 @@ namespace UnityEngine
             return new Vector2(pr.x + pr.width * ax, pr.y + pr.height * ay);
         }
 
-        // Takes up a localPosition that was set directly; otherwise places it from the anchored position.
-        private void Sync()
-        {
-            if (DriveByCanvas()) return;
-            Vector3 lp = localPosition;
-            if (m_hasPushed && lp != m_pushed)
-            {
-                Vector2 reference = AnchorReference();
-                m_anchoredPosition = new Vector2(lp.x - reference.x, lp.y - reference.y);
-            }
-            Push();
-        }
-
-        private void Push()
-        {
-            Vector2 reference = AnchorReference();
-            Vector3 lp = localPosition;
-            var want = new Vector3(reference.x + m_anchoredPosition.x, reference.y + m_anchoredPosition.y, lp.z);
-            if (want != lp) localPosition = want;
-            m_pushed = localPosition;
-            m_hasPushed = true;
-        }
-
-        // Places this rect and every child rect, whose reference points depend on this one.
+        // Places this rect from its anchored position, then every child rect, whose reference
+        // points depend on this one's rect.
         private void Reposition()
         {
-            if (!DriveByCanvas()) Push();
-            for (int i = 0; i < childCount; i++)
-                if (GetChild(i) is RectTransform child) child.Reposition();
+            if (!DriveByCanvas())
+            {
+                Vector2 reference = AnchorReference();
+                m_LocalPosition = new Vector3(reference.x + m_anchoredPosition.x, reference.y + m_anchoredPosition.y, m_LocalPosition.z);
+                m_placed = m_LocalPosition;
+            }
+            foreach (Transform child in m_Children)
+                if (child is RectTransform rt) rt.Reposition();
         }
 
         /// <summary>
         /// A root screen-space Canvas covers the screen: its size is the screen's divided by the
-        /// scale factor, and it sits at the screen's centre so world units are screen pixels.
+        /// scale factor, and with no parent it sits at the screen's centre at that scale, so world
+        /// units are screen pixels.
         /// </summary>
         private bool DriveByCanvas()
         {
@@ -164,15 +181,13 @@ namespace UnityEngine
             m_pivot = new Vector2(0.5f, 0.5f);
             m_sizeDelta = new Vector2(Screen.width / scale, Screen.height / scale);
             m_anchoredPosition = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
-            if (parent == null)
+            if (m_Parent == null)
             {
-                var at = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
-                if (localPosition != at) localPosition = at;
-                var s = new Vector3(scale, scale, scale);
-                if (localScale != s) localScale = s;
+                m_LocalPosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+                m_LocalRotation = Quaternion.identity;
+                m_LocalScale = new Vector3(scale, scale, scale);
             }
-            m_pushed = localPosition;
-            m_hasPushed = true;
+            m_placed = m_LocalPosition;
             return true;
         }
     }

@@ -1,5 +1,19 @@
-// Stand-in for the game's Demister: clears mist around itself.
+// Stand-in for the game's Demister: clears mist around itself, tracking where it last updated.
 using UnityEngine;
+
 public class Demister : MonoBehaviour
 {
+    public float m_disableForcefieldDelay;
+
+    private Vector3 m_lastUpdatePosition;
+
+    private void Awake()
+    {
+        m_lastUpdatePosition = transform.position;
+    }
+
+    private void Update()
+    {
+        m_lastUpdatePosition = transform.position;
+    }
 }

@@ -96,6 +96,9 @@ public class HitData
         public float GetTotalDamage()
             => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
 
+        /// <summary>What builds up stagger: physical and lightning damage.</summary>
+        public float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
+
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
 
         public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
@@ -275,7 +278,7 @@ public class HitData
     public float m_healthReturn;
     public float m_eitrAdd;
     public Collider m_hitCollider;
-    public float m_variant;
+    public short m_variant;
 
     // The attacker, kept here too so a character without a networked id is still found.
     private Character m_attackerCharacter;

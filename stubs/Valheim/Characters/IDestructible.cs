@@ -1,4 +1,7 @@
 // Stand-in for the game's IDestructible: anything that takes a HitData.
 public interface IDestructible
 {
+    void Damage(HitData hit);
+
+    DestructibleType GetDestructibleType();
 }

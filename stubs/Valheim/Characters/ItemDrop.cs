@@ -127,7 +127,7 @@ public partial class ItemDrop : MonoBehaviour
         GameObject go = UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation);
         ItemDrop drop = go.GetComponent<ItemDrop>();
         if (!drop) return null;
-        SharedData shared = drop.m_itemData.m_shared;
+        ItemData.SharedData shared = drop.m_itemData.m_shared;
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_shared = shared ?? item.m_shared;
         drop.m_itemData.m_equipped = false;

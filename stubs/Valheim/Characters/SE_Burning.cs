@@ -1,5 +1,35 @@
-// Stand-in for the game's SE_Burning: fire damage over time.
+// Stand-in for the game's SE_Burning: fire damage dealt in ticks over its time.
 using UnityEngine;
+
 public class SE_Burning : StatusEffect
 {
+    public float m_damageInterval = 1f;
+
+    private float m_timer;
+    private float m_fireDamageLeft;
+    private float m_fireDamagePerHit;
+
+    /// <summary>Adds fire to burn: spread over the ticks left in the effect's time.</summary>
+    public bool AddFireDamage(float damage)
+    {
+        int ticks = Mathf.Max(1, (int)(m_ttl / m_damageInterval));
+        m_fireDamageLeft += damage;
+        m_fireDamagePerHit = m_fireDamageLeft / ticks;
+        return true;
+    }
+
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        m_timer += dt;
+        if (m_timer < m_damageInterval || m_fireDamageLeft <= 0f || !m_character) return;
+        m_timer = 0f;
+        float dmg = Mathf.Min(m_fireDamagePerHit, m_fireDamageLeft);
+        m_fireDamageLeft -= dmg;
+        var hit = new HitData();
+        hit.m_damage.m_fire = dmg;
+        hit.m_point = m_character.GetCenterPoint();
+        hit.m_hitType = HitData.HitType.Undefined;
+        m_character.Damage(hit);
+    }
 }

@@ -8,7 +8,7 @@ public class ZNetView : MonoBehaviour
     /// <summary>Target of an RPC sent to every peer.</summary>
     public const long Everybody = 0L;
 
-    /// <summary>While set, new objects get no ZDO (and lose this component), as the game does.</summary>
+    /// <summary>While set, new objects get no ZDO and lose this component.</summary>
     public static bool m_forceDisableInit;
 
     public bool m_persistent;
@@ -20,11 +20,12 @@ public class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        if (m_forceDisableInit || ZNetScene.instance == null)
+        if (m_forceDisableInit)
         {
             UnityEngine.Object.Destroy(this);
             return;
         }
+        if (ZNetScene.instance == null) return;   // no scene to register with: stays without a ZDO
         m_zdo = ZNetScene.instance.CreateZDO(this);
         if (m_syncInitialScale) m_zdo.Set("scale", transform.localScale);
     }

@@ -1,0 +1,50 @@
+// Stand-in for UnityEngine's Time: frame time kept by EngineLoop.
+namespace UnityEngine
+{
+    public static class Time
+    {
+        private static float s_DeltaTime;
+        internal static bool s_InFixedStep;
+
+        /// <summary>Scaled seconds at the start of this frame.</summary>
+        public static float time { get; private set; }
+
+        /// <summary>Scaled seconds of the last frame (the fixed step inside FixedUpdate).</summary>
+        public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
+
+        public static float unscaledTime { get; private set; }
+
+        public static float unscaledDeltaTime { get; private set; }
+
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+
+        public static float fixedTime { get; internal set; }
+
+        public static int frameCount { get; private set; }
+
+        public static float timeScale { get; set; } = 1f;
+
+        internal static void BeginFrame(float dt)
+        {
+            if (dt < 0f) dt = 0f;
+            frameCount++;
+            unscaledDeltaTime = dt;
+            unscaledTime += dt;
+            s_DeltaTime = dt * timeScale;
+            time += s_DeltaTime;
+        }
+
+        internal static void Reset()
+        {
+            time = 0f;
+            s_DeltaTime = 0f;
+            unscaledTime = 0f;
+            unscaledDeltaTime = 0f;
+            fixedDeltaTime = 0.02f;
+            fixedTime = 0f;
+            frameCount = 0;
+            timeScale = 1f;
+            s_InFixedStep = false;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the game's LiquidType: water, tar, or either.
+public enum LiquidType
+{
+    Water,
+    Tar,
+    All = 10
+}
