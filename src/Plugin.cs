@@ -266,7 +266,7 @@ namespace OlympianArsenal
         {
             // The null check skips unpatching when Awake stopped before the Harmony instance was
             // created.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -219,7 +219,7 @@ namespace OlympianArsenal.Runtime
             ((Character)p).AddNoise(a.m_attackHitNoise);
             if (maxAdrenalineMult > 0f) ((Character)p).AddAdrenaline(a.m_attackAdrenaline * maxAdrenalineMult);
             if (hits <= 0) return;
-            if ((a.m_skillHitType & Attack.SkillHitType.OnHit) != 0)
+            if ((a.m_skillHitType & DestructibleType.Character) != 0)
                 ((Character)p).RaiseSkill(sh.m_skillType, a.m_raiseSkillAmount);
             if (a.m_attackHealthReturnHit > 0f) ((Character)p).Heal(a.m_attackHealthReturnHit * hits, true);
             if (a.m_attackEitrAdd > 0f) ((Character)p).AddEitr(a.m_attackEitrAdd * hits);

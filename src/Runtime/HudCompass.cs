@@ -47,9 +47,9 @@ namespace OlympianArsenal.Runtime
         private readonly List<Label> m_labels = new List<Label>();
         private readonly List<Label> m_placed = new List<Label>();
 
-        private static readonly FieldRef<Minimap, List<Minimap.PinData>> Pins =
+        private static readonly AccessTools.FieldRef<Minimap, List<Minimap.PinData>> Pins =
             AccessTools.FieldRefAccess<Minimap, List<Minimap.PinData>>("m_pins");
-        private static readonly FieldRef<Hud, List<RectTransform>> StatusIcons =
+        private static readonly AccessTools.FieldRef<Hud, List<RectTransform>> StatusIcons =
             AccessTools.FieldRefAccess<Hud, List<RectTransform>>("m_statusEffects");
 
         private static readonly Color TickCol = HudUi.Rgb(204, 200, 192, 0.92156863f);

@@ -2,6 +2,7 @@ using System;
 using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
+using OlympianArsenal.Weapons;
 using UnityEngine;
 
 namespace OlympianArsenal.Runtime

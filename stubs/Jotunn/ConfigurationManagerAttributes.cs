@@ -1,5 +1,4 @@
-// Stand-in for the ConfigurationManagerAttributes class Jotunn ships: menu hints carried as a
-// ConfigDescription tag (order, visibility, advanced, read-only) plus Jotunn's server-sync flags.
+// Stand-in for the ConfigurationManagerAttributes class Jotunn ships: menu hints and server-sync flags, as a ConfigDescription tag.
 public class ConfigurationManagerAttributes
 {
     /// <summary>Higher orders are shown first within a section.</summary>

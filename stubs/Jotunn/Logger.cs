@@ -13,7 +13,7 @@ namespace Jotunn
 
         private static void Write(string level, object data)
         {
-            Console.WriteLine("[" + level + ":    Jotunn] " + data);
+            System.Console.WriteLine("[" + level + ":    Jotunn] " + data);
         }
     }
 }

@@ -7,7 +7,7 @@ namespace Jotunn
     public class Main : BaseUnityPlugin
     {
         public const string ModGuid = "com.jotunn.jotunn";
-        public const string ModName = "Jotunn";
-        public const string Version = "2.0.0";
+        private const string ModName = "Jotunn";
+        private const string Version = "2.0.0";
     }
 }

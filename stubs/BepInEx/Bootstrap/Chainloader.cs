@@ -30,7 +30,8 @@ namespace BepInEx.Bootstrap
         /// <summary>
         /// Stand-in only: loads every *.dll in <paramref name="folder"/>, finds the BaseUnityPlugin
         /// classes marked [BepInPlugin], records them in <see cref="PluginInfos"/> and adds each to
-        /// <paramref name="host"/>, so Awake runs now and Start/Update/FixedUpdate/OnDestroy run
+        /// <paramref name="host"/> (a plug-in after those of its [BepInDependency] that are found),
+        /// so Awake runs now and Start/Update/FixedUpdate/OnDestroy run
         /// through the frame loop. Returns the plug-ins added.
         /// </summary>
         public static List<PluginInfo> LoadPlugins(string folder, GameObject host)
@@ -56,7 +57,8 @@ namespace BepInEx.Bootstrap
                     if (t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
                     BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>();
                     if (meta == null) continue;
-                    if (PluginInfos.ContainsKey(meta.GUID))
+                    // One whose instance was destroyed (its world torn down) is no longer loaded.
+                    if (PluginInfos.TryGetValue(meta.GUID, out PluginInfo known) && known.Instance)
                     {
                         Console.WriteLine($"[Warning:   BepInEx] Skipping [{meta.Name} {meta.Version}]: a plug-in with GUID {meta.GUID} is already loaded");
                         continue;
@@ -70,7 +72,7 @@ namespace BepInEx.Bootstrap
             if (!host.GetComponent<ThreadingHelper>()) host.AddComponent<ThreadingHelper>();
 
             var loaded = new List<PluginInfo>();
-            foreach (var (type, info) in found)
+            foreach (var (type, info) in DependenciesFirst(found))
             {
                 Console.WriteLine($"[Info   :   BepInEx] Loading [{info.Metadata.Name} {info.Metadata.Version}]");
                 s_pending = info;
@@ -92,6 +94,29 @@ namespace BepInEx.Bootstrap
                 }
             }
             return loaded;
+        }
+
+        // Keeps the file order, except that a plug-in comes after the found plug-ins it depends on.
+        private static List<(Type type, PluginInfo info)> DependenciesFirst(List<(Type type, PluginInfo info)> found)
+        {
+            var byGuid = found.ToDictionary(f => f.info.Metadata.GUID);
+            var ordered = new List<(Type type, PluginInfo info)>();
+            var placed = new HashSet<string>();
+            var visiting = new HashSet<string>();
+
+            void Place((Type type, PluginInfo info) f)
+            {
+                string guid = f.info.Metadata.GUID;
+                if (placed.Contains(guid) || !visiting.Add(guid)) return;
+                foreach (BepInDependency d in f.type.GetCustomAttributes<BepInDependency>())
+                    if (byGuid.TryGetValue(d.DependencyGUID, out var dep)) Place(dep);
+                visiting.Remove(guid);
+                placed.Add(guid);
+                ordered.Add(f);
+            }
+
+            foreach (var f in found) Place(f);
+            return ordered;
         }
     }
 }

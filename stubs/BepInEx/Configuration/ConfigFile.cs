@@ -50,8 +50,6 @@ namespace BepInEx.Configuration
             get { lock (m_ioLock) return Entries[key]; }
         }
 
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
         public bool ContainsKey(ConfigDefinition key)
         {
             lock (m_ioLock) return Entries.ContainsKey(key);
@@ -75,11 +73,6 @@ namespace BepInEx.Configuration
         public bool Remove(ConfigDefinition key)
         {
             lock (m_ioLock) return Entries.Remove(key);
-        }
-
-        public int Count
-        {
-            get { lock (m_ioLock) return Entries.Count; }
         }
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator()

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's CustomItem: an item prefab cloned from a game item, with its name,
-// description and the recipe its ItemConfig describes.
+// Stand-in for Jotunn's CustomItem: an item cloned from a game item, with its name, description and recipe.
 using System.Collections.Generic;
 using Jotunn.Configs;
 using Jotunn.Managers;

@@ -5,13 +5,10 @@ namespace Jotunn.Entities
     {
         public StatusEffect StatusEffect { get; set; }
 
-        /// <summary>Whether references inside the effect still need resolving (kept; nothing is mocked here).</summary>
-        public bool FixReference { get; set; }
-
+        /// <summary><paramref name="fixReference"/>: whether Mock references inside the effect need resolving (none are, here).</summary>
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference = false)
         {
             StatusEffect = statusEffect;
-            FixReference = fixReference;
         }
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's ConfigFile extension: BindConfig, which binds a setting with menu
-// attributes and marks it as synchronized with the server.
+// Stand-in for Jotunn's ConfigFile extensions: BindConfig (a setting with menu attributes, marked server-synced).
 using BepInEx.Configuration;
 
 namespace Jotunn.Extensions

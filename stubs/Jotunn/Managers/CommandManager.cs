@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's CommandManager: registers mods' console commands into the game's Terminal,
-// so a typed line runs them.
+// Stand-in for Jotunn's CommandManager: mods' console commands registered into the game's Terminal.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,10 +21,13 @@ namespace Jotunn.Managers
                 Logger.LogError($"Failed to add console command {cmd?.Name}: it needs a name without spaces");
                 return;
             }
+            // A mod's command added again (a plug-in loaded anew) takes the place of the old one; a
+            // game command of the same name is kept.
             string key = cmd.Name.ToLowerInvariant();
-            if (m_commands.Any(c => c.Name.ToLowerInvariant() == key) || Terminal.commands.ContainsKey(key))
+            int mine = m_commands.RemoveAll(c => c.Name.ToLowerInvariant() == key);
+            if (mine == 0 && Terminal.commands.ContainsKey(key))
             {
-                Logger.LogWarning($"Failed to add console command {cmd.Name}: a command of that name exists");
+                Logger.LogWarning($"Failed to add console command {cmd.Name}: the game has a command of that name");
                 return;
             }
             m_commands.Add(cmd);

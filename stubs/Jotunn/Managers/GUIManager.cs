@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's GUIManager: the two custom GUI canvases, the game's UI colours and fonts,
-// input blocking, and builders for texts, buttons, input fields and wood panels (kept, not drawn).
+// Stand-in for Jotunn's GUIManager: custom GUI canvases, UI colours and fonts, input blocking, and UI builders.
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's InputManager: registers mods' buttons into the game's ZInput, bound to the
-// key of their ButtonConfig setting (and rebound when that setting changes).
+// Stand-in for Jotunn's InputManager: mods' buttons registered into the game's ZInput, following their key settings.
 using System.Collections.Generic;
 using Jotunn.Configs;
 using UnityEngine;
@@ -21,11 +20,7 @@ namespace Jotunn.Managers
                 Logger.LogError($"{modGuid}: failed to add a button: it has no name");
                 return;
             }
-            if (m_buttons.ContainsKey(button.Name))
-            {
-                Logger.LogWarning($"{modGuid}: failed to add button {button.Name}: one of that name exists");
-                return;
-            }
+            // A button added again under the same name (a plug-in loaded anew) takes the place of the old one.
             m_buttons[button.Name] = button;
             ZInput.instance.AddButton(button.Name, KeyOf(button));
             if (button.Config != null)

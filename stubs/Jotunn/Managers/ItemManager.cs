@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's ItemManager: puts custom items (with their recipes) and status effects
-// into the game's ObjectDB and ZNetScene.
+// Stand-in for Jotunn's ItemManager: custom items (with recipes) and status effects put into the game's ObjectDB.
 using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
@@ -16,7 +15,6 @@ namespace Jotunn.Managers
         public static event Action OnItemsRegistered;
 
         internal readonly List<CustomItem> Items = new List<CustomItem>();
-        internal readonly List<CustomStatusEffect> StatusEffects = new List<CustomStatusEffect>();
 
         internal static void RaiseItemsRegistered() => PrefabManager.Invoke(OnItemsRegistered, nameof(OnItemsRegistered));
 
@@ -56,7 +54,35 @@ namespace Jotunn.Managers
             return true;
         }
 
-        /// <summary>Adds the status effect to ObjectDB.m_StatusEffects; false when one of its name is there.</summary>
+        // Recipe rows that still hold a Mock get the real item of that name (a row whose item is
+        // missing is dropped, with a warning).
+        internal void FixRecipeReferences()
+        {
+            foreach (CustomItem item in Items)
+            {
+                Recipe recipe = item.Recipe?.Recipe;
+                if (!recipe || recipe.m_resources == null) continue;
+                var rows = new List<Piece.Requirement>();
+                foreach (Piece.Requirement r in recipe.m_resources)
+                {
+                    if (r?.m_resItem && r.m_resItem.name.StartsWith(PrefabManager.MockPrefix))
+                    {
+                        string name = r.m_resItem.name.Substring(PrefabManager.MockPrefix.Length);
+                        ItemDrop real = PrefabManager.Cache.GetPrefab<ItemDrop>(name);
+                        if (!real)
+                        {
+                            Logger.LogWarning($"{recipe.name}: Mock item {name} could not be resolved; its row is dropped");
+                            continue;
+                        }
+                        r.m_resItem = real;
+                    }
+                    rows.Add(r);
+                }
+                if (rows.Count != recipe.m_resources.Length) recipe.m_resources = rows.ToArray();
+            }
+        }
+
+        /// <summary>Adds the status effect to ObjectDB.m_StatusEffects; false when another of its name is there.</summary>
         public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
         {
             StatusEffect se = customStatusEffect?.StatusEffect;
@@ -65,16 +91,12 @@ namespace Jotunn.Managers
                 Logger.LogError("Failed to add a custom status effect: it is null");
                 return false;
             }
-            foreach (CustomStatusEffect other in StatusEffects)
-            {
-                if (other.StatusEffect && other.StatusEffect.name == se.name)
-                {
-                    Logger.LogWarning($"Failed to add status effect {se.name}: one of that name was already added");
-                    return false;
-                }
-            }
-            StatusEffects.Add(customStatusEffect);
             ObjectDB db = ObjectDB.instance;
+            if (db && db.m_StatusEffects.Exists(other => other && other != se && other.name == se.name))
+            {
+                Logger.LogWarning($"Failed to add status effect {se.name}: one of that name exists");
+                return false;
+            }
             if (db && !db.m_StatusEffects.Contains(se)) db.m_StatusEffects.Add(se);
             return true;
         }

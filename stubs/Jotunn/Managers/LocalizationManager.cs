@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's LocalizationManager: the mods' translations, fed into the game's
-// Localization (so Localization.Localize sees them) and looked up by TryTranslate.
+// Stand-in for Jotunn's LocalizationManager: mods' translations, fed into the game's Localization and read by TryTranslate.
 using System.Collections.Generic;
 using Jotunn.Entities;
 

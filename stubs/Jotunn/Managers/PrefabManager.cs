@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's PrefabManager: the vanilla-prefabs event, a name cache over the game's
-// prefabs and assets, and cloned/empty prefabs that are registered into ZNetScene.
+// Stand-in for Jotunn's PrefabManager: the vanilla-prefabs event, a name cache, and cloned/empty prefabs put into ZNetScene.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -16,6 +15,7 @@ namespace Jotunn.Managers
         public static event Action OnVanillaPrefabsAvailable;
 
         private static bool s_raised;
+        private static ObjectDB s_raisedFor;
 
         // Prefabs this manager made or was given, by name.
         private readonly Dictionary<string, GameObject> m_prefabs = new Dictionary<string, GameObject>();
@@ -23,7 +23,9 @@ namespace Jotunn.Managers
         // Clones and empty prefabs live under this inactive object, so their own Awake/Update never run.
         private GameObject m_container;
 
-        private GameObject Container
+        internal const string MockPrefix = "JVLmock_";
+
+        internal GameObject Container
         {
             get
             {
@@ -39,14 +41,19 @@ namespace Jotunn.Managers
 
         /// <summary>
         /// Stand-in only: the host calls this once the game stand-in's ObjectDB and ZNetScene hold
-        /// their prefabs. Runs OnVanillaPrefabsAvailable (only the first time), then
-        /// ItemManager.OnItemsRegistered, since the items the handlers add are then in ObjectDB.
+        /// their prefabs. Runs OnVanillaPrefabsAvailable (once per ObjectDB: a later call does nothing
+        /// until a new world with a new ObjectDB is built), then
+        /// ItemManager.OnItemsRegistered, since the items the handlers add are then in ObjectDB (their
+        /// recipes' Mock rows swapped for the real items first).
         /// </summary>
         public static void RaiseVanillaPrefabsAvailable()
         {
-            if (s_raised) return;
+            ObjectDB db = ObjectDB.instance;
+            if (s_raised && s_raisedFor == db) return;
             s_raised = true;
+            s_raisedFor = db;
             Invoke(OnVanillaPrefabsAvailable, nameof(OnVanillaPrefabsAvailable));
+            ItemManager.Instance.FixRecipeReferences();
             ItemManager.RaiseItemsRegistered();
         }
 

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's RenderManager: icon renders of prefabs. Nothing is drawn here: a render is
-// a blank sprite of the icon size, made only for a prefab that has something to show.
+// Stand-in for Jotunn's RenderManager: prefab icon renders (nothing is drawn: a blank sprite of the icon size).
 using UnityEngine;
 
 namespace Jotunn.Managers

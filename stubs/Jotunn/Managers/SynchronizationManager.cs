@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's SynchronizationManager: tracks the server-synchronized settings of the
-// loaded plug-ins; with no network here, a "sync" only notes which of them changed.
+// Stand-in for Jotunn's SynchronizationManager: server-synced settings (no network here: changes are only noted).
 using System.Collections.Generic;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;

@@ -61,7 +61,7 @@ namespace UnityEngine
         /// <summary>Destruction callbacks: first the disable phase, then the destroy phase.</summary>
         internal virtual void BeforeDestroy(bool disablePhase) { }
 
-        internal override void DestroyNow()
+        internal override void DestroyObjectNow()
         {
             if (m_Destroyed) return;
             if (this is Transform)

@@ -245,7 +245,7 @@ namespace UnityEngine
                 Object[] batch = s_DestroyQueue.ToArray();
                 s_DestroyQueue.Clear();
                 foreach (Object o in batch)
-                    if (Object.IsAlive(o)) Messages.Safe(o.DestroyNow, o);
+                    if (Object.IsAlive(o)) Messages.Safe(o.DestroyObjectNow, o);
             }
         }
     }

@@ -377,7 +377,7 @@ namespace UnityEngine
 
         // ---- Destroy -------------------------------------------------------------------------
 
-        internal override void DestroyNow()
+        internal override void DestroyObjectNow()
         {
             if (m_Destroyed) return;
             Transform t = transform;
@@ -411,9 +411,9 @@ namespace UnityEngine
         internal static void DestroyAll()
         {
             foreach (GameObject go in AllLive())
-                if (IsAlive(go) && go.transform.m_Parent == null) go.DestroyNow();
+                if (IsAlive(go) && go.transform.m_Parent == null) go.DestroyObjectNow();
             foreach (GameObject go in AllLive())
-                if (IsAlive(go)) go.DestroyNow();
+                if (IsAlive(go)) go.DestroyObjectNow();
             s_live.Clear();
         }
     }

@@ -88,11 +88,11 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
         {
             if (!IsAlive(obj)) return;
-            obj.DestroyNow();
+            obj.DestroyObjectNow();
         }
 
         /// <summary>Runs the object's own destruction (callbacks, detaching) and marks it destroyed.</summary>
-        internal virtual void DestroyNow()
+        internal virtual void DestroyObjectNow()
         {
             m_Destroyed = true;
         }

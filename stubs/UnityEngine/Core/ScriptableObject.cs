@@ -21,12 +21,12 @@ namespace UnityEngine
             if (!m_Destroyed) Messages.Call(this, "OnEnable");
         }
 
-        internal override void DestroyNow()
+        internal override void DestroyObjectNow()
         {
             if (m_Destroyed) return;
             Messages.Call(this, "OnDisable");
             Messages.Call(this, "OnDestroy");
-            base.DestroyNow();
+            base.DestroyObjectNow();
         }
     }
 }

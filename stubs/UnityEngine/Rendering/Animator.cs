@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine's Animator: parameters, speed and the current/next state a host or game code plays.
+// Stand-in for UnityEngine's Animator: parameters, speed, and a base layer whose states are named after
+// the triggers that start them (as the game's controller names its attack states), timed by Time.time.
 using System.Collections.Generic;
 using System.Text;
 
@@ -8,11 +9,23 @@ namespace UnityEngine
     {
         private readonly List<AnimatorControllerParameter> m_params = new List<AnimatorControllerParameter>();
         private readonly Dictionary<int, float> m_values = new Dictionary<int, float>();
-        private AnimatorStateInfo m_current;
-        private AnimatorStateInfo m_next;
-        private bool m_inTransition;
 
-        public float speed { get; set; } = 1f;
+        // The current state, and how far through it (in state lengths) it was at m_stateSince.
+        private int m_stateHash = StringToHash("Base Layer.idle");
+        private float m_stateTime;
+        private float m_stateSince;
+        private float m_speed = 1f;
+
+        public float speed
+        {
+            get => m_speed;
+            set
+            {
+                m_stateTime = Progress();
+                m_stateSince = Time.time;
+                m_speed = value;
+            }
+        }
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
@@ -32,79 +45,45 @@ namespace UnityEngine
 
         // ---- parameters --------------------------------------------------------------------
 
-        private void Set(string name, int id, AnimatorControllerParameterType type, float value)
+        private void Set(string name, AnimatorControllerParameterType type, float value)
         {
-            AnimatorControllerParameter p = m_params.Find(x => x.nameHash == id);
-            if (p == null)
-            {
-                if (name == null) return;   // an unknown hash cannot be named: Unity ignores it too
+            int id = StringToHash(name);
+            if (m_params.Find(x => x.nameHash == id) == null)
                 m_params.Add(new AnimatorControllerParameter { name = name, type = type });
-            }
             m_values[id] = value;
         }
 
-        private float Get(int id) => m_values.TryGetValue(id, out float v) ? v : 0f;
+        public void SetTrigger(string name)
+        {
+            Set(name, AnimatorControllerParameterType.Trigger, 1f);
+            // The trigger is taken at once: its state starts from the beginning.
+            m_values[StringToHash(name)] = 0f;
+            m_stateHash = StringToHash("Base Layer." + name);
+            m_stateTime = 0f;
+            m_stateSince = Time.time;
+        }
 
-        public void SetTrigger(string name) => Set(name, StringToHash(name), AnimatorControllerParameterType.Trigger, 1f);
-        public void SetTrigger(int id) => Set(null, id, AnimatorControllerParameterType.Trigger, 1f);
-        public void ResetTrigger(string name) => Set(name, StringToHash(name), AnimatorControllerParameterType.Trigger, 0f);
-        public void ResetTrigger(int id) => Set(null, id, AnimatorControllerParameterType.Trigger, 0f);
+        public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
 
-        public void SetBool(string name, bool value) => Set(name, StringToHash(name), AnimatorControllerParameterType.Bool, value ? 1f : 0f);
-        public void SetBool(int id, bool value) => Set(null, id, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
-        public bool GetBool(string name) => Get(StringToHash(name)) != 0f;
-        public bool GetBool(int id) => Get(id) != 0f;
+        public void SetFloat(string name, float value) => Set(name, AnimatorControllerParameterType.Float, value);
 
-        public void SetFloat(string name, float value) => Set(name, StringToHash(name), AnimatorControllerParameterType.Float, value);
-        public void SetFloat(int id, float value) => Set(null, id, AnimatorControllerParameterType.Float, value);
-        public float GetFloat(string name) => Get(StringToHash(name));
-        public float GetFloat(int id) => Get(id);
-
-        public void SetInteger(string name, int value) => Set(name, StringToHash(name), AnimatorControllerParameterType.Int, value);
-        public void SetInteger(int id, int value) => Set(null, id, AnimatorControllerParameterType.Int, value);
-        public int GetInteger(string name) => (int)Get(StringToHash(name));
-        public int GetInteger(int id) => (int)Get(id);
+        public void SetInteger(string name, int value) => Set(name, AnimatorControllerParameterType.Int, value);
 
         // ---- states ------------------------------------------------------------------------
 
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => m_current;
+        // Every state here is one second long.
+        private float Progress() => m_stateTime + (Time.time - m_stateSince) * m_speed;
 
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => m_inTransition ? m_next : default;
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
+            new AnimatorStateInfo { fullPathHash = m_stateHash, normalizedTime = Progress() };
 
-        public bool IsInTransition(int layerIndex) => m_inTransition;
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
 
-        /// <summary>Enters a state at once ("Layer.State", or a state of the base layer). The state's
-        /// tag and length (seconds) are those the game's controller would give it.</summary>
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f)
-        {
-            m_current = State(stateName, normalizedTime);
-            m_inTransition = false;
-        }
-
-        /// <summary>Blends into a state: it is the next state until the blend is over.</summary>
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f)
-        {
-            m_next = State(stateName, normalizedTimeOffset);
-            m_inTransition = true;
-        }
-
-        internal static AnimatorStateInfo State(string stateName, float normalizedTime)
-        {
-            string full = stateName.Contains(".") ? stateName : "Base Layer." + stateName;
-            string shortName = full.Substring(full.LastIndexOf('.') + 1);
-            return new AnimatorStateInfo
-            {
-                fullPathHash = StringToHash(full),
-                shortNameHash = StringToHash(shortName),
-                normalizedTime = normalizedTime,
-                length = 1f,
-                speed = 1f,
-            };
-        }
+        /// <summary>States change at once here, so there is no blend between two.</summary>
+        public bool IsInTransition(int layerIndex) => false;
     }
 
     public sealed class RuntimeAnimatorController : Object
     {
-        public RuntimeAnimatorController() { name = ""; }
     }
 }

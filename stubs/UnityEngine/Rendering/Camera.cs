@@ -28,23 +28,19 @@ namespace UnityEngine
         }
 
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool allowHDR { get; set; } = true;
         public RenderingPath actualRenderingPath => RenderingPath.Forward;
 
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
 
         /// <summary>Screen pixels from the bottom-left; z is the distance in front of the camera.</summary>
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+            return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
         }
 
-        public Vector3 WorldToViewportPoint(Vector3 position)
+        private Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 local = transform.InverseTransformDirection(position - transform.position);
             float z = local.z;

@@ -5,12 +5,11 @@ namespace UnityEngine
     {
         private LOD[] m_lods = new LOD[0];
 
-        public Vector3 localReferencePoint { get; set; }
-        public float size { get; set; } = 1f;
+        // Centre (local) and size of the group, as RecalculateBounds fits them.
+        private Vector3 m_localReferencePoint;
+        private float m_size = 1f;
 
         public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-
-        public void SetLODs(LOD[] lods) => m_lods = lods == null ? new LOD[0] : (LOD[])lods.Clone();
 
         /// <summary>Fits the group's centre and size around its renderers' bounds.</summary>
         public void RecalculateBounds()
@@ -28,23 +27,15 @@ namespace UnityEngine
                 }
             }
             if (all == null) return;
-            localReferencePoint = transform.InverseTransformPoint(all.Value.center);
+            m_localReferencePoint = transform.InverseTransformPoint(all.Value.center);
             Vector3 s = all.Value.size;
-            size = Mathf.Max(s.x, Mathf.Max(s.y, s.z));
+            m_size = Mathf.Max(s.x, Mathf.Max(s.y, s.z));
         }
     }
 
     public struct LOD
     {
         public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            fadeTransitionWidth = 0f;
-            this.renderers = renderers;
-        }
     }
 }

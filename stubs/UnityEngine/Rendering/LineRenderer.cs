@@ -36,6 +36,7 @@ namespace UnityEngine
         public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
         public Vector2 textureScale { get; set; } = Vector2.one;
         public LineAlignment alignment { get; set; } = LineAlignment.View;
+        public bool generateLightingData { get; set; }
 
         internal override Bounds DrawnBounds()
         {

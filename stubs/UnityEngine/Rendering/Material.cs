@@ -72,8 +72,6 @@ namespace UnityEngine
 
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
 
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(val)) m_tags.Remove(tag); else m_tags[tag] = val;
@@ -104,8 +102,6 @@ namespace UnityEngine
         public Color GetColor(string name) => GetVector(name);
         public Color GetColor(int nameID) => GetColor(Shader.IDToName(nameID));
 
-        public void SetVector(string name, Vector4 value) { m_vectors[name] = value; Declare(name, ShaderPropertyType.Vector, Vector4.zero); }
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IDToName(nameID), value);
         public Vector4 GetVector(string name)
         {
             if (m_vectors.TryGetValue(name, out Vector4 v)) return v;

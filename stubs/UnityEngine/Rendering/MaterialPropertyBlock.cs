@@ -7,7 +7,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
 
-        public bool isEmpty => m_values.Count == 0;
+        internal bool isEmpty => m_values.Count == 0;
 
         public void Clear() => m_values.Clear();
 
@@ -18,8 +18,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => m_values[nameID] = value;
         public Color GetColor(int nameID) => m_values.TryGetValue(nameID, out object v) ? v is Color c ? c : v is Vector4 w ? (Color)w : default : default;
-
-        public void SetVector(int nameID, Vector4 value) => m_values[nameID] = value;
 
         public void SetTexture(string name, Texture value) => m_values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => m_values[nameID] = value;

@@ -41,7 +41,6 @@ namespace UnityEngine
             public bool enabled { get => D.enabled; set => D.enabled = value; }
             public MinMaxCurve rateOverTime { get => D.rateOverTime; set => D.rateOverTime = value; }
             public float rateOverTimeMultiplier { get => D.rateOverTime.curveMultiplier; set { MinMaxCurve c = D.rateOverTime; c.curveMultiplier = value; D.rateOverTime = c; } }
-            public MinMaxCurve rateOverDistance { get => D.rateOverDistance; set => D.rateOverDistance = value; }
             public float rateOverDistanceMultiplier { get => D.rateOverDistance.curveMultiplier; set { MinMaxCurve c = D.rateOverDistance; c.curveMultiplier = value; D.rateOverDistance = c; } }
 
             public int burstCount => D.bursts.Count;

@@ -34,30 +34,21 @@ namespace UnityEngine
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
-        /// <summary>A colour, or a random pair of colours. As in Unity, color and colorMax are one stored value.</summary>
+        /// <summary>A colour (random pairs and gradients keep only their colorMax here). As in Unity,
+        /// color and colorMax are one stored value.</summary>
         public struct MinMaxGradient
         {
             private ParticleSystemGradientMode m_mode;
-            private Color m_colorMin;
             private Color m_colorMax;
 
             public MinMaxGradient(Color color)
             {
                 m_mode = ParticleSystemGradientMode.Color;
-                m_colorMin = Color.black;
                 m_colorMax = color;
-            }
-
-            public MinMaxGradient(Color min, Color max)
-            {
-                m_mode = ParticleSystemGradientMode.TwoColors;
-                m_colorMin = min;
-                m_colorMax = max;
             }
 
             public ParticleSystemGradientMode mode { get => m_mode; set => m_mode = value; }
             public Color color { get => m_colorMax; set => m_colorMax = value; }
-            public Color colorMin { get => m_colorMin; set => m_colorMin = value; }
             public Color colorMax { get => m_colorMax; set => m_colorMax = value; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
@@ -71,14 +62,12 @@ namespace UnityEngine
                 count = _count;
                 cycleCount = _cycleCount;
                 repeatInterval = _repeatInterval;
-                probability = 1f;
             }
 
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
             public int cycleCount { get; set; }
             public float repeatInterval { get; set; }
-            public float probability { get; set; }
         }
 
         public struct Particle
@@ -88,7 +77,6 @@ namespace UnityEngine
             public float startSize { get; set; }
             public Color32 startColor { get; set; }
             public float startLifetime { get; set; }
-            public float remainingLifetime { get; set; }
             public float rotation { get; set; }
             public Vector3 rotation3D { get; set; }
             public uint randomSeed { get; set; }

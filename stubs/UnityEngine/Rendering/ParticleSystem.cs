@@ -89,7 +89,6 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
 
         public bool isPlaying => m_playing;
-        public bool isEmitting => m_playing && m_emitting;
 
         /// <summary>Particles alive now: those emitted since the last clear (nothing ages here).</summary>
         public int particleCount => m_particles.Count;
@@ -181,7 +180,6 @@ namespace UnityEngine
                 startSize = p.m_startSize ?? m_main.startSize.constantMax,
                 startColor = p.m_startColor ?? (Color32)m_main.startColor.color,
                 startLifetime = life,
-                remainingLifetime = life,
                 rotation = p.m_rotation ?? 0f,
                 rotation3D = p.m_rotation3D ?? Vector3.zero,
                 randomSeed = p.m_randomSeed ?? (uint)UnityEngine.Random.Range(1, int.MaxValue),

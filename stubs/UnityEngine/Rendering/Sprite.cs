@@ -9,7 +9,6 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         /// <summary>In pixels from the rect's bottom-left corner, as Unity gives it.</summary>
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
@@ -19,7 +18,6 @@ namespace UnityEngine
                 texture = texture,
                 rect = rect,
                 pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
                 name = "",
             };
         }

@@ -33,8 +33,6 @@ namespace UnityEngine
 
         public float mipMapBias { get; set; }
 
-        public virtual bool isReadable => true;
-
         public virtual GraphicsFormat graphicsFormat => m_linear ? GraphicsFormat.R8G8B8A8_UNorm : GraphicsFormat.R8G8B8A8_SRGB;
 
         internal void Allocate(int w, int h)

@@ -29,7 +29,7 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
 
-        public override bool isReadable => m_readable;
+        public bool isReadable => m_readable;
 
         public override GraphicsFormat graphicsFormat
         {
@@ -79,43 +79,11 @@ namespace UnityEngine
 
         // ---- pixels ------------------------------------------------------------------------
 
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            if (width == 0 || height == 0) return Color.clear;
-            x = Wrap(x, width, wrapModeU);
-            y = Wrap(y, height, wrapModeV);
-            return m_pixels[y * width + x];
-        }
-
-        private static int Wrap(int i, int n, TextureWrapMode mode)
-        {
-            switch (mode)
-            {
-                case TextureWrapMode.Repeat: return ((i % n) + n) % n;
-                case TextureWrapMode.Mirror:
-                {
-                    int p = ((i % (2 * n)) + 2 * n) % (2 * n);
-                    return p < n ? p : 2 * n - 1 - p;
-                }
-                case TextureWrapMode.MirrorOnce: return Math.Min(Math.Abs(i < 0 ? -i - 1 : i), n - 1);
-                default: return Math.Max(0, Math.Min(n - 1, i));
-            }
-        }
-
         public void SetPixel(int x, int y, Color color)
         {
             CheckReadable();
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             m_pixels[y * width + x] = Stored(color);
-        }
-
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            var result = new Color[m_pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = m_pixels[i];
-            return result;
         }
 
         public void SetPixels(Color[] colors)

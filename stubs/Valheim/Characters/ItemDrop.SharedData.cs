@@ -53,7 +53,7 @@ public partial class ItemDrop
             public float m_dodgeStaminaModifier;
             public float m_swimStaminaModifier;
             public float m_sneakStaminaModifier;
-            public int m_armorMaterial;
+            public Material m_armorMaterial;
             public bool m_iceSkates;
             public bool m_iceShoes;
             public List<ItemStand.OrientationSettings> m_itemStandOffsets = new List<ItemStand.OrientationSettings>();

@@ -25,4 +25,13 @@ public class Piece : MonoBehaviour
     public string m_name = "";
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
+
+    /// <summary>The id of the player who built it, kept in its ZDO under "creator"; 0 for a piece of the world.</summary>
+    public long GetCreator()
+    {
+        ZNetView nview = GetComponent<ZNetView>();
+        return nview && nview.IsValid() ? nview.GetZDO().GetLong("creator", 0L) : 0L;
+    }
+
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }

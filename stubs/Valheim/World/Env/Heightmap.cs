@@ -8,4 +8,7 @@ public class Heightmap : MonoBehaviour
     {
         return groundNormal.y < limit ? FootStep.GroundMaterial.Stone : FootStep.GroundMaterial.Grass;
     }
+
+    /// <summary>Whether the ground at the point is lava: the terrain here has no lava paint, so never.</summary>
+    public bool IsLava(Vector3 worldPos, float lavaValue = 0.6f) => false;
 }

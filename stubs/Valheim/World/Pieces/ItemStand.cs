@@ -32,6 +32,7 @@ public class ItemStand : MonoBehaviour
     public Orientation m_orientationType = Orientation.Vertical;
     public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
     public string m_currentItemName = "";
+    public ZNetView m_netViewOverride;
 
     private ZNetView m_nview;
     private GameObject m_visualItem;
@@ -41,7 +42,7 @@ public class ItemStand : MonoBehaviour
 
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
+        m_nview = m_netViewOverride ? m_netViewOverride : GetComponent<ZNetView>();
     }
 
     private void Update()
