@@ -21,6 +21,7 @@ public class InventoryGui : MonoBehaviour
     private Recipe m_craftRecipe;
     private ItemDrop.ItemData m_craftUpgradeItem;
     private bool m_multiCrafting;
+    private string m_recipeTooltip = "";
 
     private void Awake()
     {
@@ -76,10 +77,18 @@ public class InventoryGui : MonoBehaviour
         m_firstContainerUpdate = false;
     }
 
-    /// <summary>Shows the chosen recipe's item icon.</summary>
+    /// <summary>Shows the chosen recipe: its item's icon and its crafting tooltip for the level it makes.</summary>
     private void UpdateRecipe(Player player, float dt)
     {
-        if (m_recipeIcon) m_recipeIcon.sprite = m_craftRecipe && m_craftRecipe.m_item ? m_craftRecipe.m_item.m_itemData.GetIcon() : null;
+        if (!m_craftRecipe || !m_craftRecipe.m_item)
+        {
+            m_recipeTooltip = "";
+            return;
+        }
+        ItemDrop.ItemData item = m_craftUpgradeItem ?? m_craftRecipe.m_item.m_itemData;
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        if (m_recipeIcon) m_recipeIcon.sprite = item.GetIcon();
+        m_recipeTooltip = ItemDrop.ItemData.GetTooltip(item, quality, true, item.m_worldLevel);
     }
 
     /// <summary>Adds a row for a recipe to the recipe list.</summary>
