@@ -16,6 +16,7 @@ using UnityEngine.UI;
 
 namespace OlympianArsenal.Runtime
 {
+    using Version = System.Version;
     /// <summary>
     /// Config helpers: section numbering and ordering, carrying values over from
     /// old section/key names, one-time default migrations and saving.

@@ -34,7 +34,7 @@ internal static class Controls
         + "Mouse4 = Back); None turns it off. There is no gamepad binding. A change works at once "
         + "(the easy way: Esc > Olympian Arsenal).";
 
-    private const string EpicLootGuid = "modauthor.mods.epicloot";
+    private const string EpicLootGuid = "randyknapp.mods.epicloot";
 
     internal static ConfigEntry<KeyCode> RecallKey = null!;
     internal static ConfigEntry<KeyCode> MjolnirThrowKey = null!;

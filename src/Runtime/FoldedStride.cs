@@ -182,7 +182,7 @@ namespace OlympianArsenal.Runtime
             return cfg.ContainsKey(d) ? cfg[d] as ConfigEntry<T> : null;
         }
 
-        private const string EpicLootGuid = "lootauthor.mods.epicloot";
+        private const string EpicLootGuid = "randyknapp.mods.epicloot";
         private const string EpicLootRemovePenalty = "RemoveSpeedPenalty";
         private const string ImpactfulGuid = "SkillsAuthor.ImpactfulSkills";
         private const string LightweightMark = "SkillsAuthor.ImpactfulSkills.Lightweight";

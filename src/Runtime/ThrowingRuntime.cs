@@ -322,7 +322,7 @@ namespace OlympianArsenal.Runtime
     [HarmonyPatch]
     internal static class ThrowPatches
     {
-        private const string EpicLootGuid = "modauthor.mods.epicloot";
+        private const string EpicLootGuid = "randyknapp.mods.epicloot";
 
         private static bool IsOurWeapon(ItemDrop.ItemData w)
         {

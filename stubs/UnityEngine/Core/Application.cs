@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         public static string unityVersion => "2022.3.50f1";
 
-        public static bool isPlaying => true;
-
         public static event UnityAction onBeforeRender;
 
         internal static void InvokeOnBeforeRender()

@@ -52,7 +52,6 @@ namespace UnityEngine
                 Time.s_InFixedStep = true;
                 try
                 {
-                    Time.fixedTime += Time.fixedDeltaTime;
                     SendToAll("FixedUpdate");
                     Action<float> physics = AfterFixedUpdate;
                     if (physics != null) Messages.Safe(() => physics(Time.fixedDeltaTime));

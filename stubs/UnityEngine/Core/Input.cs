@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Input (old input manager): keys and mouse the host presses and releases.
+// Stand-in for UnityEngine's Input (old input manager): keys (mouse buttons as KeyCode.Mouse0..) the host presses and releases.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -41,8 +41,6 @@ namespace UnityEngine
             s_ReleasedSince.Clear();
             s_Down.Clear();
             s_Up.Clear();
-            mousePosition = Vector3.zero;
-            mouseScrollDelta = Vector2.zero;
         }
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key) || s_Down.Contains(key);
@@ -51,20 +49,5 @@ namespace UnityEngine
 
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
 
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
-        public static bool anyKey => s_Held.Count > 0 || s_Down.Count > 0;
-
-        public static bool anyKeyDown => s_Down.Count > 0;
-
-        /// <summary>Pointer position in screen pixels (the host may set it).</summary>
-        public static Vector3 mousePosition { get; set; }
-
-        /// <summary>Scroll this frame (the host may set it).</summary>
-        public static Vector2 mouseScrollDelta { get; set; }
     }
 }

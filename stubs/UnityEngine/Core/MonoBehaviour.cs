@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's MonoBehaviour: script component with messages, coroutines and Invoke.
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -71,13 +70,6 @@ namespace UnityEngine
                 return null;
             }
             return Coroutine.Start(this, routine);
-        }
-
-        public Coroutine StartCoroutine(string methodName)
-        {
-            MethodInfo m = Messages.Find(GetType(), methodName);
-            if (m == null || !typeof(IEnumerator).IsAssignableFrom(m.ReturnType)) return null;
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
         }
 
         public void StopCoroutine(Coroutine routine)

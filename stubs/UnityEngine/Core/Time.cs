@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
-        public static float fixedTime { get; internal set; }
-
         public static int frameCount { get; private set; }
 
         public static float timeScale { get; set; } = 1f;
@@ -41,7 +39,6 @@ namespace UnityEngine
             unscaledTime = 0f;
             unscaledDeltaTime = 0f;
             fixedDeltaTime = 0.02f;
-            fixedTime = 0f;
             frameCount = 0;
             timeScale = 1f;
             s_InFixedStep = false;

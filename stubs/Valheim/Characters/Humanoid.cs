@@ -327,13 +327,13 @@ public class Humanoid : Character
         {
             visEq.SetLeftItem(m_leftItem != null ? PrefabName(m_leftItem) : "", m_leftItem?.m_variant ?? 0, m_leftItem?.m_quality ?? 1);
             visEq.SetRightItem(m_rightItem != null ? PrefabName(m_rightItem) : "", m_rightItem?.m_quality ?? 1);
-            visEq.SetLeftBackItem(m_hiddenLeftItem != null ? PrefabName(m_hiddenLeftItem) : "", m_hiddenLeftItem?.m_variant ?? 0);
-            visEq.SetRightBackItem(m_hiddenRightItem != null ? PrefabName(m_hiddenRightItem) : "");
+            visEq.SetLeftBackItem(m_hiddenLeftItem != null ? PrefabName(m_hiddenLeftItem) : "", m_hiddenLeftItem?.m_variant ?? 0, m_hiddenLeftItem?.m_quality ?? 1);
+            visEq.SetRightBackItem(m_hiddenRightItem != null ? PrefabName(m_hiddenRightItem) : "", m_hiddenRightItem?.m_quality ?? 1);
         }
         visEq.SetChestItem(m_chestItem != null ? PrefabName(m_chestItem) : "");
         visEq.SetLegItem(m_legItem != null ? PrefabName(m_legItem) : "");
         visEq.SetHelmetItem(m_helmetItem != null ? PrefabName(m_helmetItem) : "");
-        visEq.SetShoulderItem(m_shoulderItem != null ? PrefabName(m_shoulderItem) : "", m_shoulderItem?.m_variant ?? 0);
+        visEq.SetShoulderItem(m_shoulderItem != null ? PrefabName(m_shoulderItem) : "", m_shoulderItem?.m_variant ?? 0, m_shoulderItem?.m_quality ?? 1);
         visEq.SetUtilityItem(m_utilityItem != null ? PrefabName(m_utilityItem) : "");
     }
 

@@ -9,8 +9,8 @@ public class Inventory
 
     private readonly string m_name;
     private readonly Sprite m_bkg;
-    private readonly int m_width;
-    private readonly int m_height;
+    private int m_width;
+    private int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private float m_totalWeight;
 
@@ -29,11 +29,11 @@ public class Inventory
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
-    /// <summary>Recomputes the weight and tells the listener.</summary>
-    public void Changed()
+    /// <summary>Recomputes the weight (unless skipped) and tells the listener.</summary>
+    public void Changed(bool skipWeightUpdate = false, bool skipNotify = false)
     {
-        UpdateTotalWeight();
-        m_onChanged?.Invoke();
+        if (!skipWeightUpdate) UpdateTotalWeight();
+        if (!skipNotify) m_onChanged?.Invoke();
     }
 
     private void UpdateTotalWeight()
@@ -284,13 +284,15 @@ public class Inventory
         return AddItem(item, item.m_stack, pos.x, pos.y);
     }
 
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y) => AddAt(item, amount, x, y) > 0;
+    /// <summary>Adds up to amount of the item at the cell (merging into a stack of the same kind there); skipCheck skips the grid-bounds check.</summary>
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipCheck = false) => AddAt(item, amount, x, y, skipCheck) > 0;
 
     // Adds up to amount of the item at the spot; returns how many went in (the item itself is left as it is).
-    private int AddAt(ItemDrop.ItemData item, int amount, int x, int y)
+    private int AddAt(ItemDrop.ItemData item, int amount, int x, int y, bool skipCheck = false)
     {
         amount = Mathf.Min(amount, item.m_stack);
-        if (amount <= 0 || x < 0 || y < 0 || x >= m_width || y >= m_height) return 0;
+        if (amount <= 0) return 0;
+        if (!skipCheck && (x < 0 || y < 0 || x >= m_width || y >= m_height)) return 0;
         ItemDrop.ItemData there = GetItemAt(x, y);
         int moved;
         if (there != null)

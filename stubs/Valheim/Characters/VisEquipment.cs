@@ -39,11 +39,14 @@ public class VisEquipment : MonoBehaviour
     private int m_rightBackItem;
     private int m_leftBackItem;
     private int m_leftBackItemVariant;
+    private int m_leftBackItemQuality = 1;
+    private int m_rightBackItemQuality = 1;
     private int m_chestItem;
     private int m_legItem;
     private int m_helmetItem;
     private int m_shoulderItem;
     private int m_shoulderItemVariant;
+    private int m_shoulderItemQuality = 1;
     private int m_utilityItem;
 
     // What is shown.
@@ -56,6 +59,13 @@ public class VisEquipment : MonoBehaviour
     private int m_currentHelmetItemHash;
     private int m_currentShoulderItemHash;
     private int m_currentUtilityItemHash;
+    private int m_currentRightItemQuality;
+    private int m_currentLeftItemQuality;
+    private int m_currentRightBackItemQuality;
+    private int m_currentLeftBackItemQuality;
+    private int m_currentShoulderItemQuality;
+
+    private ZNetView m_nview;
 
     private GameObject m_rightItemInstance;
     private GameObject m_leftItemInstance;
@@ -69,6 +79,7 @@ public class VisEquipment : MonoBehaviour
 
     private void Awake()
     {
+        m_nview = GetComponent<ZNetView>();
         Instances.Add(this);
     }
 
@@ -86,15 +97,11 @@ public class VisEquipment : MonoBehaviour
 
     // ---- what to show ----
 
-    public void SetRightItem(string name) => SetRightItem(name, 1);
-
     public void SetRightItem(string name, int quality)
     {
         m_rightItem = Hash(name);
         m_rightItemQuality = quality;
     }
-
-    public void SetLeftItem(string name, int variant) => SetLeftItem(name, variant, 1);
 
     public void SetLeftItem(string name, int variant, int quality)
     {
@@ -103,22 +110,28 @@ public class VisEquipment : MonoBehaviour
         m_leftItemQuality = quality;
     }
 
-    public void SetRightBackItem(string name) => m_rightBackItem = Hash(name);
+    public void SetRightBackItem(string name, int quality)
+    {
+        m_rightBackItem = Hash(name);
+        m_rightBackItemQuality = quality;
+    }
 
-    public void SetLeftBackItem(string name, int variant)
+    public void SetLeftBackItem(string name, int variant, int quality)
     {
         m_leftBackItem = Hash(name);
         m_leftBackItemVariant = variant;
+        m_leftBackItemQuality = quality;
     }
 
     public void SetChestItem(string name) => m_chestItem = Hash(name);
     public void SetLegItem(string name) => m_legItem = Hash(name);
     public void SetHelmetItem(string name) => m_helmetItem = Hash(name);
 
-    public void SetShoulderItem(string name, int variant)
+    public void SetShoulderItem(string name, int variant, int quality)
     {
         m_shoulderItem = Hash(name);
         m_shoulderItemVariant = variant;
+        m_shoulderItemQuality = quality;
     }
 
     public void SetUtilityItem(string name) => m_utilityItem = Hash(name);
@@ -133,13 +146,13 @@ public class VisEquipment : MonoBehaviour
         {
             case VisSlot.HandLeft: m_leftItem = hash; m_leftItemVariant = variant; m_leftItemQuality = quality; break;
             case VisSlot.HandRight: m_rightItem = hash; m_rightItemQuality = quality; break;
-            case VisSlot.BackLeft: m_leftBackItem = hash; m_leftBackItemVariant = variant; break;
+            case VisSlot.BackLeft: m_leftBackItem = hash; m_leftBackItemVariant = variant; m_leftBackItemQuality = quality; break;
             case VisSlot.BackRight:
-            case VisSlot.BackMelee: m_rightBackItem = hash; break;
+            case VisSlot.BackMelee: m_rightBackItem = hash; m_rightBackItemQuality = quality; break;
             case VisSlot.Chest: m_chestItem = hash; break;
             case VisSlot.Legs: m_legItem = hash; break;
             case VisSlot.Helmet: m_helmetItem = hash; break;
-            case VisSlot.Shoulder: m_shoulderItem = hash; m_shoulderItemVariant = variant; break;
+            case VisSlot.Shoulder: m_shoulderItem = hash; m_shoulderItemVariant = variant; m_shoulderItemQuality = quality; break;
             case VisSlot.Utility: m_utilityItem = hash; break;
         }
         UpdateEquipmentVisuals();
@@ -185,6 +198,7 @@ public class VisEquipment : MonoBehaviour
         if (m_rightItemInstance) Destroy(m_rightItemInstance);
         m_rightItemInstance = hash != 0 ? AttachItem(hash, 0, m_rightHand, true, false, m_rightItemQuality) : null;
         m_currentRightItemHash = hash;
+        m_currentRightItemQuality = m_rightItemQuality;
         return true;
     }
 
@@ -194,6 +208,7 @@ public class VisEquipment : MonoBehaviour
         if (m_leftItemInstance) Destroy(m_leftItemInstance);
         m_leftItemInstance = hash != 0 ? AttachItem(hash, variant, m_leftHand, true, false, m_leftItemQuality) : null;
         m_currentLeftItemHash = hash;
+        m_currentLeftItemQuality = m_leftItemQuality;
         return true;
     }
 
@@ -202,8 +217,10 @@ public class VisEquipment : MonoBehaviour
         if (m_currentLeftBackItemHash == leftItem && m_currentRightBackItemHash == rightItem) return false;
         if (m_leftBackItemInstance) Destroy(m_leftBackItemInstance);
         if (m_rightBackItemInstance) Destroy(m_rightBackItemInstance);
-        m_leftBackItemInstance = leftItem != 0 ? AttachBackItem(leftItem, leftVariant, false, 1) : null;
-        m_rightBackItemInstance = rightItem != 0 ? AttachBackItem(rightItem, 0, true, 1) : null;
+        m_leftBackItemInstance = leftItem != 0 ? AttachBackItem(leftItem, leftVariant, false, m_leftBackItemQuality) : null;
+        m_rightBackItemInstance = rightItem != 0 ? AttachBackItem(rightItem, 0, true, m_rightBackItemQuality) : null;
+        m_currentLeftBackItemQuality = m_leftBackItemQuality;
+        m_currentRightBackItemQuality = m_rightBackItemQuality;
         m_currentLeftBackItemHash = leftItem;
         m_currentRightBackItemHash = rightItem;
         return true;
@@ -260,6 +277,7 @@ public class VisEquipment : MonoBehaviour
         m_currentShoulderItemHash = hash;
         DestroyAll(ref m_shoulderItemInstances);
         if (hash != 0) m_shoulderItemInstances = AttachArmor(hash, variant);
+        m_currentShoulderItemQuality = m_shoulderItemQuality;
         return true;
     }
 

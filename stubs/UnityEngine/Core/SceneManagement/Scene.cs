@@ -11,10 +11,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => m_Name;
 
-        public bool isLoaded => m_Name != null;
-
-        public bool IsValid() => m_Name != null;
-
         public GameObject[] GetRootGameObjects()
         {
             var roots = new List<GameObject>();

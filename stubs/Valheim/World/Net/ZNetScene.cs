@@ -63,7 +63,7 @@ public class ZNetScene : MonoBehaviour
         m_zdos.Remove(zdo.m_uid);
     }
 
-    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null;
+    private ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null;
 
     public GameObject FindInstance(ZDOID id)
     {

@@ -42,8 +42,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsOwner() => m_zdo != null && m_zdo.GetOwner() == LocalUID();
 
-    public bool HasOwner() => m_zdo != null && m_zdo.GetOwner() != 0L;
-
     public void ClaimOwnership()
     {
         if (m_zdo != null) m_zdo.SetOwner(LocalUID());
@@ -63,8 +61,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Sends to the owner, which is always this peer.</summary>
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(LocalUID(), method, parameters);
