@@ -34,7 +34,7 @@ namespace OlympianArsenal.Example
             while ((line = System.Console.ReadLine()) != null)
             {
                 System.Console.Out.WriteLine("> " + line);
-                Terminal.m_instance?.TryRunCommand(line);
+                global::Console.instance?.TryRunCommand(line);
                 EngineLoop.Frames(3);
             }
         }

@@ -49,12 +49,6 @@ public class Attack
     public float m_attackHealthReturnHit;
     public float m_attackEitrAdd;
     public float m_selfDamage;
-    public float m_speedFactor = 0.2f;
-    public float m_speedFactorRotation = 0.2f;
-    /// <summary>Seconds from the start to the trigger (the animation's hit frame).</summary>
-    public float m_attackStartTime = 0.3f;
-    /// <summary>Seconds from the start to the attack's end.</summary>
-    public float m_attackLength = 0.8f;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_hitTerrainEffect = new EffectList();
     public EffectList m_startEffect = new EffectList();
@@ -83,7 +77,6 @@ public class Attack
     public float m_attackRayWidth;
     public float m_attackRayWidthCharExtra;
     public float m_maxYAngle;
-    public bool m_lowerDamagePerHit = true;
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance;
     public float m_attackHitNoise;
@@ -97,10 +90,12 @@ public class Attack
     public float m_projectileVel = 10f;
     public float m_projectileAccuracyMin = 20f;
     public float m_projectileAccuracy = 10f;
-    public int m_projectiles = 1;
-    public int m_projectileBursts = 1;
     public bool m_destroyPreviousProjectile;
     public float m_recoilPushback;
+
+    // Seconds from the start to the trigger (the animation's hit frame), and to the attack's end.
+    private const float m_attackStartTime = 0.3f;
+    private const float m_attackLength = 0.8f;
 
     // Set by Start for the attack that runs.
     private Humanoid m_character;
@@ -221,7 +216,7 @@ public class Attack
 
     public bool IsDone() => m_abortAttack || m_triggered && m_time >= Mathf.Max(m_attackLength, m_attackStartTime);
 
-    public bool CanStartChainAttack() => m_triggered && m_attackChainLevels > 1 && m_time < m_attackLength;
+    internal bool CanStartChainAttack() => m_triggered && m_attackChainLevels > 1 && m_time < m_attackLength;
 
     public void Stop()
     {
@@ -325,7 +320,7 @@ public class Attack
         Transform origin = GetAttackOrigin();
         m_weapon.m_shared.m_triggerEffect?.Create(origin.position, m_character.transform.rotation, origin);
         m_triggerEffect?.Create(origin.position, m_character.transform.rotation, origin);
-        for (int burst = 0; burst < Mathf.Max(1, m_projectileBursts); burst++) FireProjectileBurst(ammoItem);
+        FireProjectileBurst(ammoItem);
     }
 
     private void FireProjectileBurst(ItemDrop.ItemData ammoItem)
@@ -347,7 +342,6 @@ public class Attack
             else UnityEngine.Object.Destroy(m_weapon.m_lastProjectile);
             m_weapon.m_lastProjectile = null;
         }
-        for (int i = 0; i < Mathf.Max(1, m_projectiles); i++)
         {
             Vector3 axis = Vector3.Cross(dir, Vector3.up);
             Quaternion spread = Quaternion.AngleAxis(UnityEngine.Random.Range(-accuracy, accuracy), Vector3.up)
@@ -535,7 +529,7 @@ public class Attack
             hit.m_variant = m_weapon.m_shared.m_hitVariant;
             hit.SetAttacker(m_character);
             ModifyDamage(hit, skillFactor);
-            if (m_lowerDamagePerHit && s_hitPoints.Count > 1) hit.m_damage.Modify(1f / Mathf.Sqrt(s_hitPoints.Count));
+            if (s_hitPoints.Count > 1) hit.m_damage.Modify(1f / Mathf.Sqrt(s_hitPoints.Count));
             m_character.GetSEMan().ModifyAttack(m_weapon.m_shared.m_skillType, ref hit);
             target.Damage(hit);
             if ((m_skillHitType & target.GetDestructibleType()) != 0) raise = true;

@@ -6,8 +6,8 @@ public class BaseAI : MonoBehaviour
 {
     private static readonly List<BaseAI> s_instances = new List<BaseAI>();
 
-    public bool m_aggravatable;
-    public float m_hearRange = 9999f;
+    private bool m_aggravatable;
+    private float m_hearRange = 9999f;
 
     protected Character m_character;
     private bool m_alerted;
@@ -23,9 +23,7 @@ public class BaseAI : MonoBehaviour
         s_instances.Remove(this);
     }
 
-    public bool IsAlerted() => m_alerted;
-
-    public void SetAlerted(bool alert) => m_alerted = alert;
+    internal bool IsAlerted() => m_alerted;
 
     public bool IsAggravatable() => m_aggravatable;
 

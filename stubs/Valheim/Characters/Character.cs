@@ -24,29 +24,27 @@ public class Character : MonoBehaviour, IDestructible
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
-    public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_boss;
-    public bool m_tamed;
+    internal Faction m_faction = Faction.AnimalsVeg;
+    private bool m_boss;
+    private bool m_tamed;
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
     public float m_staggerDamageFactor;
-    public bool m_staggerWhenBlocked = true;
-    public float m_speed = 10f;
-    public float m_walkSpeed = 5f;
-    public float m_runSpeed = 10f;
-    public float m_swimSpeed = 2f;
-    public float m_jumpForce = 10f;
-    public bool m_flying;
-    public Transform m_eye;
+    internal bool m_staggerWhenBlocked = true;
+    private float m_speed = 10f;
+    private float m_runSpeed = 10f;
+    protected float m_jumpForce = 10f;
+    private bool m_flying;
+    private Transform m_eye;
     public WeakSpot[] m_weakSpots = new WeakSpot[0];
     public float m_enemyAdrenalineMultiplier = 1f;
-    public EffectList m_hitEffects = new EffectList();
-    public EffectList m_critHitEffects = new EffectList();
-    public EffectList m_backstabHitEffects = new EffectList();
-    public EffectList m_deathEffects = new EffectList();
+    private EffectList m_hitEffects = new EffectList();
+    private EffectList m_critHitEffects = new EffectList();
+    private EffectList m_backstabHitEffects = new EffectList();
+    private EffectList m_deathEffects = new EffectList();
 
     public Action<float, Character> m_onDamaged;
-    public Action m_onDeath;
+    private Action m_onDeath;
 
     protected ZNetView m_nview;
     protected Rigidbody m_body;
@@ -62,14 +60,12 @@ public class Character : MonoBehaviour, IDestructible
     protected float m_lastGroundTouch;
     protected bool m_groundContact;
     protected Vector3 m_moveDir = Vector3.zero;
-    protected Vector3 m_lookDir = Vector3.forward;
     protected Vector3 m_currentVel = Vector3.zero;
     protected Vector3 m_pushForce = Vector3.zero;
     protected float m_staggerDamage;
     protected float m_staggerTimer;
     protected float m_knockbackTimer;
     protected bool m_run;
-    protected bool m_walk;
     protected bool m_crouch;
     protected bool m_debugFly;
 
@@ -137,8 +133,6 @@ public class Character : MonoBehaviour, IDestructible
 
     // ---- identity ----
 
-    public ZNetView GetNView() => m_nview;
-
     /// <summary>The networked id; a per-instance local id when the character has no ZDO.</summary>
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : m_localId;
 
@@ -147,8 +141,6 @@ public class Character : MonoBehaviour, IDestructible
     public bool IsBoss() => m_boss;
 
     public bool IsTamed() => m_tamed;
-
-    public virtual string GetHoverText() => m_name;
 
     public virtual string GetHoverName() => m_name;
 
@@ -182,18 +174,16 @@ public class Character : MonoBehaviour, IDestructible
 
     public Vector3 GetEyePoint() => m_eye ? m_eye.position : transform.position + Vector3.up * GetHeight() * 0.9f;
 
-    public Vector3 GetLookDir() => m_lookDir;
+    /// <summary>Where the character looks: the way it faces.</summary>
+    public Vector3 GetLookDir() => transform.forward;
 
-    public float GetLookYaw() => Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized).eulerAngles.y;
-
-    public void SetLookDir(Vector3 dir)
+    /// <summary>The look direction's turn about the vertical (its level part).</summary>
+    public Quaternion GetLookYaw()
     {
-        if (dir.sqrMagnitude > 0.0001f) m_lookDir = dir.normalized;
+        Vector3 look = GetLookDir();
+        Vector3 flat = new Vector3(look.x, 0f, look.z);
+        return flat.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(flat.normalized) : transform.rotation;
     }
-
-    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
-
-    public void SetRun(bool run) => m_run = run;
 
     // ---- movement ----
 
@@ -223,8 +213,6 @@ public class Character : MonoBehaviour, IDestructible
 
     public bool IsSwimming() => m_swimTimer < 0.5f;
 
-    public bool InWater() => IsSwimming();
-
     public bool IsFlying() => m_flying;
 
     public bool IsDebugFlying() => m_debugFly;
@@ -238,8 +226,6 @@ public class Character : MonoBehaviour, IDestructible
     {
         if (range > m_noiseRange) m_noiseRange = range;
     }
-
-    public float GetNoiseRange() => m_noiseRange;
 
     private float m_noiseRange;
 
@@ -306,14 +292,12 @@ public class Character : MonoBehaviour, IDestructible
 
     public float GetMaxHealth() => m_maxHealth;
 
-    public virtual void SetMaxHealth(float health)
+    internal void SetMaxHealth(float health)
     {
         m_maxHealth = health;
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("max_health", health);
         if (m_currentHealth > health) SetHealth(health);
     }
-
-    public float GetHealthPercentage() => m_maxHealth > 0f ? m_currentHealth / m_maxHealth : 0f;
 
     public void Heal(float hp, bool showText = true)
     {
@@ -358,13 +342,11 @@ public class Character : MonoBehaviour, IDestructible
 
     public virtual void UseStamina(float stamina) { }
 
-    public virtual void AddStamina(float v) { }
-
     public virtual float GetStamina() => 0f;
 
     public virtual float GetMaxStamina() => 0f;
 
-    public virtual bool HaveEitr(float amount = 0f) => true;
+    internal virtual bool HaveEitr(float amount = 0f) => true;
 
     public virtual void UseEitr(float eitr) { }
 
@@ -402,9 +384,9 @@ public class Character : MonoBehaviour, IDestructible
         return mods;
     }
 
-    public virtual void ApplyArmorDamageMods(ref HitData.DamageModifiers mods) { }
+    internal virtual void ApplyArmorDamageMods(ref HitData.DamageModifiers mods) { }
 
-    public virtual float GetBodyArmor() => 0f;
+    internal virtual float GetBodyArmor() => 0f;
 
     protected virtual bool BlockAttack(HitData hit, Character attacker) => false;
 
@@ -502,7 +484,7 @@ public class Character : MonoBehaviour, IDestructible
     public bool IsStaggering() => m_staggerTimer > 0f;
 
     /// <summary>Builds up stagger; at the stagger limit (a share of max health) the character staggers.</summary>
-    public void AddStaggerDamage(float damage, Vector3 forceDirection)
+    internal void AddStaggerDamage(float damage, Vector3 forceDirection)
     {
         if (m_staggerDamageFactor <= 0f && !IsPlayer() || damage <= 0f) return;
         float baseDamage = damage;

@@ -3,8 +3,6 @@ using UnityEngine;
 
 public class Demister : MonoBehaviour
 {
-    public float m_disableForcefieldDelay;
-
     private Vector3 m_lastUpdatePosition;
 
     private void Awake()

@@ -97,21 +97,15 @@ public class HitData
             => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
 
         /// <summary>What builds up stagger: physical and lightning damage.</summary>
-        public float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
+        internal float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
 
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
 
         /// <summary>What a shield can stop: physical and elemental damage, not poison or spirit.</summary>
         public float GetTotalBlockableDamage() => m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning;
 
-        public bool HaveDamage()
-            => m_damage > 0f || m_blunt > 0f || m_slash > 0f || m_pierce > 0f || m_chop > 0f || m_pickaxe > 0f
-            || m_fire > 0f || m_frost > 0f || m_lightning > 0f || m_poison > 0f || m_spirit > 0f;
-
         /// <summary>Armor takes off physical and elemental damage: half the armor value or less.</summary>
-        public void ApplyArmor(float ac)
+        internal void ApplyArmor(float ac)
         {
             if (ac <= 0f) return;
             float total = m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_spirit;
@@ -127,7 +121,7 @@ public class HitData
             m_spirit *= f;
         }
 
-        public static float ApplyArmor(float dmg, float ac)
+        private static float ApplyArmor(float dmg, float ac)
         {
             float result = Mathf.Clamp01(dmg / (ac * 4f)) * dmg;
             if (ac < dmg / 2f) result = dmg - ac;
@@ -177,7 +171,7 @@ public class HitData
         public DamageModifiers Clone() => this;
 
         /// <summary>The damage multiplier of a modifier.</summary>
-        public static float Factor(DamageModifier mod)
+        internal static float Factor(DamageModifier mod)
         {
             switch (mod)
             {
@@ -221,7 +215,7 @@ public class HitData
             }
         }
 
-        public DamageModifier GetModifier(DamageType type)
+        private DamageModifier GetModifier(DamageType type)
         {
             switch (type)
             {
@@ -321,7 +315,7 @@ public class HitData
         m_damage.ApplyResistance(modifiers, out significantModifier);
     }
 
-    public void ApplyArmor(float ac)
+    internal void ApplyArmor(float ac)
     {
         m_damage.ApplyArmor(ac);
     }

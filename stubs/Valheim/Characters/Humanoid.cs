@@ -5,15 +5,12 @@ using UnityEngine;
 
 public class Humanoid : Character
 {
-    public float m_equipStaminaDrain = 10f;
     public float m_blockStaminaDrain = 10f;
     public float m_perfectBlockStaminaDrain;
     public ItemDrop m_unarmedWeapon;
     public EffectList m_pickupEffects = new EffectList();
-    public EffectList m_dropEffects = new EffectList();
-    public EffectList m_consumeItemEffects = new EffectList();
-    public EffectList m_equipEffects = new EffectList();
-    public EffectList m_perfectBlockEffect = new EffectList();
+    private EffectList m_equipEffects = new EffectList();
+    private EffectList m_perfectBlockEffect = new EffectList();
 
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected ItemDrop.ItemData m_rightItem;
@@ -37,7 +34,6 @@ public class Humanoid : Character
     protected float m_attackDrawTime;
     protected float m_useItemTime;
     protected bool m_hidHandsOnEat;
-    protected bool m_internalBlockingState;
 
     protected readonly HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
     private int m_setCount;
@@ -130,13 +126,6 @@ public class Humanoid : Character
         return Mathf.Clamp01(m_attackDrawTime / duration);
     }
 
-    public virtual void AbortAttack()
-    {
-        if (m_currentAttack == null) return;
-        m_currentAttack.Abort();
-        m_currentAttack = null;
-    }
-
     // ---- weapon and ammo ----
 
     public ItemDrop.ItemData GetCurrentWeapon()
@@ -150,7 +139,7 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
-    public ItemDrop.ItemData GetCurrentBlocker()
+    private ItemDrop.ItemData GetCurrentBlocker()
     {
         if (m_leftItem != null) return m_leftItem;
         return GetCurrentWeapon();
@@ -369,7 +358,7 @@ public class Humanoid : Character
         return GetSetCount(item.m_shared.m_setName) >= item.m_shared.m_setSize;
     }
 
-    public int GetSetCount(string setName)
+    private int GetSetCount(string setName)
     {
         int count = 0;
         foreach (ItemDrop.ItemData item in EquippedItems())
@@ -397,7 +386,7 @@ public class Humanoid : Character
 
     // ---- equipment sums ----
 
-    public override float GetBodyArmor()
+    internal override float GetBodyArmor()
     {
         float armor = 0f;
         foreach (ItemDrop.ItemData item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem })
@@ -405,7 +394,7 @@ public class Humanoid : Character
         return armor;
     }
 
-    public override void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)
+    internal override void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)
     {
         foreach (ItemDrop.ItemData item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem })
             if (item != null) mods.Apply(item.m_shared.m_damageModifiers);
@@ -414,8 +403,6 @@ public class Humanoid : Character
     public override float GetEquipmentMovementModifier() => SumEquipment(s => s.m_movementModifier);
     public float GetEquipmentBlockStaminaModifier() => SumEquipment(s => s.m_blockStaminaModifier);
     public float GetEquipmentAttackStaminaModifier() => SumEquipment(s => s.m_attackStaminaModifier);
-    public float GetEquipmentRunStaminaModifier() => SumEquipment(s => s.m_runStaminaModifier);
-    public float GetEquipmentJumpStaminaModifier() => SumEquipment(s => s.m_jumpStaminaModifier);
 
     private float SumEquipment(Func<ItemDrop.ItemData.SharedData, float> field)
     {
@@ -426,7 +413,7 @@ public class Humanoid : Character
 
     // ---- blocking ----
 
-    public void SetBlocking(bool blocking)
+    internal void SetBlocking(bool blocking)
     {
         m_blocking = blocking;
     }
@@ -502,7 +489,11 @@ public class Humanoid : Character
             attacker.ApplyPushback(-hit.m_dir, blocker.GetDeflectionForce());
             if (parry && attacker.m_staggerWhenBlocked) attacker.Stagger(-hit.m_dir);
         }
-        if (parry && success) m_perfectBlockEffect?.Create(hit.m_point, Quaternion.identity);
+        if (parry && success)
+        {
+            m_perfectBlockEffect?.Create(hit.m_point, Quaternion.identity);
+            if (blocker.m_shared.m_perfectBlockStatusEffect) m_seman.AddStatusEffect(blocker.m_shared.m_perfectBlockStatusEffect, true);
+        }
         // The rest of the hit (if any) still lands.
         ApplyDamage(hit, true, false);
         return true;

@@ -23,7 +23,6 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
 
@@ -143,7 +142,7 @@ public class Inventory
 
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
-    public bool HaveItem(string name, bool matchWorldLevel = true)
+    private bool HaveItem(string name)
     {
         foreach (ItemDrop.ItemData item in m_inventory)
             if (item.m_shared.m_name == name) return true;
@@ -186,7 +185,7 @@ public class Inventory
 
     // ---- free slots ----
 
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
+    private int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
 

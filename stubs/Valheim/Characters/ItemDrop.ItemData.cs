@@ -88,7 +88,7 @@ public partial class ItemDrop
         public bool IsSameType(ItemData other)
             => other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality && m_worldLevel == other.m_worldLevel;
 
-        public bool IsEquipable()
+        internal bool IsEquipable()
         {
             switch (m_shared.m_itemType)
             {
@@ -112,7 +112,7 @@ public partial class ItemDrop
             }
         }
 
-        public bool IsWeapon()
+        internal bool IsWeapon()
         {
             switch (m_shared.m_itemType)
             {
@@ -127,13 +127,13 @@ public partial class ItemDrop
             }
         }
 
-        public bool IsTwoHanded()
+        internal bool IsTwoHanded()
             => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft
             || m_shared.m_itemType == ItemType.Bow;
 
-        public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
+        internal bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
 
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
+        internal bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
 
         // ---- stats by quality ----
 
@@ -147,18 +147,18 @@ public partial class ItemDrop
             return damages;
         }
 
-        public float GetArmor() => GetArmor(m_quality, m_worldLevel);
+        internal float GetArmor() => GetArmor(m_quality, m_worldLevel);
 
-        public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
+        internal float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
 
         public float GetBaseBlockPower() => GetBaseBlockPower(m_quality);
 
         public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
 
-        public float GetBlockPower(float skillFactor) => GetBlockPower(m_quality, skillFactor);
+        internal float GetBlockPower(float skillFactor) => GetBlockPower(m_quality, skillFactor);
 
         /// <summary>Block power grows by half again at full Blocking skill.</summary>
-        public float GetBlockPower(int quality, float skillFactor)
+        private float GetBlockPower(int quality, float skillFactor)
         {
             float power = GetBaseBlockPower(quality);
             return power + power * skillFactor * 0.5f;
@@ -172,20 +172,12 @@ public partial class ItemDrop
 
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
 
-        public float GetDurabilityPercentage()
-        {
-            float max = GetMaxDurability();
-            return max <= 0f ? 1f : Mathf.Clamp01(m_durability / max);
-        }
-
         /// <summary>The weight of the whole stack (or of stackOverride items).</summary>
         public float GetWeight(int stackOverride = -1)
         {
             int stack = stackOverride >= 0 ? stackOverride : m_stack;
             return m_shared.m_weight * stack;
         }
-
-        public float GetNonStackedWeight() => m_shared.m_weight;
 
         /// <summary>Stamina per second while a bow is drawn.</summary>
         public float GetDrawStaminaDrain()
@@ -209,7 +201,7 @@ public partial class ItemDrop
             return "<color=orange>" + se.m_name + "</color>\n" + se.GetTooltipString() + "\n";
         }
 
-        public string GetSetStatusEffectTooltip(int quality, float skillLevel)
+        private string GetSetStatusEffectTooltip(int quality, float skillLevel)
         {
             StatusEffect se = m_shared.m_setStatusEffect;
             if (se == null) return "";
@@ -217,7 +209,7 @@ public partial class ItemDrop
             return se.GetTooltipString();
         }
 
-        public string GetEquipStatusEffectTooltip(int quality, float skillLevel)
+        private string GetEquipStatusEffectTooltip(int quality, float skillLevel)
         {
             StatusEffect se = m_shared.m_equipStatusEffect;
             if (se == null) return "";

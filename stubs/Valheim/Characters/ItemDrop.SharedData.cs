@@ -21,7 +21,6 @@ public partial class ItemDrop
             public int m_value;
             public bool m_teleportable = true;
             public float m_equipDuration = 1f;
-            public int m_variants;
 
             // durability
             public bool m_useDurability;
@@ -64,6 +63,8 @@ public partial class ItemDrop
             public float m_deflectionForce;
             public float m_deflectionForcePerLevel;
             public float m_timedBlockBonus = 1.5f;
+            /// <summary>Added to the blocker on each parry (timed block) with this item.</summary>
+            public StatusEffect m_perfectBlockStatusEffect;
 
             // weapon
             public AnimationState m_animationState = AnimationState.OneHanded;
@@ -86,9 +87,7 @@ public partial class ItemDrop
             // effects
             public EffectList m_hitEffect = new EffectList();
             public EffectList m_hitTerrainEffect = new EffectList();
-            public EffectList m_blockEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
-            public EffectList m_holdStartEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
             public EffectList m_trailStartEffect = new EffectList();
             public short m_hitVariant;

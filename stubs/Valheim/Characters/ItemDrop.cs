@@ -7,7 +7,6 @@ using UnityEngine;
 public partial class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
 
     private ZNetView m_nview;
     private float m_spawnTime;

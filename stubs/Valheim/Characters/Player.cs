@@ -40,14 +40,13 @@ public class Player : Humanoid
         "m_eitrRegenModifier",
     };
 
-    public float m_maxStamina = 100f;
-    public float m_staminaRegen = 6f;
-    public float m_staminaRegenDelay = 1f;
-    public float m_baseHP = 25f;
-    public float m_eiterRegen = 5f;
-    public float m_maxCarryWeight = 300f;
-    public float m_autoPickupRange = 2f;
-    public float m_dodgeStaminaUsage = 15f;
+    private float m_maxStamina = 100f;
+    private float m_staminaRegen = 6f;
+    private float m_staminaRegenDelay = 1f;
+    private float m_baseHP = 25f;
+    private float m_eiterRegen = 5f;
+    private float m_maxCarryWeight = 300f;
+    private float m_dodgeStaminaUsage = 15f;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     protected Skills m_skills;
@@ -204,18 +203,13 @@ public class Player : Humanoid
         m_staminaRegenTimer = m_staminaRegenDelay;
     }
 
-    public override void AddStamina(float v)
-    {
-        m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
-    }
-
     // ---- eitr ----
 
     public override float GetEitr() => m_eitr;
 
     public override float GetMaxEitr() => m_maxEitr;
 
-    public override bool HaveEitr(float amount = 0f) => m_eitr > amount;
+    internal override bool HaveEitr(float amount = 0f) => m_eitr > amount;
 
     public override void UseEitr(float eitr)
     {
@@ -229,7 +223,7 @@ public class Player : Humanoid
         m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
     }
 
-    public void SetMaxEitr(float eitr)
+    private void SetMaxEitr(float eitr)
     {
         m_maxEitr = Mathf.Max(0f, eitr);
         m_eitr = Mathf.Min(m_eitr, m_maxEitr);
@@ -332,8 +326,6 @@ public class Player : Humanoid
             m_equipmentModifierValues[i] = sum;
         }
     }
-
-    public float GetEquipmentModifier(int index) => m_equipmentModifierValues[index];
 
     public float GetMaxCarryWeight()
     {

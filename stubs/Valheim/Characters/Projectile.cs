@@ -11,7 +11,7 @@ public class Projectile : MonoBehaviour, IProjectile
     public bool m_blockable;
     public float m_attackForce;
     public float m_backstabBonus = 4f;
-    public string m_statusEffect = "";
+    private string m_statusEffect = "";
     public bool m_canHitWater;
     public float m_ttl = 4f;
     public float m_gravity;
@@ -23,7 +23,7 @@ public class Projectile : MonoBehaviour, IProjectile
     public bool m_attachToClosestBone;
     public bool m_attachToRigidBody;
     public float m_rotateVisual;
-    public GameObject m_hideOnHit;
+    private GameObject m_hideOnHit;
     public GameObject m_visual;
     public bool m_canChangeVisuals;
     public GameObject m_spawnOnHit;
@@ -32,8 +32,8 @@ public class Projectile : MonoBehaviour, IProjectile
     public bool m_spawnOnTtl;
     public ItemDrop m_spawnItem;
     public bool m_respawnItemOnHit;
-    public EffectList m_hitEffects = new EffectList();
-    public EffectList m_hitWaterEffects = new EffectList();
+    private EffectList m_hitEffects = new EffectList();
+    private EffectList m_hitWaterEffects = new EffectList();
 
     /// <summary>Told of each hit: the collider (null for water), the point, and whether it was water.</summary>
     public Action<Collider, Vector3, bool> m_onHit;

@@ -95,11 +95,6 @@ public class SEMan
         return false;
     }
 
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        foreach (StatusEffect se in m_statusEffects.ToArray()) RemoveStatusEffect(se.NameHash(), quiet);
-    }
-
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 
     public StatusEffect GetStatusEffect(int nameHash)
@@ -138,19 +133,19 @@ public class SEMan
         if (minZero && staminaUse < 0f) staminaUse = 0f;
     }
 
-    public void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir, bool minZero = true)
+    internal void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir, bool minZero = true)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyRunStaminaDrain(baseDrain, ref drain, dir);
         if (minZero && drain < 0f) drain = 0f;
     }
 
-    public void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true)
+    internal void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyJumpStaminaUsage(baseStaminaUse, ref staminaUse);
         if (minZero && staminaUse < 0f) staminaUse = 0f;
     }
 
-    public void ModifyHealthRegen(ref float regenMultiplier)
+    internal void ModifyHealthRegen(ref float regenMultiplier)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyHealthRegen(ref regenMultiplier);
     }
@@ -160,7 +155,7 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects) se.ModifyStaminaRegen(ref staminaRegen);
     }
 
-    public void ModifyEitrRegen(ref float eitrRegen)
+    internal void ModifyEitrRegen(ref float eitrRegen)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyEitrRegen(ref eitrRegen);
     }
@@ -170,23 +165,23 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, character, dir);
     }
 
-    public void ModifyFallDamage(float baseDamage, ref float damage)
+    internal void ModifyFallDamage(float baseDamage, ref float damage)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyFallDamage(baseDamage, ref damage);
         if (damage < 0f) damage = 0f;
     }
 
-    public void ApplyDamageMods(ref HitData.DamageModifiers mods)
+    internal void ApplyDamageMods(ref HitData.DamageModifiers mods)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyDamageMods(ref mods);
     }
 
-    public void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    internal void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifySkillLevel(skill, ref level);
     }
 
-    public void ModifyMaxCarryWeight(float baseLimit, ref float limit)
+    internal void ModifyMaxCarryWeight(float baseLimit, ref float limit)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyMaxCarryWeight(baseLimit, ref limit);
     }

@@ -10,7 +10,7 @@ public class SE_Burning : StatusEffect
     private float m_fireDamagePerHit;
 
     /// <summary>Adds fire to burn: spread over the ticks left in the effect's time.</summary>
-    public bool AddFireDamage(float damage)
+    internal bool AddFireDamage(float damage)
     {
         int ticks = Mathf.Max(1, (int)(m_ttl / m_damageInterval));
         m_fireDamageLeft += damage;

@@ -6,7 +6,7 @@ public class SE_Stats : StatusEffect
 {
     /// <summary>Multiplies stamina regen (1 = unchanged).</summary>
     public float m_staminaRegenMultiplier = 1f;
-    public float m_healthRegenMultiplier = 1f;
+    private float m_healthRegenMultiplier = 1f;
     public float m_addMaxCarryWeight;
     /// <summary>Added to the fall damage factor: -1 = no fall damage.</summary>
     public float m_fallDamageModifier;
@@ -19,7 +19,14 @@ public class SE_Stats : StatusEffect
     public float m_damageModifier = 1f;
     /// <summary>Added to the stagger a hit builds on the wearer: -0.5 = half.</summary>
     public float m_staggerModifier;
+    /// <summary>Extra parry power: 0.1 = +10%, multiplying the timed-block bonus.</summary>
+    public float m_timedBlockBonus;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
+
+    public override void ModifyTimedBlockBonus(ref float timedBlockBonus)
+    {
+        timedBlockBonus *= 1f + m_timedBlockBonus;
+    }
 
     public override void ModifyStaminaRegen(ref float staminaRegen)
     {
@@ -62,7 +69,7 @@ public class SE_Stats : StatusEffect
     }
 
     /// <summary>The stagger a hit builds on the wearer, changed by m_staggerModifier.</summary>
-    public void ModifyStagger(float baseStagger, ref float stagger)
+    internal void ModifyStagger(float baseStagger, ref float stagger)
     {
         stagger += baseStagger * m_staggerModifier;
     }

@@ -5,27 +5,28 @@ using UnityEngine;
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
     public Sprite m_icon;
-    public bool m_flashIcon;
     public bool m_cooldownIcon;
     public bool m_hidden;
     public float m_cooldown;
     public string m_tooltip = "";
-    public string m_startMessage = "";
-    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
-    public string m_stopMessage = "";
-    public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
     public float m_ttl;
-    public EffectList m_startEffects = new EffectList();
-    public EffectList m_stopEffects = new EffectList();
+    internal EffectList m_startEffects = new EffectList();
+    internal EffectList m_stopEffects = new EffectList();
 
     protected Character m_character;
     protected float m_time;
-    private readonly List<GameObject> m_startEffectInstances = new List<GameObject>();
+    private List<GameObject> m_startEffectInstances = new List<GameObject>();
     private int m_nameHash;
 
-    public StatusEffect Clone() => Instantiate(this);
+    /// <summary>A copy for one character; it keeps the template's name hash though its name gets "(Clone)".</summary>
+    public StatusEffect Clone()
+    {
+        NameHash();
+        StatusEffect copy = Instantiate(this);
+        copy.m_startEffectInstances = new List<GameObject>();
+        return copy;
+    }
 
     public int NameHash()
     {
@@ -39,13 +40,12 @@ public class StatusEffect : ScriptableObject
     public virtual void Setup(Character character)
     {
         m_character = character;
-        if (!string.IsNullOrEmpty(m_startMessage) && m_character is Player p) p.Message(m_startMessageType, m_startMessage);
         TriggerStartEffects();
     }
 
     public virtual void SetLevel(int itemLevel, float skillLevel) { }
 
-    protected void TriggerStartEffects()
+    private void TriggerStartEffects()
     {
         RemoveStartEffects();
         if (!m_character || m_startEffects == null) return;
@@ -73,8 +73,6 @@ public class StatusEffect : ScriptableObject
         m_time = 0f;
     }
 
-    public float GetDuration() => m_time;
-
     public void SetDuration(float time) => m_time = time;
 
     public float GetRemaningTime() => m_ttl - m_time;
@@ -85,7 +83,6 @@ public class StatusEffect : ScriptableObject
         RemoveStartEffects();
         if (!m_character) return;
         m_stopEffects?.Create(m_character.transform.position, m_character.transform.rotation);
-        if (!string.IsNullOrEmpty(m_stopMessage) && m_character is Player p) p.Message(m_stopMessageType, m_stopMessage);
     }
 
     public bool IsSameType(StatusEffect other) => other && other.NameHash() == NameHash();

@@ -18,13 +18,13 @@ public class VisEquipment : MonoBehaviour
     public SkinnedMeshRenderer m_bodyModel;
     public Transform m_leftHand;
     public Transform m_rightHand;
-    public Transform m_helmet;
+    private Transform m_helmet;
     public Transform m_backShield;
-    public Transform m_backMelee;
+    private Transform m_backMelee;
     public Transform m_backTwohandedMelee;
-    public Transform m_backBow;
+    private Transform m_backBow;
     public Transform m_backTool;
-    public Transform m_backAtgeir;
+    private Transform m_backAtgeir;
     public PlayerModel[] m_models = new PlayerModel[0];
     public bool m_isPlayer;
     public bool m_isArmorStand;
@@ -97,44 +97,44 @@ public class VisEquipment : MonoBehaviour
 
     // ---- what to show ----
 
-    public void SetRightItem(string name, int quality)
+    internal void SetRightItem(string name, int quality)
     {
         m_rightItem = Hash(name);
         m_rightItemQuality = quality;
     }
 
-    public void SetLeftItem(string name, int variant, int quality)
+    internal void SetLeftItem(string name, int variant, int quality)
     {
         m_leftItem = Hash(name);
         m_leftItemVariant = variant;
         m_leftItemQuality = quality;
     }
 
-    public void SetRightBackItem(string name, int quality)
+    internal void SetRightBackItem(string name, int quality)
     {
         m_rightBackItem = Hash(name);
         m_rightBackItemQuality = quality;
     }
 
-    public void SetLeftBackItem(string name, int variant, int quality)
+    internal void SetLeftBackItem(string name, int variant, int quality)
     {
         m_leftBackItem = Hash(name);
         m_leftBackItemVariant = variant;
         m_leftBackItemQuality = quality;
     }
 
-    public void SetChestItem(string name) => m_chestItem = Hash(name);
-    public void SetLegItem(string name) => m_legItem = Hash(name);
-    public void SetHelmetItem(string name) => m_helmetItem = Hash(name);
+    internal void SetChestItem(string name) => m_chestItem = Hash(name);
+    internal void SetLegItem(string name) => m_legItem = Hash(name);
+    internal void SetHelmetItem(string name) => m_helmetItem = Hash(name);
 
-    public void SetShoulderItem(string name, int variant, int quality)
+    internal void SetShoulderItem(string name, int variant, int quality)
     {
         m_shoulderItem = Hash(name);
         m_shoulderItemVariant = variant;
         m_shoulderItemQuality = quality;
     }
 
-    public void SetUtilityItem(string name) => m_utilityItem = Hash(name);
+    internal void SetUtilityItem(string name) => m_utilityItem = Hash(name);
 
     /// <summary>Sets the item of one slot by prefab name ("" = none), as armor stands do.</summary>
     public void SetItem(VisSlot slot, string name, int variant = 0) => SetItem(slot, Hash(name), variant, 1);
