@@ -397,6 +397,8 @@ namespace OlympianArsenal.Runtime
                 GameObject go = Projectile.FindHitObject(h.collider);
                 Character c = go ? go.GetComponent<Character>() : null;
                 if (c && (c == m_owner || c == m_lastHit || !Targeting.IsValidTarget(m_owner, c))) continue;
+                // the world it started inside, right where it left the hand, is not a hit
+                if (!c && h.distance == 0f && (from - m_from).sqrMagnitude < 1f) continue;
                 best = h;
                 ch = c;
                 found = true;

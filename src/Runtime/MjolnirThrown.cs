@@ -409,6 +409,8 @@ namespace OlympianArsenal.Runtime
                 GameObject go = Projectile.FindHitObject(h.collider);
                 Character c = go ? go.GetComponent<Character>() : null;
                 if (c && (c == OwnerPlayer || c == m_skip || !Targeting.IsValidTarget(OwnerPlayer, c))) continue;
+                // the world it started inside, right where it left the hand, is not a hit
+                if (!c && h.distance == 0f && (from - m_from).sqrMagnitude < 1f) continue;
                 best = h;
                 ch = c;
                 found = true;

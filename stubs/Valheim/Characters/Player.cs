@@ -76,8 +76,11 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_skills = GetComponent<Skills>();
+        if (!m_skills) m_skills = gameObject.AddComponent<Skills>();
         m_faction = Faction.Players;
         m_stamina = m_maxStamina;
+        SetMaxHealth(m_baseHP);
+        SetHealth(m_baseHP);
     }
 
     protected override void OnDestroy()
@@ -139,9 +142,27 @@ public class Player : Humanoid
         m_crouch = crouch;
         m_moveDir = movedir;
         SetBlocking(blockHold);
-        if (attackHold && GetCurrentWeapon() is ItemDrop.ItemData w && w.m_shared.m_attack.m_bowDraw) m_attackDrawTime += Time.fixedDeltaTime;
-        else if (!attackHold) m_attackDrawTime = 0f;
-        if (attack) StartAttack(null, false);
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon != null && weapon.m_shared.m_attack.m_bowDraw)
+        {
+            // A bow draws while the attack is held (costing stamina) and shoots when it is let go.
+            if (attackHold)
+            {
+                float dt = Time.deltaTime;
+                m_attackDrawTime += dt;
+                UseStamina(weapon.GetDrawStaminaDrain() * dt);
+            }
+            else if (m_attackDrawTime > 0f)
+            {
+                StartAttack(null, false);
+                m_attackDrawTime = 0f;
+            }
+        }
+        else
+        {
+            m_attackDrawTime = 0f;
+            if (attack) StartAttack(null, false);
+        }
         if (secondaryAttack) StartAttack(null, true);
         if (dodge && !InAttack()) Dodge(movedir);
         if (jump && IsOnGround()) ForceJump(Vector3.up * m_jumpForce);

@@ -1,0 +1,74 @@
+using System.IO;
+using OlympianArsenal.Example;
+using UnityEngine;
+
+namespace OlympianArsenal.Tests
+{
+    /// <summary>
+    /// What a player does in the started game, for the job tests: each test starts the mod afresh
+    /// through the example host, then acts through the game's own entry points.
+    /// </summary>
+    internal static class Play
+    {
+        public static Player Player;
+        public static string Log = "";
+
+        /// <summary>A fresh world with the mod loaded and the local player spawned.</summary>
+        public static Player Start()
+        {
+            Log = StartTests.Run(out _);
+            Player = Player.m_localPlayer;
+            return Player;
+        }
+
+        /// <summary>Puts <paramref name="prefab"/> at <paramref name="quality"/> into the bag; equips it when asked.</summary>
+        public static ItemDrop.ItemData Give(string prefab, int quality = 1, bool equip = true, int stack = 1)
+        {
+            ItemDrop.ItemData item = Player.GetInventory().AddItem(prefab, stack, quality, 0, 0L, "");
+            if (equip && item != null) Player.EquipItem(item);
+            Frames(2);
+            return item;
+        }
+
+        public static void Frames(int n = 1) => EngineLoop.Frames(n);
+
+        /// <summary>Taps a key: pressed for one frame, then released.</summary>
+        public static void Tap(KeyCode key, int framesAfter = 2)
+        {
+            Input.Press(key);
+            Frames(1);
+            Input.Release(key);
+            Frames(framesAfter);
+        }
+
+        /// <summary>A plain enemy creature at <paramref name="at"/>.</summary>
+        public static Character Creature(Vector3 at, float health = 1000f, string name = "Greydwarf")
+        {
+            var go = new GameObject(name);
+            go.transform.position = at;
+            go.AddComponent<CapsuleCollider>();
+            Character c = go.AddComponent<Character>();
+            c.m_name = name;
+            c.m_health = health;
+            c.SetHealth(health);
+            Frames(1);
+            return c;
+        }
+
+        /// <summary>Types a line into the game's console; returns what it printed.</summary>
+        public static string Console(string line)
+        {
+            int before = global::Console.instance.m_chatBuffer.Count;
+            TextWriter was = System.Console.Out;
+            System.Console.SetOut(TextWriter.Null);
+            try
+            {
+                global::Console.instance.TryRunCommand(line);
+                Frames(2);
+            }
+            finally { System.Console.SetOut(was); }
+            var lines = global::Console.instance.m_chatBuffer;
+            return string.Join("\n", lines.GetRange(before, lines.Count - before));
+        }
+    }
+}
