@@ -249,24 +249,24 @@ public class Character : MonoBehaviour, IDestructible
 
     protected virtual bool TakeInput() => true;
 
-    /// <summary>Moves the character by its move direction and speed, plus the push it was given, which fades out.</summary>
+    /// <summary>
+    /// Moves the character by its move direction and speed, plus the push it was given (which fades out);
+    /// the vertical speed is the body's own (gravity), and ground contact is looked for just below the feet.
+    /// </summary>
     protected virtual void UpdateMotion(float dt)
     {
         float speed = m_moveDir.sqrMagnitude > 0f ? (m_run ? m_runSpeed : m_speed) : 0f;
         float baseSpeed = speed;
         m_seman.ModifySpeed(baseSpeed, ref speed, this, m_moveDir);
         Vector3 target = m_moveDir.normalized * speed;
-        m_currentVel = new Vector3(target.x, m_currentVel.y, target.z) + m_pushForce;
+        float vertical = m_body ? m_body.velocity.y : m_currentVel.y;
+        m_currentVel = new Vector3(target.x, vertical, target.z) + m_pushForce;
         m_pushForce = Vector3.Lerp(m_pushForce, Vector3.zero, Mathf.Clamp01(dt * 5f));
-        if (m_body)
-        {
-            m_body.velocity = m_currentVel;
-        }
-        else
-        {
-            transform.position += m_currentVel * dt;
-        }
-        if (transform.position.y > m_maxAirAltitude && !IsOnGround()) m_maxAirAltitude = transform.position.y;
+        if (m_body) m_body.velocity = m_currentVel;
+        else transform.position += m_currentVel * dt;
+        m_groundContact = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f);
+        if (m_groundContact) m_lastGroundTouch = Time.time;
+        if (transform.position.y > m_maxAirAltitude || m_groundContact) m_maxAirAltitude = transform.position.y;
     }
 
     /// <summary>Pushes the character along dir; the push fades in UpdateMotion.</summary>

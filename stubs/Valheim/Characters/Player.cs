@@ -60,7 +60,6 @@ public class Player : Humanoid
     private float m_dodgeInvincibleTimer;
     private bool m_placeMode;
     private string m_emote = "";
-    private bool m_autoRun;
     private long m_playerID;
     private string m_playerName = "";
     private StatusEffect m_guardianSE;
@@ -137,7 +136,6 @@ public class Player : Humanoid
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         if (IsDead()) return;
-        m_autoRun = autoRun;
         m_run = run;
         m_crouch = crouch;
         m_moveDir = movedir;
