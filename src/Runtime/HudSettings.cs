@@ -117,6 +117,13 @@ namespace OlympianArsenal.Runtime {
         range: new AcceptableValueRange<int>(2, 30));
       FadeLook = Cfg.Local(cfg, Section, "Faded look", FadedLook.Hidden,
         "Hidden = faded blocks are gone; Faint = they stay as a faint ghost.");
+      ArrowRow = Cfg.Local(cfg, Section, "Quiver arrow row", true,
+        "The worn Runic Quiver's arrows as a row of slots, with their counts;"
+        + " the one the bow shoots is lit. Off = no row.");
+      ArrowRowPlace = Cfg.Local(cfg, Section, "Quiver arrow row place", ArrowPlace.Default,
+        "Where the arrow row sits: Default = by the runic attacks (bottom"
+        + " right), AboveHealth = above the health block, UnderMinimap = under"
+        + " the small map, RightEdge = a column up the right edge.");
     }
 
     public static bool On => Enabled != null && Enabled.Value;

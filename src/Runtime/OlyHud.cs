@@ -54,6 +54,7 @@ namespace OlympianArsenal.Runtime {
       s_parts.Add(new HudCompass());
       s_parts.Add(new HudMap());
       s_parts.Add(new HudBoss());
+      s_parts.Add(new HudQuiver());
     }
 
     // --- frame ---

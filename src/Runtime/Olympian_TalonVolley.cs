@@ -120,8 +120,8 @@ namespace OlympianArsenal.Runtime
     }
 
     // The bow's ammunition trick: Attack.HaveAmmo and Attack.EquipAmmoItem pass for the Talon Bow
-    // while one of its special projectile attacks runs, and Attack.UseAmmo takes no arrow
-    // from the inventory for the Talon Bow's projectile attacks.
+    // while one of its special projectile attacks runs, and Attack.UseAmmo then takes no arrow
+    // from the inventory.
     internal static class TalonAmmo
     {
         private static bool s_free;
@@ -192,7 +192,7 @@ namespace OlympianArsenal.Runtime
 
             private static bool Prefix(Attack __instance, ref ItemDrop.ItemData ammoItem, ref bool __result)
             {
-                if (__instance.m_attackType != Attack.AttackType.Projectile
+                if (!s_free || __instance.m_attackType != Attack.AttackType.Projectile
                     || !TalonBow.IsOursFast(__instance.GetWeapon())) return true;
                 ammoItem = null;               // the arrow is conjured: nothing leaves the inventory
                 if (s_ammoItem != null) s_ammoItem(__instance) = null;

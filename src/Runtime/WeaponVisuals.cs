@@ -27,7 +27,6 @@ namespace OlympianArsenal.Runtime
         {
             if (string.IsNullOrEmpty(Plugin.Dir) || string.IsNullOrEmpty(file)) return null;
             string path = Path.Combine(Plugin.Dir, "Assets", folder, file);
-            if (Environment.GetEnvironmentVariable("OLY_TRACE") is string tr) File.AppendAllText(tr, folder + "/" + file + "\n");
             return File.Exists(path) ? path : null;
         }
 

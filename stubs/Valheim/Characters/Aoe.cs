@@ -9,7 +9,7 @@ public class Aoe : MonoBehaviour, IProjectile
     public float m_ttl = 4f;
     public bool m_useAttackSettings = true;
     public bool m_hitFriendly = true;
-    public bool m_hitOwner;
+    private bool m_hitOwner;
     public short m_hitVariant;
     public float m_attackForce;
     public GameObject m_chainObj;
@@ -17,7 +17,7 @@ public class Aoe : MonoBehaviour, IProjectile
     public float m_chainChancePerTarget;
     public int m_chainMinTargets;
     public int m_chainMaxTargets;
-    public EffectList m_hitEffects = new EffectList();
+    private EffectList m_hitEffects = new EffectList();
 
     private static readonly Collider[] s_colliders = new Collider[128];
 

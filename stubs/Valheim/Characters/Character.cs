@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour, IDestructible
 {
-    public enum Faction
+    internal enum Faction
     {
         Players,
         AnimalsVeg,
@@ -260,13 +260,36 @@ public class Character : MonoBehaviour, IDestructible
         m_seman.ModifySpeed(baseSpeed, ref speed, this, m_moveDir);
         Vector3 target = m_moveDir.normalized * speed;
         float vertical = m_body ? m_body.velocity.y : m_currentVel.y;
+        float fallCap = 0f;
+        foreach (StatusEffect se in m_seman.GetStatusEffects())
+            if (se is SE_Stats stats && stats.m_maxMaxFallSpeed > 0f)
+                fallCap = fallCap > 0f ? Mathf.Min(fallCap, stats.m_maxMaxFallSpeed) : stats.m_maxMaxFallSpeed;
+        if (fallCap > 0f && vertical < -fallCap) vertical = -fallCap;
         m_currentVel = new Vector3(target.x, vertical, target.z) + m_pushForce;
         m_pushForce = Vector3.Lerp(m_pushForce, Vector3.zero, Mathf.Clamp01(dt * 5f));
         if (m_body) m_body.velocity = m_currentVel;
         else transform.position += m_currentVel * dt;
+        bool wasOnGround = m_groundContact;
         m_groundContact = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f);
         if (m_groundContact) m_lastGroundTouch = Time.time;
+        if (m_groundContact && !wasOnGround) OnLanded();
         if (transform.position.y > m_maxAirAltitude || m_groundContact) m_maxAirAltitude = transform.position.y;
+    }
+
+    /// <summary>A landing hurts after a fall of more than 4 m: up to 100 at 20 m, changed by the status effects.</summary>
+    private void OnLanded()
+    {
+        float fall = m_maxAirAltitude - transform.position.y;
+        if (fall <= 4f || IsDebugFlying()) return;
+        float damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+        m_seman.ModifyFallDamage(damage, ref damage);
+        if (damage <= 0f) return;
+        var hit = new HitData();
+        hit.m_damage.m_damage = damage;
+        hit.m_point = transform.position;
+        hit.m_dir = Vector3.up;
+        hit.m_hitType = HitData.HitType.Fall;
+        Damage(hit);
     }
 
     /// <summary>Pushes the character along dir; the push fades in UpdateMotion.</summary>
@@ -437,16 +460,10 @@ public class Character : MonoBehaviour, IDestructible
         HitData.DamageModifiers mods = GetDamageModifiers(weakspot);
         hit.ApplyResistance(mods, out HitData.DamageModifier significant);
         if (IsPlayer()) hit.ApplyArmor(GetBodyArmor());
-        float poison = hit.m_damage.m_poison;
         float fire = hit.m_damage.m_fire;
-        float spirit = hit.m_damage.m_spirit;
-        hit.m_damage.m_poison = 0f;
         hit.m_damage.m_fire = 0f;
-        hit.m_damage.m_spirit = 0f;
         ApplyDamage(hit, true, true, significant);
         if (fire > 0f && !IsDead()) AddFireDamage(fire);
-        if (poison > 0f && !IsDead()) ApplyDamageDirect(poison);
-        if (spirit > 0f && !IsDead()) ApplyDamageDirect(spirit);
         AddStaggerDamage(hit.m_damage.GetTotalStaggerDamage() * hit.m_staggerMultiplier, hit.m_dir);
         ApplyPushback(hit.m_dir, hit.m_pushForce);
         if (hit.m_statusEffectHash != 0 && !IsDead())

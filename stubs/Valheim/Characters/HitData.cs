@@ -14,8 +14,6 @@ public class HitData
         Fire = 32,
         Frost = 64,
         Lightning = 128,
-        Poison = 256,
-        Spirit = 512,
     }
 
     public enum DamageModifier
@@ -57,8 +55,6 @@ public class HitData
         public float m_fire;
         public float m_frost;
         public float m_lightning;
-        public float m_poison;
-        public float m_spirit;
 
         public DamageTypes Clone() => this;
 
@@ -73,8 +69,6 @@ public class HitData
             m_fire += other.m_fire * multiplier;
             m_frost += other.m_frost * multiplier;
             m_lightning += other.m_lightning * multiplier;
-            m_poison += other.m_poison * multiplier;
-            m_spirit += other.m_spirit * multiplier;
         }
 
         public void Modify(float multiplier)
@@ -88,27 +82,24 @@ public class HitData
             m_fire *= multiplier;
             m_frost *= multiplier;
             m_lightning *= multiplier;
-            m_poison *= multiplier;
-            m_spirit *= multiplier;
         }
 
         /// <summary>Damage that hurts a character (chop and pickaxe only hurt trees and rocks).</summary>
-        public float GetTotalDamage()
-            => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning;
 
         /// <summary>What builds up stagger: physical and lightning damage.</summary>
         internal float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
 
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
 
-        /// <summary>What a shield can stop: physical and elemental damage, not poison or spirit.</summary>
+        /// <summary>What a shield can stop: physical and elemental damage.</summary>
         public float GetTotalBlockableDamage() => m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning;
 
         /// <summary>Armor takes off physical and elemental damage: half the armor value or less.</summary>
         internal void ApplyArmor(float ac)
         {
             if (ac <= 0f) return;
-            float total = m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_spirit;
+            float total = m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning;
             if (total <= 0f) return;
             float reduced = ApplyArmor(total, ac);
             float f = reduced / total;
@@ -118,7 +109,6 @@ public class HitData
             m_fire *= f;
             m_frost *= f;
             m_lightning *= f;
-            m_spirit *= f;
         }
 
         private static float ApplyArmor(float dmg, float ac)
@@ -129,7 +119,7 @@ public class HitData
         }
 
         /// <summary>Applies each type's resistance; significant is the strongest one that met a real amount.</summary>
-        public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+        internal void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
         {
             significantModifier = DamageModifier.Immune;
             m_blunt = ApplyModifier(m_blunt, modifiers.m_blunt, ref significantModifier);
@@ -140,8 +130,6 @@ public class HitData
             m_fire = ApplyModifier(m_fire, modifiers.m_fire, ref significantModifier);
             m_frost = ApplyModifier(m_frost, modifiers.m_frost, ref significantModifier);
             m_lightning = ApplyModifier(m_lightning, modifiers.m_lightning, ref significantModifier);
-            m_poison = ApplyModifier(m_poison, modifiers.m_poison, ref significantModifier);
-            m_spirit = ApplyModifier(m_spirit, modifiers.m_spirit, ref significantModifier);
         }
 
         private static float ApplyModifier(float dmg, DamageModifier mod, ref DamageModifier significant)
@@ -165,8 +153,6 @@ public class HitData
         public DamageModifier m_fire;
         public DamageModifier m_frost;
         public DamageModifier m_lightning;
-        public DamageModifier m_poison;
-        public DamageModifier m_spirit;
 
         public DamageModifiers Clone() => this;
 
@@ -227,8 +213,6 @@ public class HitData
                 case DamageType.Fire: return m_fire;
                 case DamageType.Frost: return m_frost;
                 case DamageType.Lightning: return m_lightning;
-                case DamageType.Poison: return m_poison;
-                case DamageType.Spirit: return m_spirit;
                 default: return DamageModifier.Normal;
             }
         }
@@ -245,8 +229,6 @@ public class HitData
                 case DamageType.Fire: m_fire = mod; break;
                 case DamageType.Frost: m_frost = mod; break;
                 case DamageType.Lightning: m_lightning = mod; break;
-                case DamageType.Poison: m_poison = mod; break;
-                case DamageType.Spirit: m_spirit = mod; break;
             }
         }
     }
@@ -276,8 +258,6 @@ public class HitData
 
     // The attacker, kept here too so a character without a networked id is still found.
     private Character m_attackerCharacter;
-
-    public HitData() { }
 
     public HitData Clone()
     {
@@ -310,7 +290,7 @@ public class HitData
         m_damage.Modify(multiplier);
     }
 
-    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+    internal void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
     {
         m_damage.ApplyResistance(modifiers, out significantModifier);
     }

@@ -328,21 +328,29 @@ public class Humanoid : Character
 
     private static string PrefabName(ItemDrop.ItemData item) => item.m_dropPrefab ? item.m_dropPrefab.name : "";
 
-    /// <summary>Keeps the equipped items' equip status effects and the worn set's bonus on the character.</summary>
+    /// <summary>
+    /// Keeps the equipped items' equip status effects and the worn set's bonus on the character, each at its
+    /// item's quality and the wearer's skill; effects no longer worn are removed.
+    /// </summary>
     private void UpdateEquipmentStatusEffects()
     {
-        var wanted = new HashSet<StatusEffect>();
+        var wanted = new Dictionary<StatusEffect, ItemDrop.ItemData>();
         foreach (ItemDrop.ItemData item in EquippedItems())
         {
-            if (item.m_shared.m_equipStatusEffect) wanted.Add(item.m_shared.m_equipStatusEffect);
-            if (HaveSetEffect(item)) wanted.Add(item.m_shared.m_setStatusEffect);
+            if (item.m_shared.m_equipStatusEffect) wanted[item.m_shared.m_equipStatusEffect] = item;
+            if (HaveSetEffect(item)) wanted[item.m_shared.m_setStatusEffect] = item;
         }
         foreach (StatusEffect se in m_equipmentStatusEffects)
-            if (!wanted.Contains(se)) m_seman.RemoveStatusEffect(se.NameHash());
-        foreach (StatusEffect se in wanted)
-            if (!m_equipmentStatusEffects.Contains(se)) m_seman.AddStatusEffect(se);
+            if (!wanted.ContainsKey(se)) m_seman.RemoveStatusEffect(se.NameHash());
+        foreach (KeyValuePair<StatusEffect, ItemDrop.ItemData> kv in wanted)
+        {
+            float skill = GetSkillLevel(kv.Value.m_shared.m_skillType);
+            StatusEffect have = m_seman.GetStatusEffect(kv.Key.NameHash());
+            if (have) have.SetLevel(kv.Value.m_quality, skill);
+            else m_seman.AddStatusEffect(kv.Key, false, kv.Value.m_quality, skill);
+        }
         m_equipmentStatusEffects.Clear();
-        foreach (StatusEffect se in wanted) m_equipmentStatusEffects.Add(se);
+        foreach (StatusEffect se in wanted.Keys) m_equipmentStatusEffects.Add(se);
     }
 
     private IEnumerable<ItemDrop.ItemData> EquippedItems()
@@ -403,6 +411,8 @@ public class Humanoid : Character
     public override float GetEquipmentMovementModifier() => SumEquipment(s => s.m_movementModifier);
     public float GetEquipmentBlockStaminaModifier() => SumEquipment(s => s.m_blockStaminaModifier);
     public float GetEquipmentAttackStaminaModifier() => SumEquipment(s => s.m_attackStaminaModifier);
+    internal float GetEquipmentRunStaminaModifier() => SumEquipment(s => s.m_runStaminaModifier);
+    internal float GetEquipmentJumpStaminaModifier() => SumEquipment(s => s.m_jumpStaminaModifier);
 
     private float SumEquipment(Func<ItemDrop.ItemData.SharedData, float> field)
     {

@@ -66,9 +66,9 @@ public partial class ItemDrop
         public int m_variant;
         public int m_worldLevel;
         public bool m_equipped;
-        public bool m_pickedUp;
-        public long m_crafterID;
-        public string m_crafterName = "";
+        internal bool m_pickedUp;
+        internal long m_crafterID;
+        internal string m_crafterName = "";
         public Vector2i m_gridPos = Vector2i.zero;
         public SharedData m_shared = new SharedData();
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
@@ -252,8 +252,6 @@ public partial class ItemDrop
                     AppendDamage(sb, "$inventory_fire", d.m_fire);
                     AppendDamage(sb, "$inventory_frost", d.m_frost);
                     AppendDamage(sb, "$inventory_lightning", d.m_lightning);
-                    AppendDamage(sb, "$inventory_poison", d.m_poison);
-                    AppendDamage(sb, "$inventory_spirit", d.m_spirit);
                     AppendDamage(sb, "$inventory_chop", d.m_chop);
                     AppendDamage(sb, "$inventory_pickaxe", d.m_pickaxe);
                     if (s.m_attack != null && s.m_attack.m_attackStamina > 0f)

@@ -47,6 +47,9 @@ public class Player : Humanoid
     private float m_eiterRegen = 5f;
     private float m_maxCarryWeight = 300f;
     private float m_dodgeStaminaUsage = 15f;
+    private float m_runStaminaDrain = 10f;
+    private float m_jumpStaminaUsage = 10f;
+    private float m_healthRegenTimer;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     protected Skills m_skills;
@@ -163,7 +166,16 @@ public class Player : Humanoid
         }
         if (secondaryAttack) StartAttack(null, true);
         if (dodge && !InAttack()) Dodge(movedir);
-        if (jump && IsOnGround()) ForceJump(Vector3.up * m_jumpForce);
+        if (jump && IsOnGround())
+        {
+            float cost = m_jumpStaminaUsage + m_jumpStaminaUsage * GetEquipmentJumpStaminaModifier();
+            m_seman.ModifyJumpStaminaUsage(cost, ref cost);
+            if (HaveStamina(cost))
+            {
+                UseStamina(cost);
+                ForceJump(Vector3.up * m_jumpForce);
+            }
+        }
     }
 
     /// <summary>Opens the radial menu on its button (nothing to show here beyond the input read).</summary>
@@ -253,9 +265,29 @@ public class Player : Humanoid
         m_adrenaline = Mathf.Max(0f, m_adrenaline + v);
     }
 
-    /// <summary>Regenerates stamina and eitr after their delays, through the status effects' regen hooks.</summary>
+    /// <summary>
+    /// Running costs stamina; stamina and eitr regenerate after their delays, health every 10 s by the foods'
+    /// share; each through the status effects' hooks.
+    /// </summary>
     private void UpdateStats(float dt)
     {
+        if (m_run && m_moveDir.sqrMagnitude > 0f && IsOnGround())
+        {
+            float drain = m_runStaminaDrain * dt;
+            drain += drain * GetEquipmentRunStaminaModifier();
+            m_seman.ModifyRunStaminaDrain(drain, ref drain, m_moveDir);
+            UseStamina(drain);
+        }
+        m_healthRegenTimer += dt;
+        if (m_healthRegenTimer >= 10f)
+        {
+            m_healthRegenTimer = 0f;
+            float regen = 1f;
+            foreach (Food f in m_foods) regen += f.m_health / 100f;
+            float multiplier = 1f;
+            m_seman.ModifyHealthRegen(ref multiplier);
+            if (GetHealth() < GetMaxHealth()) Heal(regen * multiplier);
+        }
         if (m_staminaRegenTimer > 0f) m_staminaRegenTimer -= dt;
         else if (m_stamina < m_maxStamina)
         {

@@ -10,7 +10,7 @@ public class SE_Stats : StatusEffect
     public float m_addMaxCarryWeight;
     /// <summary>Added to the fall damage factor: -1 = no fall damage.</summary>
     public float m_fallDamageModifier;
-    /// <summary>Caps the fall speed while above 0.</summary>
+    /// <summary>Caps the fall speed while above 0 (0 = no cap).</summary>
     public float m_maxMaxFallSpeed;
     public Skills.SkillType m_skillLevel = Skills.SkillType.None;
     public float m_skillLevelModifier;
@@ -33,24 +33,24 @@ public class SE_Stats : StatusEffect
         staminaRegen *= m_staminaRegenMultiplier;
     }
 
-    public override void ModifyHealthRegen(ref float regenMultiplier)
+    internal override void ModifyHealthRegen(ref float regenMultiplier)
     {
         regenMultiplier *= m_healthRegenMultiplier;
     }
 
-    public override void ModifyMaxCarryWeight(float baseLimit, ref float limit)
+    internal override void ModifyMaxCarryWeight(float baseLimit, ref float limit)
     {
         limit += m_addMaxCarryWeight;
         if (limit < 0f) limit = 0f;
     }
 
-    public override void ModifyFallDamage(float baseDamage, ref float damage)
+    internal override void ModifyFallDamage(float baseDamage, ref float damage)
     {
         damage += baseDamage * m_fallDamageModifier;
         if (damage < 0f) damage = 0f;
     }
 
-    public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    internal override void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {
         if (m_skillLevel == Skills.SkillType.None) return;
         if (m_skillLevel == Skills.SkillType.All || m_skillLevel == skill) level += m_skillLevelModifier;
@@ -63,7 +63,7 @@ public class SE_Stats : StatusEffect
             hitData.m_damage.Modify(m_damageModifier);
     }
 
-    public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers)
+    internal override void ModifyDamageMods(ref HitData.DamageModifiers modifiers)
     {
         modifiers.Apply(m_mods);
     }

@@ -23,9 +23,9 @@ public class Skills : MonoBehaviour
 
     public class Skill
     {
-        public SkillType m_type;
-        public float m_level;
-        public float m_accumulator;
+        internal SkillType m_type;
+        internal float m_level;
+        private float m_accumulator;
 
         public Skill(SkillType type) { m_type = type; }
 

@@ -120,23 +120,23 @@ public class StatusEffect : ScriptableObject
 
     public virtual void ModifyBlockStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
 
-    public virtual void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { }
+    internal virtual void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { }
 
-    public virtual void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
+    internal virtual void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
 
-    public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
+    internal virtual void ModifyHealthRegen(ref float regenMultiplier) { }
 
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
 
-    public virtual void ModifyEitrRegen(ref float eitrRegen) { }
+    internal virtual void ModifyEitrRegen(ref float eitrRegen) { }
 
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
 
-    public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
+    internal virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
 
-    public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
+    internal virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
 
-    public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level) { }
+    internal virtual void ModifySkillLevel(Skills.SkillType skill, ref float level) { }
 
-    public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit) { }
+    internal virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit) { }
 }

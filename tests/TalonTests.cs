@@ -1,0 +1,116 @@
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace OlympianArsenal.Tests
+{
+    /// <summary>The Talon Bow's jobs: its shot and draw, Talon Volley, the Rune mark and the Spirit Hawk.</summary>
+    public class TalonTests
+    {
+        [Fact]
+        public void FullPullHitsByLevelWithSteadyAimAndZoom()
+        {
+            Player p = Ready(out Character target, out List<float> hits);
+            ItemDrop.ItemData bow = Play.Give("OLY_TalonBow", 4);
+            ItemDrop.ItemData arrows = Play.Give("ArrowWood", 1, false, 20);
+            int frames = 0;
+            while (p.GetAttackDrawPercentage() < 1f && frames < 300) { Draw(p, true); frames++; }
+            Assert.InRange(frames / 60f, 2.5f * 0.65f - 0.05f, 2.5f * 0.65f + 0.05f); // Steady aim: 35% quicker
+            float stamina = p.GetStamina();
+            for (int i = 0; i < 30; i++) Draw(p, true);
+            Assert.True(p.GetStamina() >= stamina, "holding a full pull costs no stamina");
+            Assert.True(GameCamera.instance.GetComponent<Camera>().fieldOfView < GameCamera.instance.m_fov * 0.9f, "zoomed in");
+            Draw(p, false);
+            Play.Frames(40);
+            Assert.Single(hits);
+            Assert.Equal(58f + 3 * 8f + arrows.m_shared.m_damages.m_pierce, hits[0], 2);
+            Assert.Equal(19, arrows.m_stack);
+        }
+
+        [Fact]
+        public void TalonVolleyFiresFiveArrowsInATwentyDegreeFan()
+        {
+            Player p = Ready(out _, out _);
+            Set("Controls", "Special 1 key", KeyCode.G); // Mouse2 is the game's secondary attack
+            Play.Give("OLY_TalonBow", 2);
+            Play.Tap(KeyCode.G, 20);
+            var arrows = Object.FindObjectsOfType<Projectile>().Where(a => a.name.StartsWith("OLY_TalonArrow")).ToList();
+            Assert.Equal(5, arrows.Count);
+            var angles = arrows.Select(a => Vector3.SignedAngle(Vector3.forward, a.GetVelocity(), Vector3.up)).OrderBy(a => a).ToList();
+            Assert.Equal(-10f, angles[0], 1);
+            Assert.Equal(10f, angles[4], 1);
+        }
+
+        [Fact]
+        public void FullPullShotMarksAndMarkedTakesMoreFromPlayers()
+        {
+            Player p = Ready(out Character target, out List<float> hits);
+            Set("Talon Bow - Unlocks", "Passive full-pull mark", true);
+            Play.Give("OLY_TalonBow", 3);
+            ItemDrop.ItemData arrows = Play.Give("ArrowWood", 1, false, 20);
+            Shoot(p, 160);
+            Assert.True(target.GetSEMan().HaveStatusEffect("SE_OLY_TalonMark".GetStableHashCode()), "marked");
+            Play.Frames(20);
+            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "OLY_TalonRune"); // its rune shows
+            Shoot(p, 160);
+            Assert.Equal(2, hits.Count);
+            Assert.Equal(hits[0] * 1.15f, hits[1], 1);
+            Assert.Equal(18, arrows.m_stack);
+        }
+
+        [Fact]
+        public void SpiritHawkStrikesTheTargetThreeTimes()
+        {
+            Player p = Ready(out Character target, out List<float> hits);
+            Play.Give("OLY_TalonBow", 4);
+            Play.Tap(KeyCode.Mouse4, 2);
+            Assert.Contains(Object.FindObjectsOfType<ZNetView>(), v => v.name.StartsWith("OLY_TalonHawk"));
+            Play.Frames(60 * 10);
+            Assert.Equal(3, hits.Count);
+        }
+
+        // The local player at full Bows skill (a shot's skill roll is then exactly 1), facing a
+        // creature 10 m ahead whose hits are counted.
+        private static Player Ready(out Character target, out List<float> hits)
+        {
+            Player p = Play.Start();
+            System.IO.File.WriteAllText("/tmp/t4/log.txt", Play.Log); var w = new System.IO.StreamWriter("/tmp/t4/run.txt") { AutoFlush = true }; System.Console.SetOut(w); //DEBUG
+            for (int i = 0; i < 100; i++) p.RaiseSkill(Skills.SkillType.Bows, 1e6f);
+            var got = new List<float>();
+            var go = new GameObject("Greydwarf");
+            go.transform.position = new Vector3(0f, 0f, 10f);
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<ZNetView>();
+            target = go.AddComponent<Character>();
+            target.m_name = "Greydwarf";
+            target.SetHealth(5000f);
+            target.m_onDamaged += (dmg, attacker) => got.Add(dmg);
+            hits = got;
+            return p;
+        }
+
+        // One frame of the attack button held (true) or let go (false), as PlayerController sends it.
+        private static void Draw(Player p, bool hold)
+        {
+            p.SetControls(Vector3.zero, false, hold, false, false, false, false, false, false, false, false);
+            Play.Frames(1);
+        }
+
+        private static void Shoot(Player p, int drawFrames)
+        {
+            for (int i = 0; i < drawFrames; i++) Draw(p, true);
+            Draw(p, false);
+            Play.Frames(40);
+        }
+
+        private static void Set(string section, string key, object value)
+        {
+            ConfigFile cfg = Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
+            cfg.Single(e => e.Key.Key == key && e.Key.Section.Contains(section)).Value.BoxedValue = value;
+            Play.Frames(1);
+        }
+    }
+}
