@@ -16,9 +16,11 @@ namespace OlympianArsenal.Tests
             go.SetActive(false);
             go.transform.position = at;
             go.AddComponent<CapsuleCollider>();
+            go.AddComponent<Rigidbody>().mass = 100f;
             Character c = go.AddComponent<Character>();
             c.m_name = "Greydwarf";
             c.m_health = health;
+            c.m_staggerDamageFactor = 0.3f;
             go.SetActive(true);
             Play.Frames(1);
             return c;
@@ -36,7 +38,7 @@ namespace OlympianArsenal.Tests
             {
                 p.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
                 Play.Frames(60);
-                _out.WriteLine($"hit {i}: st={p.GetStamina()} inatk={p.InAttack()} stag={c.m_staggerDamageFactor} hp={c.GetHealth()} ses=" + string.Join(",", c.GetSEMan().GetStatusEffects().Select(s => s.name)));
+                _out.WriteLine($"hit {i}: st={p.GetStamina()} inatk={p.InAttack()} stag={c.m_staggerDamageFactor} hp={c.GetHealth()} pos={c.transform.position} ses=" + string.Join(",", c.GetSEMan().GetStatusEffects().Select(s => s.name)));
             }
         }
     }

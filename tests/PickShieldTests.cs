@@ -29,7 +29,8 @@ namespace OlympianArsenal.Tests
             p.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
             Assert.Equal(10f * (1f - 0.33f), stamina - p.GetStamina(), 2);   // level 3: 10 stamina, less a master's third
             Play.Frames(40);
-            Assert.Equal(100f - 45f, view.GetZDO().GetFloat("Health0", 100f), 2);   // level 3: 45 pickaxe damage
+            // Level 3: 45 pickaxe damage, shared as the swing met two things (the rock and the ground).
+            Assert.Equal(100f - 45f / Mathf.Sqrt(2f), view.GetZDO().GetFloat("Health0", 100f), 2);
 
             // A silver vein 5 m away: the level 3 pick pings it with the Wishbone's near ping.
             var vein = new GameObject("silvervein");
@@ -38,6 +39,52 @@ namespace OlympianArsenal.Tests
             vein.AddComponent<Beacon>();
             Play.Frames(180);
             Assert.Contains(Object.FindObjectsOfType<GameObject>(), g => g.name.StartsWith("sfx_WishbonePing_near"));
+        }
+
+        [Fact]
+        public void GuardianShieldBlocksByLevelParriesAndBashes()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_GuardianShield", 3);
+            Character wolf = Play.Creature(new Vector3(0f, 0f, 2f));
+
+            // A held block at level 3 stops 65 (not the straight line's 62): a 64 blow is stopped whole.
+            Block(p, true, 30);
+            float health = p.GetHealth();
+            p.Damage(Blow(wolf, 64f));
+            Assert.Equal(health, p.GetHealth());
+            Assert.False(p.GetSEMan().HaveStatusEffect("SE_OLY_GuardianParry".GetStableHashCode()));
+
+            // Raised just now, it parries: the parry mark, and Shield bash (level 3) strikes back a quarter, blunt.
+            Block(p, false, 2);
+            Block(p, true, 2);
+            float wolfHealth = wolf.GetHealth();
+            p.Damage(Blow(wolf, 20f));
+            Play.Frames(3);
+            Assert.True(p.GetSEMan().HaveStatusEffect("SE_OLY_GuardianParry".GetStableHashCode()));
+            Assert.Equal(wolfHealth - 20f / 4f, wolf.GetHealth(), 2);
+        }
+
+        private static void Block(Player p, bool hold, int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                p.SetControls(Vector3.zero, false, false, false, false, hold, hold, false, false, false, false);
+                Play.Frames(1);
+            }
+        }
+
+        /// <summary>A blunt blow from <paramref name="from"/> at the player's front.</summary>
+        private static HitData Blow(Character from, float blunt)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_blunt = blunt;
+            hit.m_dir = new Vector3(0f, 0f, -1f);
+            hit.m_point = new Vector3(0f, 1f, 0.5f);
+            hit.m_pushForce = 10f;
+            hit.m_blockable = true;
+            hit.SetAttacker(from);
+            return hit;
         }
 
         /// <summary>Raises the skill to 100, so attacks roll full damage.</summary>

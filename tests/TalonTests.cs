@@ -34,9 +34,9 @@ namespace OlympianArsenal.Tests
         public void TalonVolleyFiresFiveArrowsInATwentyDegreeFan()
         {
             Player p = Ready(out _, out _);
-            Set("Controls", "Special 1 key", KeyCode.G); // Mouse2 is the game's secondary attack
+            Set("Controls", "Special 1 key", KeyCode.Mouse3); // Mouse2 is the game's secondary attack
             Play.Give("OLY_TalonBow", 2);
-            Play.Tap(KeyCode.G, 20);
+            Play.Tap(KeyCode.Mouse3, 20);
             var arrows = Object.FindObjectsOfType<Projectile>().Where(a => a.name.StartsWith("OLY_TalonArrow")).ToList();
             Assert.Equal(5, arrows.Count);
             var angles = arrows.Select(a => Vector3.SignedAngle(Vector3.forward, a.GetVelocity(), Vector3.up)).OrderBy(a => a).ToList();
@@ -66,7 +66,7 @@ namespace OlympianArsenal.Tests
         {
             Player p = Ready(out Character target, out List<float> hits);
             Play.Give("OLY_TalonBow", 4);
-            Play.Tap(KeyCode.Mouse4, 2);
+            Play.Tap(KeyCode.Mouse4, 30);
             Assert.Contains(Object.FindObjectsOfType<ZNetView>(), v => v.name.StartsWith("OLY_TalonHawk"));
             Play.Frames(60 * 10);
             Assert.Equal(3, hits.Count);

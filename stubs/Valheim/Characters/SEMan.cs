@@ -45,7 +45,11 @@ public class SEMan
         StatusEffect have = GetStatusEffect(nameHash);
         if (have)
         {
-            if (resetTime) have.ResetTime();
+            if (resetTime)
+            {
+                have.ResetTime();
+                have.SetLevel(itemLevel, skillLevel);
+            }
             return have;
         }
         StatusEffect template = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
