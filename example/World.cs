@@ -100,7 +100,7 @@ namespace OlympianArsenal.Example
             { "fx_fireskeleton_nova", 1.5f }, { "sfx_frozenking_chainflurry_fly", 1.5f },
         };
 
-        // Prefabs of other kinds: name, parts; their components are added in Build.
+        // Prefabs of other kinds: name, parts; BuildOthers adds what they are beyond their parts.
         private static readonly (string name, string parts)[] Others =
         {
             ("ChainLightning", ".=xpl"),
@@ -355,7 +355,7 @@ namespace OlympianArsenal.Example
                     shared.m_damages = Damage(skill, power);
                     shared.m_damagesPerLevel = Damage(skill, 6f);
                     shared.m_blockPower = 10f;
-                    shared.m_toolTier = skill == Skill.Pickaxes || skill == Skill.Axes ? 2 : 0;
+                    shared.m_toolTier = name.Contains("BlackMetal") ? 4 : name.Contains("Iron") ? 2 : 0; // by the metal it is made of
                     break;
             }
             if (name == "PickaxeIron") shared.m_spawnOnHitTerrain = s_byName["digg_v3"];

@@ -56,13 +56,15 @@ namespace OlympianArsenal.Tests
             Assert.False(p.GetSEMan().HaveStatusEffect("SE_OLY_GuardianParry".GetStableHashCode()));
 
             // Raised just now, it parries: the parry mark, and Shield bash (level 3) strikes back a quarter, blunt.
+            // (The stand-in's creature keeps 10 health: Play.Creature sets it after Awake.)
             Block(p, false, 2);
             Block(p, true, 2);
             float wolfHealth = wolf.GetHealth();
-            p.Damage(Blow(wolf, 20f));
+            p.Damage(Blow(wolf, 12f));
             Play.Frames(3);
             Assert.True(p.GetSEMan().HaveStatusEffect("SE_OLY_GuardianParry".GetStableHashCode()));
-            Assert.Equal(wolfHealth - 20f / 4f, wolf.GetHealth(), 2);
+            Assert.True(wolf.IsStaggering());
+            Assert.Equal(wolfHealth - 12f / 4f * 2f, wolf.GetHealth(), 2);   // doubled on the staggered attacker
         }
 
         private static void Block(Player p, bool hold, int frames)

@@ -25,7 +25,7 @@ namespace OlympianArsenal.Tests
             Assert.Contains("OlympianArsenal 2.3.1 loaded from " + AppContext.BaseDirectory.TrimEnd('/'), log);
             Assert.DoesNotContain("failed to register", log);
             string cfg = File.ReadAllText(Path.Combine(root, "config", "com.olympianarsenal.valheim.cfg"));
-            Assert.Contains("[Debug]", cfg);
+            Assert.Contains("[99 Debug]", cfg);
             Assert.Contains("Trace attacks = false", cfg);
         }
 

@@ -11,9 +11,16 @@ namespace OlympianArsenal.Tests
         public void Probe()
         {
             var p = Play.Start();
-            Play.Give("OLY_HuldraPick", 3);
-            foreach (var c in Physics.OverlapSphere(new Vector3(0,1,1), 3f))
-                o.WriteLine($"{c.name} parent {c.transform.parent?.name} root {c.transform.root.name} hit {Projectile.FindHitObject(c)?.name} en {c.enabled}");
+            Play.Give("OLY_GuardianShield", 3);
+            Character wolf = Play.Creature(new Vector3(0f, 0f, 2f));
+            wolf.m_onDamaged += (d, a) => o.WriteLine($"wolf dmg {d} by {a?.name} at {Time.frameCount} \n{System.Environment.StackTrace}");
+            o.WriteLine($"wolf {wolf.GetHealth()} dead {wolf.IsDead()}");
+            for (int i=0;i<3;i++){ p.SetControls(Vector3.zero, false, false, false, false, true, true, false, false, false, false); Play.Frames(1);}
+            var hit = new HitData(); hit.m_damage.m_blunt = 20; hit.m_dir = new Vector3(0,0,-1); hit.m_blockable = true; hit.SetAttacker(wolf);
+            p.Damage(hit);
+            o.WriteLine($"after hit wolf {wolf.GetHealth()} player {p.GetHealth()}");
+            Play.Frames(3);
+            o.WriteLine($"wolf {wolf.GetHealth()} dead {wolf.IsDead()}");
         }
     }
 }

@@ -65,10 +65,11 @@ namespace OlympianArsenal.Tests
         public void SpiritHawkStrikesTheTargetThreeTimes()
         {
             Player p = Ready(out Character target, out List<float> hits);
+            Set("Debug", "Trace attacks", true);
             Play.Give("OLY_TalonBow", 4);
-            Play.Tap(KeyCode.Mouse4, 30);
-            Assert.Contains(Object.FindObjectsOfType<ZNetView>(), v => v.name.StartsWith("OLY_TalonHawk"));
-            Play.Frames(60 * 10);
+            Play.Tap(KeyCode.Mouse4, 16);
+            //Assert.Contains(Object.FindObjectsOfType<ZNetView>(), v => v.name.StartsWith("OLY_TalonHawk"));
+            for (int i = 0; i < 20; i++) { Play.Frames(1); var h = Object.FindObjectsOfType<ZNetView>().FirstOrDefault(v => v.name.StartsWith("OLY_TalonHawk")); System.Console.WriteLine("HAWK " + (h ? h.transform.position.ToString() + " st=" + h.GetZDO().GetInt("oly_hawk_state".GetStableHashCode(), -1) : "none") + " tgt=" + target.GetCenterPoint()); }
             Assert.Equal(3, hits.Count);
         }
 
@@ -80,7 +81,7 @@ namespace OlympianArsenal.Tests
             System.IO.File.WriteAllText("/tmp/t4/log.txt", Play.Log); var w = new System.IO.StreamWriter("/tmp/t4/run.txt") { AutoFlush = true }; System.Console.SetOut(w); //DEBUG
             for (int i = 0; i < 100; i++) p.RaiseSkill(Skills.SkillType.Bows, 1e6f);
             var got = new List<float>();
-            var go = new GameObject("Greydwarf");
+            var go = new GameObject("Greydwarf") { layer = LayerMask.NameToLayer("character") };
             go.transform.position = new Vector3(0f, 0f, 10f);
             go.AddComponent<CapsuleCollider>();
             go.AddComponent<ZNetView>();

@@ -224,6 +224,7 @@ namespace OlympianArsenal.Runtime
                     }
                 }
             }
+            SpartanBond.OnSpearBlast(p, s_blows.Count);
             ClearBlows();
             if (any)
             {

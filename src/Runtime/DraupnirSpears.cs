@@ -23,7 +23,7 @@ namespace OlympianArsenal.Runtime
             Prune();
             if (spear.SpearKind == DraupnirSpearKind.Melee)
             {
-                int cap = Draupnir.Cap(spear.Item), n = 0;
+                int cap = Draupnir.Cap(spear.Item) + SpartanBond.ExtraSpears(Player.m_localPlayer), n = 0;
                 foreach (var s in s_spears) if (s.SpearKind == DraupnirSpearKind.Melee) n++;
                 int i = 0;
                 while (i < s_spears.Count && n >= cap)
@@ -132,7 +132,7 @@ namespace OlympianArsenal.Runtime
                 if (!p) return;
 
                 // Recall button with spears out: detonate the armed ones, unless a thrown weapon is away.
-                if (s_spears.Count > 0 && Controls.Pressed(Controls.RecallButton) && !ThrowController.IsAwayFor(p))
+                if (s_spears.Count > 0 && (Controls.Pressed(Controls.RecallButton) || PadCombos.DetonatePressed()) && !ThrowController.IsAwayFor(p))
                 {
                     var held = HeldDraupnir(p);
                     if (held != null && ArmedCount() > 0) DraupnirBlast.Detonate(p, held);

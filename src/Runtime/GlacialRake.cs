@@ -166,7 +166,7 @@ internal static class GlacialRake
             if (!ch || ch.IsDead() || done.Contains(ch) || !SpecialHits.IsFoe(p, ch) || StructureGuard.IsProtected(ch.gameObject)) continue;
             done.Add(ch);
             HitData hd = HitBuilder.Area(a, p, w, ch, i < s_cols.Count ? s_cols[i] : null, centre, skill,
-                DamageMult.Value, StaggerMult.Value);
+                DamageMult.Value * SpartanBond.RunicDamage(p), StaggerMult.Value);
             hd.m_backstabBonus = 1f;
             hd.m_pushForce = 0f;
             if (statusHash != 0)

@@ -142,7 +142,7 @@ internal static class HelsTouch
             Character ch = s_chars[i];
             if (!ch || ch.IsDead() || !SpecialHits.IsFoe(p, ch) || StructureGuard.IsProtected(ch.gameObject)) continue;
             HitData hd = HitBuilder.Area(a, p, w, ch, i < s_cols.Count ? s_cols[i] : null, centre, skill,
-                DamageMult.Value, StaggerMult.Value);
+                DamageMult.Value * SpartanBond.RunicDamage(p), StaggerMult.Value);
             if (hd.m_dir.sqrMagnitude < 0.0001f)
             {
                 // No direction: push straight out from the wielder.

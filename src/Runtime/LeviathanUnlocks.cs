@@ -85,6 +85,7 @@ internal static class LeviathanUnlocks
     private static void ModifyReturnHit(HitData hit, ItemDrop.ItemData item)
     {
         if (hit == null) { return; }
+        SpartanBond.OnAxeReturnHit(hit.GetAttacker() as Player, hit);
         if (!FrozenReturn.At(item) || !LeviathanFrost.BuildUp) { return; }
         if (hit.m_statusEffectHash != LeviathanFrost.BuildUp.NameHash()) { return; }
         hit.m_itemLevel = (short)(-Quality.Of(item));
@@ -92,6 +93,7 @@ internal static class LeviathanUnlocks
 
     private static void OnCatch(Player p, ItemDrop.ItemData item)
     {
+        SpartanBond.OnAxeCatch(p);
         if (!p || p.IsDead() || item?.m_shared == null) { return; }
         if (FrostBurst.At(item)) { Burst(p, item); }
     }

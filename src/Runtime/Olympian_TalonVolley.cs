@@ -73,7 +73,7 @@ namespace OlympianArsenal.Runtime
                 OnHit = OnHit,
                 Throws = false,
                 HitAtEndIfMissed = true,
-                OnStarted = null,
+                OnStarted = UseHitFrame ? null : OnStartedLate,
                 Icon = SpecialAttacks.Icon("OLY_TalonBow"),
             };
             SpecialController.Register(s_def);

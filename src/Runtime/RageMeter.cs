@@ -151,7 +151,7 @@ internal static partial class RageMeter
         if (Bar < full) s_wasFull = false;
 
         // The button toggles; with auto start on, a full bar starts it on its own.
-        if (Controls.Pressed(Controls.RageButton)) Toggle(p);
+        if (Controls.Pressed(Controls.RageButton) || PadCombos.ArmorPressed()) Toggle(p);
         else if (!Active && Wearing && Controls.RageAutoStart != null && Controls.RageAutoStart.Value && Bar >= full)
             TryStart(p, quiet: true);
 
@@ -214,6 +214,7 @@ internal static partial class RageMeter
 
         float roarAt = already ? RageSettings.RoarRadius(level) : 0f;   // a start from a partial bar doesn't roar
         if (roarAt > 0f) RageRoar.Roar(p, roarAt);
+        SpartanBond.OnRageStart(p, already);
 
         WriteZdo(ZdoValue(Bar5(), true, SetLevel));
         return true;

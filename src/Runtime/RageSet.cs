@@ -400,6 +400,13 @@ namespace OlympianArsenal.Runtime
             catch (Exception e) { WarnOnce("the parry points", e); }
         }
 
+        // Bond of the Bear: cheaper axe and spear attacks and throws.
+        public override void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse)
+        {
+            base.ModifyAttackStaminaUsage(baseStaminaUse, ref staminaUse);
+            SpartanBond.AttackStamina(m_character as Humanoid, baseStaminaUse, ref staminaUse);
+        }
+
         private void OnDamagedFill(float damage, Character attacker)
         {
             try { RageMeter.OnDamageTaken(m_character, damage, attacker); }
@@ -436,6 +443,7 @@ namespace OlympianArsenal.Runtime
             if (healUnlocked) Row(sb2, "$se_oly_rage_heal", shown, top, q => RageSettings.Heal(q) > 0f ? (RageSettings.Heal(q) * 100f).ToString("0.#") + "%" : "-");
             if (roarUnlocked) Row(sb2, "$se_oly_rage_roar", shown, top, q => RageSettings.RoarRadius(q) > 0f ? RageSettings.RoarRadius(q).ToString("0.#") + " m" : "-");
             sb.Append('\n').Append(sb2);
+            sb.Append(SpartanBond.Tooltip(shown));
             if (held) sb.Append('\n').Append(L("$se_oly_rage_held")).Append('\n');
             else { int noted = m_character != null ? shown : LocalWearerLevel(); if (noted > 0) sb.Append('\n').Append(L("$se_oly_rage_now").Replace("{0}", s_roman[Quality.Clamp(noted)])).Append('\n'); }
             return sb.ToString();

@@ -205,7 +205,7 @@ namespace OlympianArsenal.Runtime
             for (var slot = 1; slot <= SecondarySlot; slot++)
             {
                 // slot 3 is the weapon's own secondary attack key; slots 1 and 2 are SpecialKeys
-                if (slot == SecondarySlot ? SecondaryPressed() : SpecialKeys.Pressed(slot))
+                if (slot == SecondarySlot ? SecondaryPressed() : SpecialKeys.Pressed(slot) || PadCombos.SpecialPressed(slot))
                 {
                     try { OnPress(slot); }
                     catch (Exception e) { Warn("key " + slot, e); }
@@ -546,7 +546,7 @@ namespace OlympianArsenal.Runtime
         private static void StartCooldown(Player p, SpecialDef d)
         {
             float secs = d.Cooldown != null ? Mathf.Max(0f, d.Cooldown()) : 0f;
-            secs *= ThorBond.SpecialCooldown(p, d);
+            secs *= ThorBond.SpecialCooldown(p, d) * SpartanBond.SpecialCooldown(p, d);
             if (secs <= 0f)
             {
                 s_readyAt.Remove(d.Id);
@@ -571,7 +571,7 @@ namespace OlympianArsenal.Runtime
                 catch (Exception e) { Warn(d.Id + " cooldown icon", e); }
                 return;
             }
-            seconds *= ThorBond.SpecialCooldown(p, d);
+            seconds *= ThorBond.SpecialCooldown(p, d) * SpartanBond.SpecialCooldown(p, d);
             s_readyAt[d.Id] = Time.time + seconds;
             s_total[d.Id] = seconds;
             ShowCooldown(p, d, seconds);

@@ -330,6 +330,7 @@ namespace OlympianArsenal.Runtime
                 Cooldown = () => Cooldown.Value,
                 CanStart = (p, item) => (p.GetAttackDrawPercentage() > 0f || TalonHawk.LocalAlive || !TalonHawk.CanLaunch) ? "" : null,
                 OnHit = OnHit,
+                OnStarted = UseHitFrame ? null : OnStartedLate,
                 Throws = false,
                 Icon = SpecialAttacks.Icon("OLY_TalonBow")
             };
@@ -451,7 +452,7 @@ namespace OlympianArsenal.Runtime
             bool planted = OlympianArsenal.Weapons.Draupnir.SeveralSpears != null
                 && OlympianArsenal.Weapons.Draupnir.SeveralSpears.At(w);
             float angle = FanAngle.Value;
-            float factor = DraupnirSpear.ThrowFactor;
+            float factor = DraupnirSpear.ThrowFactor * SpartanBond.RunicDamage(p);
             // The middle spear is the ordinary throw; the sides break on contact unless several spears are unlocked.
             DraupnirSpear.Spawn(p, w, pos, dir0, DraupnirSpear.Kind.Throw, factor, true);
             for (int side = -1; side <= 1; side += 2)
@@ -539,6 +540,7 @@ namespace OlympianArsenal.Runtime
                 Cooldown = () => VWeapons.TalonBow.MarkShotCooldown != null ? VWeapons.TalonBow.MarkShotCooldown.Value : 4f,
                 CanStart = (p, item) => (p.GetAttackDrawPercentage() > 0f || !TalonArrow.CanFire) ? "" : null,
                 OnHit = OnHit,
+                OnStarted = UseHitFrame ? null : OnStartedLate,
                 Throws = false,
                 HitAtEndIfMissed = true,
                 Icon = null

@@ -133,7 +133,7 @@ namespace OlympianArsenal.Runtime
             // A drop below full re-arms the full mark.
             if (Bar < FullAt) s_wasFull = false;
 
-            if (Wearing && Controls.Pressed(Controls.RageButton)) Toggle(p);
+            if (Wearing && (Controls.Pressed(Controls.RageButton) || PadCombos.ArmorPressed())) Toggle(p);
             else if (!Active && Wearing && Controls.RageAutoStart != null && Controls.RageAutoStart.Value && Bar >= FullAt)
                 TryStart(p, true);
 

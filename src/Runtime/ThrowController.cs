@@ -162,14 +162,14 @@ internal static class ThrowController
                     || (s_proj.transform.position - p.transform.position).sqrMagnitude > range * range)
                     BeginRecall();
             }
-            if (s_item != null && Controls.Pressed(Controls.RecallButton)) BeginRecall();
+            if (s_item != null && (Controls.Pressed(Controls.RecallButton) || PadCombos.RecallHeld())) BeginRecall();
             if (s_item != null && def != null && def.ThrowIsSecondary && t > 0.25f && Controls.CanTakeInput(p)
              && (ZInput.GetButtonDown("SecondaryAttack") || ZInput.GetButtonDown("JoySecondaryAttack")))
                 BeginRecall();   // the secondary grip is how it leaves, so it is how it comes back
 
             // the throw key while the weapon is out is handed to the weapon
             if (s_item != null && p && s_proj
-                && def?.ThrowButton != null && t > 0.25f && Controls.Pressed(def.ThrowButton) && !s_proj.Pulling)
+                && def?.ThrowButton != null && t > 0.25f && (Controls.Pressed(def.ThrowButton) || PadCombos.ThrowTapped()) && !s_proj.Pulling)
                 ThrowKeyWhileAway(p, def);
         }
         catch (Exception e)
@@ -211,7 +211,7 @@ internal static class ThrowController
         for (int i = 0; i < ThrowRegistry.Count; i++)
         {
             var d = ThrowRegistry.At(i);
-            if (d.ThrowButton == null || !ZInput.GetButtonDown(d.ThrowButton.Name)) continue;
+            if (d.ThrowButton == null || !ZInput.GetButtonDown(d.ThrowButton.Name) && !PadCombos.ThrowTapped()) continue;
             var cur = p.GetCurrentWeapon();
             if (cur == null || !d.IsOurs(cur) || !Controls.CanTakeInput(p)) continue;
             s_queuedDef = d; s_queuedItem = cur; s_queuedUntil = Time.time + QueueSeconds;

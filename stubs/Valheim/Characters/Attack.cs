@@ -328,10 +328,7 @@ public class Attack
         GameObject prefab = m_attackProjectile;
         if (!prefab && ammoItem != null) prefab = ammoItem.m_shared.m_attack.m_attackProjectile;
         if (!prefab) return;
-        Transform origin = GetAttackOrigin();
-        Vector3 pos = origin.position;
-        Vector3 dir = m_character.GetLookDir();
-        if (dir == Vector3.zero) dir = m_character.transform.forward;
+        GetProjectileSpawnPoint(out Vector3 pos, out Vector3 dir);
         float draw = m_bowDraw ? m_attackDrawPercentage : 1f;
         float curve = m_drawVelocityCurve != null ? m_drawVelocityCurve.Evaluate(draw) : draw;
         float speed = Mathf.Lerp(m_projectileVelMin, m_projectileVel, curve);
@@ -372,6 +369,18 @@ public class Attack
             projectile?.Setup(m_character, shotDir * speed, m_attackHitNoise, hitData, m_weapon, ammoItem);
             m_weapon.m_lastProjectile = go;
         }
+    }
+
+    /// <summary>Where the projectile leaves from: the attack origin raised by the attack height, ahead by its range
+    /// and aside by its offset (the character's own axes); the aim is the look direction from there.</summary>
+    private void GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir)
+    {
+        Transform origin = GetAttackOrigin();
+        Transform t = m_character.transform;
+        spawnPoint = origin.position + t.up * m_attackHeight + t.forward * m_attackRange + t.right * m_attackOffset;
+        aimDir = m_character is Player player ? player.GetAimDir(spawnPoint) : m_character.GetLookDir();
+        if (aimDir.sqrMagnitude < 1e-6f) aimDir = t.forward;
+        aimDir.Normalize();
     }
 
     // ---- melee and area ----

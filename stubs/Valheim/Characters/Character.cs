@@ -192,22 +192,35 @@ public class Character : MonoBehaviour, IDestructible
     public void SetVelocity(Vector3 vel)
     {
         m_currentVel = vel;
+        m_appliedPush = Vector3.zero;
         if (m_body) m_body.velocity = vel;
     }
 
     public void StopMovementXZ()
     {
         m_currentVel = new Vector3(0f, m_currentVel.y, 0f);
+        m_appliedPush = Vector3.zero;
         if (m_body) m_body.velocity = new Vector3(0f, m_body.velocity.y, 0f);
     }
 
+    /// <summary>Throws the character off the ground with this velocity (it replaces the current one); the
+    /// character flies on it, kept by UpdateMotion while in the air, until it lands.</summary>
     public void ForceJump(Vector3 force, bool effects = true)
     {
         m_groundContact = false;
+        m_forceJumpTimer = ForceJumpAirTime;
         m_maxAirAltitude = transform.position.y;
-        Vector3 vel = GetVelocity() + force;
-        SetVelocity(vel);
+        SetVelocity(force);
+        m_appliedPush = Vector3.zero;
     }
+
+    // A ForceJump keeps the character off the ground this long, so a low or level throw is not stopped at once.
+    private const float ForceJumpAirTime = 0.15f;
+    // How fast the move input steers the velocity in the air (m/s per second).
+    private const float AirControl = 4f;
+    private float m_forceJumpTimer;
+    // The push that the last motion step put into the velocity (taken out again to find the own motion).
+    private Vector3 m_appliedPush;
 
     public bool IsOnGround() => m_groundContact || Time.time - m_lastGroundTouch < 0.2f;
 
@@ -250,30 +263,55 @@ public class Character : MonoBehaviour, IDestructible
     protected virtual bool TakeInput() => true;
 
     /// <summary>
-    /// Moves the character by its move direction and speed, plus the push it was given (which fades out);
-    /// the vertical speed is the body's own (gravity), and ground contact is looked for just below the feet.
+    /// Moves the character: on the ground by its move direction and speed; in the air (after a jump, a ForceJump
+    /// or a fall) it keeps its own velocity, which the move input only steers a little. The push it was given is
+    /// added on top (and fades out); the vertical speed is the body's own (gravity). Ground contact is looked for
+    /// just below the feet where the last step left the character.
     /// </summary>
     protected virtual void UpdateMotion(float dt)
     {
+        bool wasOnGround = m_groundContact;
+        if (m_forceJumpTimer > 0f)
+        {
+            m_forceJumpTimer -= dt;
+            m_groundContact = false;
+        }
+        else
+        {
+            m_groundContact = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f);
+        }
+        if (m_groundContact) m_lastGroundTouch = Time.time;
+        if (m_groundContact && !wasOnGround) OnLanded();
+        if (transform.position.y > m_maxAirAltitude || m_groundContact) m_maxAirAltitude = transform.position.y;
+
         float speed = m_moveDir.sqrMagnitude > 0f ? (m_run ? m_runSpeed : m_speed) : 0f;
         float baseSpeed = speed;
         m_seman.ModifySpeed(baseSpeed, ref speed, this, m_moveDir);
         Vector3 target = m_moveDir.normalized * speed;
-        float vertical = m_body ? m_body.velocity.y : m_currentVel.y;
+        Vector3 vel = m_body ? m_body.velocity : m_currentVel;
+        float vertical = vel.y;
         float fallCap = 0f;
         foreach (StatusEffect se in m_seman.GetStatusEffects())
             if (se is SE_Stats stats && stats.m_maxMaxFallSpeed > 0f)
                 fallCap = fallCap > 0f ? Mathf.Min(fallCap, stats.m_maxMaxFallSpeed) : stats.m_maxMaxFallSpeed;
         if (fallCap > 0f && vertical < -fallCap) vertical = -fallCap;
-        m_currentVel = new Vector3(target.x, vertical, target.z) + m_pushForce;
+        Vector3 horizontal;
+        if (m_groundContact)
+        {
+            horizontal = new Vector3(target.x, 0f, target.z);
+        }
+        else
+        {
+            // The own motion is what the velocity holds beyond last step's push.
+            horizontal = new Vector3(vel.x - m_appliedPush.x, 0f, vel.z - m_appliedPush.z);
+            if (target.sqrMagnitude > 0f)
+                horizontal = Vector3.MoveTowards(horizontal, new Vector3(target.x, 0f, target.z), AirControl * dt);
+        }
+        m_currentVel = horizontal + Vector3.up * vertical + m_pushForce;
+        m_appliedPush = m_pushForce;
         m_pushForce = Vector3.Lerp(m_pushForce, Vector3.zero, Mathf.Clamp01(dt * 5f));
         if (m_body) m_body.velocity = m_currentVel;
         else transform.position += m_currentVel * dt;
-        bool wasOnGround = m_groundContact;
-        m_groundContact = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f);
-        if (m_groundContact) m_lastGroundTouch = Time.time;
-        if (m_groundContact && !wasOnGround) OnLanded();
-        if (transform.position.y > m_maxAirAltitude || m_groundContact) m_maxAirAltitude = transform.position.y;
     }
 
     /// <summary>A landing hurts after a fall of more than 4 m: up to 100 at 20 m, changed by the status effects.</summary>

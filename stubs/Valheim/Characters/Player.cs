@@ -173,7 +173,8 @@ public class Player : Humanoid
             if (HaveStamina(cost))
             {
                 UseStamina(cost);
-                ForceJump(Vector3.up * m_jumpForce);
+                Vector3 vel = GetVelocity();
+                ForceJump(new Vector3(vel.x, m_jumpForce, vel.z));
             }
         }
     }
