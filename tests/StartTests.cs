@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using OlympianArsenal.Example;
 using Xunit;
 
@@ -24,9 +26,17 @@ namespace OlympianArsenal.Tests
             string log = Run(out string root);
             Assert.Contains("OlympianArsenal 2.3.1 loaded from " + AppContext.BaseDirectory.TrimEnd('/'), log);
             Assert.DoesNotContain("failed to register", log);
-            string cfg = File.ReadAllText(Path.Combine(root, "config", "com.olympianarsenal.valheim.cfg"));
+            string file = Path.Combine(root, "config", "com.olympianarsenal.valheim.cfg");
+            string cfg = File.ReadAllText(file);
             Assert.Contains("[99 Debug]", cfg);
             Assert.Contains("Trace attacks = false", cfg);
+
+            // A second start reads the file back.
+            File.WriteAllText(file, cfg.Replace("Trace attacks = false", "Trace attacks = true"));
+            Run(out _, root);
+            var config = Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
+            Assert.True(config.TryGetEntry(new ConfigDefinition("99 Debug", "Trace attacks"), out ConfigEntry<bool> trace));
+            Assert.True(trace.Value);
         }
 
         [Fact]
@@ -40,9 +50,9 @@ namespace OlympianArsenal.Tests
             }
         }
 
-        internal static string Run(out string root)
+        internal static string Run(out string root, string reuse = null)
         {
-            root = Path.Combine(Path.GetTempPath(), "oly-" + Guid.NewGuid().ToString("N"));
+            root = reuse ?? Path.Combine(Path.GetTempPath(), "oly-" + Guid.NewGuid().ToString("N"));
             TextWriter was = System.Console.Out;
             var log = new StringWriter();
             System.Console.SetOut(log);
