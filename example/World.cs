@@ -110,6 +110,9 @@ namespace OlympianArsenal.Example
             ("piece_workbench", "model=m"), ("forge", "model=m"), ("blackforge", "model=m"), ("ArmorStand", "model=m; pose/Visual"),
         };
 
+        // The weather's status effects the player gets in the cold.
+        private static readonly string[] EnvEffects = { "Cold", "Freezing" };
+
         // Plain assets the mod looks up by name: the trail and wire materials.
         private static readonly string[] AssetMaterials = { "red_trail", "club_trail", "GrapplingHookWire" };
 
@@ -220,6 +223,13 @@ namespace OlympianArsenal.Example
                 se.m_pingEffectMed = List("vfx_WishbonePing", "sfx_WishbonePing_med");
                 se.m_pingEffectFar = List("vfx_WishbonePing", "sfx_WishbonePing_far");
             });
+            foreach (string name in EnvEffects)
+            {
+                var se = ScriptableObject.CreateInstance<SE_Stats>();
+                se.name = name;
+                se.m_name = "$se_" + name.ToLowerInvariant();
+                db.m_StatusEffects.Add(se);
+            }
             foreach (GameObject prefab in s_byName.Values) scene.m_prefabs.Add(prefab);
             db.UpdateRegisters();
 

@@ -1,21 +1,138 @@
-using System.Linq;
+using OlympianArsenal.Runtime;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace OlympianArsenal.Tests
 {
     public class LeviathanTests
     {
-        private readonly ITestOutputHelper _out;
-        public LeviathanTests(ITestOutputHelper o) { _out = o; }
+        [Fact]
+        public void HitsDealItsDamageAndBuildFrostUntilTheTargetFreezes()
+        {
+            Player p = Play.Start();
+            ItemDrop.ItemData axe = Play.Give("OLY_LeviathanAxe", 2);
+            HitData.DamageTypes d = axe.GetDamage();
+            Assert.Equal((66f, 40f, 53f), (d.m_slash, d.m_frost, d.m_chop));
+            Character foe = Foe(new Vector3(0f, 0f, 1.5f));
+            // "Hits to freeze" 5 at level 1 and 3 at level 4: 4 at level 2.
+            for (int i = 1; i <= 4; i++)
+            {
+                Assert.False(Has(foe, "SE_OLY_Frozen"), "frozen before hit " + i);
+                Swing(p);
+                Assert.True(Has(foe, "SE_OLY_FrostBite") || i == 4, "ice after hit " + i);
+            }
+            Assert.True(Has(foe, "SE_OLY_Frozen"));
+            Assert.True(foe.GetHealth() < 1000f - 4 * 20f);
+        }
 
-        private static Character Foe(Vector3 at, float health)
+        [Fact]
+        public void ThrownAxeSticksComesBackOnTheRecallKeyHittingOnTheWayAndIsCaught()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_LeviathanAxe");
+            var wall = new GameObject("wall");
+            wall.transform.position = new Vector3(0f, 1f, 10f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.5f);
+            Character beside = Foe(new Vector3(2f, 0f, 5f));
+
+            Throw(p);
+            Play.Frames(60);
+            ThrownWeapon axe = Object.FindObjectOfType<ThrownWeapon>();
+            Vector3 stuck = axe.transform.position;
+            Assert.InRange(stuck.z, 9f, 10f);
+            Play.Frames(30);
+            Assert.Equal(stuck, axe.transform.position);
+            Assert.Equal(1000f, beside.GetHealth());
+
+            Play.Tap(KeyCode.H, 60);
+            Assert.True(beside.GetHealth() < 1000f, "hit on the way back");
+            Assert.Null(Object.FindObjectOfType<ThrownWeapon>());
+
+            // Caught: it throws again; walking 80 m off calls it back by itself.
+            Object.Destroy(wall);
+            Throw(p);
+            Play.Frames(90);
+            Assert.NotNull(Object.FindObjectOfType<ThrownWeapon>());
+            p.transform.position = new Vector3(0f, 0f, -80f);
+            Play.Frames(150);
+            Assert.Null(Object.FindObjectOfType<ThrownWeapon>());
+        }
+
+        [Fact]
+        public void LevelFourUnlocksFreezeOnAThrowBurstOnTheCatchAndChopYggdrasil()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_LeviathanAxe", 4);
+            var shoot = new GameObject("YggaShoot1");
+            shoot.transform.position = new Vector3(0f, 0f, 1.2f);
+            shoot.AddComponent<CapsuleCollider>();
+            TreeBase tree = shoot.AddComponent<TreeBase>();
+            tree.m_minToolTier = 4;
+            tree.m_health = 1000f;
+            Swing(p);
+            Assert.True(tree.m_health < 1000f, "the swing chops like the Black Metal Axe");
+            Object.Destroy(shoot);
+
+            Character target = Foe(new Vector3(0f, 0f, 6f));
+            Character near = Foe(new Vector3(-2f, 0f, -1f));
+            Throw(p);
+            Play.Frames(45);
+            Assert.True(Has(target, "SE_OLY_Frozen"), "one thrown hit freezes");
+            Play.Frames(90);
+            Assert.Null(Object.FindObjectOfType<ThrownWeapon>());
+            Assert.True(near.GetHealth() < 1000f, "the catch's frost burst");
+        }
+
+        [Fact]
+        public void HelsTouchRingHitsAndStaggersFoesAroundAndRecallsTheThrownAxe()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_LeviathanAxe", 2);
+            Character inRing = Foe(new Vector3(3f, 0f, 2f), 200f);
+            Character outside = Foe(new Vector3(0f, 0f, -6f));
+            // Special 1's default, middle click, is also the game's secondary attack: a free key is set first.
+            Setting("Controls", "Special 1 key", KeyCode.V);
+            Play.Tap(KeyCode.V, 30);
+            Assert.True(inRing.GetHealth() < 200f);
+            Assert.True(inRing.IsStaggering());
+            Assert.Equal(1000f, outside.GetHealth());
+
+            Object.Destroy(inRing.gameObject);
+            Play.Frames(60);
+            Throw(p);
+            Play.Frames(90);
+            Assert.NotNull(Object.FindObjectOfType<ThrownWeapon>());
+            Play.Tap(KeyCode.V, 90);
+            Assert.Null(Object.FindObjectOfType<ThrownWeapon>());
+        }
+
+        [Fact]
+        public void GlacialRakeLaneHitsEachFoeOnItOnce()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_LeviathanAxe", 4);
+            Character near = Foe(new Vector3(0f, 0f, 3f));
+            Character far = Foe(new Vector3(0.5f, 0f, 6f));
+            Character aside = Foe(new Vector3(5f, 0f, 3f));
+            Play.Tap(KeyCode.Mouse4, 90);
+            Assert.NotNull(GameObject.Find("OLY_IceSpikeField(Clone)"));
+            float nearHp = near.GetHealth(), farHp = far.GetHealth();
+            Assert.True(nearHp < 1000f && farHp < 1000f);
+            Assert.Equal(1000f, aside.GetHealth());
+            Play.Frames(120);
+            Assert.Equal((nearHp, farHp), (near.GetHealth(), far.GetHealth()));
+        }
+
+        // A creature as the game's prefabs make them: on the character layer, with a body and a stagger limit.
+        private static Character Foe(Vector3 at, float health = 1000f)
         {
             var go = new GameObject("Greydwarf");
             go.SetActive(false);
+            go.layer = LayerMask.NameToLayer("character");
             go.transform.position = at;
-            go.AddComponent<CapsuleCollider>();
+            CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+            body.center = Vector3.up;
+            body.height = 2f;
             go.AddComponent<Rigidbody>().mass = 100f;
             Character c = go.AddComponent<Character>();
             c.m_name = "Greydwarf";
@@ -26,75 +143,26 @@ namespace OlympianArsenal.Tests
             return c;
         }
 
-        [Fact]
-        public void Probe()
+        // What the settings page does: sets the mod's setting <key> in the section named "NN <section>".
+        private static void Setting(string section, string key, object value)
         {
-            Player p = Play.Start();
-            var axe = Play.Give("OLY_LeviathanAxe");
-            _out.WriteLine("equipped " + (p.GetCurrentWeapon() == axe) + " anim='" + axe.m_shared.m_attack.m_attackAnimation + "' type=" + axe.m_shared.m_attack.m_attackType + " sec=" + axe.m_shared.m_secondaryAttack.m_attackType + " proj=" + axe.m_shared.m_secondaryAttack.m_attackProjectile);
-            _out.WriteLine("fwd " + p.transform.forward + " dmg slash=" + axe.GetDamage().m_slash + " frost=" + axe.GetDamage().m_frost + " chop=" + axe.GetDamage().m_chop);
-            Character c = Foe(new Vector3(0, 0, 1.5f), 1000f);
-            for (int i = 0; i < 6; i++)
-            {
-                p.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
-                Play.Frames(60);
-                _out.WriteLine($"hit {i}: st={p.GetStamina()} inatk={p.InAttack()} stag={c.m_staggerDamageFactor} hp={c.GetHealth()} pos={c.transform.position} ses=" + string.Join(",", c.GetSEMan().GetStatusEffects().Select(s => s.name)));
-            }
+            foreach (BepInEx.PluginInfo plugin in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
+                if (plugin.Instance)
+                    foreach (var entry in plugin.Instance.Config)
+                        if (entry.Key.Section.EndsWith(section) && entry.Key.Key == key) entry.Value.BoxedValue = value;
+            Play.Frames(2);
         }
 
-        [Fact]
-        public void ProbeThrow()
+        private static void Swing(Player p)
         {
-            Player p = Play.Start();
-            var axe = Play.Give("OLY_LeviathanAxe");
-            Character c = Foe(new Vector3(0, 1f, 6f), 1000f);
-            p.SetControls(Vector3.zero, false, false, true, true, false, false, false, false, false, false);
-            for (int i = 0; i < 60; i++)
-            {
-                Play.Frames(1);
-                var tw = Object.FindObjectsOfType<OlympianArsenal.Runtime.ThrownWeapon>();
-                if (i % 5 == 0) _out.WriteLine($"f{i}: inatk={p.InAttack()} hp={c.GetHealth()} thrown={tw.Length} " + string.Join(",", tw.Select(t => t.GetType().GetProperty("Phase", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic).GetValue(t) + "@" + t.transform.position)) + " st=" + p.GetStamina());
-            }
-            Play.Tap(KeyCode.H);
-            for (int i = 0; i < 60; i++)
-            {
-                Play.Frames(1);
-                var tw = Object.FindObjectsOfType<OlympianArsenal.Runtime.ThrownWeapon>();
-                if (i % 5 == 0) _out.WriteLine($"r{i}: hp={c.GetHealth()} thrown={tw.Length} " + string.Join(",", tw.Select(t => t.GetType().GetProperty("Phase", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic).GetValue(t) + "@" + t.transform.position)) + " st=" + p.GetStamina());
-            }
+            p.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
+            Play.Frames(60);
         }
 
-        [Fact]
-        public void ProbeThrow2()
-        {
-            Player p = Play.Start();
-            var axe = Play.Give("OLY_LeviathanAxe");
-            var wall = new GameObject("wall");
-            wall.transform.position = new Vector3(0, 1f, 10f);
-            wall.AddComponent<BoxCollider>().size = new Vector3(4, 4, 0.5f);
-            Character c = Foe(new Vector3(2f, 1f, 5f), 1000f);
+        private static void Throw(Player p) =>
             p.SetControls(Vector3.zero, false, false, true, true, false, false, false, false, false, false);
-            for (int i = 0; i < 80; i++)
-            {
-                Play.Frames(1);
-                var tw = Object.FindObjectsOfType<OlympianArsenal.Runtime.ThrownWeapon>();
-                if (i % 10 == 0) _out.WriteLine($"f{i}: inatk={p.InAttack()} hp={c.GetHealth()} thrown={tw.Length} " + string.Join(",", tw.Select(t => t.GetType().GetProperty("Phase", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic).GetValue(t) + "@" + t.transform.position)) + " st=" + p.GetStamina());
-            }
-            Play.Tap(KeyCode.H);
-            for (int i = 0; i < 60; i++)
-            {
-                Play.Frames(1);
-                var tw = Object.FindObjectsOfType<OlympianArsenal.Runtime.ThrownWeapon>();
-                if (i % 5 == 0) _out.WriteLine($"r{i}: hp={c.GetHealth()} thrown={tw.Length} " + string.Join(",", tw.Select(t => t.GetType().GetProperty("Phase", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic).GetValue(t) + "@" + t.transform.position)) + " st=" + p.GetStamina());
-            }
-            Object.Destroy(wall); Play.Frames(1);
-            p.SetControls(Vector3.zero, false, false, true, true, false, false, false, false, false, false);
-            for (int i = 0; i < 400; i++)
-            {
-                Play.Frames(1);
-                var tw = Object.FindObjectsOfType<OlympianArsenal.Runtime.ThrownWeapon>();
-                if (i % 20 == 0) _out.WriteLine($"a{i}: hp={c.GetHealth()} thrown={tw.Length} " + string.Join(",", tw.Select(t => t.GetType().GetProperty("Phase", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic).GetValue(t) + "@" + t.transform.position)) + " st=" + p.GetStamina());
-            }
-        }
+
+        private static bool Has(Character c, string se) =>
+            c.GetSEMan().GetStatusEffects().Exists(s => s.name.StartsWith(se));
     }
 }

@@ -1,21 +1,123 @@
-using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace OlympianArsenal.Tests
 {
+    /// <summary>Blade of Olympus (issue 14): its hits, Divine Reckoning, Judgment and Lightning Dash.</summary>
     public class OlympusTests
     {
-        private readonly ITestOutputHelper _out;
-        public OlympusTests(ITestOutputHelper o) { _out = o; }
+        [Fact]
+        public void HitsDealSlashAndLightningByLevelAndSometimesChain()
+        {
+            Player p = Ready(3);
+            Random.InitState(14);
+            Vector3 ahead = p.transform.forward * 1.5f;
+            Character foe = Foe(ahead);
+            Character beside = Foe(ahead + p.transform.right * 3f);
+            float least = float.MaxValue;
+            int chained = 0;
+            for (int i = 0; i < 25; i++)
+            {
+                foe.transform.position = ahead;       // the swing's push moves it away
+                float was = foe.GetHealth(), besideWas = beside.GetHealth();
+                Controls(p, attack: true);
+                Play.Frames(60);
+                least = Mathf.Min(least, was - foe.GetHealth());
+                if (beside.GetHealth() < besideWas) chained++;
+            }
+            // Level 3 at full Swords skill: slash 125 + 2 * 6 and lightning 35 + 2 * 5.
+            Assert.Equal(137f + 45f, least, 1);
+            // The chain lightning forks to the foe beside on about a fifth of the hits.
+            Assert.InRange(chained, 2, 10);
+        }
 
+        [Fact]
+        public void DivineReckoningSlamsWiderWithStormAndWrathThenCoolsDown()
+        {
+            Player p = Ready(4);
+            Character near = Foe(p.transform.forward * 2f, 10000f, 0.3f);
+            Character wide = Foe(p.transform.forward * 2f + p.transform.right * 5f, 20000f, 0.3f);
+            Controls(p, secondary: true);
+            Play.Frames(60);
+            // Wrath of Olympus (level 4): 6 m instead of 4, and every foe staggers.
+            Assert.True(near.GetHealth() < 10000f && wide.GetHealth() < 20000f);
+            Assert.True(near.IsStaggering() && wide.IsStaggering());
+            // Storm strike (level 3): a sky bolt on the strongest foe hit, on top of the slam.
+            Assert.True(20000f - wide.GetHealth() > 10000f - near.GetHealth() + 50f);
+            // The cooldown: a second slam at once does nothing.
+            float nearWas = near.GetHealth();
+            Play.Frames(60);
+            Controls(p, secondary: true);
+            Play.Frames(60);
+            Assert.Equal(nearWas, near.GetHealth());
+        }
+
+        [Fact]
+        public void JudgmentHeldStrikesTheFoesAndFizzlesWhenLetGo()
+        {
+            Player p = Ready(2);
+            Set("Special 1 key", KeyCode.V);        // its default is the game's secondary attack button
+            Character a = Foe(new Vector3(3f, 0f, 0f), 1000f, 0.3f);
+            Character b = Foe(new Vector3(-3f, 0f, 2f), 1000f, 0.3f);
+            Character far = Foe(new Vector3(0f, 0f, -12f), 1000f, 0.3f);
+
+            Input.Press(KeyCode.V);
+            Play.Frames(8);
+            Input.Release(KeyCode.V);              // let go before the wind-up ends
+            Play.Frames(60);
+            Assert.Equal(1000f, a.GetHealth());
+            Assert.Equal(1000f, b.GetHealth());
+
+            Play.Frames(60);                       // past the fizzle lockout
+            Input.Press(KeyCode.V);
+            Play.Frames(60);
+            Input.Release(KeyCode.V);
+            Play.Frames(30);
+            // Level 2 at full skill: 80 + 15 lightning each, with a heavy stagger; none beyond 8 m.
+            Assert.Equal(1000f - 95f, a.GetHealth(), 1);
+            Assert.Equal(1000f - 95f, b.GetHealth(), 1);
+            Assert.True(a.IsStaggering() && b.IsStaggering());
+            Assert.Equal(1000f, far.GetHealth());
+        }
+
+        [Fact]
+        public void LightningDashRunsThroughFoesAndStopsAtAWall()
+        {
+            Player p = Ready(4);
+            Character foe = Foe(new Vector3(0f, 0f, 3f));
+            Play.Tap(KeyCode.Mouse4, 120);
+            Assert.True(p.transform.position.z > 5f, "dashed past the foe: " + p.transform.position);
+            Assert.True(foe.GetHealth() < 10000f);
+
+            Play.Frames(60 * 40);                  // its cooldown
+            var wall = new GameObject("wall") { layer = LayerMask.NameToLayer("static_solid") };
+            wall.transform.position = p.transform.position + new Vector3(0f, 1.5f, 3f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(6f, 3f, 0.5f);
+            float wallZ = wall.transform.position.z;
+            Play.Tap(KeyCode.Mouse4, 120);
+            Assert.True(p.transform.position.z < wallZ, "stopped at the wall: " + p.transform.position);
+        }
+
+        // ---- set-up ----
+
+        /// <summary>A fresh game, the blade drawn at the level, Swords at 100 and food for stamina.</summary>
+        private static Player Ready(int level)
+        {
+            Player p = Play.Start();
+            for (int i = 0; i < 100; i++) p.RaiseSkill(Skills.SkillType.Swords, 1e6f);
+            p.GetFoods().Add(new Player.Food { m_stamina = 400f, m_time = 3000f });
+            Play.Give("OLY_BladeOfOlympus", level);
+            Play.Frames(120);
+            return p;
+        }
+
+        /// <summary>A creature on the character layer with its health set before it wakes, as a prefab has it.</summary>
         private static Character Foe(Vector3 at, float health = 10000f, float stagger = 0f)
         {
             var go = new GameObject("Greydwarf") { layer = LayerMask.NameToLayer("character") };
             go.SetActive(false);
             go.transform.position = at;
-            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<CapsuleCollider>().center = Vector3.up;
             Character c = go.AddComponent<Character>();
             c.m_name = "Greydwarf";
             c.m_health = health;
@@ -25,73 +127,15 @@ namespace OlympianArsenal.Tests
             return c;
         }
 
+        private static void Set(string key, object value)
+        {
+            var cfg = BepInEx.Bootstrap.Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
+            foreach (var kv in cfg)
+                if (kv.Key.Key == key) { kv.Value.BoxedValue = value; Play.Frames(1); return; }
+            throw new System.ArgumentException("no setting " + key);
+        }
+
         private static void Controls(Player p, bool attack = false, bool secondary = false)
             => p.SetControls(Vector3.zero, attack, attack, secondary, secondary, false, false, false, false, false, false);
-
-        [Fact]
-        public void Probe()
-        {
-            Player p = Play.Start();
-            var blade = Play.Give("OLY_BladeOfOlympus", 2);
-            var c = Foe(p.transform.position + p.transform.forward * 1.5f);
-            var far = Foe(p.transform.position + p.transform.forward * 1.5f + p.transform.right * 3f);
-            Controls(p, attack: true);
-            Play.Frames(60);
-            _out.WriteLine($"health {c.GetHealth()} far {far.GetHealth()} spawn {blade.m_shared.m_attack.m_spawnOnHit} chance {blade.m_shared.m_attack.m_spawnOnHitChance}");
-            var d = blade.GetDamage();
-            _out.WriteLine($"dmg slash {d.m_slash} light {d.m_lightning}");
-            int chained = 0;
-            for (int i = 0; i < 30; i++)
-            {
-                float before = far.GetHealth();
-                Controls(p, attack: true);
-                Play.Frames(60);
-                if (far.GetHealth() < before) chained++;
-            }
-            _out.WriteLine($"chained {chained}/30 health {c.GetHealth()}");
-        }
-
-        [Fact]
-        public void ProbeReckoning()
-        {
-            Player p = Play.Start();
-            var blade = Play.Give("OLY_BladeOfOlympus", 4);
-            var near = Foe(p.transform.position + p.transform.forward * 2f, 10000f, 0.3f);
-            var wide = Foe(p.transform.position + p.transform.forward * 2f + p.transform.right * 5f, 20000f, 0.3f);
-            Controls(p, secondary: true);
-            Play.Frames(60);
-            _out.WriteLine($"near {near.GetHealth()} stag {near.IsStaggering()} wide {wide.GetHealth()} stag {wide.IsStaggering()} stamina {p.GetStamina()}");
-            Play.Frames(30);
-            _out.WriteLine($"near {near.GetHealth()} wide {wide.GetHealth()}");
-            float w = wide.GetHealth();
-            Controls(p, secondary: true);
-            Play.Frames(60);
-            _out.WriteLine($"again: wide {wide.GetHealth()} (was {w}) msg {MessageHud.instance}");
-        }
-
-        [Fact]
-        public void ProbeJudgment()
-        {
-            Player p = Play.Start();
-            Play.Give("OLY_BladeOfOlympus", 2);
-            var a = Foe(p.transform.position + new Vector3(3, 0, 0), 10000f, 0.3f);
-            var b = Foe(p.transform.position + new Vector3(-3, 0, 2), 10000f, 0.3f);
-            Input.Press(KeyCode.Mouse2);
-            Play.Frames(120);
-            Input.Release(KeyCode.Mouse2);
-            Play.Frames(60);
-            _out.WriteLine($"a {a.GetHealth()} b {b.GetHealth()} stamina {p.GetStamina()}");
-        }
-
-        [Fact]
-        public void ProbeDash()
-        {
-            Player p = Play.Start();
-            Play.Give("OLY_BladeOfOlympus", 4);
-            var a = Foe(p.transform.position + new Vector3(0, 0, 4), 10000f);
-            Vector3 start = p.transform.position;
-            Play.Tap(KeyCode.Mouse4, 120);
-            _out.WriteLine($"a {a.GetHealth()} moved {p.transform.position - start}");
-        }
     }
 }

@@ -42,7 +42,7 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
-        public void GuardianShieldBlocksByLevelParriesAndBashes()
+        public void GuardianShieldBlocksParriesBashesStridesAndStaysUp()
         {
             Player p = Play.Start();
             Play.Give("OLY_GuardianShield", 3);
@@ -65,6 +65,21 @@ namespace OlympianArsenal.Tests
             Assert.True(p.GetSEMan().HaveStatusEffect("SE_OLY_GuardianParry".GetStableHashCode()));
             Assert.True(wolf.IsStaggering());
             Assert.Equal(wolfHealth - 12f / 4f * 2f, wolf.GetHealth(), 2);   // doubled on the staggered attacker
+
+            // Folded stride (level 2): no movement penalty while folded, the shield's own while raised.
+            Block(p, false, 2);
+            Assert.Equal(0f, p.GetEquipmentMovementModifier());
+            Block(p, true, 2);
+            Assert.Equal(p.LeftItem.m_shared.m_movementModifier, p.GetEquipmentMovementModifier());
+            Assert.True(p.LeftItem.m_shared.m_movementModifier < 0f);
+            Block(p, false, 2);
+
+            // The Hide key puts the axe away and keeps the shield up.
+            ItemDrop.ItemData axe = Play.Give("AxeIron");
+            Play.Tap(KeyCode.R);
+            Assert.Null(p.RightItem);
+            Assert.False(axe.m_equipped);
+            Assert.Equal("OLY_GuardianShield", p.LeftItem?.m_dropPrefab.name);
         }
 
         private static void Block(Player p, bool hold, int frames)

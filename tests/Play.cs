@@ -45,12 +45,13 @@ namespace OlympianArsenal.Tests
         public static Character Creature(Vector3 at, float health = 1000f, string name = "Greydwarf")
         {
             var go = new GameObject(name);
+            go.SetActive(false); // so Awake sees the health set here
             go.transform.position = at;
             go.AddComponent<CapsuleCollider>();
             Character c = go.AddComponent<Character>();
             c.m_name = name;
             c.m_health = health;
-            c.SetHealth(health);
+            go.SetActive(true);
             Frames(1);
             return c;
         }

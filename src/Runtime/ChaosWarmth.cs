@@ -31,10 +31,9 @@ namespace OlympianArsenal.Runtime
             { "se_oly_chaoswarmth_tooltip", "The blades' fire keeps you warm: no Cold or Freezing, and frost resistance." },
         };
 
-        /// <summary>The status effect, once, registered through Jotunn as QuiverBuff registers its own.</summary>
+        /// <summary>The status effect, registered through Jotunn (each world's ObjectDB) as QuiverBuff registers its own.</summary>
         public static void Register(Sprite icon)
         {
-            if (s_registered) return;
             s_registered = true;
             var se = ScriptableObject.CreateInstance<SE_Stats>();
             se.name = Name;

@@ -298,7 +298,10 @@ namespace OlympianArsenal.Runtime
         // The per-level costs in the weapon's own tooltip.
         // -------------------------------------------------------------------------
 
-        public static void RegisterTooltip(Path p) { }
+        public static void RegisterTooltip(Path p)
+        {
+            if (p != null) UnlockTooltips.Register(p.WeaponId, p.TooltipLine);
+        }
 
         private static bool PatchAnswers()
         {

@@ -32,11 +32,10 @@ namespace UnityEngine
             time += s_DeltaTime;
         }
 
+        // The clock runs on across a new world, as Unity's does for the life of the process.
         internal static void Reset()
         {
-            time = 0f;
             s_DeltaTime = 0f;
-            unscaledTime = 0f;
             unscaledDeltaTime = 0f;
             fixedDeltaTime = 0.02f;
             frameCount = 0;

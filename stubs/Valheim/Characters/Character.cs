@@ -498,6 +498,7 @@ public class Character : MonoBehaviour, IDestructible
         HitData.DamageModifiers mods = GetDamageModifiers(weakspot);
         hit.ApplyResistance(mods, out HitData.DamageModifier significant);
         if (IsPlayer()) hit.ApplyArmor(GetBodyArmor());
+        m_seman.OnDamaged(hit, attacker);
         float fire = hit.m_damage.m_fire;
         hit.m_damage.m_fire = 0f;
         ApplyDamage(hit, true, true, significant);

@@ -130,9 +130,30 @@ public class Player : Humanoid
         UpdateFood(dt);
         UpdateStats(dt);
         UpdateModifiers();
+        if (m_localPlayer == this) UpdateEnvStatusEffects(dt);
         HandleRadialInput();
+        // The Hide key puts the hand items away, or takes them out again.
+        if (m_localPlayer == this && ZInput.GetButtonDown("Hide"))
+        {
+            if (m_rightItem != null || m_leftItem != null) { if (!InAttack()) HideHandItems(false, true); }
+            else ShowHandItems(false, true);
+        }
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown -= dt;
     }
+
+    /// <summary>The weather's cold on the player: Freezing where it freezes, else Cold where it is cold, else neither.</summary>
+    private void UpdateEnvStatusEffects(float dt)
+    {
+        int cold = "Cold".GetStableHashCode(), freezing = "Freezing".GetStableHashCode();
+        bool isFreezing = EnvMan.IsFreezing(), isCold = !isFreezing && EnvMan.IsCold();
+        if (isFreezing) m_seman.AddStatusEffect(freezing);
+        else m_seman.RemoveStatusEffect(freezing, true);
+        if (isCold) m_seman.AddStatusEffect(cold);
+        else m_seman.RemoveStatusEffect(cold, true);
+    }
+
+    public override float GetEquipmentMovementModifier() =>
+        m_equipmentModifierValues[Array.IndexOf(s_equipmentModifierSources, "m_movementModifier")];
 
     /// <summary>Reads the controls of this frame: attacks, block, movement and run.</summary>
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,

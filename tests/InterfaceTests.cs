@@ -1,0 +1,102 @@
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Jotunn.Managers;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace OlympianArsenal.Tests
+{
+    /// <summary>The settings window, the Olympian HUD, Hugin and the welcome.</summary>
+    public class InterfaceTests
+    {
+        [Fact]
+        public void EscMenuButtonOpensTheWindowWhoseKeysRebind()
+        {
+            Play.Start();
+            Menu.instance.Show();
+            Play.Frames(2);
+            Click(Menu.instance.m_settingsButton.transform.parent.Find("OlympianKeys"));
+            Transform window = GUIManager.CustomGUIFront.transform.Find("OlympianKeys");
+            Assert.True(window.gameObject.activeInHierarchy);
+            string[] tabs = window.Find("Panel").Cast<Transform>().Select(t => t.GetComponentInChildren<Text>())
+                .Where(t => t && t.transform.parent.GetComponent<Button>()).Select(t => t.text).Take(4).ToArray();
+            Assert.Equal(new[] { "Main switches", "Keys", "All settings", "Controller" }, tabs);
+
+            Click(Label(window, "Keys"));
+            Transform page = window.Find("Panel/KeysPage");
+            Assert.True(page.gameObject.activeInHierarchy);
+            Transform row = page.GetComponentsInChildren<Text>().First(t => t.text == "Special 1").transform;
+            Click(Row(row).Select(t => t.GetComponentInChildren<Text>()).First(t => t && t.text == "Change").transform.parent);
+            Play.Frames(2);
+            Play.Tap(KeyCode.F7, 3);
+            Assert.Equal(KeyCode.F7, Setting("Special 1 key").BoxedValue);
+            Assert.Contains(Row(row), t => t.GetComponent<Text>() && t.GetComponent<Text>().text == "F7");
+        }
+
+        [Fact]
+        public void MainSwitchesPageShowsSectionsAndChangesASetting()
+        {
+            Play.Start();
+            Menu.instance.Show();
+            Play.Frames(2);
+            Click(Menu.instance.m_settingsButton.transform.parent.Find("OlympianKeys"));
+            Transform content = GUIManager.CustomGUIFront.transform.Find("OlympianKeys/Panel/MainSwitches/Scroll/Content");
+            string[] texts = content.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
+            Assert.Contains("Looks", texts);
+            Assert.Contains("Gameplay", texts);
+            Transform name = content.GetComponentsInChildren<Text>().First(t => t.text == "Hide key hints").transform;
+            Assert.False((bool)Setting("Hide key hints").BoxedValue);
+            Click(Row(name).First(t => t.GetComponent<Button>() && t.GetComponentInChildren<Text>().text == "Off"));
+            Assert.True((bool)Setting("Hide key hints").BoxedValue);
+            Assert.Contains(Row(name), t => t.GetComponent<Button>() && t.GetComponentInChildren<Text>().text == "On");
+        }
+
+        [Fact]
+        public void WelcomeAsksOnceAfterTheFirstSpawn()
+        {
+            Player p = Play.Start();
+            ConfigEntry<bool> shown = Welcomed();
+            if (shown != null) shown.Value = false; // a process loads the mod once: earlier tests may have been welcomed
+            var popups = new GameObject("UnifiedPopup").AddComponent<UnifiedPopup>(); // the game's popup layer
+            Assert.False(UnifiedPopup.IsVisible());
+            Play.Frames(7 * 60);
+            Assert.True(UnifiedPopup.IsVisible());
+            Assert.True(Welcomed().Value);
+            UnifiedPopup.Pop();
+            p.OnSpawned(false);
+            Play.Frames(7 * 60);
+            Assert.False(UnifiedPopup.IsVisible());
+        }
+
+        private static void Click(Transform t)
+        {
+            t.GetComponent<Button>().onClick.Invoke();
+            Play.Frames(2);
+        }
+
+        private static Transform Label(Transform root, string text) =>
+            root.GetComponentsInChildren<Text>().First(t => t.text == text && t.transform.parent.GetComponent<Button>()).transform.parent;
+
+        /// <summary>The widgets laid out on the same row as <paramref name="t"/> (its siblings up to the next blank line).</summary>
+        private static Transform[] Row(Transform t)
+        {
+            Transform parent = t.parent;
+            int i = t.GetSiblingIndex();
+            return Enumerable.Range(i, parent.childCount - i).Select(parent.GetChild)
+                .TakeWhile(c => c == t || !(c.GetComponent<Text>() && c.GetComponent<Text>().text == ""))
+                .SelectMany(c => c.GetComponentsInChildren<Transform>()).ToArray();
+        }
+
+        private static ConfigEntry<bool> Welcomed() => (ConfigEntry<bool>)typeof(OlympianArsenal.Plugin).Assembly
+            .GetType("OlympianArsenal.Runtime.Welcome").GetField("s_shown", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        private static ConfigEntryBase Setting(string key)
+        {
+            ConfigFile cfg = Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
+            return cfg.Single(e => e.Key.Key == key).Value;
+        }
+    }
+}
