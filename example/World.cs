@@ -194,7 +194,7 @@ namespace OlympianArsenal.Example
             main.AddComponent<ZoneSystem>();
             main.AddComponent<EnvMan>();
             var gui = new GameObject("GUI");
-            gui.AddComponent<Hud>();
+            gui.AddComponent<Hud>().m_hoverName = Child(gui.transform, "HoverName").gameObject.AddComponent<TMPro.TextMeshProUGUI>();
             gui.AddComponent<InventoryGui>();
             gui.AddComponent<Minimap>();
             gui.AddComponent<MessageHud>();

@@ -127,7 +127,7 @@ namespace OlympianArsenal.Tests
             var go = new GameObject("Greydwarf") { layer = LayerMask.NameToLayer("character") };
             go.SetActive(false);
             go.transform.position = at;
-            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<CapsuleCollider>().center = Vector3.up;
             Character c = go.AddComponent<Character>();
             c.m_name = "Greydwarf";
             c.m_health = 1000f;

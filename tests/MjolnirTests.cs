@@ -1,15 +1,118 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace OlympianArsenal.Tests
 {
+    /// <summary>Mjolnir (issue 17): its hits, Shockwave, throw, recall and pull, Gale and Eye of the Storm.</summary>
     public class MjolnirTests
     {
-        private readonly ITestOutputHelper _out;
-        public MjolnirTests(ITestOutputHelper o) { _out = o; }
+        [Fact]
+        public void HitsDealBluntAndLightningByLevelAndKnockBack()
+        {
+            Player p = Ready(3);
+            Vector3 ahead = p.transform.forward * 1.5f;
+            Character foe = Foe(ahead);
+            float level3 = Swing(p, foe, ahead);
+            Assert.True(foe.transform.position.z > ahead.z + 1f, "knocked back: " + foe.transform.position);
+            p.EquipItem(p.GetInventory().AddItem("OLY_Mjolnir", 1, 1, 0, 0L, ""));
+            Play.Frames(2);
+            float level1 = Swing(p, foe, ahead);
+            // At full Clubs skill: blunt 70 + 6 and lightning 20 + 4 per level above 1.
+            Assert.Equal((82f + 28f) / (70f + 20f), level3 / level1, 2);
+        }
 
+        [Fact]
+        public void ShockwaveStaggersWithinItsRadiusCallsBoltsAndCoolsDown()
+        {
+            Player p = Ready(1);
+            Character near = Foe(p.transform.forward * 2f, 1000f, 0.3f);
+            Character aside = Foe(p.transform.forward * 2f + p.transform.right * 4.2f, 1000f, 0.3f);
+            Controls(p, secondary: true);
+            Play.Frames(40);
+            // 1.5 x (70 blunt + 20 lightning) at full skill, then a 30 lightning sky bolt on the staggered foe.
+            Assert.True(near.IsStaggering());
+            Assert.True(1000f - near.GetHealth() > 135f + 30f - 0.5f, "slam and bolt: " + near.GetHealth());
+            Assert.Equal(1000f, aside.GetHealth());     // 3.5 m before "Bigger"
+            float was = near.GetHealth();
+            Play.Frames(30);
+            Controls(p, secondary: true);
+            Play.Frames(40);
+            Assert.Equal(was, near.GetHealth());        // cooling down
+        }
+
+        [Fact]
+        public void ThrowPullAndRecall()
+        {
+            Player p = Ready(3);
+            ItemDrop.ItemData hammer = p.GetCurrentWeapon();
+            Play.Tap(KeyCode.G, 20);
+            Transform thrown = Thrown();
+            Assert.NotNull(thrown);
+            Assert.True(thrown.position.z > 2f, "flying ahead: " + thrown.position);
+            Play.Frames(30);
+            Play.Tap(KeyCode.G, 120);                   // level 3: pull to the hammer
+            Assert.True(p.transform.position.z > 5f, "pulled along: " + p.transform.position);
+
+            Play.Frames(60 * 6);                        // the pull's cooldown
+            Play.Tap(KeyCode.G, 30);
+            Assert.NotNull(Thrown());
+            Play.Tap(KeyCode.H, 60 * 5);
+            Assert.Null(Thrown());
+            Assert.Same(hammer, p.GetCurrentWeapon());
+        }
+
+        [Fact]
+        public void GalePushesEveryFoeWithinSixMetres()
+        {
+            Player p = Ready(2);
+            Set("Special 1 key", KeyCode.V);            // its default is the game's secondary attack button
+            Character a = Foe(new Vector3(3f, 0f, 0f));
+            Character b = Foe(new Vector3(-2f, 0f, -4f));
+            Character far = Foe(new Vector3(0f, 0f, 8f));
+            Play.Tap(KeyCode.V, 90);
+            Assert.True(a.transform.position.magnitude > 6f, "pushed: " + a.transform.position);
+            Assert.True(b.transform.position.magnitude > 6f, "pushed: " + b.transform.position);
+            Assert.Equal(new Vector3(0f, 0f, 8f), far.transform.position);
+            Assert.Equal(10000f, a.GetHealth());        // wind only
+        }
+
+        [Fact]
+        public void ProbeStorm()
+        {
+            Player p = Ready(4);
+            var a = Foe(new Vector3(2f, 0f, 10f));
+            Play.Tap(KeyCode.Mouse4, 10);
+            for (int i = 0; i < 12; i++) { Play.Frames(30); System.Console.WriteLine($"a {a.GetHealth()} {a.transform.position} thrown {Thrown()?.position}"); }
+        }
+
+        // ---- set-up ----
+
+        private static Transform Thrown()
+            => Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name.StartsWith("OLY_Mjolnir_projectile"));
+
+        private static float Swing(Player p, Character foe, Vector3 ahead)
+        {
+            foe.transform.position = ahead;
+            float was = foe.GetHealth();
+            Controls(p, attack: true);
+            Play.Frames(70);
+            return was - foe.GetHealth();
+        }
+
+        /// <summary>A fresh game, the hammer drawn at the level, Clubs at 100 and food for stamina.</summary>
+        private static Player Ready(int level)
+        {
+            Player p = Play.Start();
+            for (int i = 0; i < 100; i++) p.RaiseSkill(Skills.SkillType.Clubs, 1e6f);
+            p.GetFoods().Add(new Player.Food { m_stamina = 400f, m_time = 3000f });
+            Play.Give("OLY_Mjolnir", level);
+            Play.Frames(60 * 60);                  // stamina up to the food's
+            p.transform.position = Vector3.zero;
+            return p;
+        }
+
+        /// <summary>A creature on the character layer with its health set before it wakes, as a prefab has it.</summary>
         private static Character Foe(Vector3 at, float health = 10000f, float stagger = 0f)
         {
             var go = new GameObject("Greydwarf") { layer = LayerMask.NameToLayer("character") };
@@ -28,77 +131,12 @@ namespace OlympianArsenal.Tests
         private static void Set(string key, object value)
         {
             var cfg = BepInEx.Bootstrap.Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
-            foreach (var kv in cfg) if (kv.Key.Key == key) { kv.Value.BoxedValue = value; Play.Frames(1); return; }
-            throw new System.Exception("no setting " + key);
+            foreach (var kv in cfg)
+                if (kv.Key.Key == key) { kv.Value.BoxedValue = value; Play.Frames(1); return; }
+            throw new System.ArgumentException("no setting " + key);
         }
 
         private static void Controls(Player p, bool attack = false, bool secondary = false)
             => p.SetControls(Vector3.zero, attack, attack, secondary, secondary, false, false, false, false, false, false);
-
-        [Fact]
-        public void ProbeHit()
-        {
-            Player p = Play.Start();
-            var h = Play.Give("OLY_Mjolnir", 3);
-            var c = Foe(p.transform.position + p.transform.forward * 1.5f);
-            Vector3 at = c.transform.position;
-            Controls(p, attack: true);
-            Play.Frames(30);
-            _out.WriteLine($"h {c.GetHealth()} moved {c.transform.position - at} dmg b {h.GetDamage().m_blunt} l {h.GetDamage().m_lightning} gust {Object.FindObjectsOfType<Transform>().Count(t => t.name.StartsWith("OLY_MjolnirGust"))}");
-        }
-
-        [Fact]
-        public void ProbeShock()
-        {
-            Player p = Play.Start();
-            Play.Give("OLY_Mjolnir", 1);
-            var n = Foe(p.transform.position + p.transform.forward * 2f, 10000f, 0.3f);
-            var f = Foe(p.transform.position + p.transform.forward * 2f + p.transform.right * 4.2f, 10000f, 0.3f);
-            Controls(p, secondary: true);
-            Play.Frames(30);
-            _out.WriteLine($"n {n.GetHealth()} {n.IsStaggering()} f {f.GetHealth()}");
-            Play.Frames(90);
-            _out.WriteLine($"n {n.GetHealth()} {n.IsStaggering()} f {f.GetHealth()}");
-        }
-
-        [Fact]
-        public void ProbeThrow()
-        {
-            Player p = Play.Start();
-            var h = Play.Give("OLY_Mjolnir", 3);
-            Play.Tap(KeyCode.G, 30);
-            _out.WriteLine($"right {p.RightItem?.m_shared.m_name} inv {p.GetInventory().ContainsItem(h)}");
-            var proj = Object.FindObjectsOfType<Transform>().Where(t => t.name.Contains("projectile")).Select(t => t.name + t.position).ToList();
-            _out.WriteLine(string.Join(",", proj));
-            Play.Frames(60);
-            Vector3 before = p.transform.position;
-            Play.Tap(KeyCode.G, 120);
-            _out.WriteLine($"pull moved {p.transform.position - before}");
-            Play.Tap(KeyCode.H, 240);
-            _out.WriteLine($"right {p.RightItem?.m_shared.m_name}");
-        }
-
-        [Fact]
-        public void ProbeGale()
-        {
-            Player p = Play.Start();
-            Play.Give("OLY_Mjolnir", 2);
-            Set("Special 1 key", KeyCode.V);
-            var a = Foe(p.transform.position + new Vector3(3, 0, 0));
-            var b = Foe(p.transform.position + new Vector3(-2, 0, -4));
-            Play.Tap(KeyCode.V, 90);
-            _out.WriteLine($"a {a.transform.position} b {b.transform.position}");
-        }
-
-        [Fact]
-        public void ProbeStorm()
-        {
-            Player p = Play.Start();
-            Play.Give("OLY_Mjolnir", 4);
-            var a = Foe(p.transform.position + new Vector3(3, 0, 12));
-            Play.Tap(KeyCode.G, 60);
-            Play.Tap(KeyCode.Mouse4, 60);
-            for (int i = 0; i < 10; i++) { Play.Frames(60); _out.WriteLine($"a {a.GetHealth()} {a.transform.position}"); }
-        }
     }
 }

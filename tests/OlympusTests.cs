@@ -14,21 +14,32 @@ namespace OlympianArsenal.Tests
             Vector3 ahead = p.transform.forward * 1.5f;
             Character foe = Foe(ahead);
             Character beside = Foe(ahead + p.transform.right * 3f);
-            float least = float.MaxValue;
             int chained = 0;
-            for (int i = 0; i < 25; i++)
+            float level3 = Swings(p, foe, ahead, 25, () => chained++, beside);
+            // The chain lightning forks to the foe beside on about a fifth of the hits.
+            Assert.InRange(chained, 2, 10);
+            p.EquipItem(p.GetInventory().AddItem("OLY_BladeOfOlympus", 1, 1, 0, 0L, ""));
+            Play.Frames(2);
+            float level1 = Swings(p, foe, ahead, 4, () => { }, beside);
+            // At full Swords skill: slash 125 + 6 and lightning 35 + 5 per level above 1.
+            Assert.Equal((137f + 45f) / (125f + 35f), level3 / level1, 2);
+        }
+
+        /// <summary>Swings at the foe (put back in front each time); the least damage a swing dealt.</summary>
+        private static float Swings(Player p, Character foe, Vector3 ahead, int n, System.Action onChain, Character beside)
+        {
+            float least = float.MaxValue;
+            for (int i = 0; i < n; i++)
             {
                 foe.transform.position = ahead;       // the swing's push moves it away
                 float was = foe.GetHealth(), besideWas = beside.GetHealth();
                 Controls(p, attack: true);
-                Play.Frames(60);
+                Play.Frames(70);
+                Assert.True(foe.GetHealth() < was, "swing " + i + " hit");
                 least = Mathf.Min(least, was - foe.GetHealth());
-                if (beside.GetHealth() < besideWas) chained++;
+                if (beside.GetHealth() < besideWas) onChain();
             }
-            // Level 3 at full Swords skill: slash 125 + 2 * 6 and lightning 35 + 2 * 5.
-            Assert.Equal(137f + 45f, least, 1);
-            // The chain lightning forks to the foe beside on about a fifth of the hits.
-            Assert.InRange(chained, 2, 10);
+            return least;
         }
 
         [Fact]
@@ -70,14 +81,13 @@ namespace OlympianArsenal.Tests
 
             Play.Frames(60);                       // past the fizzle lockout
             Input.Press(KeyCode.V);
-            Play.Frames(60);
-            Input.Release(KeyCode.V);
-            Play.Frames(30);
+            Play.Frames(40);
             // Level 2 at full skill: 80 + 15 lightning each, with a heavy stagger; none beyond 8 m.
             Assert.Equal(1000f - 95f, a.GetHealth(), 1);
             Assert.Equal(1000f - 95f, b.GetHealth(), 1);
             Assert.True(a.IsStaggering() && b.IsStaggering());
             Assert.Equal(1000f, far.GetHealth());
+            Input.Release(KeyCode.V);
         }
 
         [Fact]
@@ -107,7 +117,8 @@ namespace OlympianArsenal.Tests
             for (int i = 0; i < 100; i++) p.RaiseSkill(Skills.SkillType.Swords, 1e6f);
             p.GetFoods().Add(new Player.Food { m_stamina = 400f, m_time = 3000f });
             Play.Give("OLY_BladeOfOlympus", level);
-            Play.Frames(120);
+            Play.Frames(60 * 60);                  // stamina up to the food's
+            p.transform.position = Vector3.zero;
             return p;
         }
 

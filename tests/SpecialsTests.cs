@@ -25,6 +25,13 @@ namespace OlympianArsenal.Tests
             var n2 = Physics.OverlapSphere(p.GetCenterPoint(), 4f, LayerMask.GetMask("character"));
             _out.WriteLine("overlap " + n2.Length + " " + string.Join(",", n2.Select(x => x.name)));
             foreach (var col in UnityEngine.Object.FindObjectsOfType<Collider>()) { var t = col.transform; string path = t.name; while (t.parent) { t = t.parent; path = t.name + "/" + path; } if ((col.transform.position - p.transform.position).magnitude < 3) _out.WriteLine("col " + path + " layer=" + col.gameObject.layer + " " + col.GetType().Name + " en=" + col.enabled + " trig=" + col.isTrigger); }
+            var sb = Type.GetType("OlympianArsenal.Runtime.SpartanBond, OlympianArsenal");
+            _out.WriteLine("level " + sb.GetMethod("Level").Invoke(null, new object[]{p}) + " weapon " + p.GetCurrentWeapon()?.m_shared.m_name);
+            var tg = Type.GetType("OlympianArsenal.Runtime.Targeting, OlympianArsenal");
+            var chars = new System.Collections.Generic.List<Character>(); var cols = new System.Collections.Generic.List<Collider>();
+            _out.WriteLine("insphere " + tg.GetMethod("InSphere").Invoke(null, new object[]{p, p.GetCenterPoint(), 4f, chars, cols, true, true}) + " nolos " + tg.GetMethod("InSphere").Invoke(null, new object[]{p, p.GetCenterPoint(), 4f, chars, cols, true, false}) + " valid " + tg.GetMethod("IsValidTarget").Invoke(null, new object[]{p, c}));
+            foreach (var col in UnityEngine.Object.FindObjectsOfType<Collider>()) { int l = col.gameObject.layer; _out.WriteLine("C " + col.name + " layer " + l + " en " + col.enabled + " bounds " + col.bounds.center + " ext " + col.bounds.extents); }
+            _out.WriteLine("from " + p.GetCenterPoint() + " to " + c.GetCenterPoint() + " mask " + LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain"));
             Play.Tap(KeyCode.B);
             _out.WriteLine($"active={F("RageMeter","Active")} hp={c.GetHealth()} ses=" + string.Join(",", c.GetSEMan().GetStatusEffects().Select(s => s.name)));
         }

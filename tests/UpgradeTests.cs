@@ -48,6 +48,16 @@ namespace OlympianArsenal.Tests
             Assert.True(ruin.GetHealth() < 100f, "the world's own piece is hit");
         }
 
+        [Fact]
+        public void EachLevelShowsItsOwnIcon()
+        {
+            Play.Start();
+            ItemDrop.ItemData first = Play.Give("OLY_BladeOfOlympus", 1, false);
+            ItemDrop.ItemData third = Play.Give("OLY_BladeOfOlympus", 3, false);
+            Assert.EndsWith("_Q1", first.GetIcon().name);
+            Assert.EndsWith("_Q3", third.GetIcon().name);
+        }
+
         /// <summary>A fresh world whose mod settings file starts with <paramref name="cfg"/>.</summary>
         private static Player StartWith(string cfg)
         {

@@ -530,7 +530,6 @@ public class Character : MonoBehaviour, IDestructible
         if (total <= 0.1f) return;
         SetHealth(GetHealth() - total);
         Character attacker = hit.GetAttacker();
-        m_seman.OnDamaged(hit, attacker);
         m_onDamaged?.Invoke(total, attacker);
         if (triggerEffects) m_hitEffects?.Create(hit.m_point, Quaternion.identity, transform);
     }

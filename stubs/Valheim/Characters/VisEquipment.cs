@@ -318,10 +318,11 @@ public class VisEquipment : MonoBehaviour
         go.transform.SetParent(joint, false);
         go.transform.localPosition = Vector3.zero;
         go.transform.localRotation = Quaternion.identity;
+        // Worn copies never collide (a pickup collider in the attach child would catch the wearer's own casts).
+        foreach (Collider c in go.GetComponentsInChildren<Collider>()) c.enabled = false;
         if (!attach)
         {
             // A whole item prefab: it must not act as a world item in the hand.
-            foreach (Collider c in go.GetComponentsInChildren<Collider>()) c.enabled = false;
             foreach (Rigidbody b in go.GetComponentsInChildren<Rigidbody>()) Destroy(b);
             foreach (ZNetView v in go.GetComponentsInChildren<ZNetView>()) Destroy(v);
             foreach (ItemDrop d in go.GetComponentsInChildren<ItemDrop>()) Destroy(d);
