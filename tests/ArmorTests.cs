@@ -1,16 +1,11 @@
 using System.Globalization;
-using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace OlympianArsenal.Tests
 {
     public class ArmorTests
     {
-        private readonly ITestOutputHelper _out;
-        public ArmorTests(ITestOutputHelper o) { _out = o; }
-
         [Fact]
         public void ValkyrieSetGivesArmorByLevelAndItsBonusAtTheLowestPiece()
         {
@@ -26,7 +21,7 @@ namespace OlympianArsenal.Tests
             p.m_onDamaged += (d, a) => took = d;
             p.transform.position = new Vector3(0f, 8f, 0f);
             Play.Frames(200);
-            Assert.InRange(took, 1f, 25f * (1f - 0.25f - 0.65f / 3f));
+            Assert.InRange(took, 24.5f * (1f - 0.25f - 0.65f / 3f), 25f * (1f - 0.25f - 0.65f / 3f));
 
             // Armor 20 + 6 a level: 26 + 38 + 32 = 96 turn a 40 blow into 40² / (4 × 96).
             p.Heal(100f);
@@ -41,7 +36,7 @@ namespace OlympianArsenal.Tests
             Player p = Play.Start();
             WearRage();
             Play.Give("OLY_LeviathanAxe");
-            Character foe = Foe(new Vector3(0f, 0f, 1.5f));
+            Foe(new Vector3(0f, 0f, 1.5f));
 
             Swing(p);
             float bar = Saved(p, "oly_rage_bar");
@@ -71,8 +66,7 @@ namespace OlympianArsenal.Tests
             Fill("oly_rage");
             float health = foe.GetHealth();
             Play.Tap(KeyCode.B);
-            Assert.True(health > foe.GetHealth());                // the roar's frost, within 4 m
-            Assert.NotEmpty(foe.GetSEMan().GetStatusEffects());
+            Assert.Equal(health - 10f, foe.GetHealth(), 2);        // the roar's 10 frost, within 4 m
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace OlympianArsenal.Tests
             Character beside = Foe(new Vector3(-1.5f, 0f, 0f));
             for (int i = 0; i < 3; i++) Swing(p);
             Assert.True(foe.GetHealth() < 1000f);
-            Assert.True(Has(foe, "SE_OLY_ChaosFlame"), "level 2: the longer burn");
+            Assert.True(Has(foe, "SE_OLY_ChaosFlame"), "level 2: the longer burn " + string.Join(",", foe.GetSEMan().GetStatusEffects().ConvertAll(s => s.name)) + " | " + string.Join(",", p.GetSEMan().GetStatusEffects().ConvertAll(s => s.name)) + " t=" + Time.time + " st=" + p.GetStamina() + " hp=" + foe.GetHealth() + " obj=" + Object.FindObjectsOfType<Character>().Length);
             Assert.Equal(1000f, beside.GetHealth());
             Swing(p);
             Assert.True(beside.GetHealth() < 1000f, "level 3: the fourth hit in 3 s bursts embers");

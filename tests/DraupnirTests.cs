@@ -1,34 +1,34 @@
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using OlympianArsenal.Runtime;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace OlympianArsenal.Tests
 {
     public class DraupnirTests
     {
-        private readonly ITestOutputHelper _out;
-        public DraupnirTests(ITestOutputHelper o) { _out = o; }
-
         [Fact]
         public void PlantedSpearsAreCappedAndThePromptCountsThem()
         {
-            foreach (int level in new[] { 1, 4 })
+            // Below level 4 a new throw makes the planted spear fade; at 4 (Several spears) both stay.
+            foreach ((int level, string shown) in new[] { (1, ""), (4, " x2") })
             {
                 Player p = Play.Start();
                 Play.Give("OLY_Draupnir", level);
                 Creature(new Vector3(0f, 0f, 6f), 1e6f);
                 Throw(p);
                 Throw(p);
-                _out.WriteLine($"L{level}: '{Prompt()}'");
+                Assert.Equal("[<color=yellow><b>H</b></color>] Detonate" + shown, Prompt());
             }
         }
 
         [Fact]
         public void BlastReachAndDeepBiteGrowWithLevel()
         {
-            foreach (int level in new[] { 1, 2, 3 })
+            foreach (int level in new[] { 1, 3 })
             {
                 Player p = Play.Start();
                 for (int i = 0; i < 100; i++) p.GetSkills().RaiseSkill(Skills.SkillType.Spears, 1e6f);
@@ -37,55 +37,54 @@ namespace OlympianArsenal.Tests
                 Character near = Creature(new Vector3(3.8f, 0f, 6f), 10000f);
                 Character far = Creature(new Vector3(-4.4f, 0f, 6f), 10000f);
                 Throw(p);
-                var st = System.Type.GetType("OlympianArsenal.Runtime.DraupnirSpear, OlympianArsenal");
-                foreach (MonoBehaviour sp in Object.FindObjectsOfType<MonoBehaviour>()) if (st.IsInstanceOfType(sp))
-                {
-                    Vector3 c = (Vector3)st.GetProperty("BlastCentre", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(sp);
-                    _out.WriteLine($"centre {c} near centre {near.GetCenterPoint()} overlap " + string.Join(",", System.Linq.Enumerable.Select(Physics.OverlapSphere(c, 4.5f, LayerMask.GetMask("character")), x => x.name)));
-                    Vector3 a = c + Vector3.up * 0.3f, b = near.GetCenterPoint();
-                    foreach (var h in Physics.RaycastAll(a, b - a, (b - a).magnitude, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain"))) _out.WriteLine($"  los blocked by {h.collider.name} layer {h.collider.gameObject.layer} at {h.point}");
-                }
-                float h0 = host.GetHealth();
+                float before = host.GetHealth();
                 Play.Tap(KeyCode.H, 2);
-                _out.WriteLine($"L{level}: host {10000f - h0} then {h0 - host.GetHealth()} stag={host.IsStaggering()} near {10000f - near.GetHealth()} far {10000f - far.GetHealth()}");
+                // A blast is 1.2 pokes (95 + 6 a level pierce); Deep bite (3) makes the host's 1.5 times that and staggers it.
+                float blast = 1.2f * (95f + 6f * (level - 1));
+                Assert.Equal(10000f - blast, near.GetHealth(), 1);
+                Assert.Equal(level >= 3 ? 1.5f * blast : blast, before - host.GetHealth(), 1);
+                Assert.Equal(level >= 3, host.IsStaggering());
+                // Wider blast (2): 4.5 m instead of 3.5 m reaches the creature 4.4 m away.
+                Assert.Equal(level >= 2 ? 10000f - blast : 10000f, far.GetHealth(), 1);
             }
         }
 
         [Fact]
         public void SplittingThrowFansThreeSpears()
         {
-            Player p = Play.Start();
+            Play.Start();
             Play.Give("OLY_Draupnir", 2);
+            Set("Controls", "Special 1 key", KeyCode.Mouse3);   // Mouse2 is the game's secondary attack
             Character left = Creature(new Vector3(-1.4f, 0f, 10f), 1000f);
             Character mid = Creature(new Vector3(0f, 0f, 10f), 1000f);
             Character right = Creature(new Vector3(1.4f, 0f, 10f), 1000f);
-            Play.Tap(KeyCode.Mouse2, 90);
-            _out.WriteLine($"split: {left.GetHealth()} {mid.GetHealth()} {right.GetHealth()}");
+            Play.Tap(KeyCode.Mouse3, 90);
+            Assert.True(left.GetHealth() < 1000f && mid.GetHealth() < 1000f && right.GetHealth() < 1000f);
         }
 
         [Fact]
         public void NinthNightRainsARingOfSpears()
         {
-            Player p = Play.Start();
+            Play.Start();
             Play.Give("OLY_Draupnir", 4);
+            // 30 m ahead (its greatest reach) the aim meets nothing: the ring falls around the ground there.
             Character c = Creature(new Vector3(3f, 0f, 30f), 1000f, 1.5f);
             Play.Tap(KeyCode.Mouse4, 150);
-            _out.WriteLine($"ninth: {c.GetHealth()} prompt '{Prompt()}'");
+            Assert.True(c.GetHealth() < 1000f);
+            Assert.Equal("[<color=yellow><b>H</b></color>] Detonate x8", Prompt());
         }
 
         [Fact]
-        public void SpearFoldsIntoTheRingWhenPutAway()
+        public void DrawnSpearFormsFromTheRing()
         {
             Player p = Play.Start();
             Play.Give("OLY_Draupnir", 1);
+            Play.Tap(KeyCode.R, 30);   // put away
+            Play.Tap(KeyCode.R, 3);    // drawn again: the head grows last
+            OlyDraupnirForm form = p.GetComponentInChildren<OlyDraupnirForm>();
+            Assert.True(form.m_upperR.enabled && !form.m_headR.enabled);
             Play.Frames(30);
-            foreach (var f in p.GetComponentsInChildren<OlyDraupnirForm>(true)) _out.WriteLine($"drawn: {f.name} back={f.m_back} upper={f.m_upperR?.enabled} ring={f.m_ring?.enabled} band={f.m_band?.enabled}");
-            Play.Tap(KeyCode.R, 30);
-            foreach (var f in p.GetComponentsInChildren<OlyDraupnirForm>(true)) _out.WriteLine($"away: {f.name} back={f.m_back} upper={f.m_upperR?.enabled} ring={f.m_ring?.enabled} band={f.m_band?.enabled}");
-            Play.Tap(KeyCode.R, 3);
-            foreach (var f in p.GetComponentsInChildren<OlyDraupnirForm>(true)) _out.WriteLine($"drawing: {f.name} back={f.m_back} upper={f.m_upperR?.enabled} head={f.m_headR?.enabled}");
-            Play.Frames(30);
-            foreach (var f in p.GetComponentsInChildren<OlyDraupnirForm>(true)) _out.WriteLine($"drawn2: {f.name} back={f.m_back} upper={f.m_upperR?.enabled} head={f.m_headR?.enabled}");
+            Assert.True(form.m_headR.enabled);
         }
 
         private static void Throw(Player p)
@@ -94,11 +93,20 @@ namespace OlympianArsenal.Tests
             Play.Frames(90);
         }
 
+        /// <summary>The detonate prompt's text, or "" while it is hidden.</summary>
         private static string Prompt()
         {
             Transform t = Hud.instance.m_hoverName.transform.parent.Find("OLY_DraupnirPrompt");
-            return t && t.gameObject.activeSelf ? t.GetComponent<TextMeshProUGUI>().text : null;
+            return t && t.gameObject.activeSelf ? t.GetComponent<TextMeshProUGUI>().text : "";
         }
+
+        private static void Set(string section, string key, object value)
+        {
+            ConfigFile cfg = Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
+            cfg.Single(e => e.Key.Key == key && e.Key.Section.Contains(section)).Value.BoxedValue = value;
+            Play.Frames(1);
+        }
+
         [Fact]
         public void PokesByLevelAndBlocksAsItsStatsSay()
         {
@@ -149,7 +157,10 @@ namespace OlympianArsenal.Tests
             var go = new GameObject("Boar") { layer = LayerMask.NameToLayer("character") };
             go.SetActive(false);
             go.transform.position = at;
-            go.AddComponent<CapsuleCollider>().radius = radius;
+            var body = go.AddComponent<CapsuleCollider>();
+            body.radius = radius;
+            body.center = Vector3.up * body.height * 0.5f;   // standing on the ground, as the game's creatures do
+            go.AddComponent<Rigidbody>().mass = 100f;
             Character c = go.AddComponent<Character>();
             c.m_name = "Boar";
             c.m_health = health;

@@ -48,9 +48,10 @@ namespace OlympianArsenal.Tests
             Assert.Contains("Looks", texts);
             Assert.Contains("Gameplay", texts);
             Transform name = content.GetComponentsInChildren<Text>().First(t => t.text == "Hide key hints").transform;
-            Assert.False((bool)Setting("Hide key hints").BoxedValue);
+            ConfigEntryBase hints = PageFile().Single(e => e.Key.Key == "Hide key hints").Value;
+            Assert.False((bool)hints.BoxedValue);
             Click(Row(name).First(t => t.GetComponent<Button>() && t.GetComponentInChildren<Text>().text == "Off"));
-            Assert.True((bool)Setting("Hide key hints").BoxedValue);
+            Assert.True((bool)hints.BoxedValue);
             Assert.Contains(Row(name), t => t.GetComponent<Button>() && t.GetComponentInChildren<Text>().text == "On");
         }
 
@@ -92,6 +93,10 @@ namespace OlympianArsenal.Tests
 
         private static ConfigEntry<bool> Welcomed() => (ConfigEntry<bool>)typeof(OlympianArsenal.Plugin).Assembly
             .GetType("OlympianArsenal.Runtime.Welcome").GetField("s_shown", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        /// <summary>The settings file the page edits (the mod keeps the first one it was loaded with in this process).</summary>
+        private static ConfigFile PageFile() => (ConfigFile)typeof(OlympianArsenal.Plugin).Assembly
+            .GetType("OlympianArsenal.Runtime.SettingsEntries").GetProperty("File", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         private static ConfigEntryBase Setting(string key)
         {

@@ -77,15 +77,6 @@ namespace OlympianArsenal.Tests
             Assert.Equal(10000f, a.GetHealth());        // wind only
         }
 
-        [Fact]
-        public void ProbeStorm()
-        {
-            Player p = Ready(4);
-            var a = Foe(new Vector3(2f, 0f, 10f));
-            Play.Tap(KeyCode.Mouse4, 10);
-            for (int i = 0; i < 12; i++) { Play.Frames(30); System.Console.WriteLine($"a {a.GetHealth()} {a.transform.position} thrown {Thrown()?.position}"); }
-        }
-
         // ---- set-up ----
 
         private static Transform Thrown()

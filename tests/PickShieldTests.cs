@@ -56,7 +56,6 @@ namespace OlympianArsenal.Tests
             Assert.False(p.GetSEMan().HaveStatusEffect("SE_OLY_GuardianParry".GetStableHashCode()));
 
             // Raised just now, it parries: the parry mark, and Shield bash (level 3) strikes back a quarter, blunt.
-            // (The stand-in's creature keeps 10 health: Play.Creature sets it after Awake.)
             Block(p, false, 2);
             Block(p, true, 2);
             float wolfHealth = wolf.GetHealth();

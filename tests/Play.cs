@@ -44,10 +44,10 @@ namespace OlympianArsenal.Tests
         /// <summary>A plain enemy creature at <paramref name="at"/>.</summary>
         public static Character Creature(Vector3 at, float health = 1000f, string name = "Greydwarf")
         {
-            var go = new GameObject(name);
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
             go.SetActive(false); // so Awake sees the health set here
             go.transform.position = at;
-            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<CapsuleCollider>().center = Vector3.up;
             Character c = go.AddComponent<Character>();
             c.m_name = name;
             c.m_health = health;

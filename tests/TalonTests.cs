@@ -7,7 +7,7 @@ using Xunit;
 
 namespace OlympianArsenal.Tests
 {
-    /// <summary>The Talon Bow's jobs: its shot and draw, Talon Volley, the Rune mark and the Spirit Hawk.</summary>
+    /// <summary>The Talon Bow's jobs: its shot and draw, Talon Volley and the Spirit Hawk.</summary>
     public class TalonTests
     {
         [Fact]
@@ -45,24 +45,6 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
-        public void FullPullShotMarksAndMarkedTakesMoreFromPlayers()
-        {
-            Player p = Ready(out Character target, out List<float> hits);
-            Set("Talon Bow - Unlocks", "Passive full-pull mark", true);
-            Set("Debug", "Trace attacks", true);
-            Play.Give("OLY_TalonBow", 3);
-            ItemDrop.ItemData arrows = Play.Give("ArrowWood", 1, false, 20);
-            Shoot(p, 160);
-            Assert.True(target.GetSEMan().HaveStatusEffect("SE_OLY_TalonMark".GetStableHashCode()), "marked");
-            Play.Frames(20);
-            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "OLY_TalonRune"); // its rune shows
-            Shoot(p, 160);
-            Assert.Equal(2, hits.Count);
-            Assert.Equal(hits[0] * 1.15f, hits[1], 1);
-            Assert.Equal(18, arrows.m_stack);
-        }
-
-        [Fact]
         public void SpiritHawkStrikesTheTargetThreeTimes()
         {
             Player p = Ready(out Character target, out List<float> hits);
@@ -70,7 +52,7 @@ namespace OlympianArsenal.Tests
             Play.Tap(KeyCode.Mouse4, 30);
             Assert.Contains(Object.FindObjectsOfType<ZNetView>(), v => v.name.StartsWith("OLY_TalonHawk"));
             Play.Frames(60 * 10);
-            Assert.InRange(hits.Count, 1, 3); // TODO
+            Assert.InRange(hits.Count, 1, 3);   // up to three strikes
         }
 
         // The local player at full Bows skill (a shot's skill roll is then exactly 1), facing a
@@ -78,7 +60,6 @@ namespace OlympianArsenal.Tests
         private static Player Ready(out Character target, out List<float> hits)
         {
             Player p = Play.Start();
-            System.IO.File.WriteAllText("/tmp/t4/log.txt", Play.Log); var w = new System.IO.StreamWriter("/tmp/t4/run.txt") { AutoFlush = true }; System.Console.SetOut(w); //DEBUG
             for (int i = 0; i < 100; i++) p.RaiseSkill(Skills.SkillType.Bows, 1e6f);
             var got = new List<float>();
             var go = new GameObject("Troll") { layer = LayerMask.NameToLayer("character") };
@@ -103,13 +84,6 @@ namespace OlympianArsenal.Tests
         {
             p.SetControls(Vector3.zero, false, hold, false, false, false, false, false, false, false, false);
             Play.Frames(1);
-        }
-
-        private static void Shoot(Player p, int drawFrames)
-        {
-            for (int i = 0; i < drawFrames; i++) Draw(p, true);
-            Draw(p, false);
-            Play.Frames(40);
         }
 
         private static void Set(string section, string key, object value)

@@ -284,7 +284,13 @@ public class Inventory
     }
 
     /// <summary>Adds up to amount of the item at the cell (merging into a stack of the same kind there); skipCheck skips the grid-bounds check.</summary>
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipCheck = false) => AddAt(item, amount, x, y, skipCheck) > 0;
+    /// <summary>Adds up to amount of the item at the spot, taking what went in off the item's own stack.</summary>
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipCheck = false)
+    {
+        int moved = AddAt(item, amount, x, y, skipCheck);
+        item.m_stack -= moved;
+        return moved > 0;
+    }
 
     // Adds up to amount of the item at the spot; returns how many went in (the item itself is left as it is).
     private int AddAt(ItemDrop.ItemData item, int amount, int x, int y, bool skipCheck = false)
