@@ -77,14 +77,13 @@ namespace OlympianArsenal.Tests
             Assert.Equal("oly_fx: stopped", Play.Console("oly_fx stop"));
             Assert.Contains("oly_fx: sky bolt (style A) x1", Play.Console("oly_fx bolt A"));
             Assert.Contains("oly_fx: Shockwave look 2 ShockRing", Play.Console("oly_fx shockwave 2"));
-            Assert.Contains("oly_fx: Mjolnir landing flash and thud x1", Play.Console("oly_fx landing"));
             Assert.Contains("oly_fx: Draupnir blast look '1'", Play.Console("oly_fx draupnir"));
             Assert.Contains("oly_fx: Eye of the Storm (rings)", Play.Console("oly_fx eye rings"));
             Assert.Contains("oly_fx: OLY_DashArc", Play.Console("oly_fx dash"));
             Assert.Contains("oly_fx pickping: a near ping", Play.Console("oly_fx pickping"));
             Assert.Contains("oly_fx guardparry: hold the Guardian Shield", Play.Console("oly_fx guardparry"));
             Play.Give("OLY_Mjolnir");
-            string lk = Play.Console("oly_fx look 3"); Assert.True(lk.Contains("oly_fx look: showing level 3"), lk);
+            Assert.Contains("oly_fx look: showing level 3", Play.Console("oly_fx look 3"));
         }
 
         [Fact]

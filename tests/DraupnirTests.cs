@@ -169,7 +169,7 @@ namespace OlympianArsenal.Tests
             return c;
         }
 
-        private static void Hold(Player p, bool block, int frames)
+        internal static void Hold(Player p, bool block, int frames)
         {
             for (int i = 0; i < frames; i++)
             {
@@ -179,7 +179,7 @@ namespace OlympianArsenal.Tests
         }
 
         /// <summary>A blunt blow from <paramref name="from"/> at the player's front.</summary>
-        private static HitData Blow(Character from, float blunt)
+        internal static HitData Blow(Character from, float blunt)
         {
             var hit = new HitData();
             hit.m_damage.m_blunt = blunt;

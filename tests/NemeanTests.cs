@@ -18,5 +18,19 @@ namespace OlympianArsenal.Tests
             // Level 2: 70 + 12 blunt, shared as the punch met two things (the boar and the ground).
             Assert.Equal(1000f - 82f / Mathf.Sqrt(2f), boar.GetHealth(), 1);
         }
+
+        [Fact]
+        public void IronStanceAnswersABlockedHitWithAPunchBack()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_NemeanCestus", 1);
+            Character boar = DraupnirTests.Creature(new Vector3(0f, 0f, 1.5f), 1000f);
+            DraupnirTests.Hold(p, true, 30);
+            float health = p.GetHealth();
+            p.Damage(DraupnirTests.Blow(boar, 10f));
+            DraupnirTests.Hold(p, true, 30);
+            Assert.Equal(health, p.GetHealth());
+            Assert.True(boar.GetHealth() < 1000f);
+        }
     }
 }

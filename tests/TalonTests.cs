@@ -45,7 +45,7 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
-        public void SpiritHawkStrikesTheTargetThreeTimes()
+        public void SpiritHawkDivesAtTheTarget()
         {
             Player p = Ready(out Character target, out List<float> hits);
             Play.Give("OLY_TalonBow", 4);
