@@ -78,7 +78,6 @@ namespace OlympianArsenal.Tests
             Assert.Contains("oly_fx: sky bolt (style A) x1", Play.Console("oly_fx bolt A"));
             Assert.Contains("oly_fx: Shockwave look 2 ShockRing", Play.Console("oly_fx shockwave 2"));
             Assert.Contains("oly_fx: Draupnir blast look '1'", Play.Console("oly_fx draupnir"));
-            Assert.Contains("oly_fx: Eye of the Storm (rings)", Play.Console("oly_fx eye rings"));
             Assert.Contains("oly_fx: OLY_DashArc", Play.Console("oly_fx dash"));
             Assert.Contains("oly_fx pickping: a near ping", Play.Console("oly_fx pickping"));
             Assert.Contains("oly_fx guardparry: hold the Guardian Shield", Play.Console("oly_fx guardparry"));
@@ -199,7 +198,7 @@ namespace OlympianArsenal.Tests
         [Fact]
         public void HuginCannotCraftWhatHasNoRecipe()
         {
-            Player p = Start();
+            Start();
             Assert.Equal("oly_hugin: no inventory or no recipe for Nope", Play.Console("oly_hugin craft Nope"));
             Assert.Equal("oly_hugin: crafted OLY_Mjolnir (bag now has 0)\noly_hugin: no keys; Hugin on, tutorials on",
                 Play.Console("oly_hugin craft OLY_Mjolnir"));

@@ -15,6 +15,7 @@ namespace Jotunn.Managers
         public static event Action OnItemsRegistered;
 
         internal readonly List<CustomItem> Items = new List<CustomItem>();
+        internal readonly List<StatusEffect> StatusEffects = new List<StatusEffect>();
 
         internal static void RaiseItemsRegistered() => PrefabManager.Invoke(OnItemsRegistered, nameof(OnItemsRegistered));
 
@@ -98,7 +99,26 @@ namespace Jotunn.Managers
                 return false;
             }
             if (db && !db.m_StatusEffects.Contains(se)) db.m_StatusEffects.Add(se);
+            StatusEffects.RemoveAll(other => !other || other.name == se.name);
+            StatusEffects.Add(se);
             return true;
+        }
+
+        // A new ObjectDB (a new world) gets the custom items, recipes and status effects added
+        // before it that it lacks (a name already in it is kept).
+        internal void AddTo(ObjectDB db)
+        {
+            if (!db) return;
+            foreach (CustomItem item in Items)
+            {
+                if (!item.ItemPrefab || db.GetItemPrefab(item.ItemPrefab.name)) continue;
+                db.m_items.Add(item.ItemPrefab);
+                Recipe recipe = item.Recipe?.Recipe;
+                if (recipe && !db.m_recipes.Contains(recipe)) db.m_recipes.Add(recipe);
+            }
+            foreach (StatusEffect se in StatusEffects)
+                if (se && !db.m_StatusEffects.Exists(other => other && other.name == se.name)) db.m_StatusEffects.Add(se);
+            db.UpdateRegisters();
         }
     }
 }

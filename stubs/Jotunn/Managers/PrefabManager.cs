@@ -53,6 +53,7 @@ namespace Jotunn.Managers
             s_raised = true;
             s_raisedFor = db;
             Invoke(OnVanillaPrefabsAvailable, nameof(OnVanillaPrefabsAvailable));
+            ItemManager.Instance.AddTo(db);
             ItemManager.Instance.FixRecipeReferences();
             ItemManager.RaiseItemsRegistered();
         }
