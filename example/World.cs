@@ -117,9 +117,6 @@ namespace OlympianArsenal.Example
         // Plain assets the mod looks up by name: the trail and wire materials.
         private static readonly string[] AssetMaterials = { "red_trail", "club_trail", "GrapplingHookWire" };
 
-        // The game's TMP fonts: its serif body font and its Norse display font.
-        private static readonly string[] Fonts = { "Valheim-AveriaSerifLibre", "Valheim-Norsebold" };
-
         // The player's skeleton (53 bones, as the mod expects) with the attach points the game and the mod
         // look for by name.
         private const string Spine = "Visual/Armature/Hips/Spine/Spine1/Spine2";
@@ -188,13 +185,6 @@ namespace OlympianArsenal.Example
             s_clip = new AudioClip { name = "clip", length = 1f };
             s_iconTexture = new Texture2D(64, 64);
             foreach (string name in AssetMaterials) s_assets.Add(new Material(Shader.Find("Sprites/Default")) { name = name });
-            foreach (string name in Fonts)
-            {
-                var font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
-                font.name = name;
-                font.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = name + " Material" };
-                s_assets.Add(font);
-            }
 
             var main = new GameObject("_GameMain");
             ObjectDB db = main.AddComponent<ObjectDB>();
@@ -204,19 +194,8 @@ namespace OlympianArsenal.Example
             main.AddComponent<Game>();
             main.AddComponent<ZoneSystem>();
             main.AddComponent<EnvMan>();
-            var gui = new GameObject("GUI", typeof(RectTransform));
-            gui.AddComponent<Canvas>();
-            Hud hud = gui.AddComponent<Hud>();
-            hud.m_hoverName = Child(gui.transform, "HoverName").gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-            hud.m_rootObject = Panel(gui.transform, "hudroot").gameObject;
-            hud.m_healthPanel = Panel(hud.m_rootObject.transform, "healthpanel");
-            hud.m_healthText = hud.m_healthPanel.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-            hud.m_healthText.font = (TMPro.TMP_FontAsset)s_assets.Find(a => a.name == Fonts[0]);
-            hud.m_foodBarRoot = Panel(hud.m_healthPanel, "foodbar");
-            hud.m_gpRoot = Panel(hud.m_rootObject.transform, "GuardianPower");
-            hud.m_staminaBar2Root = Panel(hud.m_rootObject.transform, "staminapanel");
-            hud.m_eitrBarRoot = Panel(hud.m_rootObject.transform, "eitrpanel");
-            hud.m_adrenalineBarRoot = Panel(hud.m_rootObject.transform, "adrenalinepanel");
+            var gui = new GameObject("GUI");
+            gui.AddComponent<Hud>().m_hoverName = Child(gui.transform, "HoverName").gameObject.AddComponent<TMPro.TextMeshProUGUI>();
             gui.AddComponent<InventoryGui>();
             gui.AddComponent<Minimap>();
             gui.AddComponent<MessageHud>();
@@ -515,14 +494,6 @@ namespace OlympianArsenal.Example
                 Transform t = path == "." ? root.transform : Child(root.transform, path);
                 foreach (char kind in pk.Length > 1 ? pk[1].Trim() : "") Add(t.gameObject, kind, wait);
             }
-        }
-
-        // A UI object (with a RectTransform) under the parent.
-        private static RectTransform Panel(Transform parent, string name)
-        {
-            var rect = (RectTransform)new GameObject(name, typeof(RectTransform)) { layer = parent.gameObject.layer }.transform;
-            rect.SetParent(parent, false);
-            return rect;
         }
 
         private static Transform Child(Transform t, string path)

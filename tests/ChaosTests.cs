@@ -14,11 +14,9 @@ namespace OlympianArsenal.Tests
             Assert.Equal((58f, 32f), (d.m_slash, d.m_fire));
             Character foe = Foe(new Vector3(0f, 0f, 1.5f));
             Character beside = Foe(new Vector3(-1.5f, 0f, 0f));
-            var log = new System.IO.StringWriter(); var was = System.Console.Out; System.Console.SetOut(log);
             for (int i = 0; i < 3; i++) Swing(p);
-            System.Console.SetOut(was);
             Assert.True(foe.GetHealth() < 1000f);
-            Assert.True(Has(foe, "SE_OLY_ChaosFlame"), "level 2: the longer burn " + string.Join(",", foe.GetSEMan().GetStatusEffects().ConvertAll(s => s.name)) + " | " + string.Join(",", p.GetSEMan().GetStatusEffects().ConvertAll(s => s.name)) + " t=" + Time.time + " st=" + p.GetStamina() + " hp=" + foe.GetHealth() + " obj=" + Object.FindObjectsOfType<Character>().Length + "\n" + log);
+            Assert.True(Has(foe, "SE_OLY_ChaosFlame"), "level 2: the longer burn");
             Assert.Equal(1000f, beside.GetHealth());
             Swing(p);
             Assert.True(beside.GetHealth() < 1000f, "level 3: the fourth hit in 3 s bursts embers");
