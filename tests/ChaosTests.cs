@@ -22,8 +22,68 @@ namespace OlympianArsenal.Tests
             Assert.True(beside.GetHealth() < 1000f, "level 3: the fourth hit in 3 s bursts embers");
         }
 
+        [Fact]
+        public void PlumeOfPrometheusBurnsFoesInTheRingAheadButNoStructure()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_BladesOfChaos", 2);
+            Character inRing = Foe(new Vector3(1f, 0f, 3f));
+            Character outside = Foe(new Vector3(0f, 0f, -6f));
+            var wall = new GameObject("woodwall");
+            wall.layer = LayerMask.NameToLayer("piece");
+            wall.transform.position = new Vector3(-2f, 1f, 1f);
+            wall.AddComponent<BoxCollider>();
+            WearNTear wnt = wall.AddComponent<WearNTear>();
+            Setting("Controls", "Special 1 key", KeyCode.V);
+            Play.Tap(KeyCode.V, 60);
+            Assert.True(inRing.GetHealth() < 1000f);
+            Assert.Equal(1000f, outside.GetHealth());
+            Assert.Equal(100f, wnt.GetHealth());
+        }
+
+        [Fact]
+        public void ChainGrabYanksAndStaggersASmallFoeAndABigOnePullsThePlayer()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_BladesOfChaos", 4);
+            Character small = Foe(new Vector3(0f, 0f, 7f), 1000f, 20f);
+            Play.Tap(KeyCode.Mouse4, 30);
+            Assert.True(small.GetHealth() < 1000f);
+            Assert.True(small.IsStaggering());
+            Play.Frames(30);
+            Assert.True(small.transform.position.z < 5f, "yanked towards the player");
+            Object.Destroy(small.gameObject);
+
+            Play.Frames(6 * 60);
+            Foe(new Vector3(0f, 0f, 8f), 1000f, 200f);
+            Play.Tap(KeyCode.Mouse4, 90);
+            Assert.True(p.transform.position.z > 3f, "pulled to the big one");
+        }
+
+        [Fact]
+        public void SpinCosts30StaminaReaches3MOr45WithCycloneAndWaitsItsCooldown()
+        {
+            Player p = Play.Start();
+            ItemDrop.ItemData blades = Play.Give("OLY_BladesOfChaos", 3);
+            Character near = Foe(new Vector3(0f, 0f, 2.5f));
+            Character far = Foe(new Vector3(0f, 0f, 4f));
+            float stamina = p.GetStamina();
+            Spin(p);
+            Assert.Equal(stamina - 30f, p.GetStamina(), 1f);
+            Assert.True(near.GetHealth() < 1000f);
+            Assert.Equal(1000f, far.GetHealth());
+            float nearHp = near.GetHealth();
+            Spin(p);
+            Assert.Equal(nearHp, near.GetHealth());
+
+            blades.m_quality = 4;
+            Play.Frames(3 * 60);
+            Spin(p);
+            Assert.True(far.GetHealth() < 1000f, "the Cyclone reaches 4.5 m");
+        }
+
         // A creature as the game's prefabs make them: on the character layer, networked, with a body and a stagger limit.
-        private static Character Foe(Vector3 at, float health = 1000f)
+        private static Character Foe(Vector3 at, float health = 1000f, float mass = 100f)
         {
             var go = new GameObject("Greydwarf");
             go.SetActive(false);
@@ -33,7 +93,7 @@ namespace OlympianArsenal.Tests
             CapsuleCollider body = go.AddComponent<CapsuleCollider>();
             body.center = Vector3.up;
             body.height = 2f;
-            go.AddComponent<Rigidbody>().mass = 100f;
+            go.AddComponent<Rigidbody>().mass = mass;
             Character c = go.AddComponent<Character>();
             c.m_name = "Greydwarf";
             c.m_health = health;
@@ -47,6 +107,22 @@ namespace OlympianArsenal.Tests
         {
             p.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
             Play.Frames(45);
+        }
+
+        private static void Spin(Player p)
+        {
+            p.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
+            Play.Frames(60);
+        }
+
+        // What the settings page does: sets the mod's setting <key> in the section named "NN <section>".
+        private static void Setting(string section, string key, object value)
+        {
+            foreach (BepInEx.PluginInfo plugin in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
+                if (plugin.Instance)
+                    foreach (var entry in plugin.Instance.Config)
+                        if (entry.Key.Section.EndsWith(section) && entry.Key.Key == key) entry.Value.BoxedValue = value;
+            Play.Frames(2);
         }
 
         private static bool Has(Character c, string se) =>
