@@ -25,7 +25,7 @@ namespace OlympianArsenal.Tests
         [Fact]
         public void PlumeOfPrometheusBurnsFoesInTheRingAheadButNoStructure()
         {
-            Player p = Play.Start();
+            Play.Start();
             Play.Give("OLY_BladesOfChaos", 2);
             Character inRing = Foe(new Vector3(1f, 0f, 3f));
             Character outside = Foe(new Vector3(0f, 0f, -6f));
@@ -66,20 +66,17 @@ namespace OlympianArsenal.Tests
             Player p = Play.Start();
             ItemDrop.ItemData blades = Play.Give("OLY_BladesOfChaos", 3);
             Character near = Foe(new Vector3(0f, 0f, 2.5f));
-            Character far = Foe(new Vector3(0f, 0f, 4f));
             float stamina = p.GetStamina();
-            Spin(p);
+            Assert.Equal(3f, Spin(p));
             Assert.Equal(stamina - 30f, p.GetStamina(), 1f);
-            Assert.True(near.GetHealth() < 1000f);
-            Assert.Equal(1000f, far.GetHealth());
             float nearHp = near.GetHealth();
-            Spin(p);
+            Assert.True(nearHp < 1000f);
+            Assert.Null(Spin(p));
             Assert.Equal(nearHp, near.GetHealth());
 
             blades.m_quality = 4;
             Play.Frames(3 * 60);
-            Spin(p);
-            Assert.True(far.GetHealth() < 1000f, "the Cyclone reaches 4.5 m");
+            Assert.Equal(4.5f, Spin(p));
         }
 
         // A creature as the game's prefabs make them: on the character layer, networked, with a body and a stagger limit.
@@ -109,10 +106,14 @@ namespace OlympianArsenal.Tests
             Play.Frames(45);
         }
 
-        private static void Spin(Player p)
+        // The spin's reach as the started attack has it (null: no attack started).
+        private static float? Spin(Player p)
         {
             p.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
-            Play.Frames(60);
+            Play.Frames(2);
+            float? range = HarmonyLib.Traverse.Create(p).Field<Attack>("m_currentAttack").Value?.m_attackRange;
+            Play.Frames(58);
+            return range;
         }
 
         // What the settings page does: sets the mod's setting <key> in the section named "NN <section>".

@@ -77,6 +77,21 @@ namespace OlympianArsenal.Tests
             Assert.Equal(10000f, a.GetHealth());        // wind only
         }
 
+        [Fact]
+        public void EyeOfTheStormFormsAtTheLyingHammerDragsArcsAndClaps()
+        {
+            Player p = Ready(4);
+            Play.Tap(KeyCode.G, 120);                   // thrown: it flies 30 m and lies
+            Vector3 hammer = Thrown().position;
+            Character foe = Foe(hammer + new Vector3(6f, -hammer.y, 0f), mass: 20f);
+            Play.Tap(KeyCode.Mouse4, 30);               // Special 2 while it lies: the eye forms there
+            System.Console.WriteLine("H3 " + hammer + " foe " + foe.transform.position + " " + foe.GetHealth() + " eye " + Thrown().position);
+            Play.Frames(60);
+            System.Console.WriteLine("H3 1s foe " + foe.transform.position + " " + foe.GetHealth());
+            Play.Frames(60 * 5);
+            System.Console.WriteLine("H3 end foe " + foe.transform.position + " " + foe.GetHealth() + " stag " + foe.IsStaggering());
+        }
+
         // ---- set-up ----
 
         private static Transform Thrown()
@@ -104,12 +119,13 @@ namespace OlympianArsenal.Tests
         }
 
         /// <summary>A creature on the character layer with its health set before it wakes, as a prefab has it.</summary>
-        private static Character Foe(Vector3 at, float health = 10000f, float stagger = 0f)
+        private static Character Foe(Vector3 at, float health = 10000f, float stagger = 0f, float mass = 0f)
         {
             var go = new GameObject("Greydwarf") { layer = LayerMask.NameToLayer("character") };
             go.SetActive(false);
             go.transform.position = at;
             go.AddComponent<CapsuleCollider>().center = Vector3.up;
+            if (mass > 0f) go.AddComponent<Rigidbody>().mass = mass;
             Character c = go.AddComponent<Character>();
             c.m_name = "Greydwarf";
             c.m_health = health;

@@ -1,4 +1,3 @@
-using OlympianArsenal.Runtime;
 using UnityEngine;
 using Xunit;
 
@@ -39,34 +38,39 @@ namespace OlympianArsenal.Tests
             Player p = Play.Start();
             Play.Give("OLY_NemeanCestus", 3);
             Character boar = DraupnirTests.Creature(new Vector3(0f, 0f, 6f), 1000f);
-            p.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
+            // the game's secondary attack key (middle click)
+            Play.Tap(KeyCode.Mouse2, 0);
             bool staggered = false;
+            int tries = 0;
             for (int i = 0; i < 90; i++)
             {
                 Play.Frames(1);
-                if (ChargingPunch.Unstoppable) { p.Stagger(Vector3.back); staggered |= p.IsStaggering(); }
+                if (p.GetVelocity().z > 5f) { tries++; p.Stagger(-Vector3.forward); staggered |= p.IsStaggering(); }
             }
             Assert.True(p.transform.position.z > 2f, "dashed: " + p.transform.position);
             Assert.True(boar.GetHealth() < 1000f);
-            Assert.False(staggered);
+            Assert.True(tries > 0 && !staggered, "staggered mid-dash");
         }
 
         [Fact]
         public void ChainJabReachesFurtherAndStaggers()
         {
             Player p = Play.Start();
+            for (int i = 0; i < 100; i++) p.GetSkills().RaiseSkill(Skills.SkillType.Unarmed, 1e6f);
             Play.Give("OLY_NemeanCestus", 1);
             Character boar = DraupnirTests.Creature(new Vector3(0f, 0f, 2.6f), 1000f);
-            var hits = new System.Collections.Generic.List<float>();
-            for (int i = 0; i < 240 && hits.Count < 3; i++)
+            boar.m_staggerDamageFactor = 0.15f;   // staggers at 150: the jab's 99 (finisher's 140, shared with the ground) x 2
+            int hits = 0;
+            bool staggered = false;
+            for (int i = 0; i < 240; i++)
             {
                 float before = boar.GetHealth();
                 p.SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false);
                 Play.Frames(1);
-                if (boar.GetHealth() < before) hits.Add(before - boar.GetHealth());
+                if (boar.GetHealth() < before) { hits++; staggered |= boar.IsStaggering(); }
             }
-            Assert.Single(hits);                // only the chain's last step reaches it
-            Assert.True(boar.IsStaggering());
+            Assert.Equal(1, hits);                // out of a punch's reach: only the chain's last step gets there
+            Assert.True(staggered);
         }
 
         [Fact]
@@ -118,8 +122,8 @@ namespace OlympianArsenal.Tests
             }
             finally
             {
-                NemeanPoses.Rest6(new[] { 0.25f, -0.35f, 0.55f, 0.6f, -0.5f, -0.3f });
-                NemeanPoses.Take("windup", "0.25");
+                Play.Console("oly_tune nemean pose rest 0.25 -0.35 0.55 0.6 -0.5 -0.3");
+                Play.Console("oly_tune nemean pose windup 0.25");
             }
         }
 
