@@ -82,14 +82,16 @@ namespace OlympianArsenal.Tests
         {
             Player p = Ready(4);
             Play.Tap(KeyCode.G, 120);                   // thrown: it flies 30 m and lies
-            Vector3 hammer = Thrown().position;
-            Character foe = Foe(hammer + new Vector3(6f, -hammer.y, 0f), mass: 20f);
+            Vector3 lying = Thrown().position;
+            Character foe = Foe(new Vector3(6f, 0f, lying.z), mass: 20f);
             Play.Tap(KeyCode.Mouse4, 30);               // Special 2 while it lies: the eye forms there
-            System.Console.WriteLine("H3 " + hammer + " foe " + foe.transform.position + " " + foe.GetHealth() + " eye " + Thrown().position);
+            Assert.Equal(lying.z, Thrown().position.z, 2);
+            Assert.True(Thrown().position.y > lying.y + 1f, "lifted as the eye: " + Thrown().position);
             Play.Frames(60);
-            System.Console.WriteLine("H3 1s foe " + foe.transform.position + " " + foe.GetHealth());
+            Assert.True(foe.transform.position.x < 4f, "dragged in: " + foe.transform.position);
             Play.Frames(60 * 5);
-            System.Console.WriteLine("H3 end foe " + foe.transform.position + " " + foe.GetHealth() + " stag " + foe.IsStaggering());
+            // Arcs of 20 + 5 per level above 1 lightning, then a clap of 1.5 x (88 blunt + 32 lightning).
+            Assert.True(10000f - foe.GetHealth() >= 3 * 35f + 180f, "arcs and clap: " + foe.GetHealth());
         }
 
         // ---- set-up ----
