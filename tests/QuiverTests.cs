@@ -49,6 +49,31 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
+        public void SwitchKeyCyclesTheArrowAndTheBowRemembersIt()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_RunicQuiver", 2);
+            Fill(p, 10);
+            Fill(p, 10, "ArrowFlint", 1);
+            string wood = Localization.instance.Localize("$item_arrowwood");
+            string flint = Localization.instance.Localize("$item_arrowflint");
+            ItemDrop.ItemData bow = Play.Give("Bow");
+            Play.Tap(KeyCode.Y);
+            Assert.Equal("Now shooting: " + flint, Messages().Last());
+            Shoot(p);
+            Assert.Equal(9, OpenWindow().GetItemAt(1, 0).m_stack);
+            InventoryGui.instance.Hide();
+
+            p.UnequipItem(bow);
+            Play.Frames(2);
+            Play.Tap(KeyCode.Y);
+            Assert.Equal("Now shooting: " + wood, Messages().Last());
+            p.EquipItem(bow);
+            Play.Frames(2);
+            Assert.Equal("Now shooting: " + flint, Messages().Last());   // QuiverBowMemory
+        }
+
+        [Fact]
         public void WindowFillsOnlyArrowsAndRightClickPicksAndLocks()
         {
             Player p = Play.Start();
@@ -101,11 +126,11 @@ namespace OlympianArsenal.Tests
             Assert.Contains(p.GetSEMan().GetStatusEffects(), se => se.GetIconText() == "12");
         }
 
-        // Arrows into the worn quiver as a player does: into the bag, then dragged onto the quiver window's first slot.
-        private static void Fill(Player p, int arrows)
+        // Arrows into the worn quiver as a player does: into the bag, then dragged onto a slot of the quiver window.
+        private static void Fill(Player p, int arrows, string prefab = "ArrowWood", int slot = 0)
         {
-            ItemDrop.ItemData stack = Play.Give("ArrowWood", 1, false, arrows);
-            Assert.True(Grid(OpenWindow()).DropItem(p.GetInventory(), stack, arrows, new Vector2i(0, 0)));
+            ItemDrop.ItemData stack = Play.Give(prefab, 1, false, arrows);
+            Assert.True(Grid(OpenWindow()).DropItem(p.GetInventory(), stack, arrows, new Vector2i(slot, 0)));
             InventoryGui.instance.Hide();
             Play.Frames(2);
         }

@@ -45,6 +45,25 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
+        public void FullPullMarksTheTargetForMoreDamageAndShowsItsRune()
+        {
+            Player p = Ready(out Character target, out List<float> hits);
+            Set("Unlocks", "Passive full-pull mark", true);
+            Play.Give("OLY_TalonBow", 3);
+            Play.Give("ArrowWood", 1, false, 20);
+            for (int shot = 0; shot < 2; shot++)
+            {
+                for (int i = 0; i < 200 && !(p.GetAttackDrawPercentage() >= 1f); i++) Draw(p, true);
+                Draw(p, false);
+                Play.Frames(40);
+            }
+            Assert.Equal(2, hits.Count);
+            Assert.True(target.GetSEMan().HaveStatusEffect(StringExtensionMethods.GetStableHashCode("SE_OLY_TalonMark")));
+            Assert.Equal(hits[0] * 1.15f, hits[1], 2);
+            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "OLY_TalonRune");
+        }
+
+        [Fact]
         public void SpiritHawkDivesAtTheTarget()
         {
             Player p = Ready(out Character target, out List<float> hits);
