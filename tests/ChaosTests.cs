@@ -34,7 +34,7 @@ namespace OlympianArsenal.Tests
             wall.transform.position = new Vector3(-2f, 1f, 1f);
             wall.AddComponent<BoxCollider>();
             WearNTear wnt = wall.AddComponent<WearNTear>();
-            Setting("Controls", "Special 1 key", KeyCode.V);
+            Play.Setting("Controls", "Special 1 key", KeyCode.V, 2);
             Play.Tap(KeyCode.V, 60);
             Assert.True(inRing.GetHealth() < 1000f);
             Assert.Equal(1000f, outside.GetHealth());
@@ -114,16 +114,6 @@ namespace OlympianArsenal.Tests
             float? range = HarmonyLib.Traverse.Create(p).Field<Attack>("m_currentAttack").Value?.m_attackRange;
             Play.Frames(58);
             return range;
-        }
-
-        // What the settings page does: sets the mod's setting <key> in the section named "NN <section>".
-        private static void Setting(string section, string key, object value)
-        {
-            foreach (BepInEx.PluginInfo plugin in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
-                if (plugin.Instance)
-                    foreach (var entry in plugin.Instance.Config)
-                        if (entry.Key.Section.EndsWith(section) && entry.Key.Key == key) entry.Value.BoxedValue = value;
-            Play.Frames(2);
         }
 
         private static bool Has(Character c, string se) =>

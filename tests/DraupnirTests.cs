@@ -1,6 +1,4 @@
 using System.Linq;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using OlympianArsenal.Runtime;
 using TMPro;
 using UnityEngine;
@@ -54,7 +52,7 @@ namespace OlympianArsenal.Tests
         {
             Play.Start();
             Play.Give("OLY_Draupnir", 2);
-            Set("Controls", "Special 1 key", KeyCode.Mouse3);   // Mouse2 is the game's secondary attack
+            Play.Setting("Controls", "Special 1 key", KeyCode.Mouse3);   // Mouse2 is the game's secondary attack
             Character left = Creature(new Vector3(-1.4f, 0f, 10f), 1000f);
             Character mid = Creature(new Vector3(0f, 0f, 10f), 1000f);
             Character right = Creature(new Vector3(1.4f, 0f, 10f), 1000f);
@@ -98,13 +96,6 @@ namespace OlympianArsenal.Tests
         {
             Transform t = Hud.instance.m_hoverName.transform.parent.Find("OLY_DraupnirPrompt");
             return t && t.gameObject.activeSelf ? t.GetComponent<TextMeshProUGUI>().text : "";
-        }
-
-        private static void Set(string section, string key, object value)
-        {
-            ConfigFile cfg = Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
-            cfg.Single(e => e.Key.Key == key && e.Key.Section.Contains(section)).Value.BoxedValue = value;
-            Play.Frames(1);
         }
 
         [Fact]

@@ -91,7 +91,7 @@ namespace OlympianArsenal.Tests
             Character inRing = Foe(new Vector3(3f, 0f, 2f), 200f);
             Character outside = Foe(new Vector3(0f, 0f, -6f));
             // Special 1's default, middle click, is also the game's secondary attack: a free key is set first.
-            Setting("Controls", "Special 1 key", KeyCode.V);
+            Play.Setting("Controls", "Special 1 key", KeyCode.V, 2);
             Play.Tap(KeyCode.V, 30);
             Assert.True(inRing.GetHealth() < 200f);
             Assert.True(inRing.IsStaggering());
@@ -141,16 +141,6 @@ namespace OlympianArsenal.Tests
             go.SetActive(true);
             Play.Frames(1);
             return c;
-        }
-
-        // What the settings page does: sets the mod's setting <key> in the section named "NN <section>".
-        private static void Setting(string section, string key, object value)
-        {
-            foreach (BepInEx.PluginInfo plugin in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
-                if (plugin.Instance)
-                    foreach (var entry in plugin.Instance.Config)
-                        if (entry.Key.Section.EndsWith(section) && entry.Key.Key == key) entry.Value.BoxedValue = value;
-            Play.Frames(2);
         }
 
         private static void Swing(Player p)

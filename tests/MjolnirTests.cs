@@ -66,7 +66,7 @@ namespace OlympianArsenal.Tests
         public void GalePushesEveryFoeWithinSixMetres()
         {
             Player p = Ready(2);
-            Set("Special 1 key", KeyCode.V);            // its default is the game's secondary attack button
+            Play.Setting("", "Special 1 key", KeyCode.V);            // its default is the game's secondary attack button
             Character a = Foe(new Vector3(3f, 0f, 0f));
             Character b = Foe(new Vector3(-2f, 0f, -4f));
             Character far = Foe(new Vector3(0f, 0f, 8f));
@@ -135,14 +135,6 @@ namespace OlympianArsenal.Tests
             go.SetActive(true);
             Play.Frames(1);
             return c;
-        }
-
-        private static void Set(string key, object value)
-        {
-            var cfg = BepInEx.Bootstrap.Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
-            foreach (var kv in cfg)
-                if (kv.Key.Key == key) { kv.Value.BoxedValue = value; Play.Frames(1); return; }
-            throw new System.ArgumentException("no setting " + key);
         }
 
         private static void Controls(Player p, bool attack = false, bool secondary = false)

@@ -91,7 +91,7 @@ namespace OlympianArsenal.Tests
             Player p = Play.Start();
             Play.Give("OLY_NemeanCestus", 2);
             Character boar = DraupnirTests.Creature(new Vector3(0f, 0f, 1.5f), 1000f);
-            Setting("Controls", "Special 1 key", KeyCode.V);
+            Play.Setting("Controls", "Special 1 key", KeyCode.V, 2);
             Play.Tap(KeyCode.V, 120);
             Assert.True(boar.GetHealth() < 1000f);
             Assert.True(p.transform.position.z < -2f, "thrown back: " + p.transform.position);
@@ -127,14 +127,5 @@ namespace OlympianArsenal.Tests
             }
         }
 
-        // What the settings page does: sets the mod's setting <key> in the section named "NN <section>".
-        private static void Setting(string section, string key, object value)
-        {
-            foreach (BepInEx.PluginInfo plugin in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
-                if (plugin.Instance)
-                    foreach (var entry in plugin.Instance.Config)
-                        if (entry.Key.Section.EndsWith(section) && entry.Key.Key == key) entry.Value.BoxedValue = value;
-            Play.Frames(2);
-        }
     }
 }

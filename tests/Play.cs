@@ -41,6 +41,17 @@ namespace OlympianArsenal.Tests
             Frames(framesAfter);
         }
 
+        /// <summary>
+        /// What the settings page does: sets the mod's one setting <paramref name="key"/> whose
+        /// section names <paramref name="section"/>, then runs <paramref name="frames"/> frames.
+        /// </summary>
+        public static void Setting(string section, string key, object value, int frames = 1)
+        {
+            var cfg = BepInEx.Bootstrap.Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
+            System.Linq.Enumerable.Single(cfg, e => e.Key.Key == key && e.Key.Section.Contains(section)).Value.BoxedValue = value;
+            Frames(frames);
+        }
+
         /// <summary>A plain enemy creature at <paramref name="at"/>.</summary>
         public static Character Creature(Vector3 at, float health = 1000f, string name = "Greydwarf")
         {

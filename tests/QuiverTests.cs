@@ -35,7 +35,7 @@ namespace OlympianArsenal.Tests
         {
             Player p = Play.Start();
             Play.Give("OLY_RunicQuiver");
-            Set("Runic Quiver", "Low-arrow warning at", 1);
+            Play.Setting("Runic Quiver", "Low-arrow warning at", 1, 0);
             Fill(p, 2);
             Play.Give("Bow");
             Shoot(p);
@@ -175,12 +175,6 @@ namespace OlympianArsenal.Tests
             }
             p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
             Play.Frames(40);
-        }
-
-        private static void Set(string section, string key, object value)
-        {
-            var cfg = BepInEx.Bootstrap.Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
-            cfg.Single(e => e.Key.Key == key && e.Key.Section.Contains(section)).Value.BoxedValue = value;
         }
 
         private static string[] Messages() => MessageHud.instance.m_messages.Select(m => m.m_text).ToArray();

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -34,7 +32,7 @@ namespace OlympianArsenal.Tests
         public void TalonVolleyFiresFiveArrowsInATwentyDegreeFan()
         {
             Player p = Ready(out _, out _);
-            Set("Controls", "Special 1 key", KeyCode.Mouse3); // Mouse2 is the game's secondary attack
+            Play.Setting("Controls", "Special 1 key", KeyCode.Mouse3); // Mouse2 is the game's secondary attack
             Play.Give("OLY_TalonBow", 2);
             Play.Tap(KeyCode.Mouse3, 20);
             var arrows = Object.FindObjectsOfType<Projectile>().Where(a => a.name.StartsWith("OLY_TalonArrow")).ToList();
@@ -48,7 +46,7 @@ namespace OlympianArsenal.Tests
         public void FullPullMarksTheTargetForMoreDamageAndShowsItsRune()
         {
             Player p = Ready(out Character target, out List<float> hits);
-            Set("Unlocks", "Passive full-pull mark", true);
+            Play.Setting("Unlocks", "Passive full-pull mark", true);
             Play.Give("OLY_TalonBow", 3);
             Play.Give("ArrowWood", 1, false, 20);
             for (int shot = 0; shot < 2; shot++)
@@ -105,11 +103,5 @@ namespace OlympianArsenal.Tests
             Play.Frames(1);
         }
 
-        private static void Set(string section, string key, object value)
-        {
-            ConfigFile cfg = Chainloader.PluginInfos["com.olympianarsenal.valheim"].Instance.Config;
-            cfg.Single(e => e.Key.Key == key && e.Key.Section.Contains(section)).Value.BoxedValue = value;
-            Play.Frames(1);
-        }
     }
 }
