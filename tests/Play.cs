@@ -16,6 +16,9 @@ namespace OlympianArsenal.Tests
         /// <summary>A fresh world with the mod loaded and the local player spawned.</summary>
         public static Player Start()
         {
+            // A fresh game: the clock has moved on past the cooldowns an earlier test started.
+            EngineLoop.Reset();
+            EngineLoop.Frame(120f);
             Log = StartTests.Run(out _);
             Player = Player.m_localPlayer;
             return Player;

@@ -4,10 +4,11 @@ namespace UnityEngine
     public static class Time
     {
         private static float s_DeltaTime;
+        private static double s_Time;
         internal static bool s_InFixedStep;
 
         /// <summary>Scaled seconds at the start of this frame.</summary>
-        public static float time { get; private set; }
+        public static float time => (float)s_Time;
 
         /// <summary>Scaled seconds of the last frame (the fixed step inside FixedUpdate).</summary>
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
@@ -29,7 +30,7 @@ namespace UnityEngine
             unscaledDeltaTime = dt;
             unscaledTime += dt;
             s_DeltaTime = dt * timeScale;
-            time += s_DeltaTime;
+            s_Time += s_DeltaTime;
         }
 
         // The clock runs on across a new world, as Unity's does for the life of the process.
