@@ -36,7 +36,7 @@ namespace OlympianArsenal.Tests
             Player p = Play.Start();
             WearRage();
             Play.Give("OLY_LeviathanAxe");
-            Foe(new Vector3(0f, 0f, 1.5f));
+            Play.Creature(new Vector3(0f, 0f, 1.5f));
 
             Swing(p);
             float bar = Saved(p, "oly_rage_bar");
@@ -62,7 +62,7 @@ namespace OlympianArsenal.Tests
             Swing(p);
             Assert.Equal(axe.m_shared.m_attack.m_attackStamina * 0.85f, stamina - p.GetStamina(), 2);
 
-            Character foe = Foe(new Vector3(0f, 0f, 3f));
+            Character foe = Play.Creature(new Vector3(0f, 0f, 3f));
             Fill("oly_rage");
             float health = foe.GetHealth();
             Play.Tap(KeyCode.B);
@@ -75,7 +75,7 @@ namespace OlympianArsenal.Tests
             Player p = Play.Start();
             foreach (string n in new[] { "OLY_ThorChest", "OLY_ThorLegs", "OLY_ThorHood", "OLY_ThorCloak" }) Play.Give(n);
             Play.Give("OLY_Mjolnir");
-            Character foe = Foe(new Vector3(0f, 0f, 1.5f));
+            Character foe = Play.Creature(new Vector3(0f, 0f, 1.5f));
 
             Swing(p);
             Assert.True(Saved(p, "oly_thor_bar") > 0f);
@@ -85,7 +85,7 @@ namespace OlympianArsenal.Tests
             Fill("oly_thor");
             Play.Tap(KeyCode.B);
             Assert.True(p.GetSEMan().HaveStatusEffect("SE_OLY_Thor".GetStableHashCode()));
-            foe = Foe(new Vector3(0f, 0f, 1.5f));
+            foe = Play.Creature(new Vector3(0f, 0f, 1.5f));
             Swing(p);
             Assert.True(1000f - foe.GetHealth() > 0f);
         }
@@ -113,21 +113,6 @@ namespace OlympianArsenal.Tests
         {
             p.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
             Play.Frames(60);
-        }
-
-        /// <summary>A creature of 1000 health (set before it wakes, so the health holds).</summary>
-        private static Character Foe(Vector3 at)
-        {
-            var go = new GameObject("Greydwarf") { layer = LayerMask.NameToLayer("character") };
-            go.SetActive(false);
-            go.transform.position = at;
-            go.AddComponent<CapsuleCollider>().center = Vector3.up;
-            Character c = go.AddComponent<Character>();
-            c.m_name = "Greydwarf";
-            c.m_health = 1000f;
-            go.SetActive(true);
-            Play.Frames(1);
-            return c;
         }
 
         private static HitData Blow(Character from, float blunt)

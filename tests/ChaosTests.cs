@@ -12,8 +12,8 @@ namespace OlympianArsenal.Tests
             ItemDrop.ItemData blades = Play.Give("OLY_BladesOfChaos", 3);
             HitData.DamageTypes d = blades.GetDamage();
             Assert.Equal((58f, 32f), (d.m_slash, d.m_fire));
-            Character foe = Foe(new Vector3(0f, 0f, 1.5f));
-            Character beside = Foe(new Vector3(-1.5f, 0f, 0f));
+            Character foe = Play.Creature(new Vector3(0f, 0f, 1.5f), stagger: 0.3f, mass: 100f);
+            Character beside = Play.Creature(new Vector3(-1.5f, 0f, 0f), stagger: 0.3f, mass: 100f);
             for (int i = 0; i < 3; i++) Swing(p);
             Assert.True(foe.GetHealth() < 1000f);
             Assert.True(Has(foe, "SE_OLY_ChaosFlame"), "level 2: the longer burn");
@@ -27,8 +27,8 @@ namespace OlympianArsenal.Tests
         {
             Play.Start();
             Play.Give("OLY_BladesOfChaos", 2);
-            Character inRing = Foe(new Vector3(1f, 0f, 3f));
-            Character outside = Foe(new Vector3(0f, 0f, -6f));
+            Character inRing = Play.Creature(new Vector3(1f, 0f, 3f), stagger: 0.3f, mass: 100f);
+            Character outside = Play.Creature(new Vector3(0f, 0f, -6f), stagger: 0.3f, mass: 100f);
             var wall = new GameObject("woodwall");
             wall.layer = LayerMask.NameToLayer("piece");
             wall.transform.position = new Vector3(-2f, 1f, 1f);
@@ -46,7 +46,7 @@ namespace OlympianArsenal.Tests
         {
             Player p = Play.Start();
             Play.Give("OLY_BladesOfChaos", 4);
-            Character small = Foe(new Vector3(0f, 0f, 7f), 1000f, 20f);
+            Character small = Play.Creature(new Vector3(0f, 0f, 7f), stagger: 0.3f, mass: 20f);
             Play.Tap(KeyCode.Mouse4, 30);
             Assert.True(small.GetHealth() < 1000f);
             Assert.True(small.IsStaggering());
@@ -55,7 +55,7 @@ namespace OlympianArsenal.Tests
             Object.Destroy(small.gameObject);
 
             Play.Frames(6 * 60);
-            Foe(new Vector3(0f, 0f, 8f), 1000f, 200f);
+            Play.Creature(new Vector3(0f, 0f, 8f), stagger: 0.3f, mass: 200f);
             Play.Tap(KeyCode.Mouse4, 90);
             Assert.True(p.transform.position.z > 3f, "pulled to the big one");
         }
@@ -65,7 +65,7 @@ namespace OlympianArsenal.Tests
         {
             Player p = Play.Start();
             ItemDrop.ItemData blades = Play.Give("OLY_BladesOfChaos", 3);
-            Character near = Foe(new Vector3(0f, 0f, 2.5f));
+            Character near = Play.Creature(new Vector3(0f, 0f, 2.5f), stagger: 0.3f, mass: 100f);
             float stamina = p.GetStamina();
             Assert.Equal(3f, Spin(p));
             Assert.Equal(stamina - 30f, p.GetStamina(), 1f);
@@ -77,27 +77,6 @@ namespace OlympianArsenal.Tests
             blades.m_quality = 4;
             Play.Frames(3 * 60);
             Assert.Equal(4.5f, Spin(p));
-        }
-
-        // A creature as the game's prefabs make them: on the character layer, networked, with a body and a stagger limit.
-        private static Character Foe(Vector3 at, float health = 1000f, float mass = 100f)
-        {
-            var go = new GameObject("Greydwarf");
-            go.SetActive(false);
-            go.layer = LayerMask.NameToLayer("character");
-            go.transform.position = at;
-            go.AddComponent<ZNetView>();
-            CapsuleCollider body = go.AddComponent<CapsuleCollider>();
-            body.center = Vector3.up;
-            body.height = 2f;
-            go.AddComponent<Rigidbody>().mass = mass;
-            Character c = go.AddComponent<Character>();
-            c.m_name = "Greydwarf";
-            c.m_health = health;
-            c.m_staggerDamageFactor = 0.3f;
-            go.SetActive(true);
-            Play.Frames(1);
-            return c;
         }
 
         private static void Swing(Player p)

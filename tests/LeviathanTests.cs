@@ -13,7 +13,7 @@ namespace OlympianArsenal.Tests
             ItemDrop.ItemData axe = Play.Give("OLY_LeviathanAxe", 2);
             HitData.DamageTypes d = axe.GetDamage();
             Assert.Equal((66f, 40f, 53f), (d.m_slash, d.m_frost, d.m_chop));
-            Character foe = Foe(new Vector3(0f, 0f, 1.5f));
+            Character foe = Play.Creature(new Vector3(0f, 0f, 1.5f), stagger: 0.3f, mass: 100f);
             // "Hits to freeze" 5 at level 1 and 3 at level 4: 4 at level 2.
             for (int i = 1; i <= 4; i++)
             {
@@ -33,7 +33,7 @@ namespace OlympianArsenal.Tests
             var wall = new GameObject("wall");
             wall.transform.position = new Vector3(0f, 1f, 10f);
             wall.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.5f);
-            Character beside = Foe(new Vector3(2f, 0f, 5f));
+            Character beside = Play.Creature(new Vector3(2f, 0f, 5f), stagger: 0.3f, mass: 100f);
 
             Throw(p);
             Play.Frames(60);
@@ -73,8 +73,8 @@ namespace OlympianArsenal.Tests
             Assert.True(tree.m_health < 1000f, "the swing chops like the Black Metal Axe");
             Object.Destroy(shoot);
 
-            Character target = Foe(new Vector3(0f, 0f, 6f));
-            Character near = Foe(new Vector3(-2f, 0f, -1f));
+            Character target = Play.Creature(new Vector3(0f, 0f, 6f), stagger: 0.3f, mass: 100f);
+            Character near = Play.Creature(new Vector3(-2f, 0f, -1f), stagger: 0.3f, mass: 100f);
             Throw(p);
             Play.Frames(45);
             Assert.True(Has(target, "SE_OLY_Frozen"), "one thrown hit freezes");
@@ -88,8 +88,8 @@ namespace OlympianArsenal.Tests
         {
             Player p = Play.Start();
             Play.Give("OLY_LeviathanAxe", 2);
-            Character inRing = Foe(new Vector3(3f, 0f, 2f), 200f);
-            Character outside = Foe(new Vector3(0f, 0f, -6f));
+            Character inRing = Play.Creature(new Vector3(3f, 0f, 2f), 200f, stagger: 0.3f, mass: 100f);
+            Character outside = Play.Creature(new Vector3(0f, 0f, -6f), stagger: 0.3f, mass: 100f);
             // Special 1's default, middle click, is also the game's secondary attack: a free key is set first.
             Play.Setting("Controls", "Special 1 key", KeyCode.V, 2);
             Play.Tap(KeyCode.V, 30);
@@ -111,9 +111,9 @@ namespace OlympianArsenal.Tests
         {
             Player p = Play.Start();
             Play.Give("OLY_LeviathanAxe", 4);
-            Character near = Foe(new Vector3(0f, 0f, 3f));
-            Character far = Foe(new Vector3(0.5f, 0f, 6f));
-            Character aside = Foe(new Vector3(5f, 0f, 3f));
+            Character near = Play.Creature(new Vector3(0f, 0f, 3f), stagger: 0.3f, mass: 100f);
+            Character far = Play.Creature(new Vector3(0.5f, 0f, 6f), stagger: 0.3f, mass: 100f);
+            Character aside = Play.Creature(new Vector3(5f, 0f, 3f), stagger: 0.3f, mass: 100f);
             Play.Tap(KeyCode.Mouse4, 90);
             Assert.NotNull(GameObject.Find("OLY_IceSpikeField(Clone)"));
             float nearHp = near.GetHealth(), farHp = far.GetHealth();
@@ -121,26 +121,6 @@ namespace OlympianArsenal.Tests
             Assert.Equal(1000f, aside.GetHealth());
             Play.Frames(120);
             Assert.Equal((nearHp, farHp), (near.GetHealth(), far.GetHealth()));
-        }
-
-        // A creature as the game's prefabs make them: on the character layer, with a body and a stagger limit.
-        private static Character Foe(Vector3 at, float health = 1000f)
-        {
-            var go = new GameObject("Greydwarf");
-            go.SetActive(false);
-            go.layer = LayerMask.NameToLayer("character");
-            go.transform.position = at;
-            CapsuleCollider body = go.AddComponent<CapsuleCollider>();
-            body.center = Vector3.up;
-            body.height = 2f;
-            go.AddComponent<Rigidbody>().mass = 100f;
-            Character c = go.AddComponent<Character>();
-            c.m_name = "Greydwarf";
-            c.m_health = health;
-            c.m_staggerDamageFactor = 0.3f;
-            go.SetActive(true);
-            Play.Frames(1);
-            return c;
         }
 
         private static void Swing(Player p)

@@ -12,8 +12,8 @@ namespace OlympianArsenal.Tests
             Player p = Ready(3);
             Random.InitState(14);
             Vector3 ahead = p.transform.forward * 1.5f;
-            Character foe = Foe(ahead);
-            Character beside = Foe(ahead + p.transform.right * 3f);
+            Character foe = Play.Creature(ahead, 10000f);
+            Character beside = Play.Creature(ahead + p.transform.right * 3f, 10000f);
             int chained = 0;
             float level3 = Swings(p, foe, ahead, 25, () => chained++, beside);
             // The chain lightning forks to the foe beside on about a fifth of the hits.
@@ -46,8 +46,8 @@ namespace OlympianArsenal.Tests
         public void DivineReckoningSlamsWiderWithStormAndWrathThenCoolsDown()
         {
             Player p = Ready(4);
-            Character near = Foe(p.transform.forward * 2f, 10000f, 0.3f);
-            Character wide = Foe(p.transform.forward * 2f + p.transform.right * 5f, 20000f, 0.3f);
+            Character near = Play.Creature(p.transform.forward * 2f, 10000f, stagger: 0.3f);
+            Character wide = Play.Creature(p.transform.forward * 2f + p.transform.right * 5f, 20000f, stagger: 0.3f);
             Controls(p, secondary: true);
             Play.Frames(60);
             // Wrath of Olympus (level 4): 6 m instead of 4, and every foe staggers.
@@ -68,9 +68,9 @@ namespace OlympianArsenal.Tests
         {
             Player p = Ready(2);
             Play.Setting("", "Special 1 key", KeyCode.V);        // its default is the game's secondary attack button
-            Character a = Foe(new Vector3(3f, 0f, 0f), 1000f, 0.3f);
-            Character b = Foe(new Vector3(-3f, 0f, 2f), 1000f, 0.3f);
-            Character far = Foe(new Vector3(0f, 0f, -12f), 1000f, 0.3f);
+            Character a = Play.Creature(new Vector3(3f, 0f, 0f), 1000f, stagger: 0.3f);
+            Character b = Play.Creature(new Vector3(-3f, 0f, 2f), 1000f, stagger: 0.3f);
+            Character far = Play.Creature(new Vector3(0f, 0f, -12f), 1000f, stagger: 0.3f);
 
             Input.Press(KeyCode.V);
             Play.Frames(8);
@@ -94,7 +94,7 @@ namespace OlympianArsenal.Tests
         public void LightningDashRunsThroughFoesAndStopsAtAWall()
         {
             Player p = Ready(4);
-            Character foe = Foe(new Vector3(0f, 0f, 3f));
+            Character foe = Play.Creature(new Vector3(0f, 0f, 3f), 10000f);
             Play.Tap(KeyCode.Mouse4, 120);
             Assert.True(p.transform.position.z > 5f, "dashed past the foe: " + p.transform.position);
             Assert.True(foe.GetHealth() < 10000f);
@@ -120,22 +120,6 @@ namespace OlympianArsenal.Tests
             Play.Frames(60 * 60);                  // stamina up to the food's
             p.transform.position = Vector3.zero;
             return p;
-        }
-
-        /// <summary>A creature on the character layer with its health set before it wakes, as a prefab has it.</summary>
-        private static Character Foe(Vector3 at, float health = 10000f, float stagger = 0f)
-        {
-            var go = new GameObject("Greydwarf") { layer = LayerMask.NameToLayer("character") };
-            go.SetActive(false);
-            go.transform.position = at;
-            go.AddComponent<CapsuleCollider>().center = Vector3.up;
-            Character c = go.AddComponent<Character>();
-            c.m_name = "Greydwarf";
-            c.m_health = health;
-            c.m_staggerDamageFactor = stagger;
-            go.SetActive(true);
-            Play.Frames(1);
-            return c;
         }
 
         private static void Controls(Player p, bool attack = false, bool secondary = false)

@@ -55,16 +55,22 @@ namespace OlympianArsenal.Tests
             Frames(frames);
         }
 
-        /// <summary>A plain enemy creature at <paramref name="at"/>.</summary>
-        public static Character Creature(Vector3 at, float health = 1000f, string name = "Greydwarf")
+        /// <summary>
+        /// An enemy creature at <paramref name="at"/>, as the game's prefabs make them: on the character
+        /// layer, with a body, a net view, a stagger factor and, given a mass, a rigidbody.
+        /// </summary>
+        public static Character Creature(Vector3 at, float health = 1000f, string name = "Greydwarf", float stagger = 0f, float mass = 0f)
         {
             var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
-            go.SetActive(false); // so Awake sees the health set here
+            go.SetActive(false); // so Awake sees what is set here
             go.transform.position = at;
+            go.AddComponent<ZNetView>();
             go.AddComponent<CapsuleCollider>().center = Vector3.up;
+            if (mass > 0f) go.AddComponent<Rigidbody>().mass = mass;
             Character c = go.AddComponent<Character>();
             c.m_name = name;
             c.m_health = health;
+            c.m_staggerDamageFactor = stagger;
             go.SetActive(true);
             Frames(1);
             return c;

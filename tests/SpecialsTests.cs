@@ -16,7 +16,7 @@ namespace OlympianArsenal.Tests
 
             p.UnequipItem(axe);
             Play.Give("OLY_LeviathanAxe", 4);
-            Character foe = Foe(new Vector3(0f, 0f, 3f));
+            Character foe = Play.Creature(new Vector3(0f, 0f, 3f));
             float stamina = p.GetStamina();
             Play.Tap(KeyCode.Mouse4, 120);
             Assert.True(stamina - p.GetStamina() > 0f);
@@ -28,19 +28,5 @@ namespace OlympianArsenal.Tests
         }
 
         private static string LastMessage() => MessageHud.instance.m_messages.Last().m_text;
-
-        private static Character Foe(Vector3 at)
-        {
-            var go = new GameObject("Greydwarf") { layer = LayerMask.NameToLayer("character") };
-            go.SetActive(false);
-            go.transform.position = at;
-            go.AddComponent<CapsuleCollider>().center = Vector3.up;
-            Character c = go.AddComponent<Character>();
-            c.m_name = "Greydwarf";
-            c.m_health = 1000f;
-            go.SetActive(true);
-            Play.Frames(1);
-            return c;
-        }
     }
 }
