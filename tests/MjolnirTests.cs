@@ -94,6 +94,22 @@ namespace OlympianArsenal.Tests
             Assert.True(10000f - foe.GetHealth() >= 3 * 35f + 180f, "arcs and clap: " + foe.GetHealth());
         }
 
+        [Fact]
+        public void StaysDrawnWhileSwimming()
+        {
+            Player p = Play.Start();
+            Play.Give("AxeIron");
+            var water = new GameObject("water");
+            water.transform.position = new Vector3(0f, 3f, 0f);   // a surface 3 m up: deeper than the swim depth
+            water.AddComponent<WaterVolume>();
+            Play.Frames(60);
+            Assert.True(p.IsSwimming());
+            Assert.Null(p.RightItem);                   // the game puts a swimmer's weapon away
+            ItemDrop.ItemData hammer = Play.Give("OLY_Mjolnir");
+            Play.Frames(60);
+            Assert.Same(hammer, p.RightItem);
+        }
+
         // ---- set-up ----
 
         private static Transform Thrown()

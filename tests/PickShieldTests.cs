@@ -42,6 +42,26 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
+        public void HuldraPickWornOutIsKept()
+        {
+            Player p = Play.Start();
+            ItemDrop.ItemData pick = Play.Give("OLY_HuldraPick");
+            pick.m_durability = 1f;
+            var rock = new GameObject("rock1");
+            rock.transform.position = new Vector3(0f, 0f, 1.2f);
+            rock.AddComponent<ZNetView>();
+            var area = new GameObject("area");
+            area.transform.SetParent(rock.transform, false);
+            area.AddComponent<BoxCollider>();
+            rock.AddComponent<MineRock>().m_health = 100f;
+            Play.Frames(2);
+            p.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
+            Play.Frames(40);
+            Assert.Equal(0f, pick.m_durability);
+            Assert.True(p.GetInventory().ContainsItem(pick));   // a broken item that is destroyed when broken would go
+        }
+
+        [Fact]
         public void GuardianShieldBlocksParriesBashesStridesAndStaysUp()
         {
             Player p = Play.Start();

@@ -57,6 +57,7 @@ public class Character : MonoBehaviour, IDestructible
 
     protected float m_maxAirAltitude = -10000f;
     protected float m_swimTimer = 999f;
+    private float m_swimDepth = 2f;
     protected float m_lastGroundTouch;
     protected bool m_groundContact;
     protected Vector3 m_moveDir = Vector3.zero;
@@ -271,6 +272,10 @@ public class Character : MonoBehaviour, IDestructible
     protected virtual void UpdateMotion(float dt)
     {
         bool wasOnGround = m_groundContact;
+        // In liquid deeper than the swim depth the character swims (the timer keeps it so a moment after).
+        float depth = Floating.GetLiquidLevel(transform.position) - transform.position.y;
+        m_swimTimer += dt;
+        if (depth > m_swimDepth) m_swimTimer = 0f;
         if (m_forceJumpTimer > 0f)
         {
             m_forceJumpTimer -= dt;
@@ -295,6 +300,8 @@ public class Character : MonoBehaviour, IDestructible
             if (se is SE_Stats stats && stats.m_maxMaxFallSpeed > 0f)
                 fallCap = fallCap > 0f ? Mathf.Min(fallCap, stats.m_maxMaxFallSpeed) : stats.m_maxMaxFallSpeed;
         if (fallCap > 0f && vertical < -fallCap) vertical = -fallCap;
+        // A swimmer floats a little below its swim depth.
+        if (IsSwimming()) vertical = Mathf.Clamp((depth - m_swimDepth - 0.1f) * 5f, -2f, 2f);
         Vector3 horizontal;
         if (m_groundContact)
         {

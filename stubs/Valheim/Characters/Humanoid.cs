@@ -374,9 +374,11 @@ public class Humanoid : Character
         return count;
     }
 
-    /// <summary>Per-frame equipment upkeep: durability drain of held items that drain over time.</summary>
+    /// <summary>Per-frame equipment upkeep: a swimming player's hand items are put away; durability drain of held
+    /// items that drain over time; a broken item that is destroyed when broken goes.</summary>
     protected void UpdateEquipment(float dt)
     {
+        if (IsPlayer() && IsSwimming() && !IsOnGround()) HideHandItems();
         foreach (ItemDrop.ItemData item in EquippedItems())
         {
             if (item.m_shared.m_useDurability && item.m_shared.m_durabilityDrain > 0f)
@@ -388,6 +390,11 @@ public class Humanoid : Character
                     UnequipItem(item, false);
                     if (item.m_shared.m_destroyBroken) m_inventory.RemoveItem(item);
                 }
+            }
+            else if (item.m_shared.m_useDurability && item.m_shared.m_destroyBroken && item.m_durability <= 0f)
+            {
+                UnequipItem(item, false);
+                m_inventory.RemoveItem(item);
             }
         }
     }
