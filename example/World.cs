@@ -164,6 +164,7 @@ namespace OlympianArsenal.Example
         private static readonly Dictionary<string, GameObject> s_byName = new Dictionary<string, GameObject>();
         private static readonly List<UnityEngine.Object> s_assets = new List<UnityEngine.Object>();
         private static Mesh s_mesh;
+        private static Mesh s_body;   // the player's body, an asset kept for the whole run as the game's is
         private static Material s_material;
         private static Material s_skin;
         private static AudioClip s_clip;
@@ -461,10 +462,11 @@ namespace OlympianArsenal.Example
             vis.m_bodyModel.bones = Array.FindAll(go.transform.Find("Visual/Armature").GetComponentsInChildren<Transform>(true),
                 t => t.name != "Armature" && !t.name.EndsWith("_attach", StringComparison.OrdinalIgnoreCase));
             vis.m_bodyModel.rootBone = vis.m_bodyModel.bones[0];
+            vis.m_bodyModel.sharedMesh = s_body ??= BodyMesh(vis.m_bodyModel.bones, go.transform);
             vis.m_models = new[]
             {
-                new VisEquipment.PlayerModel { m_mesh = s_mesh, m_baseMaterial = s_skin },
-                new VisEquipment.PlayerModel { m_mesh = s_mesh, m_baseMaterial = s_skin },
+                new VisEquipment.PlayerModel { m_mesh = s_body, m_baseMaterial = s_skin },
+                new VisEquipment.PlayerModel { m_mesh = s_body, m_baseMaterial = s_skin },
             };
             foreach (var (field, joint) in Joints) Traverse.Create(vis).Field(field).SetValue(Utils.FindChild(go.transform, joint));
             Player player = go.AddComponent<Player>();
@@ -562,6 +564,26 @@ namespace OlympianArsenal.Example
                     cloth.sourceRenderers = new List<Renderer> { go.GetComponent<SkinnedMeshRenderer>() };
                     break;
             }
+        }
+
+        // The body: a triangle on the chest, one on the head and one on the left foot, each skinned
+        // wholly to its bone in the skeleton's rest pose.
+        private static Mesh BodyMesh(Transform[] bones, Transform root)
+        {
+            var verts = new List<Vector3>();
+            var weights = new List<BoneWeight>();
+            foreach (var (bone, at) in new[] { ("Spine1", new Vector3(0f, 1.3f, 0.1f)), ("Head", new Vector3(0f, 1.7f, 0.1f)),
+                ("LeftFoot", new Vector3(-0.1f, 0.08f, 0.05f)) })
+                foreach (Vector3 corner in new[] { new Vector3(-0.04f, 0f, 0f), new Vector3(0.04f, 0f, 0f), new Vector3(0f, 0.04f, 0f) })
+                {
+                    verts.Add(at + corner);
+                    weights.Add(new BoneWeight { boneIndex0 = Array.FindIndex(bones, t => t.name == bone), weight0 = 1f });
+                }
+            var mesh = new Mesh { name = "body", vertices = verts.ToArray(), boneWeights = weights.ToArray(),
+                bindposes = Array.ConvertAll(bones, t => t.worldToLocalMatrix * root.localToWorldMatrix) };
+            mesh.triangles = new[] { 0, 2, 1, 3, 5, 4, 6, 8, 7 };
+            mesh.RecalculateBounds();
+            return mesh;
         }
 
         // A small closed box mesh, the stand-in model of every base item.

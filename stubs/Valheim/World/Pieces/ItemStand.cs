@@ -106,7 +106,7 @@ public class ItemStand : MonoBehaviour
         SetVisualItem(hash, variant, quality);
     }
 
-    /// <summary>Shows a copy of the item prefab's attach child, posed by its offsets for this stand's orientation.</summary>
+    /// <summary>Shows a copy of the item prefab's attach child, posed by its offsets for this stand's orientation, at the item's quality.</summary>
     public void SetVisualItem(int itemHash, int variant, int quality)
     {
         if (m_visualHash == itemHash) return;
@@ -135,6 +135,7 @@ public class ItemStand : MonoBehaviour
             m_visualItem.transform.localRotation = Quaternion.Euler(pose.m_rotation);
             m_visualItem.transform.localScale = pose.m_scale;
         }
+        foreach (ParticleIntensityScaler s in m_visualItem.GetComponentsInChildren<ParticleIntensityScaler>()) s.SetQuality(quality);
     }
 
     // The first entry naming this stand's orientation; else an AllOtherLeft entry; else none.
