@@ -11,6 +11,8 @@ public class ZInput
         public string Name;
         public KeyCode Key;
         public InputAction ButtonAction;
+        // A gamepad button reads as one of Unity's joystick buttons (see PadKey).
+        internal KeyCode Pad;
 
         internal float m_lastPressed = -1f;
         internal int m_resetFrame = -1;
@@ -71,7 +73,8 @@ public class ZInput
             AddButton("Hotbar" + n, KeyCode.Alpha1 + (n - 1));
             AddButton("Hotbar" + n + "Alt", KeyCode.None);
         }
-        // Gamepad buttons: no gamepad is ever connected here, so they carry only their path.
+        // Gamepad buttons: the host presses them as joystick buttons (see PadKey).
+        AddButton("JoyAttack", "<Gamepad>/rightTrigger");
         AddButton("JoySecondaryAttack", "<Gamepad>/rightShoulder");
         AddButton("JoyBlock", "<Gamepad>/leftTrigger");
         AddButton("JoyJump", "<Gamepad>/buttonSouth");
@@ -97,7 +100,7 @@ public class ZInput
     /// <summary>Adds or rebinds a button to an input path such as "&lt;Keyboard&gt;/f"; a keyboard or mouse path also sets its key.</summary>
     public ButtonDef AddButton(string name, string path)
     {
-        var def = new ButtonDef { Name = name, Key = PathToKeyCode(path), ButtonAction = new InputAction(name, path) };
+        var def = new ButtonDef { Name = name, Key = PathToKeyCode(path), Pad = PadKey(path), ButtonAction = new InputAction(name, path) };
         m_buttonsByName[name] = def;
         return def;
     }
@@ -121,15 +124,15 @@ public class ZInput
 
     public static bool GetButton(string name)
     {
-        ButtonDef def = instance.GetButtonDef(name);
-        return def != null && def.Key != KeyCode.None && Input.GetKey(def.Key);
+        KeyCode key = KeyOf(instance.GetButtonDef(name));
+        return key != KeyCode.None && Input.GetKey(key);
     }
 
     public static bool GetButtonDown(string name)
     {
         ButtonDef def = instance.GetButtonDef(name);
-        if (def == null || def.Key == KeyCode.None || def.m_resetFrame == Time.frameCount) return false;
-        bool down = Input.GetKeyDown(def.Key);
+        if (KeyOf(def) == KeyCode.None || def.m_resetFrame == Time.frameCount) return false;
+        bool down = Input.GetKeyDown(KeyOf(def));
         if (down) def.m_lastPressed = Time.time;
         return down;
     }
@@ -137,8 +140,8 @@ public class ZInput
     public static bool GetButtonUp(string name)
     {
         ButtonDef def = instance.GetButtonDef(name);
-        if (def == null || def.Key == KeyCode.None || def.m_resetFrame == Time.frameCount) return false;
-        return Input.GetKeyUp(def.Key);
+        if (KeyOf(def) == KeyCode.None || def.m_resetFrame == Time.frameCount) return false;
+        return Input.GetKeyUp(KeyOf(def));
     }
 
     /// <summary>Seconds since the button last went down; -1 if never.</summary>
@@ -155,6 +158,19 @@ public class ZInput
     {
         ButtonDef def = instance.GetButtonDef(name);
         if (def != null) def.m_resetFrame = Time.frameCount;
+    }
+
+    private static KeyCode KeyOf(ButtonDef def) => def == null ? KeyCode.None : def.Key != KeyCode.None ? def.Key : def.Pad;
+
+    // The pad's buttons as Unity's joystick buttons, in the Xbox order (A B X Y LB RB Back Start LS RS), the triggers after them.
+    private static readonly string[] s_padButtons =
+        { "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "leftShoulder", "rightShoulder",
+          "select", "start", "leftStickPress", "rightStickPress", "leftTrigger", "rightTrigger" };
+
+    private static KeyCode PadKey(string path)
+    {
+        int i = path != null && path.StartsWith("<Gamepad>/") ? System.Array.IndexOf(s_padButtons, path.Substring(10)) : -1;
+        return i < 0 ? KeyCode.None : KeyCode.JoystickButton0 + i;
     }
 
     // ---- raw keys ----

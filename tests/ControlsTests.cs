@@ -1,0 +1,75 @@
+using System.Linq;
+using System.Reflection;
+using OlympianArsenal.Runtime;
+using UnityEngine;
+using Xunit;
+
+namespace OlympianArsenal.Tests
+{
+    public class ControlsTests
+    {
+        [Fact]
+        public void AKeySetFromNoneStartsWorkingAsAButton()
+        {
+            Play.Start();
+            Play.Give("OLY_LeviathanAxe");
+            Play.Tap(KeyCode.Y, 60);                          // "Leviathan throw key" is None by default
+            Assert.Null(Object.FindObjectOfType<ThrownWeapon>());
+
+            Play.Setting("Controls", "Leviathan throw key", KeyCode.Y);
+            Play.Tap(KeyCode.Y, 60);
+            Assert.NotNull(Object.FindObjectOfType<ThrownWeapon>());
+        }
+
+        [Fact]
+        public void ASpecialKeyThatIsAlsoAnotherKeyOfTheModIsRefusedWithANote()
+        {
+            Player p = Play.Start();
+            // Each slot's note is told once a session: forget an earlier test's.
+            System.Array.Clear((bool[])typeof(OlympianArsenal.Plugin).Assembly.GetType("OlympianArsenal.Runtime.SpecialKeys")
+                .GetField("s_told", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            Play.Give("OLY_LeviathanAxe", 4);
+            Character foe = Play.Creature(new Vector3(0f, 0f, 3f));
+            Play.Setting("Controls", "Special 2 key", KeyCode.B);     // the armor ability key
+            Play.Tap(KeyCode.B, 120);
+            Assert.Equal("Special 2 is on B, which this mod also uses for \"Armor ability key\": set a free button under Esc > Olympian Arsenal",
+                MessageHud.instance.m_messages.Last().m_text);
+            Assert.Equal(1000f, foe.GetHealth());
+            Assert.DoesNotContain(p.GetSEMan().GetStatusEffects(), s => s.name.StartsWith("SE_OLY_Cooldown_"));
+        }
+
+        [Fact]
+        public void WithBlockHeldOnThePadItsButtonsStartTheSpecialAndThrowAndRecall()
+        {
+            Player p = Play.Start();
+            ItemDrop.ItemData axe = Play.Give("OLY_LeviathanAxe", 4);
+            Character foe = Play.Creature(new Vector3(0f, 0f, 3f));
+            Play.Tap(PadSecondary, 120);                      // without Block: not a combo
+            Assert.Null(GameObject.Find("OLY_IceSpikeField(Clone)"));
+            Input.Press(PadBlock);
+            Play.Tap(PadSecondary, 120);                      // Special 2: the Glacial Rake
+            Input.Release(PadBlock);
+            Play.Frames(2);
+            Assert.NotNull(GameObject.Find("OLY_IceSpikeField(Clone)"));
+            Assert.True(foe.GetHealth() < 1000f);
+
+            p.UnequipItem(axe);
+            Play.Give("OLY_Mjolnir");
+            Input.Press(PadBlock);
+            Play.Tap(PadThrow, 30);                           // a tap throws, as the throw key does
+            Assert.NotNull(Hammer());
+            Input.Press(PadThrow);                            // a hold calls it back, as the recall key does
+            Play.Frames(30);
+            Input.Release(PadThrow);
+            Play.Frames(60 * 5);
+            Assert.Null(Hammer());
+            Input.Release(PadBlock);
+        }
+
+        // The stand-in's pad buttons, as Unity's joystick buttons: LT (Block), RB (Secondary attack), Back (Sit, the throw).
+        private const KeyCode PadBlock = KeyCode.JoystickButton10, PadSecondary = KeyCode.JoystickButton5, PadThrow = KeyCode.JoystickButton6;
+
+        private static Transform Hammer()
+            => Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name.StartsWith("OLY_Mjolnir_projectile"));
+    }
+}
