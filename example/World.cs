@@ -217,6 +217,8 @@ namespace OlympianArsenal.Example
             foreach (var (name, parts) in Others) Prefab(name, parts);
             BuildOthers();
             foreach (var row in Items) db.m_items.Add(Item(row.name, row.type, row.skill, row.anim, row.attack, row.secondary, row.power, row.parts));
+            // A spear is carried across the back, on the two-handed spot.
+            s_byName["SpearWolfFang"].GetComponent<ItemDrop>().m_itemData.m_shared.m_attachOverride = Kind.TwoHandedWeapon;
             foreach (string name in Materials) db.m_items.Add(Item(name, Kind.Material, Skill.None, Anim.OneHanded, "", "", 0, "model=m"));
             Give<SE_Demister>(db, "Demister", se => se.m_ballPrefab = s_byName["demister_ball"]);
             Give<SE_Finder>(db, "Wishbone", se =>

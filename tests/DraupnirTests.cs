@@ -73,16 +73,41 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
-        public void DrawnSpearFormsFromTheRing()
+        public void SheathedSpearFoldsIntoTheRingAndDrawnFormsFromIt()
         {
             Player p = Play.Start();
             Play.Give("OLY_Draupnir", 1);
-            Play.Tap(KeyCode.R, 30);   // put away
+            Play.Tap(KeyCode.R, 1);    // put away: the copy on the back starts whole and folds into the ring
+            OlyDraupnirForm back = p.GetComponentInChildren<OlyDraupnirForm>();
+            Assert.True(back.m_back && back.m_headR.enabled && back.m_upperR.enabled);
+            Play.Frames(30);
+            Assert.True(!back.m_ring.enabled && !back.m_headR.enabled && !back.m_upperR.enabled);
+
             Play.Tap(KeyCode.R, 3);    // drawn again: the head grows last
             OlyDraupnirForm form = p.GetComponentInChildren<OlyDraupnirForm>();
             Assert.True(form.m_upperR.enabled && !form.m_headR.enabled);
             Play.Frames(30);
             Assert.True(form.m_headR.enabled);
+        }
+
+        [Fact]
+        public void SpearInTheHandReformsAfterAThrowAsItsSettingSays()
+        {
+            foreach (bool on in new[] { true, false })
+            {
+                Player p = Play.Start();
+                Play.Give("OLY_Draupnir", 1);
+                Play.Setting("Draupnir Spear - Look", "Re-form after a throw", on, 30);
+                OlyDraupnirForm form = p.GetComponentInChildren<OlyDraupnirForm>();
+                p.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
+                bool reformed = false;
+                for (int i = 0; i < 40; i++)
+                {
+                    Play.Frames(1);
+                    reformed |= !form.m_headR.enabled;
+                }
+                Assert.Equal(on, reformed);
+            }
         }
 
         private static void Throw(Player p)

@@ -37,8 +37,8 @@ namespace UnityEngine
 
         /// <summary>
         /// Runs one frame: Start for new scripts, FixedUpdate (once, with fixedDeltaTime = the frame's
-        /// scaled delta), physics, Update, Invoke timers, coroutines, LateUpdate,
-        /// Application.onBeforeRender, end-of-frame coroutines, then the frame's Destroy calls.
+        /// scaled delta), physics, Update, Invoke timers, coroutines, LateUpdate, the Destroy calls so far,
+        /// Application.onBeforeRender, end-of-frame coroutines, then the Destroy calls made since.
         /// </summary>
         public static void Frame(float deltaTime = 1f / 60f)
         {
@@ -67,6 +67,7 @@ namespace UnityEngine
 
             RunStarts();
             SendToAll("LateUpdate");
+            ProcessDestroys();   // delayed destroys are done before rendering
 
             Application.InvokeOnBeforeRender();
             StepCoroutines(Coroutine.Wait.EndOfFrame);

@@ -18,13 +18,13 @@ public class VisEquipment : MonoBehaviour
     public SkinnedMeshRenderer m_bodyModel;
     public Transform m_leftHand;
     public Transform m_rightHand;
-    private Transform m_helmet;
+    [SerializeField] private Transform m_helmet;
     public Transform m_backShield;
-    private Transform m_backMelee;
+    [SerializeField] private Transform m_backMelee;
     public Transform m_backTwohandedMelee;
-    private Transform m_backBow;
+    [SerializeField] private Transform m_backBow;
     public Transform m_backTool;
-    private Transform m_backAtgeir;
+    [SerializeField] private Transform m_backAtgeir;
     public PlayerModel[] m_models = new PlayerModel[0];
     public bool m_isPlayer;
     public bool m_isArmorStand;
@@ -232,7 +232,8 @@ public class VisEquipment : MonoBehaviour
         ItemDrop drop = ItemPrefab(hash);
         if (!drop) return null;
         Transform spot;
-        switch (drop.m_itemData.m_shared.m_itemType)
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+        switch (shared.m_attachOverride != ItemDrop.ItemData.ItemType.None ? shared.m_attachOverride : shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.Shield: spot = m_backShield; break;
             case ItemDrop.ItemData.ItemType.TwoHandedWeapon: spot = m_backTwohandedMelee; break;
