@@ -196,9 +196,24 @@ namespace OlympianArsenal.Example
             main.AddComponent<ZoneSystem>();
             main.AddComponent<EnvMan>();
             var gui = new GameObject("GUI");
-            gui.AddComponent<Hud>().m_hoverName = Child(gui.transform, "HoverName").gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            Hud hud = gui.AddComponent<Hud>();
+            hud.m_hoverName = Child(gui.transform, "HoverName").gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            // The HUD's root with the adrenaline bar, the game's body font, the map's roots and its pin icons.
+            hud.m_rootObject = Child(gui.transform, "hudroot").gameObject;
+            hud.m_adrenalineBarRoot = UiNode(hud.m_rootObject.transform, "AdrenalineBar", 200f, 10f);
+            var font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
+            font.name = "Valheim-AveriaSerifLibre";
+            font.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = font.name };
+            s_assets.Add(font);
             gui.AddComponent<InventoryGui>();
-            gui.AddComponent<Minimap>();
+            Minimap map = gui.AddComponent<Minimap>();
+            map.m_smallRoot = Child(gui.transform, "small").gameObject;
+            map.m_mapImageSmall = UiNode(map.m_smallRoot.transform, "map", 188f, 187f).gameObject.AddComponent<UnityEngine.UI.RawImage>();
+            map.m_largeRoot = UiNode(gui.transform, "large", 1920f, 1080f).gameObject;
+            var pin = Sprite.Create(s_iconTexture, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
+            foreach (Minimap.PinType type in Enum.GetValues(typeof(Minimap.PinType)))
+                map.m_icons.Add(new Minimap.SpriteData { m_name = type, m_icon = pin });
+            gui.AddComponent<EnemyHud>();
             gui.AddComponent<MessageHud>();
             Menu menu = gui.AddComponent<Menu>();
             menu.m_root = Child(gui.transform, "Menu").gameObject;
@@ -484,6 +499,15 @@ namespace OlympianArsenal.Example
             Transform button = Child(menu, "buttons/" + label);
             Child(button, "Text").gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = label;
             return button.gameObject.AddComponent<UnityEngine.UI.Button>();
+        }
+
+        // A UI node of the given size.
+        private static RectTransform UiNode(Transform parent, string name, float width, float height)
+        {
+            var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rt.SetParent(parent, false);
+            rt.sizeDelta = new Vector2(width, height);
+            return rt;
         }
 
         // ---- parts ----

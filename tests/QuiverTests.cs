@@ -103,6 +103,7 @@ namespace OlympianArsenal.Tests
         public void PickedUpArrowsGoIntoTheWornQuiver()
         {
             Player p = Play.Start();
+            Play.Setting("Olympian HUD", "Olympian HUD", false);   // the count as the game's status icon
             Play.Give("OLY_RunicQuiver");
             Fill(p, 10);
             var drop = Object.Instantiate(ObjectDB.instance.GetItemPrefab("ArrowWood"), new Vector3(0f, 0f, 1f), Quaternion.identity);
@@ -118,6 +119,7 @@ namespace OlympianArsenal.Tests
         public void WornQuiverRaisesBowsByLevel()
         {
             Player p = Play.Start();
+            Play.Setting("Olympian HUD", "Olympian HUD", false);   // the count as the game's status icon
             float bows = p.GetSkillLevel(Skills.SkillType.Bows);
             Play.Give("OLY_RunicQuiver", 3);
             Play.Frames(2);

@@ -10,6 +10,7 @@ namespace OlympianArsenal.Tests
         public void Special2KeyStartsTheUnlockedSpecialPaysItsStaminaAndCoolsDown()
         {
             Player p = Play.Start();
+            Play.Setting("Olympian HUD", "Runic attacks and armor ability", false);   // cooldowns as the game's status icons
             ItemDrop.ItemData axe = Play.Give("OLY_LeviathanAxe", 3);
             Play.Tap(KeyCode.Mouse4, 10);
             Assert.Contains("Glacial Rake unlocks at level 4", LastMessage());
