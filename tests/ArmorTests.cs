@@ -90,9 +90,68 @@ namespace OlympianArsenal.Tests
             Assert.True(1000f - foe.GetHealth() > 0f);
         }
 
-        private static void WearRage()
+        [Fact]
+        public void BondOfTheBearFeedsRageFromAxeCatchesSpearBlastsAndFrozenKills()
         {
-            foreach (string n in new[] { "OLY_RageChest", "OLY_RageLegs", "OLY_RageHelmet", "OLY_RageCloak" }) Play.Give(n);
+            Player p = Play.Start();
+            WearRage(2);
+            Play.Setting("Spartan Rage", "Max points per hit", 0f);   // only the bond's points fill the bar
+            Play.Give("OLY_LeviathanAxe");
+            var wall = new GameObject("wall");
+            wall.transform.position = new Vector3(0f, 1f, 10f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.5f);
+            Character beside = Play.Creature(new Vector3(2f, 0f, 5f), stagger: 0.3f, mass: 100f);
+            p.SetControls(Vector3.zero, false, false, true, true, false, false, false, false, false, false);
+            Play.Frames(60);
+            Play.Tap(KeyCode.H, 60);
+            Assert.True(beside.GetHealth() < 1000f);
+            Assert.Equal(6f, Saved(p, "oly_rage_bar"));          // the catch after a hit on the way back
+            Object.Destroy(wall);
+
+            Play.Give("OLY_Draupnir");
+            Play.Creature(new Vector3(0f, 0f, 6f), mass: 100f);
+            p.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
+            Play.Frames(90);
+            Play.Tap(KeyCode.H, 10);
+            Assert.Equal(10f, Saved(p, "oly_rage_bar"));         // 2 for each of the two creatures in the blast
+
+            for (int i = 0; i < 100; i++) p.GetSkills().RaiseSkill(Skills.SkillType.Axes, 1e6f);
+            Play.Give("OLY_LeviathanAxe", 2);
+            Character foe = Play.Creature(new Vector3(0f, 0f, 1.5f), 400f, stagger: 5f, mass: 100f);
+            for (int i = 0; i < 5; i++) Swing(p);                 // the 4th hit freezes, the 5th kills
+            Assert.True(foe.IsDead());
+            Assert.Equal(18f, Saved(p, "oly_rage_bar"));
+        }
+
+        [Fact]
+        public void BondOfTheBearSpeedsAndStrengthensRunicAttacksAndAddsASpearInRage()
+        {
+            Player p = Play.Start();
+            WearRage(4);
+            Assert.Contains("Bond of the Bear (Leviathan Axe, Draupnir Spear)", Effect(p, "SE_OLY_RageSet").GetTooltipString());
+            for (int i = 0; i < 100; i++) p.GetSkills().RaiseSkill(Skills.SkillType.Spears, 1e6f);
+            Play.Give("OLY_Draupnir", 2);
+            Play.Setting("Controls", "Special 1 key", KeyCode.Mouse3);
+            Character foe = Play.Creature(new Vector3(0f, 0f, 10f), mass: 100f);
+            Play.Tap(KeyCode.Mouse3, 90);                             // Splitting Throw
+            Assert.Equal(1000f - 1.5f * 101f * 1.2f, foe.GetHealth(), 1);   // a throw's 1.5 pokes, +20%
+            Transform runes = Hud.instance.m_rootObject.transform.Find("OLY_Hud/OLY_HudRight/Armor");
+            Assert.InRange(int.Parse(runes.Find("Text0").GetComponent<TMPro.TMP_Text>().text), 8, 9);   // 12 s cut by a quarter
+
+            Fill("oly_rage");
+            Play.Tap(KeyCode.B);
+            for (int i = 0; i < 2; i++)
+            {
+                p.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
+                Play.Frames(90);
+            }
+            Transform prompt = Hud.instance.m_hoverName.transform.parent.Find("OLY_DraupnirPrompt");
+            Assert.EndsWith("Detonate x2", prompt.GetComponent<TMPro.TextMeshProUGUI>().text);   // one more spear out
+        }
+
+        private static void WearRage(int level = 1)
+        {
+            foreach (string n in new[] { "OLY_RageChest", "OLY_RageLegs", "OLY_RageHelmet", "OLY_RageCloak" }) Play.Give(n, level);
             Play.Frames(30);
         }
 

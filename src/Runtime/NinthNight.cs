@@ -99,7 +99,7 @@ namespace OlympianArsenal.Runtime
                 if (Physics.Raycast(at + Vector3.up * 0.5f, Vector3.up, out RaycastHit top, height - 0.5f, Mask, QueryTriggerInteraction.Ignore)
                     && Physics.CheckSphere(from, 0.2f, Mask, QueryTriggerInteraction.Ignore))
                     from = top.point + Vector3.down * 0.3f;
-                if (DraupnirSpear.Spawn(p, w, from, Vector3.down, DraupnirSpear.Kind.Extra, HitMultiplier.Value, false)) made++;
+                if (DraupnirSpear.Spawn(p, w, from, Vector3.down, DraupnirSpear.Kind.Extra, HitMultiplier.Value * SpartanBond.RunicDamage(p), false)) made++;
             }
             if (Plugin.TraceAttacks != null && Plugin.TraceAttacks.Value)
                 Logger.LogInfo($"Ninth Night: {made} of {copies} spears in a {ring:0.#} m ring at {centre}");
