@@ -224,7 +224,9 @@ namespace OlympianArsenal.Tests
             Assert.Equal("oly_hud: pin 'Home' at 90 deg, 20 m", Play.Console("oly_hud pin Home 90 20 home"));
             Assert.Equal("oly_hud: removed 1 test pins", Play.Console("oly_hud pins clear"));
             Assert.Equal("oly_hud ui: nothing at that point", Play.Console("oly_hud ui 100 100"));
-            Play.Console("oly_hud screen reset");
+            // The debug switches last the whole run, as in the game: put them back.
+            foreach (string back in new[] { "screen reset", "guiscale reset", "padlabels 0", "fakeplayers 0", "pinfont 2" })
+                Play.Console("oly_hud " + back);
         }
 
         [Fact]

@@ -33,13 +33,12 @@ namespace UnityEngine
             s_Time += s_DeltaTime;
         }
 
-        // The clock runs on across a new world, as Unity's does for the life of the process.
+        // The clock and the frame count run on across a new world, as Unity's does for the life of the process.
         internal static void Reset()
         {
             s_DeltaTime = 0f;
             unscaledDeltaTime = 0f;
             fixedDeltaTime = 0.02f;
-            frameCount = 0;
             timeScale = 1f;
             s_InFixedStep = false;
         }
