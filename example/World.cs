@@ -52,6 +52,7 @@ namespace OlympianArsenal.Example
             ("Wishbone", Kind.Utility, Skill.None, Anim.OneHanded, "", "", 0, "attach/wishbone=m"),
             ("ArrowWood", Kind.Ammo, Skill.Bows, Anim.OneHanded, "", "", 22, "attach/arrow=m"),
             ("ArrowFlint", Kind.Ammo, Skill.Bows, Anim.OneHanded, "", "", 27, "attach/arrow=m"),
+            ("CookedMeat", Kind.Consumable, Skill.None, Anim.OneHanded, "", "", 30, "model=m"),
         };
 
         // Crafting materials the mod's recipes and upgrade costs name.
@@ -349,7 +350,7 @@ namespace OlympianArsenal.Example
             var icon = Sprite.Create(s_iconTexture, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
             icon.name = name;
             shared.m_icons = new[] { icon };
-            bool gear = type != Kind.Material && type != Kind.Ammo && type != Kind.Utility;
+            bool gear = type != Kind.Material && type != Kind.Ammo && type != Kind.Utility && type != Kind.Consumable;
             shared.m_maxQuality = gear ? 4 : 1;
             shared.m_maxStackSize = type == Kind.Material ? 50 : type == Kind.Ammo ? 100 : 1;
             shared.m_weight = type == Kind.Chest || type == Kind.Legs || type == Kind.TwoHandedWeapon ? 5f : type == Kind.Ammo ? 0.1f : 1f;
@@ -378,6 +379,11 @@ namespace OlympianArsenal.Example
                     shared.m_ammoType = "$ammo_arrows";
                     shared.m_damages.m_pierce = power;
                     shared.m_attack.m_attackProjectile = s_byName["bow_projectile"];
+                    break;
+                case Kind.Consumable:
+                    shared.m_food = power;
+                    shared.m_foodStamina = power / 2f;
+                    shared.m_foodBurnTime = 1200f;
                     break;
                 default:
                     if (skill == Skill.None) break;

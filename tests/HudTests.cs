@@ -119,6 +119,25 @@ namespace OlympianArsenal.Tests
             Assert.Equal("75%", Text(Part("OLY_HudRight/Armor"), "Charge"));
         }
 
+        [Fact]
+        public void EatenFoodShowsItsIconAndTimeLeftInTheLeftBlock()
+        {
+            Player p = Play.Start();
+            Transform left = Part("OLY_HudLeft");
+            Assert.False(left.Find("Food0").gameObject.activeSelf);        // nothing eaten yet
+
+            Assert.True(p.EatFood(Play.Give("CookedMeat", equip: false)));
+            Play.Frames(2);
+            Assert.True(left.Find("Food0").gameObject.activeSelf);
+            Assert.Equal("CookedMeat", left.Find("Food0").GetComponent<Image>().sprite.name);
+            Assert.Equal("20m", Text(left, "FoodTime0"));                  // 1200 s, in whole minutes
+            Assert.False(left.Find("Food1").gameObject.activeSelf);
+
+            p.GetFoods()[0].m_time = 42.5f;                                // its last minute: seconds
+            Play.Frames(2);
+            Assert.Equal("42s", Text(left, "FoodTime0"));
+        }
+
         private static Transform Part(string path) => Hud.instance.m_rootObject.transform.Find("OLY_Hud/" + path);
 
         private static string Text(Transform t, string path) => t.Find(path).GetComponent<TMP_Text>().text;

@@ -57,6 +57,11 @@ public partial class ItemDrop
             public bool m_iceShoes;
             public List<ItemStand.OrientationSettings> m_itemStandOffsets = new List<ItemStand.OrientationSettings>();
 
+            // food: health, stamina and how long it lasts (s)
+            public float m_food;
+            public float m_foodStamina;
+            public float m_foodBurnTime;
+
             // block
             public float m_blockPower = 10f;
             public float m_blockPowerPerLevel;

@@ -330,6 +330,20 @@ public class Player : Humanoid
 
     public List<Food> GetFoods() => m_foods;
 
+    /// <summary>Eats a food item: up to three foods at once; the same food again only once it may be eaten again (then it is renewed).</summary>
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData.SharedData s = item.m_shared;
+        Food f = m_foods.Find(x => x.m_name == s.m_name);
+        if (f == null ? m_foods.Count >= 3 : !f.CanEatAgain()) return false;
+        if (f == null) m_foods.Add(f = new Food { m_name = s.m_name });
+        f.m_item = item;
+        f.m_time = s.m_foodBurnTime;
+        f.m_health = s.m_food;
+        f.m_stamina = s.m_foodStamina;
+        return true;
+    }
+
     private void UpdateFood(float dt)
     {
         float hp = m_baseHP;
