@@ -66,8 +66,46 @@ namespace OlympianArsenal.Tests
             Input.Release(PadBlock);
         }
 
-        // The stand-in's pad buttons, as Unity's joystick buttons: LT (Block), RB (Secondary attack), Back (Sit, the throw).
-        private const KeyCode PadBlock = KeyCode.JoystickButton10, PadSecondary = KeyCode.JoystickButton5, PadThrow = KeyCode.JoystickButton6;
+        [Fact]
+        public void WithBlockHeldOnThePadItsButtonsDetonateStartTheArmorAndSwitchTheArrow()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_Draupnir");
+            Character host = Play.Creature(new Vector3(0f, 0f, 6f), 10000f);
+            p.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);   // plant a spear
+            Play.Frames(90);
+            float before = host.GetHealth();
+            Combo(PadThrow);                                  // with Draupnir drawn: sets off the planted spear
+            Assert.True(host.GetHealth() < before);
+
+            foreach (string n in new[] { "OLY_RageChest", "OLY_RageLegs", "OLY_RageHelmet", "OLY_RageCloak" }) Play.Give(n);
+            Cheat("oly_rage fill 100");
+            Combo(PadHide);                                   // the armor ability, as the rage key does
+            Assert.True(p.GetSEMan().HaveStatusEffect("SE_OLY_Rage".GetStableHashCode()));
+
+            Play.Give("OLY_RunicQuiver", 2);                 // two slots
+            Cheat("oly_quiver fill ArrowWood:10 ArrowFlint:10");
+            Play.Give("Bow");
+            Combo(PadThrow);                                  // with a bow drawn: the next arrow
+            Assert.Equal("Now shooting: " + Localization.instance.Localize("$item_arrowflint"), MessageHud.instance.m_messages.Last().m_text);
+        }
+
+        private static void Combo(KeyCode button)
+        {
+            Input.Press(PadBlock);
+            Play.Tap(button, 10);
+            Input.Release(PadBlock);
+            Play.Frames(2);
+        }
+
+        private static void Cheat(string line)
+        {
+            if (Play.Console(line).Contains("Cheats are not enabled")) { Play.Console("devcommands"); Play.Console(line); }
+        }
+
+        // The stand-in's pad buttons, as Unity's joystick buttons: LT (Block), RB (Secondary attack), Back (Sit, the throw), Y (Hide, the armor ability).
+        private const KeyCode PadBlock = KeyCode.JoystickButton10, PadSecondary = KeyCode.JoystickButton5, PadThrow = KeyCode.JoystickButton6,
+            PadHide = KeyCode.JoystickButton3;
 
         private static Transform Hammer()
             => Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name.StartsWith("OLY_Mjolnir_projectile"));
