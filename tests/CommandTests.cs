@@ -75,6 +75,8 @@ namespace OlympianArsenal.Tests
             Assert.Contains("effects of ours:", Play.Console("oly_fx list"));
             Assert.Contains("oly_fx: playing", Play.Console("oly_fx all"));
             Assert.Equal("oly_fx: stopped", Play.Console("oly_fx stop"));
+            Assert.StartsWith("oly_fx: Mjolnir landing flash and thud x2 at", Play.Console("oly_fx landing 2"));
+            Assert.Contains("oly_fx: Eye of the Storm (arc) at the crosshair", Play.Console("oly_fx eye arc"));
             Assert.Contains("oly_fx: sky bolt (style A) x1", Play.Console("oly_fx bolt A"));
             Assert.Contains("oly_fx: Shockwave look 2 ShockRing", Play.Console("oly_fx shockwave 2"));
             Assert.Contains("oly_fx: Draupnir blast look '1'", Play.Console("oly_fx draupnir"));

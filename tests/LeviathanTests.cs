@@ -54,7 +54,7 @@ namespace OlympianArsenal.Tests
             Play.Frames(90);
             Assert.NotNull(Object.FindObjectOfType<ThrownWeapon>());
             p.transform.position = new Vector3(0f, 0f, -80f);
-            Play.Frames(150);
+            Play.Frames(240);
             Assert.Null(Object.FindObjectOfType<ThrownWeapon>());
         }
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using OlympianArsenal.Example;
 using UnityEngine;
 
@@ -19,9 +20,25 @@ namespace OlympianArsenal.Tests
             // A fresh game: the clock has moved on past the cooldowns an earlier test started.
             EngineLoop.Reset();
             EngineLoop.Frame(120f);
+            ForgetOncePerProcess();
             Log = StartTests.Run(out _);
             Player = Player.m_localPlayer;
             return Player;
+        }
+
+        /// <summary>
+        /// A fresh game is a fresh process: what the mod registers once per process (flags
+        /// s_registered; the effects it has looked up) is forgotten, since the last test's world,
+        /// which held those objects, is gone.
+        /// </summary>
+        public static void ForgetOncePerProcess()
+        {
+            foreach (System.Type t in typeof(OlympianArsenal.Plugin).Assembly.GetTypes())
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.FieldType == typeof(bool) && !f.IsInitOnly && f.Name == "s_registered")
+                        f.SetValue(null, false);
+                    else if (t.Name == "Effects" && f.GetValue(null) is object cache && cache.GetType().GetMethod("Clear") is MethodInfo clear)
+                        clear.Invoke(cache, null);
         }
 
         /// <summary>Puts <paramref name="prefab"/> at <paramref name="quality"/> into the bag; equips it when asked.</summary>
