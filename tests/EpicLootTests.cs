@@ -1,9 +1,6 @@
 using System;
 using System.Collections;
-using System.IO;
-using System.Reflection;
 using HarmonyLib;
-using OlympianArsenal.Example;
 using UnityEngine;
 using Xunit;
 
@@ -15,7 +12,7 @@ namespace OlympianArsenal.Tests
         [Fact]
         public void EnchantedItemsOfOursKeepTheirOwnNamesAndDescriptions()
         {
-            Start(true);
+            Play.Start(true);
             ItemDrop.ItemData hammer = Legendary(Play.Give("OLY_Mjolnir"));
             ItemDrop.ItemData axe = Legendary(Play.Give("AxeIron", equip: false));
             Assert.Equal("Legendary " + hammer.m_shared.m_name, Call<string>("GetDisplayName", hammer));
@@ -24,7 +21,7 @@ namespace OlympianArsenal.Tests
             Play.Setting("General", "Own names on EpicLoot items", false);
             Assert.Equal("Sleipnir's Hoof", Call<string>("GetDisplayName", hammer));
 
-            Start(false);
+            Play.Start(false);
             hammer = Legendary(Play.Give("OLY_Mjolnir"));
             Assert.Equal("Sleipnir's Hoof", Call<string>("GetDisplayName", hammer));
         }
@@ -32,7 +29,7 @@ namespace OlympianArsenal.Tests
         [Fact]
         public void OurLegendariesShowNoAuraAndRollNoUniques()
         {
-            Start(true);
+            Play.Start(true);
             ItemDrop.ItemData hammer = Legendary(Play.Give("OLY_Mjolnir"));
             ItemDrop.ItemData axe = Legendary(Play.Give("AxeIron", equip: false));
             Assert.Null(Aura(hammer));
@@ -41,7 +38,7 @@ namespace OlympianArsenal.Tests
             Assert.Single(Legendaries(hammer, "GetAvailableMythics"));
             Assert.True(Legendaries(axe).Count > 1);
 
-            Start(false);
+            Play.Start(false);
             hammer = Legendary(Play.Give("OLY_Mjolnir"));
             Assert.Equal("EpicLoot_Aura_SleipnirsHoof", Aura(hammer));
             Assert.True(Legendaries(hammer).Count > 1);
@@ -56,13 +53,13 @@ namespace OlympianArsenal.Tests
                 prefix: new HarmonyMethod(typeof(EpicLootTests), nameof(TakeOverMagicSecondary)));
             try
             {
-                Player p = Start(true);
+                Player p = Play.Start(true);
                 Legendary(Play.Give("OLY_Mjolnir", 1));
                 p.SetControls(Vector3.zero, false, false, true, true, false, false, false, false, false, false);
                 Play.Frames(2);
                 Assert.True(p.InAttack());                                              // Shockwave, not taken over
 
-                p = Start(false);
+                p = Play.Start(false);
                 Legendary(Play.Give("OLY_Mjolnir", 1));
                 p.SetControls(Vector3.zero, false, false, true, true, false, false, false, false, false, false);
                 Play.Frames(2);
@@ -74,12 +71,12 @@ namespace OlympianArsenal.Tests
         [Fact]
         public void FoldedStrideGivesNothingOnTopOfEpicLootsSpeedPenaltyRefund()
         {
-            Player p = Start(true);
+            Player p = Play.Start(true);
             ItemDrop.ItemData shield = Lightfoot(p);
             Assert.True(shield.m_shared.m_movementModifier < 0f);
             Assert.Equal(0f, p.GetEquipmentMovementModifier());                      // EpicLoot's refund alone, not twice
 
-            p = Start(false);
+            p = Play.Start(false);
             Lightfoot(p);
             Assert.Equal(0f, p.GetEquipmentMovementModifier());                      // Folded stride (level 2) gives it back
         }
@@ -125,34 +122,5 @@ namespace OlympianArsenal.Tests
 
         private static T Call<T>(string method, ItemDrop.ItemData item) =>
             (T)Type.GetType("EpicLoot.ItemDataExtensions, EpicLoot").GetMethod(method).Invoke(null, new object[] { item });
-
-        // A fresh start, with the EpicLoot stand-in (and the other mods' beside it) when asked; the mod's once-made
-        // checks of EpicLoot are forgotten, as in a fresh game.
-        private static Player Start(bool withEpicLoot)
-        {
-            foreach (var (type, field) in Cached)
-            {
-                FieldInfo f = typeof(OlympianArsenal.Plugin).Assembly.GetType(type)?.GetField(field, BindingFlags.NonPublic | BindingFlags.Static);
-                f?.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-            }
-            EngineLoop.Reset();
-            EngineLoop.Frame(120f);
-            string root = Path.Combine(Path.GetTempPath(), "oly-" + Guid.NewGuid().ToString("N"));
-            TextWriter was = System.Console.Out;
-            var log = new StringWriter();
-            System.Console.SetOut(log);
-            try { Play.Player = Host.Start(null, root, withEpicLoot ? Path.Combine(AppContext.BaseDirectory, "othermods") : null); }
-            finally { System.Console.SetOut(was); }
-            Play.Log = log.ToString();
-            return Play.Player;
-        }
-
-        private static readonly (string type, string field)[] Cached =
-        {
-            ("OlympianArsenal.Runtime.EpicLootNames", "s_installed"), ("OlympianArsenal.Runtime.ThrowPatches", "s_epicLoot"),
-            ("OlympianArsenal.Runtime.ThrowPatches", "s_isMagicBound"), ("OlympianArsenal.Runtime.ThrowPatches", "s_isMagic"),
-            ("OlympianArsenal.Runtime.FoldedStride", "s_lookedForMods"), ("OlympianArsenal.Runtime.FoldedStride", "s_impactful"),
-            ("OlympianArsenal.Runtime.FoldedStride", "s_epicLootHasEffect"),
-        };
     }
 }

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using OlympianArsenal.Example;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -194,34 +193,11 @@ namespace OlympianArsenal.Tests
             return stand;
         }
 
-        // A fresh start, with the other mods' stand-ins when asked; the mod's once-made checks of them are forgotten.
+        // A fresh start, with the other mods' stand-ins when asked; AzuEPI's slots are added afresh by a new game.
         private static Player Start(bool withOthers)
         {
-            foreach (var (type, field) in Cached)
-            {
-                FieldInfo f = typeof(OlympianArsenal.Plugin).Assembly.GetType(type)?.GetField(field, BindingFlags.NonPublic | BindingFlags.Static);
-                f?.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-            }
-            Slots().Clear();                                     // AzuEPI's slots, added afresh by a new game
-            EngineLoop.Reset();
-            EngineLoop.Frame(120f);
-            string root = Path.Combine(Path.GetTempPath(), "oly-" + Guid.NewGuid().ToString("N"));
-            TextWriter was = System.Console.Out;
-            var log = new StringWriter();
-            System.Console.SetOut(log);
-            try { Play.Player = Host.Start(null, root, withOthers ? Path.Combine(AppContext.BaseDirectory, "othermods") : null); }
-            finally { System.Console.SetOut(was); }
-            Play.Log = log.ToString();
-            return Play.Player;
+            Slots().Clear();
+            return Play.Start(withOthers);
         }
-
-        private static readonly (string type, string field)[] Cached =
-        {
-            ("OlympianArsenal.Runtime.StandSpots", "s_zen"), ("OlympianArsenal.Runtime.ThrowPatches", "s_epicLoot"),
-            ("OlympianArsenal.Runtime.ThrowPatches", "s_isMagicBound"), ("OlympianArsenal.Runtime.ThrowPatches", "s_isMagic"),
-            ("OlympianArsenal.Runtime.FoldedStride", "s_lookedForMods"), ("OlympianArsenal.Runtime.FoldedStride", "s_impactful"),
-            ("OlympianArsenal.Runtime.AzuVanityLevels", "s_installed"), ("OlympianArsenal.Runtime.AzuVanityLevels", "s_looksOn"),
-            ("OlympianArsenal.Runtime.QuiverCompat", "s_azuPreview"), ("OlympianArsenal.Runtime.BodyHiding", "s_warnedForeign"),
-        };
     }
 }

@@ -14,14 +14,17 @@ namespace OlympianArsenal.Tests
         public static Player Player;
         public static string Log = "";
 
-        /// <summary>A fresh world with the mod loaded and the local player spawned.</summary>
-        public static Player Start()
+        /// <summary>
+        /// A fresh world with the mod loaded and the local player spawned; with
+        /// <paramref name="withOtherMods"/>, the other mods' stand-ins load beside it.
+        /// </summary>
+        public static Player Start(bool withOtherMods = false)
         {
             // A fresh game: the clock has moved on past the cooldowns an earlier test started.
             EngineLoop.Reset();
             EngineLoop.Frame(120f);
             ForgetOncePerProcess();
-            Log = StartTests.Run(out _);
+            Log = StartTests.Run(out _, null, withOtherMods ? Path.Combine(System.AppContext.BaseDirectory, "othermods") : null);
             Player = Player.m_localPlayer;
             return Player;
         }
@@ -29,17 +32,24 @@ namespace OlympianArsenal.Tests
         /// <summary>
         /// A fresh game is a fresh process: what the mod registers once per process (flags
         /// s_registered; the effects it has looked up) is forgotten, since the last test's world,
-        /// which held those objects, is gone.
+        /// which held those objects, is gone; so are its once-made checks of other mods.
         /// </summary>
         public static void ForgetOncePerProcess()
         {
             foreach (System.Type t in typeof(OlympianArsenal.Plugin).Assembly.GetTypes())
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (f.FieldType == typeof(bool) && !f.IsInitOnly && f.Name == "s_registered")
-                        f.SetValue(null, false);
+                    if (!f.IsInitOnly && (f.FieldType == typeof(bool) && f.Name == "s_registered" || System.Array.IndexOf(OtherModChecks, t.Name + "." + f.Name) >= 0))
+                        f.SetValue(null, f.FieldType.IsValueType ? System.Activator.CreateInstance(f.FieldType) : null);
                     else if (t.Name == "Effects" && f.GetValue(null) is object cache && cache.GetType().GetMethod("Clear") is MethodInfo clear)
                         clear.Invoke(cache, null);
         }
+
+        private static readonly string[] OtherModChecks =
+        {
+            "EpicLootNames.s_installed", "ThrowPatches.s_epicLoot", "ThrowPatches.s_isMagicBound", "ThrowPatches.s_isMagic",
+            "FoldedStride.s_lookedForMods", "FoldedStride.s_impactful", "FoldedStride.s_epicLootHasEffect", "StandSpots.s_zen",
+            "AzuVanityLevels.s_installed", "AzuVanityLevels.s_looksOn", "QuiverCompat.s_azuPreview", "BodyHiding.s_warnedForeign",
+        };
 
         /// <summary>Puts <paramref name="prefab"/> at <paramref name="quality"/> into the bag; equips it when asked.</summary>
         public static ItemDrop.ItemData Give(string prefab, int quality = 1, bool equip = true, int stack = 1)

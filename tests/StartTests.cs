@@ -50,13 +50,13 @@ namespace OlympianArsenal.Tests
             }
         }
 
-        internal static string Run(out string root, string reuse = null)
+        internal static string Run(out string root, string reuse = null, string otherPlugins = null)
         {
             root = reuse ?? Path.Combine(Path.GetTempPath(), "oly-" + Guid.NewGuid().ToString("N"));
             TextWriter was = System.Console.Out;
             var log = new StringWriter();
             System.Console.SetOut(log);
-            try { Host.Start(bepInExRoot: root); }
+            try { Host.Start(bepInExRoot: root, otherPlugins: otherPlugins); }
             finally { System.Console.SetOut(was); }
             return log.ToString();
         }
