@@ -67,7 +67,7 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
-        public void WithBlockHeldOnThePadItsButtonsDetonateStartTheArmorAndSwitchTheArrow()
+        public void WithBlockHeldOnThePadItsButtonsDetonateStartRageAndThorAndSwitchTheArrow()
         {
             Player p = Play.Start();
             Play.Give("OLY_Draupnir");
@@ -82,6 +82,10 @@ namespace OlympianArsenal.Tests
             Cheat("oly_rage fill 100");
             Combo(PadHide);                                   // the armor ability, as the rage key does
             Assert.True(p.GetSEMan().HaveStatusEffect("SE_OLY_Rage".GetStableHashCode()));
+            foreach (string n in new[] { "OLY_ThorChest", "OLY_ThorLegs", "OLY_ThorHood", "OLY_ThorCloak" }) Play.Give(n);
+            Cheat("oly_thor fill 100");
+            Combo(PadHide);                                   // and the Thor set's
+            Assert.True(p.GetSEMan().HaveStatusEffect("SE_OLY_Thor".GetStableHashCode()));
 
             Play.Give("OLY_RunicQuiver", 2);                 // two slots
             Cheat("oly_quiver fill ArrowWood:10 ArrowFlint:10");
