@@ -381,20 +381,13 @@ public class Humanoid : Character
         if (IsPlayer() && IsSwimming() && !IsOnGround()) HideHandItems();
         foreach (ItemDrop.ItemData item in EquippedItems())
         {
-            if (item.m_shared.m_useDurability && item.m_shared.m_durabilityDrain > 0f)
-            {
-                item.m_durability -= item.m_shared.m_durabilityDrain * dt;
-                if (item.m_durability <= 0f)
-                {
-                    item.m_durability = 0f;
-                    UnequipItem(item, false);
-                    if (item.m_shared.m_destroyBroken) m_inventory.RemoveItem(item);
-                }
-            }
-            else if (item.m_shared.m_useDurability && item.m_shared.m_destroyBroken && item.m_durability <= 0f)
+            if (!item.m_shared.m_useDurability) continue;
+            bool draining = item.m_shared.m_durabilityDrain > 0f;
+            if (draining) item.m_durability = Mathf.Max(0f, item.m_durability - item.m_shared.m_durabilityDrain * dt);
+            if (item.m_durability <= 0f && (draining || item.m_shared.m_destroyBroken))
             {
                 UnequipItem(item, false);
-                m_inventory.RemoveItem(item);
+                if (item.m_shared.m_destroyBroken) m_inventory.RemoveItem(item);
             }
         }
     }

@@ -131,8 +131,9 @@ public class ZInput
     public static bool GetButtonDown(string name)
     {
         ButtonDef def = instance.GetButtonDef(name);
-        if (KeyOf(def) == KeyCode.None || def.m_resetFrame == Time.frameCount) return false;
-        bool down = Input.GetKeyDown(KeyOf(def));
+        KeyCode key = KeyOf(def);
+        if (key == KeyCode.None || def.m_resetFrame == Time.frameCount) return false;
+        bool down = Input.GetKeyDown(key);
         if (down) def.m_lastPressed = Time.time;
         return down;
     }
@@ -140,8 +141,9 @@ public class ZInput
     public static bool GetButtonUp(string name)
     {
         ButtonDef def = instance.GetButtonDef(name);
-        if (KeyOf(def) == KeyCode.None || def.m_resetFrame == Time.frameCount) return false;
-        return Input.GetKeyUp(KeyOf(def));
+        KeyCode key = KeyOf(def);
+        if (key == KeyCode.None || def.m_resetFrame == Time.frameCount) return false;
+        return Input.GetKeyUp(key);
     }
 
     /// <summary>Seconds since the button last went down; -1 if never.</summary>
