@@ -73,7 +73,7 @@ namespace OlympianArsenal.Tests
         public void PowerOfThorFillsStartsOnTheKeyAndKeepsTheWearerDry()
         {
             Player p = Play.Start();
-            foreach (string n in new[] { "OLY_ThorChest", "OLY_ThorLegs", "OLY_ThorHood", "OLY_ThorCloak" }) Play.Give(n);
+            Play.Wear(Play.ThorSet);
             Play.Give("OLY_Mjolnir");
             Character foe = Play.Creature(new Vector3(0f, 0f, 1.5f));
 
@@ -151,7 +151,7 @@ namespace OlympianArsenal.Tests
 
         private static void WearRage(int level = 1)
         {
-            foreach (string n in new[] { "OLY_RageChest", "OLY_RageLegs", "OLY_RageHelmet", "OLY_RageCloak" }) Play.Give(n, level);
+            Play.Wear(Play.RageSet, level);
             Play.Frames(30);
         }
 
@@ -164,7 +164,7 @@ namespace OlympianArsenal.Tests
         /// <summary>Fills the bar through the mod's console command, with cheats on.</summary>
         private static void Fill(string command)
         {
-            if (Play.Console(command + " fill 100").Contains("Cheats are not enabled")) { Play.Console("devcommands"); Play.Console(command + " fill 100"); }
+            Play.Cheat(command + " fill 100");
             Play.Frames(2);
         }
 

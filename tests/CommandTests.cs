@@ -16,14 +16,6 @@ namespace OlympianArsenal.Tests
             return p;
         }
 
-        private static void Wear(params string[] pieces)
-        {
-            foreach (string piece in pieces) Play.Give(piece);
-        }
-
-        private static readonly string[] RageSet = { "OLY_RageChest", "OLY_RageLegs", "OLY_RageHelmet", "OLY_RageCloak" };
-        private static readonly string[] ThorSet = { "OLY_ThorChest", "OLY_ThorLegs", "OLY_ThorHood", "OLY_ThorCloak" };
-
         [Fact]
         public void DumpWritesAFilePerPrefab()
         {
@@ -103,7 +95,7 @@ namespace OlympianArsenal.Tests
         public void RageFillsStartsStopsAndRoars()
         {
             Player p = Start();
-            Wear(RageSet);
+            Play.Wear(Play.RageSet);
             Assert.Contains("bar 100 / 100, wearing the set True", Play.Console("oly_rage fill 100"));
             Assert.Contains("Rage ON (level 1)", Play.Console("oly_rage start"));
             Assert.Contains("Rage off", Play.Console("oly_rage stop"));
@@ -128,7 +120,7 @@ namespace OlympianArsenal.Tests
         public void ThorFillsStartsStopsAndBlasts()
         {
             Player p = Start();
-            Wear(ThorSet);
+            Play.Wear(Play.ThorSet);
             Assert.Contains("bar 100 / 100, wearing the set True (on True)", Play.Console("oly_thor fill 100"));
             Assert.Contains("Power of Thor ON (level 1)", Play.Console("oly_thor start"));
             Assert.Contains("Power of Thor off", Play.Console("oly_thor stop"));

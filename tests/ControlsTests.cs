@@ -78,17 +78,17 @@ namespace OlympianArsenal.Tests
             Combo(PadThrow);                                  // with Draupnir drawn: sets off the planted spear
             Assert.True(host.GetHealth() < before);
 
-            foreach (string n in new[] { "OLY_RageChest", "OLY_RageLegs", "OLY_RageHelmet", "OLY_RageCloak" }) Play.Give(n);
-            Cheat("oly_rage fill 100");
+            Play.Wear(Play.RageSet);
+            Play.Cheat("oly_rage fill 100");
             Combo(PadHide);                                   // the armor ability, as the rage key does
             Assert.True(p.GetSEMan().HaveStatusEffect("SE_OLY_Rage".GetStableHashCode()));
-            foreach (string n in new[] { "OLY_ThorChest", "OLY_ThorLegs", "OLY_ThorHood", "OLY_ThorCloak" }) Play.Give(n);
-            Cheat("oly_thor fill 100");
+            Play.Wear(Play.ThorSet);
+            Play.Cheat("oly_thor fill 100");
             Combo(PadHide);                                   // and the Thor set's
             Assert.True(p.GetSEMan().HaveStatusEffect("SE_OLY_Thor".GetStableHashCode()));
 
             Play.Give("OLY_RunicQuiver", 2);                 // two slots
-            Cheat("oly_quiver fill ArrowWood:10 ArrowFlint:10");
+            Play.Cheat("oly_quiver fill ArrowWood:10 ArrowFlint:10");
             Play.Give("Bow");
             Combo(PadThrow);                                  // with a bow drawn: the next arrow
             Assert.Equal("Now shooting: " + Localization.instance.Localize("$item_arrowflint"), MessageHud.instance.m_messages.Last().m_text);
@@ -100,11 +100,6 @@ namespace OlympianArsenal.Tests
             Play.Tap(button, 10);
             Input.Release(PadBlock);
             Play.Frames(2);
-        }
-
-        private static void Cheat(string line)
-        {
-            if (Play.Console(line).Contains("Cheats are not enabled")) { Play.Console("devcommands"); Play.Console(line); }
         }
 
         // The stand-in's pad buttons, as Unity's joystick buttons: LT (Block), RB (Secondary attack), Back (Sit, the throw), Y (Hide, the armor ability).

@@ -15,7 +15,7 @@ namespace OlympianArsenal.Tests
         {
             Play.Start();
             Play.Give("OLY_RunicQuiver", 2);
-            Cheat("oly_quiver fill ArrowWood:15");
+            Play.Cheat("oly_quiver fill ArrowWood:15");
             Play.Give("Bow");
 
             Transform row = Part("OLY_HudQuiver");
@@ -79,7 +79,7 @@ namespace OlympianArsenal.Tests
         public void PlayersPanelOnTheBigMapSavesWhoIsHidden()
         {
             Player p = Play.Start();
-            Cheat("oly_hud fakeplayers 2");
+            Play.Cheat("oly_hud fakeplayers 2");
             Minimap.instance.m_mode = Minimap.MapMode.Large;
             Play.Frames(2);
             Transform map = Minimap.instance.m_largeRoot.transform;
@@ -91,7 +91,7 @@ namespace OlympianArsenal.Tests
             Click(row.GetComponentsInChildren<Button>().First().transform);
             Assert.Equal("Bjorn\t1", p.m_customData["oly_compass_players"]);
             Assert.Contains(row.GetComponentsInChildren<Text>(), t => t.text == "Hidden");
-            Cheat("oly_hud fakeplayers 0");
+            Play.Cheat("oly_hud fakeplayers 0");
         }
 
         [Fact]
@@ -99,16 +99,16 @@ namespace OlympianArsenal.Tests
         {
             Player p = Play.Start();
             Play.Setting("Olympian HUD", "Runic attacks and armor ability", false);
-            foreach (string n in new[] { "OLY_RageChest", "OLY_RageLegs", "OLY_RageHelmet", "OLY_RageCloak" }) Play.Give(n);
-            Cheat("oly_rage fill 40");
+            Play.Wear(Play.RageSet);
+            Play.Cheat("oly_rage fill 40");
             Transform bar = Hud.instance.m_adrenalineBarRoot.parent.Find("OLY_RageBar");
             Assert.True(bar.gameObject.activeSelf);
             Assert.Equal("RAGE 40", Text(bar, "Text"));
             Assert.Equal(0.4f, ((RectTransform)bar.Find("Fill")).anchorMax.x, 3);
 
             foreach (ItemDrop.ItemData worn in p.GetInventory().GetAllItems().Where(i => i.m_equipped).ToList()) p.UnequipItem(worn);
-            foreach (string n in new[] { "OLY_ThorChest", "OLY_ThorLegs", "OLY_ThorHood", "OLY_ThorCloak" }) Play.Give(n);
-            Cheat("oly_thor fill 75");
+            Play.Wear(Play.ThorSet);
+            Play.Cheat("oly_thor fill 75");
             Assert.False(bar.gameObject.activeSelf);
             bar = Hud.instance.m_adrenalineBarRoot.parent.Find("OLY_ThorBar");
             Assert.True(bar.gameObject.activeSelf);
@@ -151,11 +151,5 @@ namespace OlympianArsenal.Tests
             Play.Frames(2);
         }
 
-        /// <summary>A console cheat, with devcommands on.</summary>
-        private static void Cheat(string line)
-        {
-            if (Play.Console(line).Contains("Cheats are not enabled")) { Play.Console("devcommands"); Play.Console(line); }
-            Play.Frames(2);
-        }
     }
 }

@@ -38,9 +38,8 @@ namespace OlympianArsenal.Tests
         public void QuickStackStoreDoesNotTrashALoadedQuiver()
         {
             Player p = Start(true);
-            if (!Play.Console("devcommands").Contains("True")) Play.Console("devcommands");
             ItemDrop.ItemData quiver = Play.Give("OLY_RunicQuiver");
-            Play.Console("oly_quiver fill ArrowWood:5");
+            Play.Cheat("oly_quiver fill ArrowWood:5");
             Type trash = Type.GetType("QuickStackStore.TrashModule, QuickStackStore");
             trash.GetMethod("TrashItem").Invoke(null, new object[] { InventoryGui.instance, p.GetInventory(), quiver });
             Assert.Contains(quiver, p.GetInventory().GetAllItems());      // the stand-in's trash would take the whole item
@@ -76,9 +75,8 @@ namespace OlympianArsenal.Tests
         public void RecycleNReclaimLeavesALoadedQuiver()
         {
             Player p = Start(true);
-            if (!Play.Console("devcommands").Contains("True")) Play.Console("devcommands");
             ItemDrop.ItemData loaded = Play.Give("OLY_RunicQuiver");
-            Play.Console("oly_quiver fill ArrowWood:5");
+            Play.Cheat("oly_quiver fill ArrowWood:5");
             p.UnequipItem(loaded);
             ItemDrop.ItemData empty = Play.Give("OLY_RunicQuiver", equip: false);
             Other("Recycle_N_Reclaim", "Recycle_N_Reclaim.GamePatches.Recycling.Reclaimer")
@@ -91,9 +89,8 @@ namespace OlympianArsenal.Tests
         public void QuickStackStoreRestockFillsTheWornQuiver()
         {
             Player p = Start(true);
-            if (!Play.Console("devcommands").Contains("True")) Play.Console("devcommands");
             Play.Give("OLY_RunicQuiver");
-            Play.Console("oly_quiver fill ArrowWood:5");         // a restock tops up the kinds the quiver holds
+            Play.Cheat("oly_quiver fill ArrowWood:5");         // a restock tops up the kinds the quiver holds
             Play.Give("ArrowWood", 1, false, 10);
             Container chest = new GameObject("chest").AddComponent<Container>();
             chest.GetInventory().AddItem("ArrowWood", 20, 1, 0, 0L, "");

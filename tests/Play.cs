@@ -103,6 +103,24 @@ namespace OlympianArsenal.Tests
             return c;
         }
 
+        public static readonly string[] RageSet = { "OLY_RageChest", "OLY_RageLegs", "OLY_RageHelmet", "OLY_RageCloak" };
+        public static readonly string[] ThorSet = { "OLY_ThorChest", "OLY_ThorLegs", "OLY_ThorHood", "OLY_ThorCloak" };
+
+        /// <summary>Wears each piece of <paramref name="set"/> at <paramref name="quality"/>.</summary>
+        public static void Wear(string[] set, int quality = 1)
+        {
+            foreach (string piece in set) Give(piece, quality);
+        }
+
+        /// <summary>Types a cheat into the game's console, with devcommands turned on first if need be; returns what it printed.</summary>
+        public static string Cheat(string line)
+        {
+            string said = Console(line);
+            if (!said.Contains("Cheats are not enabled")) return said;
+            Console("devcommands");
+            return Console(line);
+        }
+
         /// <summary>Types a line into the game's console; returns what it printed.</summary>
         public static string Console(string line)
         {
