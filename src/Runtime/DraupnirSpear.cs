@@ -385,20 +385,28 @@ namespace OlympianArsenal.Runtime
         // The nearest thing on the step: the world, or a creature it may hit. The thrower, its own
         // parts and the creature it just hit are passed through.
         private bool FindHit(Vector3 from, Vector3 dir, float len, out RaycastHit best, out Character ch)
+            => NearestHit(transform, m_owner, m_lastHit, m_from, from, dir, Mathf.Max(0.02f, m_radius), len, Mask, out best, out ch);
+
+        /// <summary>
+        /// The nearest thing a thrown weapon's sphere meets on a step: the world, or a creature its
+        /// thrower may hit. Its own parts and <paramref name="skip"/> are passed through, and so is the
+        /// world it started inside, right where it left the hand at <paramref name="start"/>.
+        /// </summary>
+        internal static bool NearestHit(Transform self, Player owner, Character skip, Vector3 start, Vector3 from, Vector3 dir,
+            float radius, float len, int mask, out RaycastHit best, out Character ch)
         {
             best = default;
             ch = null;
             bool found = false;
-            int n = Physics.SphereCastNonAlloc(from, Mathf.Max(0.02f, m_radius), dir, s_hits, len, Mask, QueryTriggerInteraction.Ignore);
+            int n = Physics.SphereCastNonAlloc(from, radius, dir, s_hits, len, mask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {
                 RaycastHit h = s_hits[i];
-                if (!h.collider || h.collider.transform.IsChildOf(transform) || (found && h.distance >= best.distance)) continue;
+                if (!h.collider || h.collider.transform.IsChildOf(self) || (found && h.distance >= best.distance)) continue;
                 GameObject go = Projectile.FindHitObject(h.collider);
                 Character c = go ? go.GetComponent<Character>() : null;
-                if (c && (c == m_owner || c == m_lastHit || !Targeting.IsValidTarget(m_owner, c))) continue;
-                // the world it started inside, right where it left the hand, is not a hit
-                if (!c && h.distance == 0f && (from - m_from).sqrMagnitude < 1f) continue;
+                if (c && (c == owner || c == skip || !Targeting.IsValidTarget(owner, c))) continue;
+                if (!c && h.distance == 0f && (from - start).sqrMagnitude < 1f) continue;
                 best = h;
                 ch = c;
                 found = true;

@@ -44,7 +44,6 @@ namespace OlympianArsenal.Runtime
         internal static Attack StormAttack { get; private set; }
 
         private static EffectList s_landing;
-        private static readonly RaycastHit[] s_hits = new RaycastHit[32];
         private static int s_flightMask;
 
         private Transform m_spin;
@@ -397,26 +396,7 @@ namespace OlympianArsenal.Runtime
         // The nearest thing on the path: the world, or a creature it may hit (not the thrower, not its
         // own parts, not the creature it just hit).
         private bool FindHit(Vector3 from, Vector3 dir, float len, int mask, out RaycastHit best, out Character ch)
-        {
-            best = default;
-            ch = null;
-            bool found = false;
-            int n = Physics.SphereCastNonAlloc(from, HeadRadius, dir, s_hits, len, mask, QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < n; i++)
-            {
-                RaycastHit h = s_hits[i];
-                if (!h.collider || h.collider.transform.IsChildOf(transform) || (found && h.distance >= best.distance)) continue;
-                GameObject go = Projectile.FindHitObject(h.collider);
-                Character c = go ? go.GetComponent<Character>() : null;
-                if (c && (c == OwnerPlayer || c == m_skip || !Targeting.IsValidTarget(OwnerPlayer, c))) continue;
-                // the world it started inside, right where it left the hand, is not a hit
-                if (!c && h.distance == 0f && (from - m_from).sqrMagnitude < 1f) continue;
-                best = h;
-                ch = c;
-                found = true;
-            }
-            return found;
-        }
+            => DraupnirSpear.NearestHit(transform, OwnerPlayer, m_skip, m_from, from, dir, HeadRadius, len, mask, out best, out ch);
 
         // Comes to rest on the world: lying on ground, stuck in anything steeper. A storm throw forms
         // its eye there instead: lifted off the ground, or out from the surface.
