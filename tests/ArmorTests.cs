@@ -52,6 +52,19 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
+        public void AParryOfACreaturesHitFillsTheRageBar()
+        {
+            Player p = Play.Start();
+            WearRage();
+            Play.Give("ShieldBronzeBuckler");
+            Character foe = Play.Creature(new Vector3(0f, 0f, 1.5f));
+            DraupnirTests.Hold(p, true, 2);                   // raised just now: a parry
+            p.Damage(DraupnirTests.Blow(foe, 10f));
+            Play.Frames(2);
+            Assert.Equal(4f, Saved(p, "oly_rage_bar"));        // 4 points a parry; the stopped hit takes nothing
+        }
+
+        [Fact]
         public void BondOfTheBearCutsAxeStaminaAndFreezesOnAFullBarRage()
         {
             Player p = Play.Start();

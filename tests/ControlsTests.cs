@@ -25,9 +25,7 @@ namespace OlympianArsenal.Tests
         public void ASpecialKeyThatIsAlsoAnotherKeyOfTheModIsRefusedWithANote()
         {
             Player p = Play.Start();
-            // Each slot's note is told once a session: forget an earlier test's.
-            System.Array.Clear((bool[])typeof(OlympianArsenal.Plugin).Assembly.GetType("OlympianArsenal.Runtime.SpecialKeys")
-                .GetField("s_told", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            ForgetTheNotesTold();
             Play.Give("OLY_LeviathanAxe", 4);
             Character foe = Play.Creature(new Vector3(0f, 0f, 3f));
             Play.Setting("Controls", "Special 2 key", KeyCode.B);     // the armor ability key
@@ -101,6 +99,22 @@ namespace OlympianArsenal.Tests
             Input.Release(PadBlock);
             Play.Frames(2);
         }
+
+        [Fact]
+        public void TheDefaultSpecial1KeyIsTheGamesSecondaryAttackAndIsRefusedWithANote()
+        {
+            Play.Start();
+            ForgetTheNotesTold();
+            Play.Give("OLY_Draupnir", 2);                      // Splitting Throw on Special 1, middle click by default
+            Play.Tap(KeyCode.Mouse2, 90);
+            Assert.Equal("Special 1 is on middle click, which the game also uses for Secondary attack: set a free button under Esc > Olympian Arsenal",
+                MessageHud.instance.m_messages.Last().m_text);
+        }
+
+        // Each slot's note is told once a session: forget an earlier test's.
+        private static void ForgetTheNotesTold()
+            => System.Array.Clear((bool[])typeof(OlympianArsenal.Plugin).Assembly.GetType("OlympianArsenal.Runtime.SpecialKeys")
+                .GetField("s_told", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
 
         // The stand-in's pad buttons, as Unity's joystick buttons: LT (Block), RB (Secondary attack), Back (Sit, the throw), Y (Hide, the armor ability).
         private const KeyCode PadBlock = KeyCode.JoystickButton10, PadSecondary = KeyCode.JoystickButton5, PadThrow = KeyCode.JoystickButton6,

@@ -481,14 +481,15 @@ public class Character : MonoBehaviour, IDestructible
     private bool m_registeredDamage;
 
     /// <summary>
-    /// Applies a hit: dodge and block, backstab, resistances, armor, stagger and push, then the health loss,
-    /// fire as a burn, and the hit's status effect.
+    /// Applies a hit: dodge, the status effects' OnDamaged, block, backstab, resistances, armor, stagger and push,
+    /// then the health loss, fire as a burn, and the hit's status effect.
     /// </summary>
     protected void RPC_Damage(long sender, HitData hit)
     {
         if (IsDebugFlying() || IsDead() || IsTeleporting()) return;
         Character attacker = hit.GetAttacker();
         if (hit.m_dodgeable && IsDodgeInvincible()) return;
+        m_seman.OnDamaged(hit, attacker);
         if (hit.m_blockable && IsBlocking() && BlockAttack(hit, attacker)) return;
         if (hit.m_backstabBonus > 1f && m_baseAI && !m_baseAI.IsAlerted() && Time.time - m_lastHitTime > 300f)
         {
@@ -505,7 +506,6 @@ public class Character : MonoBehaviour, IDestructible
         HitData.DamageModifiers mods = GetDamageModifiers(weakspot);
         hit.ApplyResistance(mods, out HitData.DamageModifier significant);
         if (IsPlayer()) hit.ApplyArmor(GetBodyArmor());
-        m_seman.OnDamaged(hit, attacker);
         float fire = hit.m_damage.m_fire;
         hit.m_damage.m_fire = 0f;
         ApplyDamage(hit, true, true, significant);

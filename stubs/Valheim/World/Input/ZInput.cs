@@ -17,15 +17,15 @@ public class ZInput
         internal float m_lastPressed = -1f;
         internal int m_resetFrame = -1;
 
-        public string GetActionPath(bool gamepad)
+        /// <summary>The bound path of the keyboard and mouse (true) or of the gamepad (false); null if none.</summary>
+        public string GetActionPath(bool keyboardMouse)
         {
             if (ButtonAction == null) return null;
             foreach (InputBinding b in ButtonAction.bindings)
             {
                 string path = b.effectivePath;
                 if (string.IsNullOrEmpty(path)) continue;
-                bool isPad = path.StartsWith("<Gamepad>");
-                if (isPad == gamepad || !gamepad) return path;
+                if (path.StartsWith("<Gamepad>") != keyboardMouse) return path;
             }
             return null;
         }
