@@ -94,6 +94,29 @@ namespace OlympianArsenal.Tests
             Assert.Equal("Now shooting: " + Localization.instance.Localize("$item_arrowflint"), MessageHud.instance.m_messages.Last().m_text);
         }
 
+        [Fact]
+        public void WithBlockHeldThePadsSpecial1HeldStrikesWithJudgmentAndFizzlesWhenLetGo()
+        {
+            Player p = Play.Start();
+            p.GetFoods().Add(new Player.Food { m_stamina = 400f, m_time = 3000f });
+            Play.Give("OLY_BladeOfOlympus", 2);
+            Play.Frames(60 * 60);                             // stamina up to the food's
+            p.transform.position = Vector3.zero;
+            Character foe = Play.Creature(new Vector3(3f, 0f, 0f), 1000f);
+            Input.Press(PadBlock);
+            Input.Press(PadAttack);
+            Play.Frames(8);
+            Input.Release(PadAttack);                         // let go before the wind-up ends
+            Play.Frames(120);                                 // past the fizzle lockout
+            Assert.Equal(1000f, foe.GetHealth());
+
+            Input.Press(PadAttack);                           // Special 1: Judgment, held as its key is
+            Play.Frames(40);
+            Assert.True(foe.GetHealth() < 1000f);
+            Input.Release(PadAttack);
+            Input.Release(PadBlock);
+        }
+
         private static void Combo(KeyCode button)
         {
             Input.Press(PadBlock);
@@ -102,8 +125,8 @@ namespace OlympianArsenal.Tests
             Play.Frames(2);
         }
 
-        // The stand-in's pad buttons, as Unity's joystick buttons: LT (Block), RB (Secondary attack), Back (Sit, the throw), Y (Hide, the armor ability).
-        private const KeyCode PadBlock = KeyCode.JoystickButton10, PadSecondary = KeyCode.JoystickButton5, PadThrow = KeyCode.JoystickButton6,
+        // The stand-in's pad buttons, as Unity's joystick buttons: LT (Block), RT (Attack), RB (Secondary attack), Back (Sit, the throw), Y (Hide, the armor ability).
+        private const KeyCode PadBlock = KeyCode.JoystickButton10, PadAttack = KeyCode.JoystickButton11, PadSecondary = KeyCode.JoystickButton5, PadThrow = KeyCode.JoystickButton6,
             PadHide = KeyCode.JoystickButton3;
 
         private static Transform Hammer()

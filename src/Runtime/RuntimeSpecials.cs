@@ -312,8 +312,9 @@ namespace OlympianArsenal.Runtime
         /// </summary>
         private static bool LetGo(int slot)
         {
-            return !SpecialKeys.Held(slot)
-                || ZInput.GetButton("Block") || ZInput.GetButton("JoyBlock")       // out of the wind-up
+            // the pad's combo holds Block with its Special button, so its own Block is no way out
+            return !(SpecialKeys.Held(slot) || PadCombos.SpecialHeld(slot))
+                || ZInput.GetButton("Block") || (ZInput.GetButton("JoyBlock") && !PadCombos.BlockFromCombo)   // out of the wind-up
                 || ZInput.GetButtonDown("Jump") || ZInput.GetButtonDown("JoyJump"); // out of the wind-up
         }
 
@@ -363,7 +364,7 @@ namespace OlympianArsenal.Runtime
                     return;
                 }
                 // a hold-to-charge special whose key went up while it waited: nothing to start
-                if (d.Hold && !SpecialKeys.Held(d.Slot))
+                if (d.Hold && !SpecialKeys.Held(d.Slot) && !PadCombos.SpecialHeld(d.Slot))
                 {
                     ClearQueue();
                     return;
