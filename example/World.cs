@@ -222,6 +222,7 @@ namespace OlympianArsenal.Example
             menu.m_settingsButton = Button(menu.m_root.transform, "Settings");
             menu.m_logoutButton = Button(menu.m_root.transform, "Logout");
             gui.AddComponent<Chat>();
+            gui.AddComponent<UnifiedPopup>();
             var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("terrain") };
             ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
             ground.GetComponent<BoxCollider>().center = Vector3.down * 0.5f;
@@ -232,6 +233,11 @@ namespace OlympianArsenal.Example
             foreach (string line in Fx) Effect(line);
             foreach (var (name, parts) in Others) Prefab(name, parts);
             BuildOthers();
+            // The game's Tutorial and the raven it sends, a plain object with the Raven.
+            var raven = new GameObject("Raven");
+            raven.transform.SetParent(s_prefabs.transform, false);
+            raven.AddComponent<Raven>();
+            gui.AddComponent<Tutorial>().m_ravenPrefab = raven;
             foreach (var row in Items) db.m_items.Add(Item(row.name, row.type, row.skill, row.anim, row.attack, row.secondary, row.power, row.parts));
             // A spear is carried across the back, on the two-handed spot.
             s_byName["SpearWolfFang"].GetComponent<ItemDrop>().m_itemData.m_shared.m_attachOverride = Kind.TwoHandedWeapon;

@@ -184,7 +184,7 @@ namespace OlympianArsenal.Tests
                 p.GetInventory().AddItem(req.m_resItem.name, req.GetAmount(1), 1, 0, 0L, "");
             Assert.Equal("oly_hugin: crafted OLY_Mjolnir (bag now has 1)\noly_hugin: oly_hugin_due_mjolnir; Hugin on, tutorials on",
                 Play.Console("oly_hugin craft OLY_Mjolnir"));
-            Assert.Equal("oly_hugin: forgot 1 keys", Play.Console("oly_hugin reset"));
+            Assert.Equal("oly_hugin: forgot 2 keys", Play.Console("oly_hugin reset")); // due, and read once the raven told it
             Assert.Equal("oly_hugin: no keys; Hugin on, tutorials on", Play.Console("oly_hugin"));
             Assert.Equal("oly_hugin: queued mjolnir", Play.Console("oly_hugin show mjolnir"));
         }

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
@@ -58,10 +59,9 @@ namespace OlympianArsenal.Tests
         [Fact]
         public void WelcomeAsksOnceAfterTheFirstSpawn()
         {
-            Player p = Play.Start();
             ConfigEntry<bool> shown = Welcomed();
             if (shown != null) shown.Value = false; // a process loads the mod once: earlier tests may have been welcomed
-            var popups = new GameObject("UnifiedPopup").AddComponent<UnifiedPopup>(); // the game's popup layer
+            Player p = Play.Start();
             Assert.False(UnifiedPopup.IsVisible());
             Play.Frames(7 * 60);
             Assert.True(UnifiedPopup.IsVisible());
@@ -70,6 +70,26 @@ namespace OlympianArsenal.Tests
             p.OnSpawned(false);
             Play.Frames(7 * 60);
             Assert.False(UnifiedPopup.IsVisible());
+        }
+
+        [Fact]
+        public void HuginTellsTheFirstCraftAndTheUpgradeOnce()
+        {
+            Player p = Play.Start();
+            Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item && r.m_item.name == "OLY_Mjolnir");
+            foreach (Piece.Requirement req in recipe.m_resources)
+                Play.Give(req.m_resItem.name, 1, false, req.GetAmount(1) + req.GetAmount(2));
+            var gui = Traverse.Create(InventoryGui.instance);
+            gui.Field("m_craftRecipe").SetValue(recipe);
+            InventoryGui.instance.DoCrafting(p);
+            gui.Field("m_craftUpgradeItem").SetValue(p.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "OLY_Mjolnir"));
+            InventoryGui.instance.DoCrafting(p);
+            Play.Frames(2);
+            var told = p.GetKnownTexts().ToDictionary(t => t.Key, t => t.Value);
+            Assert.Contains("Shockwave", told["Mjolnir"]);
+            Assert.Contains("blast of wind", told["Mjolnir: Gale"]);
+            foreach (string flag in new[] { "oly_hugin_due_mjolnir", "oly_hugin_mjolnir", "oly_hugin_due_mjolnir_2", "oly_hugin_mjolnir_2" })
+                Assert.True(p.HaveSeenTutorial(flag), flag);
         }
 
         private static void Click(Transform t)

@@ -474,6 +474,12 @@ public class Player : Humanoid
 
     public List<KeyValuePair<string, string>> GetKnownTexts() => m_knownTexts;
 
+    /// <summary>Keeps a text for the texts tab under its label; a label already known is kept as it was.</summary>
+    public void AddKnownText(string label, string text)
+    {
+        if (!m_knownTexts.Exists(t => t.Key == label)) m_knownTexts.Add(new KeyValuePair<string, string>(label, text));
+    }
+
     // ---- messages ----
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)

@@ -16,8 +16,12 @@ public class Raven : MonoBehaviour
 
     public static bool m_tutorialsEnabled = true;
 
+    /// <summary>How long the raven's last text stays spoken before he flies off.</summary>
+    public float m_speechTime = 20f;
+
     private static Raven m_instance;
     private static readonly List<RavenText> m_tempTexts = new List<RavenText>();
+    private float m_leaveTime;
 
     private void Awake()
     {
@@ -27,6 +31,26 @@ public class Raven : MonoBehaviour
     private void OnDestroy()
     {
         if (m_instance == this) m_instance = null;
+    }
+
+    /// <summary>
+    /// Lands before the local player and tells him each text he hasn't heard: it goes to his texts
+    /// and its key is marked seen; the last one stays spoken over the raven, which then flies off.
+    /// </summary>
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (!player) return;
+        foreach (RavenText t in m_tempTexts.FindAll(r => !player.HaveSeenTutorial(r.m_key)))
+        {
+            transform.position = player.transform.position + player.transform.forward * 2f;
+            if (Chat.instance) Chat.instance.SetNpcText(gameObject, Vector3.up, 20f, m_speechTime, t.m_topic, t.m_text, true);
+            player.AddKnownText(t.m_label, t.m_text);
+            player.SetSeenTutorial(t.m_key);
+            m_tempTexts.Remove(t);
+            m_leaveTime = Time.time + m_speechTime;
+        }
+        if (Time.time >= m_leaveTime) Destroy(gameObject);
     }
 
     public static bool IsInstantiated() => m_instance != null;
