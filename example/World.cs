@@ -112,8 +112,9 @@ namespace OlympianArsenal.Example
             ("piece_workbench", "model=m"), ("forge", "model=m"), ("blackforge", "model=m"), ("ArmorStand", "model=m; pose/Visual"),
         };
 
-        // The weather's status effects the player gets in the cold.
-        private static readonly string[] EnvEffects = { "Cold", "Freezing" };
+        // The weather's status effects the player gets in the cold and in the rain, with their seconds
+        // (0: while the weather lasts; Wet dries off after its time out of the rain).
+        private static readonly (string name, float ttl)[] EnvEffects = { ("Cold", 0f), ("Freezing", 0f), ("Wet", 120f) };
 
         // Plain assets the mod looks up by name: the trail and wire materials.
         private static readonly string[] AssetMaterials = { "red_trail", "club_trail", "GrapplingHookWire" };
@@ -243,13 +244,20 @@ namespace OlympianArsenal.Example
                 se.m_pingEffectMed = List("vfx_WishbonePing", "sfx_WishbonePing_med");
                 se.m_pingEffectFar = List("vfx_WishbonePing", "sfx_WishbonePing_far");
             });
-            foreach (string name in EnvEffects)
+            foreach (var (name, ttl) in EnvEffects)
             {
                 var se = ScriptableObject.CreateInstance<SE_Stats>();
                 se.name = name;
                 se.m_name = "$se_" + name.ToLowerInvariant();
+                se.m_ttl = ttl;
                 db.m_StatusEffects.Add(se);
             }
+            // Fire on a character: the stock burn, 5 s of ticks a second apart.
+            var burning = ScriptableObject.CreateInstance<SE_Burning>();
+            burning.name = "Burning";
+            burning.m_name = "$se_burning";
+            burning.m_ttl = 5f;
+            db.m_StatusEffects.Add(burning);
             foreach (GameObject prefab in s_byName.Values) scene.m_prefabs.Add(prefab);
             db.UpdateRegisters();
 
@@ -318,6 +326,9 @@ namespace OlympianArsenal.Example
                 p.m_stayAfterHitStatic = p.m_stayAfterHitDynamic = true;
             }
             s_byName["digg_v3"].AddComponent<TerrainOp>();
+            // The imp's death smoke is lit by the scene: its particles use the lit particles shader.
+            s_byName["vfx_ImpDeath"].GetComponentInChildren<ParticleSystemRenderer>(true).sharedMaterial =
+                new Material(Shader.Find("Lux Lit Particles/ Bumped")) { name = "smoke_mat" };
             foreach (var (name, title) in new[] { ("piece_workbench", "$piece_workbench"), ("forge", "$piece_forge"), ("blackforge", "$piece_blackforge") })
             {
                 s_byName[name].AddComponent<Piece>().m_name = title;

@@ -79,8 +79,9 @@ namespace OlympianArsenal.Tests
 
             Swing(p);
             Assert.True(Saved(p, "oly_thor_bar") > 0f);
-            p.GetSEMan().AddStatusEffect(SEMan.s_statusEffectWet, true);
-            Assert.False(p.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet));
+            EnvMan.instance.m_environments.Add(new EnvSetup { m_name = "Rain", m_isWet = true });
+            Play.Frames(5);
+            Assert.False(p.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet));   // out in the rain, yet dry
 
             Fill("oly_thor");
             Play.Tap(KeyCode.B);

@@ -19,7 +19,17 @@ namespace OlympianArsenal.Tests
             Assert.True(Has(foe, "SE_OLY_ChaosFlame"), "level 2: the longer burn");
             Assert.Equal(1000f, beside.GetHealth());
             Swing(p);
+            Play.Frames(60);                                                 // the embers' fire burns a second later
             Assert.True(beside.GetHealth() < 1000f, "level 3: the fourth hit in 3 s bursts embers");
+
+            // The level 2 burn lasts 8 s, not the stock 5, taking its fire off health, and then ends.
+            Assert.Equal(8f, foe.GetSEMan().GetStatusEffect(SEMan.s_statusEffectBurning).m_ttl);
+            float health = foe.GetHealth();
+            Play.Frames(5 * 60);
+            Assert.True(foe.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning));
+            Assert.True(foe.GetHealth() < health);
+            Play.Frames(3 * 60);
+            Assert.False(foe.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning));
         }
 
         [Fact]
@@ -69,10 +79,11 @@ namespace OlympianArsenal.Tests
             float stamina = p.GetStamina();
             Assert.Equal(3f, Spin(p));
             Assert.Equal(stamina - 30f, p.GetStamina(), 1f);
-            float nearHp = near.GetHealth();
-            Assert.True(nearHp < 1000f);
+            Assert.True(near.GetHealth() < 1000f);
+            bool hitAgain = false;
+            near.m_onDamaged += (dmg, by) => hitAgain |= by == p;          // the burn's ticks have no attacker
             Assert.Null(Spin(p));
-            Assert.Equal(nearHp, near.GetHealth());
+            Assert.False(hitAgain);
 
             blades.m_quality = 4;
             Play.Frames(3 * 60);

@@ -530,7 +530,7 @@ public class Character : MonoBehaviour, IDestructible
     }
 
     /// <summary>Takes the hit's (already resisted) damage off health, and tells the listeners.</summary>
-    protected virtual void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
+    protected internal virtual void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (IsDebugFlying() || IsDead() || IsTeleporting()) return;
         float total = hit.GetTotalDamage();

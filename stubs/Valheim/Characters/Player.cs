@@ -141,9 +141,11 @@ public class Player : Humanoid
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown -= dt;
     }
 
-    /// <summary>The weather's cold on the player: Freezing where it freezes, else Cold where it is cold, else neither.</summary>
+    /// <summary>The weather on the player: Freezing where it freezes, else Cold where it is cold, else neither;
+    /// Wet, kept fresh, while out in the rain.</summary>
     private void UpdateEnvStatusEffects(float dt)
     {
+        if (EnvMan.IsWet() && !InInterior() && !Cover.IsUnderRoof(GetCenterPoint())) m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true);
         int cold = "Cold".GetStableHashCode(), freezing = "Freezing".GetStableHashCode();
         bool isFreezing = EnvMan.IsFreezing(), isCold = !isFreezing && EnvMan.IsCold();
         if (isFreezing) m_seman.AddStatusEffect(freezing);

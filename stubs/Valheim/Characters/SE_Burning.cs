@@ -30,6 +30,7 @@ public class SE_Burning : StatusEffect
         hit.m_damage.m_fire = dmg;
         hit.m_point = m_character.GetCenterPoint();
         hit.m_hitType = HitData.HitType.Undefined;
-        m_character.Damage(hit);
+        // Straight off health: the fire was resisted when it landed, and its tick starts no new burn.
+        m_character.ApplyDamage(hit, true, false);
     }
 }
