@@ -206,7 +206,8 @@ namespace OlympianArsenal.Example
             font.name = "Valheim-AveriaSerifLibre";
             font.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = font.name };
             s_assets.Add(font);
-            gui.AddComponent<InventoryGui>();
+            // The crafting panel's recipe list, its rows added as the panel shows.
+            gui.AddComponent<InventoryGui>().m_recipeListRoot = UiNode(gui.transform, "RecipeList", 300f, 600f);
             Minimap map = gui.AddComponent<Minimap>();
             map.m_smallRoot = Child(gui.transform, "small").gameObject;
             map.m_mapImageSmall = UiNode(map.m_smallRoot.transform, "map", 188f, 187f).gameObject.AddComponent<UnityEngine.UI.RawImage>();

@@ -51,11 +51,18 @@ namespace OlympianArsenal.Tests
         [Fact]
         public void EachLevelShowsItsOwnIcon()
         {
-            Play.Start();
-            ItemDrop.ItemData first = Play.Give("OLY_BladeOfOlympus", 1, false);
-            ItemDrop.ItemData third = Play.Give("OLY_BladeOfOlympus", 3, false);
-            Assert.EndsWith("_Q1", first.GetIcon().name);
-            Assert.EndsWith("_Q3", third.GetIcon().name);
+            Player p = Play.Start();
+            ItemDrop.ItemData blade = Play.Give("OLY_BladeOfOlympus", 2, false);
+            Assert.EndsWith("_Q2", blade.GetIcon().name);
+            // At the black forge, the upgrade tab lists the blade with its level's icon, not the recipe's.
+            GameObject forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("blackforge"), p.transform.position + p.transform.forward * 2f,
+                Quaternion.identity);
+            Play.Frames(1);
+            Assert.True(forge.GetComponent<CraftingStation>().Interact(p, false, false));
+            InventoryGui.instance.OnTabUpgradePressed();
+            Play.Frames(1);
+            Transform row = InventoryGui.instance.m_recipeListRoot.Cast<Transform>().Single();
+            Assert.EndsWith("_Q2", row.Find("icon").GetComponent<UnityEngine.UI.Image>().sprite.name);
         }
 
         /// <summary>A fresh world whose mod settings file starts with <paramref name="cfg"/>.</summary>

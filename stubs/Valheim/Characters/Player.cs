@@ -67,6 +67,7 @@ public class Player : Humanoid
     private string m_playerName = "";
     private StatusEffect m_guardianSE;
     private float m_guardianPowerCooldown;
+    private CraftingStation m_currentStation;
     private readonly List<Food> m_foods = new List<Food>();
     private readonly HashSet<string> m_shownTutorials = new HashSet<string>();
     private readonly List<KeyValuePair<string, string>> m_knownTexts = new List<KeyValuePair<string, string>>();
@@ -239,7 +240,19 @@ public class Player : Humanoid
 
     public Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
 
-    public CraftingStation GetCurrentCraftingStation() => null;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+
+    /// <summary>The enabled recipes made by hand or at the current station; the stand-in's player knows every recipe.</summary>
+    public void GetAvailableRecipes(ref List<Recipe> available)
+    {
+        available.Clear();
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            if (recipe && recipe.m_enabled && recipe.m_item
+                && (!recipe.m_craftingStation || m_currentStation && recipe.m_craftingStation.m_name == m_currentStation.m_name))
+                available.Add(recipe);
+    }
 
     // ---- stamina ----
 

@@ -1,4 +1,5 @@
-// Stand-in for the game's InventoryGui: the inventory and crafting panel's state, the open container, and crafting.
+// Stand-in for the game's InventoryGui: the inventory and crafting panel's state, the open container, the recipe list, and crafting.
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -22,6 +23,9 @@ public class InventoryGui : MonoBehaviour
     private ItemDrop.ItemData m_craftUpgradeItem;
     private bool m_multiCrafting;
     private string m_recipeTooltip = "";
+    private bool m_upgradeTab;
+    private readonly List<GameObject> m_recipeList = new List<GameObject>();
+    private List<Recipe> m_availableRecipes = new List<Recipe>();
 
     private void Awake()
     {
@@ -49,6 +53,13 @@ public class InventoryGui : MonoBehaviour
         m_visible = true;
         if (container) m_currentContainer = container;
         m_firstContainerUpdate = true;
+        UpdateRecipeList();
+    }
+
+    public void OnTabUpgradePressed()
+    {
+        m_upgradeTab = true;
+        UpdateRecipeList();
     }
 
     public void Hide()
@@ -91,15 +102,41 @@ public class InventoryGui : MonoBehaviour
         m_recipeTooltip = ItemDrop.ItemData.GetTooltip(item, quality, true, item.m_worldLevel);
     }
 
-    /// <summary>Adds a row for a recipe to the recipe list.</summary>
+    /// <summary>
+    /// Lists anew the recipes the local player can use here: each one in the craft tab; in the upgrade tab,
+    /// one row per item of the bag that its recipe can raise a level.
+    /// </summary>
+    private void UpdateRecipeList()
+    {
+        Player player = Player.m_localPlayer;
+        if (!player) return;
+        foreach (GameObject row in m_recipeList) Destroy(row);
+        m_recipeList.Clear();
+        Inventory inv = player.GetInventory();
+        player.GetAvailableRecipes(ref m_availableRecipes);
+        foreach (Recipe recipe in m_availableRecipes)
+        {
+            if (!m_upgradeTab)
+            {
+                AddRecipeToList(player, recipe, null, HaveRequirements(inv, recipe, 1, 1));
+                continue;
+            }
+            foreach (ItemDrop.ItemData item in inv.GetAllItems())
+                if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && item.m_quality < item.m_shared.m_maxQuality)
+                    AddRecipeToList(player, recipe, item, HaveRequirements(inv, recipe, item.m_quality + 1, 1));
+        }
+    }
+
+    /// <summary>Adds a row for a recipe to the recipe list, with the icon of the item the recipe makes.</summary>
     private void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
     {
         if (!m_recipeListRoot || !recipe || !recipe.m_item) return;
         var row = new GameObject(recipe.m_item.name);
         row.transform.SetParent(m_recipeListRoot, false);
+        m_recipeList.Add(row);
         var icon = new GameObject("icon");
         icon.transform.SetParent(row.transform, false);
-        icon.AddComponent<Image>().sprite = (item ?? recipe.m_item.m_itemData).GetIcon();
+        icon.AddComponent<Image>().sprite = recipe.m_item.m_itemData.GetIcon();
     }
 
     /// <summary>Equips or unequips the clicked item of the player's inventory.</summary>
@@ -123,12 +160,7 @@ public class InventoryGui : MonoBehaviour
         int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
         if (quality > recipe.m_item.m_itemData.m_shared.m_maxQuality) return;
         int multi = m_craftUpgradeItem == null && m_multiCrafting ? Mathf.Max(1, m_multiCraftAmount) : 1;
-        foreach (Piece.Requirement r in recipe.m_resources)
-        {
-            if (r == null || !r.m_resItem) continue;
-            int need = r.GetAmount(quality) * multi;
-            if (need > 0 && inv.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < need) return;
-        }
+        if (!HaveRequirements(inv, recipe, quality, multi)) return;
         if (m_craftUpgradeItem != null)
         {
             if (!inv.ContainsItem(m_craftUpgradeItem)) return;
@@ -142,5 +174,17 @@ public class InventoryGui : MonoBehaviour
             inv.AddItem(recipe.m_item.gameObject.name, recipe.m_amount * multi, quality, 0, player.GetPlayerID(), player.GetPlayerName());
         }
         player.ConsumeResources(recipe.m_resources, quality, -1, multi);
+    }
+
+    /// <summary>Whether the inventory holds the recipe's resources for that quality level, <paramref name="multi"/> times.</summary>
+    private static bool HaveRequirements(Inventory inv, Recipe recipe, int quality, int multi)
+    {
+        foreach (Piece.Requirement r in recipe.m_resources)
+        {
+            if (r == null || !r.m_resItem) continue;
+            int need = r.GetAmount(quality) * multi;
+            if (need > 0 && inv.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < need) return false;
+        }
+        return true;
     }
 }
