@@ -97,6 +97,7 @@ namespace OlympianArsenal.Tests
         {
             Player p = Play.Start();
             p.GetFoods().Add(new Player.Food { m_stamina = 400f, m_time = 3000f });
+            Play.Setting("", "Special 1 key", KeyCode.V);     // its default is the game's secondary attack button
             Play.Give("OLY_BladeOfOlympus", 2);
             Play.Frames(60 * 60);                             // stamina up to the food's
             p.transform.position = Vector3.zero;
