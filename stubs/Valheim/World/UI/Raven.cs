@@ -20,7 +20,7 @@ public class Raven : MonoBehaviour
     public float m_speechTime = 20f;
 
     private static Raven m_instance;
-    private static readonly List<RavenText> m_tempTexts = new List<RavenText>();
+    internal static readonly List<RavenText> m_tempTexts = new List<RavenText>();
     private float m_leaveTime;
 
     private void Awake()

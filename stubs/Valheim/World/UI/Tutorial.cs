@@ -1,4 +1,4 @@
-// Stand-in for the game's Tutorial: holds the raven prefab the tutorials spawn.
+// Stand-in for the game's Tutorial: holds the raven prefab the tutorials spawn; the raven's untold texts go with it.
 using UnityEngine;
 
 public class Tutorial : MonoBehaviour
@@ -15,5 +15,6 @@ public class Tutorial : MonoBehaviour
     private void OnDestroy()
     {
         if (instance == this) instance = null;
+        Raven.m_tempTexts.Clear(); // the texts still to tell end with the game session
     }
 }
