@@ -334,8 +334,9 @@ namespace OlympianArsenal.Example
             }
             s_byName["digg_v3"].AddComponent<TerrainOp>();
             // The imp's death smoke is lit by the scene: its particles use the lit particles shader.
-            s_byName["vfx_ImpDeath"].GetComponentInChildren<ParticleSystemRenderer>(true).sharedMaterial =
-                new Material(Shader.Find("Lux Lit Particles/ Bumped")) { name = "smoke_mat" };
+            var smoke = new Material(Shader.Find("Lux Lit Particles/ Bumped")) { name = "smoke_mat" };
+            smoke.SetFloat("_LightNormalFactor", 1f);
+            s_byName["vfx_ImpDeath"].GetComponentInChildren<ParticleSystemRenderer>(true).sharedMaterial = smoke;
             foreach (var (name, title) in new[] { ("piece_workbench", "$piece_workbench"), ("forge", "$piece_forge"), ("blackforge", "$piece_blackforge") })
             {
                 s_byName[name].AddComponent<Piece>().m_name = title;

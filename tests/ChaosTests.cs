@@ -30,6 +30,15 @@ namespace OlympianArsenal.Tests
             Assert.True(foe.GetHealth() < health);
             Play.Frames(3 * 60);
             Assert.False(foe.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning));
+
+            // A fresh burn deals all its fire before it ends: eight equal ticks in its 8 s.
+            var ticks = new System.Collections.Generic.List<float>();
+            foe.m_onDamaged += (dmg, by) => { if (!by) ticks.Add(dmg); };
+            Swing(p);
+            Play.Frames(9 * 60);
+            Assert.False(foe.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning));
+            Assert.Equal(8, ticks.Count);
+            Assert.All(ticks, t => Assert.Equal(ticks[0], t, 3));
         }
 
         [Fact]

@@ -128,7 +128,7 @@ namespace OlympianArsenal.Tests
             Character c = Play.Creature(p.transform.position + p.transform.forward * 2f);
             Play.Console("oly_thor blast");
             Assert.True(c.GetHealth() < 1000f);
-            Assert.StartsWith("oly_thor cloud: sphere shading", Play.Console("oly_thor cloud 12"));   // the soft cloud's smoke material
+            Assert.StartsWith("oly_thor cloud: sphere shading 12,", Play.Console("oly_thor cloud 12"));   // the soft cloud's smoke material
         }
 
         [Fact]

@@ -47,6 +47,8 @@ namespace OlympianArsenal.Tests
             {
                 Assert.True(ObjectDB.instance.GetItemPrefab(name), name + " is in ObjectDB");
                 Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item && r.m_item.name == name);
+                ItemDrop.ItemData.SharedData shared = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared;
+                Assert.DoesNotContain("$", Localization.instance.Localize(shared.m_name) + Localization.instance.Localize(shared.m_description));
             }
         }
 

@@ -63,7 +63,11 @@ namespace OlympianArsenal.Weapons
         private static Transform s_hipPivot;
         private static Vector3 s_hipAnchor;
 
-        public static readonly Dictionary<string, string> English = new Dictionary<string, string>();
+        public static readonly Dictionary<string, string> English = new Dictionary<string, string>
+        {
+            { "item_oly_mjolnir", Section },
+            { "item_oly_mjolnir_description", "Thor's storm-forged hammer, thrown and called back to your hand." },
+        };
 
         private static readonly Color IronTint;
 

@@ -22,8 +22,9 @@ public class SE_Burning : StatusEffect
     {
         base.UpdateStatusEffect(dt);
         m_timer += dt;
-        if (m_timer < m_damageInterval || m_fireDamageLeft <= 0f || !m_character) return;
-        m_timer = 0f;
+        // The last tick may fall on the frame the effect ends: it still deals its fire.
+        if ((m_timer < m_damageInterval && !IsDone()) || m_fireDamageLeft <= 0f || !m_character) return;
+        m_timer -= m_damageInterval;
         float dmg = Mathf.Min(m_fireDamagePerHit, m_fireDamageLeft);
         m_fireDamageLeft -= dmg;
         var hit = new HitData();
