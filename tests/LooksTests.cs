@@ -61,6 +61,19 @@ namespace OlympianArsenal.Tests
             Assert.Equal(Vector3.one, vanilla.localScale);
         }
 
+        [Fact]
+        public void ArmorShineAboveOneMakesTheValkyrieMetalGlossier()
+        {
+            Player p = Play.Start();
+            Play.Give("OLY_ValkyrieChest");
+            float Metal() => p.GetComponentsInChildren<OlyArmorLook>().Single(l => l.m_key == "ValkyrieChest").m_renderers
+                .SelectMany(r => r.sharedMaterials).First(m => m.name.StartsWith("Valkyrie_Chest_Metal")).GetFloat("_Glossiness");
+            Play.Setting("Valkyrie Armor", "Armor shine", 1f, 2);
+            float one = Metal();
+            Play.Setting("Valkyrie Armor", "Armor shine", 2f, 2);
+            Assert.True(Metal() > one, $"shine 2: {Metal()}, shine 1: {one}");   // 0 = matte, 2 = mirror-like
+        }
+
         private static readonly Vector3[] s_corners = new Vector3[4];
 
         /// <summary>The first material of the held item's upgrade look.</summary>

@@ -469,7 +469,10 @@ namespace OlympianArsenal.Armor
         /// Metal glossiness, scaled by <see cref="Shine"/> (<see cref="DefaultShine"/> while the
         /// entry is not bound).
         /// </summary>
-        private static float Gloss(float g) => Mathf.Clamp01(g * (Shine != null ? Mathf.Clamp(Shine.Value, 0f, 2f) : DefaultShine));
+        private static float Gloss(float g) => Mathf.Clamp01(g * ShineScale());
+
+        /// <summary>The shine multiplier over its full 0..2 range (<see cref="DefaultShine"/> while unbound).</summary>
+        private static float ShineScale() => Shine != null ? Mathf.Clamp(Shine.Value, 0f, 2f) : DefaultShine;
 
         /// <summary>Binds the local plate style entry and selects its style; a change switches
         /// the style live.</summary>
@@ -567,9 +570,9 @@ namespace OlympianArsenal.Armor
             return new Dictionary<string, SurfaceSpec>
             {
                 // Metal (and the chest's iron) take the sun-gold spec; leather and cloth stay matte.
-                [at + "Metal"] = SurfaceSpec.SunGold(tex, Gloss(1f) / DefaultShine),
+                [at + "Metal"] = SurfaceSpec.SunGold(tex, ShineScale() / DefaultShine),
                 [at + "Iron"]  = item == "Chest"
-                    ? SurfaceSpec.SunGold(tex, Gloss(1f) / DefaultShine)
+                    ? SurfaceSpec.SunGold(tex, ShineScale() / DefaultShine)
                     : new SurfaceSpec { Texture = tex, Metallic = 0.45f, Glossiness = Gloss(0.26f) },
                 [at + "Leather"] = new SurfaceSpec { Texture = tex, Metallic = 0f, Glossiness = 0.2f },
                 [at + "Cloth"]   = new SurfaceSpec { Texture = tex, Metallic = 0f, Glossiness = 0.08f }
