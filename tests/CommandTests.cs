@@ -100,6 +100,8 @@ namespace OlympianArsenal.Tests
             Assert.Contains("Rage ON (level 1)", Play.Console("oly_rage start"));
             Assert.Contains("Rage off", Play.Console("oly_rage stop"));
             Assert.Contains("bar 0 / 100", Play.Console("oly_rage empty"));
+            Assert.Contains("bar 100 / 100", Play.Console("oly_rage fill abc"));   // an unreadable number: the default 100
+            Play.Console("oly_rage empty");
             Character c = Play.Creature(p.transform.position + p.transform.forward * 2f);
             Play.Console("oly_rage roar");
             Assert.True(c.IsStaggering());
@@ -124,6 +126,8 @@ namespace OlympianArsenal.Tests
             Assert.Contains("bar 100 / 100, wearing the set True (on True)", Play.Console("oly_thor fill 100"));
             Assert.Contains("Power of Thor ON (level 1)", Play.Console("oly_thor start"));
             Assert.Contains("Power of Thor off", Play.Console("oly_thor stop"));
+            Play.Console("oly_thor empty");
+            Assert.Contains("bar 100 / 100", Play.Console("oly_thor fill abc"));   // an unreadable number: the default 100
             Play.Give("OLY_Mjolnir");
             Character c = Play.Creature(p.transform.position + p.transform.forward * 2f);
             Play.Console("oly_thor blast");

@@ -37,7 +37,7 @@ namespace OlympianArsenal.DebugTools
             {
                 case "fill":
                     float bar = 100f;
-                    if (args.Length > 1) float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out bar);
+                    if (args.Length > 1 && float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float parsedThor)) bar = parsedThor;
                     ThorMeter.SetBar(bar);
                     break;
                 case "empty":
@@ -101,7 +101,7 @@ namespace OlympianArsenal.DebugTools
             {
                 case "fill":
                     float bar = 100f;
-                    if (args.Length > 1) float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out bar);
+                    if (args.Length > 1 && float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float parsedRage)) bar = parsedRage;
                     RageMeter.SetBar(bar);
                     break;
                 case "empty":

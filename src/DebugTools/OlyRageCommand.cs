@@ -37,9 +37,7 @@ internal class OlyRageCommand : ConsoleCommand
                 float with = 100f;
                 if (args.Length > 1)
                 {
-                    // The result of TryParse is not checked. On failure `with` is set to 0, so
-                    // "fill abc" empties the bar.
-                    float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out with);
+                    if (float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float read)) with = read;
                 }
                 RageMeter.SetBar(with);
                 break;

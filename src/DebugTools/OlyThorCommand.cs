@@ -37,10 +37,8 @@ internal class OlyThorCommand : ConsoleCommand
                 float with = 100f;
                 if (args.Length > 1)
                 {
-                    // As with the rage meter, an unreadable number leaves `with` at 0, so the bar
-                    // is emptied.
-                    float.TryParse(args[1], NumberStyles.Float,
-                        CultureInfo.InvariantCulture, out with);
+                    if (float.TryParse(args[1], NumberStyles.Float,
+                        CultureInfo.InvariantCulture, out float read)) with = read;
                 }
                 ThorMeter.SetBar(with);
                 break;
