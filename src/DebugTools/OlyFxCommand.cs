@@ -122,6 +122,7 @@ namespace OlympianArsenal.DebugTools
             {
                 if (!p) yield break;   // the owner went away
                 GameObject fx = all[i] ? Effects.SelfCleaning(all[i].name) : null;
+                if (!fx) fx = all[i];
                 if (fx)
                 {
                     UnityEngine.Object.Instantiate(fx, AimPoint(p), Quaternion.identity);
