@@ -29,6 +29,7 @@ namespace OlympianArsenal.DebugTools
     {
         private static readonly List<Minimap.PinData> s_testPins = new List<Minimap.PinData>();
         private static int s_startMode = -1;
+        private static int s_startWidth, s_startHeight;
 
         public override string Name => "oly_hud";
         public override bool IsCheat => true;
@@ -104,8 +105,8 @@ namespace OlympianArsenal.DebugTools
             }
             if (args.Length >= 2 && args[0] == "screen")
             {
-                if (s_startMode < 0) s_startMode = (int)Screen.fullScreenMode;   // where to put it back
-                if (args[1] == "reset") Screen.SetResolution(1920, 1080, (FullScreenMode)s_startMode);
+                if (s_startMode < 0) { s_startMode = (int)Screen.fullScreenMode; s_startWidth = Screen.width; s_startHeight = Screen.height; }   // where to put it back
+                if (args[1] == "reset") Screen.SetResolution(s_startWidth, s_startHeight, (FullScreenMode)s_startMode);
                 else if (args.Length >= 3 && int.TryParse(args[1], out int w) && int.TryParse(args[2], out int h)) Screen.SetResolution(w, h, FullScreenMode.Windowed);
                 context?.AddString($"oly_hud: screen {Screen.width} x {Screen.height} (asked {string.Join(" ", args, 1, args.Length - 1)})");
                 return;
