@@ -49,6 +49,23 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
+        public void ArmorOnAnArmorStandShowsItsStoredLevel()
+        {
+            Player p = Play.Start();
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("ArmorStand"), p.transform.position + p.transform.forward * 2f, Quaternion.identity);
+            Play.Frames(1);
+            ArmorStand stand = go.GetComponent<ArmorStand>();
+            foreach (var (slot, piece) in new[] { (VisSlot.Chest, "OLY_ThorChest"), (VisSlot.Shoulder, "OLY_ThorCloak") })
+                Assert.True(stand.m_slots.First(s => s.m_slot == slot).m_switch.UseItem(p, Play.Give(piece, 4, false)));
+            Play.Frames(2);
+            foreach (string key in new[] { "ThorChest", "ThorCloak" })
+            {
+                OlyArmorLook look = go.GetComponentsInChildren<OlyArmorLook>().Single(l => l.m_key == key);
+                Assert.All(look.m_renderers.SelectMany(r => r.sharedMaterials), m => Assert.EndsWith("_q4", m.name));
+            }
+        }
+
+        [Fact]
         public void OurTallTooltipShrinksToTheScreenAndAVanillaOneIsLeftAlone()
         {
             Play.Start();

@@ -54,8 +54,8 @@ namespace OlympianArsenal.Runtime
             // an armor stand's slots, with the last stored data and level read per slot
             public ArmorStand Stand;
             public bool StandLooked;
-            public readonly byte[][] StandData = new byte[3][];
-            public readonly int[] StandLevel = { 1, 1, 1 };
+            public readonly byte[][] StandData = new byte[4][];
+            public readonly int[] StandLevel = { 1, 1, 1, 1 };
         }
         private static readonly int ChestTexId = Shader.PropertyToID("_ChestTex");
         private static readonly int ChestMetalId = Shader.PropertyToID("_ChestMetal");
@@ -305,7 +305,7 @@ namespace OlympianArsenal.Runtime
             {
                 var copies = s_capeCopies(vis);
                 if (!ReferenceEquals(copies, w.CapeCopies)) { w.CapeCopies = copies; w.Cape = Find(copies); }
-                Show(w.Cape, zdo != null ? zdo.GetInt(CapeKey, 0) : LevelOf(cc), version);
+                Show(w.Cape, zdo != null ? zdo.GetInt(CapeKey, 0) : (humanoid ? StandLevel(w, vis, VisSlot.Shoulder, 3) : LevelOf(cc)), version);
             }
         }
 
