@@ -171,13 +171,15 @@ namespace OlympianArsenal.Runtime
                 if (spec.Obj != null && slot == ArmorSlot.Cape
                     && vanillaAttach != null && spec.KeepVanilla)
                 {
-                    Transform child = skin.transform.GetChild(0);
-                    child.SetParent(vanillaAttach, false);
+                    while (skin.transform.childCount > 0)
+                        skin.transform.GetChild(0).SetParent(vanillaAttach, false);
+                    clothMesh = null;
                     var mine = skin.GetComponent<OlyArmorLook>();
                     var look = vanillaAttach.gameObject.AddComponent<OlyArmorLook>();
                     look.m_key = mine.m_key;
                     look.m_slot = mine.m_slot;
                     look.m_renderers = mine.m_renderers;
+                    look.m_rendererKeys = mine.m_rendererKeys;
                     look.m_ownBounds = mine.m_ownBounds;
                     look.m_bounds = mine.m_bounds;
                     committed = true;
