@@ -224,7 +224,6 @@ namespace OlympianArsenal.Runtime
         /// <summary>Hides an effect's haze, scales its particles (size, speed, shape) and bursts, and caps its lights' range (use after cloning a base effect).</summary>
         public static void Crisp(GameObject go, float scale, float lightRange, float burstScale = 1f)
         {
-            RequireNetworked(go);
             foreach (ParticleSystem ps in go.GetComponentsInChildren<ParticleSystem>(true))
             {
                 ParticleSystemRenderer renderer = ps.GetComponent<ParticleSystemRenderer>();
