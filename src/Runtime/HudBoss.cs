@@ -80,7 +80,7 @@ namespace OlympianArsenal.Runtime
             float now = max > 0.01f ? UnityEngine.Mathf.Clamp01(health / max) : 0f;
             // The ghost rises with the bar at once, and drains after it only after a short hold, so you
             // see what you took and not just what this frame did.
-            if (m_slow < now) { m_slow = now; m_hold = 0f; }
+            if (m_slow <= now) { m_slow = now; m_hold = 0f; }
             else if (m_slow > now)
             {
                 m_hold += dt;

@@ -169,7 +169,7 @@ namespace OlympianArsenal.Runtime
         {
             if (b == null || !b.Full) return;
             float target = max > 0.01f ? Mathf.Clamp01(value / max) : 0f;
-            if (b.Slow < target || b.Slow < 0f) { b.Slow = target; b.SlowHold = 0f; }
+            if (b.Slow <= target || b.Slow < 0f) { b.Slow = target; b.SlowHold = 0f; }
             else if (b.Slow > target)
             {
                 b.SlowHold += dt;
