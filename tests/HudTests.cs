@@ -138,6 +138,21 @@ namespace OlympianArsenal.Tests
             Assert.Equal("42s", Text(left, "FoodTime0"));
         }
 
+        [Fact]
+        public void QuiverRowWithMoreThanFourSlotsGivesEverySlotItsOwnPlace()
+        {
+            Play.Start();
+            Play.Setting("Runic Quiver", "Arrow types per level", "1, 2, 3, 6", 0);
+            Play.Give("OLY_RunicQuiver", 4);
+            Play.Cheat("oly_quiver fill ArrowWood:15");
+            Play.Give("Bow");                                              // no weapon of ours: the row sits on the bare crest
+
+            Transform row = Part("OLY_HudQuiver");
+            Assert.True(row.Find("Slot5").gameObject.activeSelf);          // six slots
+            var at = Enumerable.Range(0, 6).Select(i => ((RectTransform)row.Find("Slot" + i)).anchoredPosition).ToList();
+            Assert.Equal(6, at.Distinct().Count());                        // none left stacked on another
+        }
+
         private static Transform Part(string path) => Hud.instance.m_rootObject.transform.Find("OLY_Hud/" + path);
 
         private static string Text(Transform t, string path) => t.Find(path).GetComponent<TMP_Text>().text;

@@ -954,10 +954,11 @@ namespace OlympianArsenal.Runtime
                     {
                         // With the default marks, four slots land at x = -307.675, -241.225,
                         // -174.775 and -108.325.
-                        at[0] = new Vector2(mid - 1.5f * step, lower);
-                        at[1] = new Vector2(mid - 0.5f * step, upper);
-                        at[2] = new Vector2(mid + 0.5f * step, upper);
-                        at[3] = new Vector2(mid + 1.5f * step, lower);
+                        for (int i = 0; i < n; i++)
+                        {
+                            float off = i - (n - 1) * 0.5f;
+                            at[i] = new Vector2(mid + off * step, Mathf.Abs(off) < 1f ? upper : lower);
+                        }
                     }
                     for (int i = 0; i < n; i++)
                     {
