@@ -280,7 +280,7 @@ internal static class Hugin
             __state = null;
             try
             {
-                if (On == null || !On.Value || !player || player != Player.m_localPlayer)
+                if ((On is not { Value: true } && UpgradeOn is not { Value: true }) || !player || player != Player.m_localPlayer)
                     return;
                 Recipe recipe = s_recipe(__instance);
                 if (!recipe || !recipe.m_item)
@@ -314,7 +314,10 @@ internal static class Hugin
                 if (CountAt(player, shared.m_name, level) <= int.Parse(fields[2]))
                     return;
                 if (level <= 1)
-                    Due(player, fields[0]);
+                {
+                    if (On is { Value: true })
+                        Due(player, fields[0]);
+                }
                 else
                     Upgraded(player, fields[0], shared, level);
             }
@@ -340,10 +343,10 @@ internal static class Hugin
         {
             try
             {
-                if (On == null || !On.Value || __instance != Player.m_localPlayer)
+                if ((On is not { Value: true } && UpgradeOn is not { Value: true }) || __instance != Player.m_localPlayer)
                     return;
                 foreach (string id in AllTextIds())
-                    if (__instance.HaveSeenTutorial(DuePrefix + id) && !__instance.HaveSeenTutorial(SeenPrefix + id))
+                    if ((On is { Value: true } || id.IndexOf('_') > 0) && __instance.HaveSeenTutorial(DuePrefix + id) && !__instance.HaveSeenTutorial(SeenPrefix + id))
                         Queue(id);
             }
             catch (Exception e) { WarnOnce("queueing unread texts", e); }
