@@ -76,6 +76,27 @@ namespace OlympianArsenal.Tests
         public void HuginTellsTheFirstCraftAndTheUpgradeOnce()
         {
             Player p = Play.Start();
+            var told = CraftAndUpgradeMjolnir(p);
+            Assert.Contains("Shockwave", told["Mjolnir"]);
+            Assert.Contains("blast of wind", told["Mjolnir: Gale"]);
+            foreach (string flag in new[] { "oly_hugin_due_mjolnir", "oly_hugin_mjolnir", "oly_hugin_due_mjolnir_2", "oly_hugin_mjolnir_2" })
+                Assert.True(p.HaveSeenTutorial(flag), flag);
+        }
+
+        [Fact]
+        public void HuginTellsTheUpgradeWithFirstCraftTextsOff()
+        {
+            Player p = Play.Start();
+            Play.Setting("Hugin", "Hugin on first craft", false);
+            var told = CraftAndUpgradeMjolnir(p);
+            Assert.False(told.ContainsKey("Mjolnir"));
+            Assert.False(p.HaveSeenTutorial("oly_hugin_due_mjolnir"));
+            Assert.Contains("blast of wind", told["Mjolnir: Gale"]);
+        }
+
+        /// <summary>Crafts Mjolnir at the crafting screen, upgrades it to level 2 there, and gives the texts the player was told.</summary>
+        private static System.Collections.Generic.Dictionary<string, string> CraftAndUpgradeMjolnir(Player p)
+        {
             Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item && r.m_item.name == "OLY_Mjolnir");
             foreach (Piece.Requirement req in recipe.m_resources)
                 Play.Give(req.m_resItem.name, 1, false, req.GetAmount(1) + req.GetAmount(2));
@@ -85,11 +106,7 @@ namespace OlympianArsenal.Tests
             gui.Field("m_craftUpgradeItem").SetValue(p.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "OLY_Mjolnir"));
             InventoryGui.instance.DoCrafting(p);
             Play.Frames(2);
-            var told = p.GetKnownTexts().ToDictionary(t => t.Key, t => t.Value);
-            Assert.Contains("Shockwave", told["Mjolnir"]);
-            Assert.Contains("blast of wind", told["Mjolnir: Gale"]);
-            foreach (string flag in new[] { "oly_hugin_due_mjolnir", "oly_hugin_mjolnir", "oly_hugin_due_mjolnir_2", "oly_hugin_mjolnir_2" })
-                Assert.True(p.HaveSeenTutorial(flag), flag);
+            return p.GetKnownTexts().ToDictionary(t => t.Key, t => t.Value);
         }
 
         private static void Click(Transform t)

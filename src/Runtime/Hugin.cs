@@ -588,9 +588,12 @@ namespace OlympianArsenal.Runtime
                 var byTopic = new Dictionary<string, string>();
                 foreach (string candidate in AllTextIds())
                 {
-                    // Topics are translated raw here, without QuiverText, so quiver level topics
-                    // are keyed with {KINDS} still in them.
+                    // Quiver topics get their numbers filled in by QuiverText, as Queue shows them.
                     string key = T("$oly_hugin_" + candidate + "_topic");
+                    if (candidate.StartsWith("quiver"))
+                    {
+                        key = QuiverText(key, candidate);
+                    }
                     if (!byTopic.ContainsKey(key))
                     {
                         byTopic[key] = candidate;
@@ -625,7 +628,12 @@ namespace OlympianArsenal.Runtime
             for (int m = k2 - 1; m >= 2; m--)
             {
                 string skipped = item + "_" + m.ToString();
-                if (Has("$oly_hugin_" + skipped) && p.HaveSeenTutorial(SeenPrefix + skipped) && !shown.Contains(T("$oly_hugin_" + skipped + "_topic")))
+                string topic = T("$oly_hugin_" + skipped + "_topic");
+                if (skipped.StartsWith("quiver"))
+                {
+                    topic = QuiverText(topic, skipped);
+                }
+                if (Has("$oly_hugin_" + skipped) && p.HaveSeenTutorial(SeenPrefix + skipped) && !shown.Contains(topic))
                 {
                     told = Text(skipped) + "\n\n" + told;
                 }
@@ -665,7 +673,7 @@ namespace OlympianArsenal.Runtime
                 __state = null;
                 try
                 {
-                    if (On == null || !On.Value || !player || player != Player.m_localPlayer)
+                    if (((On == null || !On.Value) && UpgradeOn != null && !UpgradeOn.Value) || !player || player != Player.m_localPlayer)
                     {
                         return;
                     }
@@ -680,6 +688,10 @@ namespace OlympianArsenal.Runtime
                         return;
                     }
                     ItemDrop.ItemData upgrading = s_upgrade(__instance);
+                    if (upgrading == null && (On == null || !On.Value))
+                    {
+                        return;
+                    }
                     // Upgrading a level 2 item wants level 3; a fresh craft wants level 1.
                     int want = upgrading != null ? upgrading.m_quality + 1 : 1;
                     // the id, the level and the count at that level before the craft; the count after tells whether it succeeded.
@@ -753,13 +765,13 @@ namespace OlympianArsenal.Runtime
                 {
                     // After each spawn of the local player, every due page whose read flag is
                     // unset is queued again, so pages Queue could not deliver are not lost.
-                    if (On == null || !On.Value || __instance != Player.m_localPlayer)
+                    if (((On == null || !On.Value) && UpgradeOn != null && !UpgradeOn.Value) || __instance != Player.m_localPlayer)
                     {
                         return;
                     }
                     foreach (string id in AllTextIds())
                     {
-                        if (__instance.HaveSeenTutorial(DuePrefix + id) && !__instance.HaveSeenTutorial(SeenPrefix + id))
+                        if (((On != null && On.Value) || id.IndexOf('_') > 0) && __instance.HaveSeenTutorial(DuePrefix + id) && !__instance.HaveSeenTutorial(SeenPrefix + id))
                         {
                             Queue(id);
                         }
