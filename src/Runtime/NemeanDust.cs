@@ -103,7 +103,8 @@ namespace OlympianArsenal.Runtime
                 return;
             }
             Heightmap hm = surface.GetComponent<Heightmap>();
-            var ground = hm ? hm.GetGroundMaterial(normal, point, 0.6f) : FootStep.GroundMaterial.Default;
+            var ground = hm ? hm.GetGroundMaterial(normal, point, 0.6f) : GroundAt(point);
+            if (ground == 0) ground = FootStep.GroundMaterial.Default;
             Trace($"bite on '{surface.name}' ({(hm ? "ground" : "no hit effect")}): landing dust");
             Puff(p, point, FootStep.MotionType.Land, ground);
             }
