@@ -86,6 +86,7 @@ public partial class NemeanRig
         _whipAt = -1f;
         StartWhip(-1f);
         _whipAt = Time.time - Mathf.Min(age, SmashWhip);
+        if (_nview != null && _nview.IsOwner()) LocalWhipLands = _whipAt + SmashWhip;
       }
       if (Mathf.Abs(shot - _hitShot) > 0.05f)
       {
