@@ -20,6 +20,7 @@ namespace OlympianArsenal.Runtime
         private static readonly Color[] ByLevel = { Color.black, Color.black, Dull * 1.4f,
             Ember * 1.5f, Ember * 2.6f };
         private readonly List<Material> m_chain = new List<Material>();
+        private readonly List<Material> m_copies = new List<Material>();
         private Color m_shown = Color.black;
         private bool m_started;
         private bool m_dead;
@@ -103,6 +104,7 @@ namespace OlympianArsenal.Runtime
                 }
                 foreach (Material m in r.materials)
                 {
+                    m_copies.Add(m);
                     if (!IsChain(m))
                     {
                         continue;
@@ -124,13 +126,14 @@ namespace OlympianArsenal.Runtime
 
         private void OnDestroy()
         {
-            foreach (Material m in m_chain)
+            foreach (Material m in m_copies)
             {
                 if (m)
                 {
                     Destroy(m);
                 }
             }
+            m_copies.Clear();
             m_chain.Clear();
         }
     }

@@ -29,6 +29,7 @@ namespace OlympianArsenal.Runtime
 
         private const float FadeSeconds = 0.4f;
         private readonly List<Material> m_chain = new List<Material>();
+        private readonly List<Material> m_copies = new List<Material>();
         private Color m_shown = Color.black;
         private bool m_started;
         private bool m_dead;
@@ -87,6 +88,7 @@ namespace OlympianArsenal.Runtime
                 // this wearer. OnDestroy destroys those copies.
                 foreach (Material m in r.materials)
                 {
+                    m_copies.Add(m);
                     if (!IsChain(m)) continue;
                     if (m.shader && m.shader.name == "Standard") m.EnableKeyword("_EMISSION");
                     // A white emission map lets the emission colour alone set the glow.
@@ -100,7 +102,8 @@ namespace OlympianArsenal.Runtime
 
         private void OnDestroy()
         {
-            foreach (var m in m_chain) if (m) Destroy(m);
+            foreach (var m in m_copies) if (m) Destroy(m);
+            m_copies.Clear();
             m_chain.Clear();
         }
     }

@@ -12,6 +12,7 @@ namespace OlympianArsenal.Runtime
     {
         public string m_item;
         private readonly List<Material> m_instanced = new List<Material>();
+        private readonly List<Material> m_copies = new List<Material>();
         private int m_mapLevel = -1;
         private int m_lastBar5 = -1;
         private float m_shown = -1f;
@@ -162,6 +163,7 @@ namespace OlympianArsenal.Runtime
                 // the chain materials have their own glow
                 foreach (Material m in r.materials)
                 {
+                    m_copies.Add(m);
                     if (!m || OlyChainGlow.IsChain(m))
                     {
                         continue;
@@ -177,13 +179,14 @@ namespace OlympianArsenal.Runtime
 
         private void OnDestroy()
         {
-            foreach (Material m in m_instanced)
+            foreach (Material m in m_copies)
             {
                 if (m)
                 {
                     Destroy(m);
                 }
             }
+            m_copies.Clear();
             m_instanced.Clear();
         }
     }

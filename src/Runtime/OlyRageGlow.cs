@@ -24,6 +24,7 @@ namespace OlympianArsenal.Runtime
         /// </summary>
         public string m_item;
         private readonly List<Material> m_instanced = new List<Material>();
+        private readonly List<Material> m_copies = new List<Material>();
         /// <summary>
         /// -1 means no map has been applied yet, so the first non-zero level loads one.
         /// </summary>
@@ -133,6 +134,7 @@ namespace OlympianArsenal.Runtime
                 if (!r) continue;
                 foreach (Material m in r.materials)
                 {
+                    m_copies.Add(m);
                     // Chain materials are left to OlyChainGlow.
                     if (!m || OlyChainGlow.IsChain(m)) continue;
                     if (m.shader && m.shader.name == "Standard") m.EnableKeyword("_EMISSION");
@@ -144,7 +146,8 @@ namespace OlympianArsenal.Runtime
         private void OnDestroy()
         {
             // Destroys the per-renderer material copies made in Instance.
-            foreach (Material m in m_instanced) if (m) Destroy(m);
+            foreach (Material m in m_copies) if (m) Destroy(m);
+            m_copies.Clear();
             m_instanced.Clear();
         }
     }
