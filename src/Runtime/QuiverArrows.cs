@@ -832,13 +832,14 @@ namespace OlympianArsenal.Runtime
                 copy.name = src.name + "_oly_head";
                 return copy;
             }
+            Mesh mesh = null;
             try
             {
                 // Validation, notifying users and recalculating bounds are skipped while the raw
                 // bytes go in; the bounds are copied from the source at the end.
                 MeshUpdateFlags flags = MeshUpdateFlags.DontValidateIndices | MeshUpdateFlags.DontNotifyMeshUsers
                     | MeshUpdateFlags.DontRecalculateBounds;
-                var mesh = new Mesh { name = src.name + "_oly_head", indexFormat = src.indexFormat };
+                mesh = new Mesh { name = src.name + "_oly_head", indexFormat = src.indexFormat };
                 // The new mesh takes the source's vertex count and layout, so each stream's bytes
                 // can be copied as they are.
                 mesh.SetVertexBufferParams(src.vertexCount, src.GetVertexAttributes());
@@ -873,6 +874,7 @@ namespace OlympianArsenal.Runtime
                 // Any failure during the read-back is logged on the model's line and gives null,
                 // leaving the head unsqueezed.
                 log.Append(" head[" + src.name + ": the game won't let the model be read (" + e.GetType().Name + ": " + e.Message + "); left as it is]");
+                if (mesh) UnityEngine.Object.Destroy(mesh);
                 return null;
             }
         }
