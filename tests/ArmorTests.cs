@@ -163,6 +163,15 @@ namespace OlympianArsenal.Tests
             Assert.EndsWith("Detonate x2", prompt.GetComponent<TMPro.TextMeshProUGUI>().text);   // one more spear out
         }
 
+        [Fact]
+        public void RageSetTooltipShowsTheLevelLadderWithLaterLevelsGreyed()
+        {
+            Player p = Play.Start();
+            WearRage(2);
+            string tip = Effect(p, "SE_OLY_RageSet").GetTooltipString();
+            Assert.Matches(@"A full bar lasts: (<color=orange>[^<]+</color> / ){2}<color=#8a8a8a>[^<]+</color> / <color=#8a8a8a>[^<]+</color>\n", tip);
+        }
+
         private static void WearRage(int level = 1)
         {
             Play.Wear(Play.RageSet, level);

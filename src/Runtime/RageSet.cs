@@ -450,7 +450,10 @@ namespace OlympianArsenal.Runtime
         }
         private static void Row(System.Text.StringBuilder sb, string token, int shown, int top, System.Func<int, string> value)
         {
-            sb.Append(L(token)).Append(": <color=").Append(Reached).Append('>').Append(value(shown)).Append("</color>\n");
+            sb.Append(L(token)).Append(':');
+            for (int q = 1; q <= top; q++)
+                sb.Append(q == 1 ? " " : " / ").Append("<color=").Append(q <= shown ? Reached : Later).Append('>').Append(value(q)).Append("</color>");
+            sb.Append('\n');
         }
         private static int LocalWearerLevel()
         {
