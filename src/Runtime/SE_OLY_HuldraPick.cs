@@ -48,7 +48,7 @@ namespace OlympianArsenal.Runtime
                         var had = m_target;
                         m_target = found;
                         // A ping is due at once when a vein comes into range after none was
-                        if (m_target && !had) m_pingTimer = 0f;
+                        if (m_target && !had) m_pingTimer = float.MaxValue;
                     }
                 }
                 if (!m_target || !m_target.gameObject.activeInHierarchy) return;
