@@ -30,6 +30,27 @@ namespace OlympianArsenal.Tests
         }
 
         [Fact]
+        public void CestusOnAnArmorStandFollowsTheDisplaySetting()
+        {
+            Player p = Play.Start();
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("ArmorStand"), p.transform.position + p.transform.forward * 2f, Quaternion.identity);
+            Play.Frames(1);
+            Switch weapon = go.GetComponent<ArmorStand>().m_slots.First(s => s.m_slot == VisSlot.BackMelee).m_switch;
+            Assert.True(weapon.UseItem(p, Play.Give("OLY_NemeanCestus", 2, false)));
+            Play.Frames(2);
+            Assert.NotNull(OnStand(go));                                                       // posed on the stand
+
+            Play.Setting("Displays", "Display poses", false, 2);
+            Assert.Null(OnStand(go));                                                          // off: as the game shows it
+            Play.Setting("Displays", "Display poses", true, 2);
+            Assert.NotNull(OnStand(go));
+        }
+
+        /// <summary>The stand the stand's Nemean Cestus rig is posed on; null when it is shown as the game shows it.</summary>
+        private static Transform OnStand(GameObject stand) =>
+            (Transform)AccessTools.Field(typeof(OlympianArsenal.Runtime.NemeanRig), "m_stand").GetValue(stand.GetComponentInChildren<OlympianArsenal.Runtime.NemeanRig>(true));
+
+        [Fact]
         public void WallStandHoldsOurWeaponInItsPose()
         {
             Player p = Play.Start();

@@ -362,7 +362,7 @@ namespace OlympianArsenal.Runtime
                     if (!(bool)vis || Utils.GetPrefabName(stand.gameObject) != "ArmorStand") continue;
                     int left = s_leftBackHash(vis);
                     int right = s_rightBackHash(vis);
-                    if (!ByHash.ContainsKey(left) && !ByHash.ContainsKey(right)) continue;
+                    if (!ByHash.ContainsKey(left) && !ByHash.ContainsKey(right) && left != NemeanHash && right != NemeanHash) continue;
                     s_leftBackHash(vis) = 0;
                     s_rightBackHash(vis) = 0;
                 }
