@@ -6,7 +6,7 @@ using Xunit;
 
 namespace OlympianArsenal.Tests
 {
-    /// <summary>EpicLoot beside the mod (issue 28): each job runs from a start with, then without, its stand-in loaded.</summary>
+    /// <summary>EpicLoot beside the mod: each job runs from a start with, then without, its stand-in loaded.</summary>
     public class EpicLootTests
     {
         [Fact]

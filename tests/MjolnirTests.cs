@@ -4,7 +4,7 @@ using Xunit;
 
 namespace OlympianArsenal.Tests
 {
-    /// <summary>Mjolnir (issue 17): its hits, Shockwave, throw, recall and pull, Gale and Eye of the Storm.</summary>
+    /// <summary>Mjolnir: its hits, Shockwave, throw, recall and pull, Gale and Eye of the Storm.</summary>
     public class MjolnirTests
     {
         [Fact]

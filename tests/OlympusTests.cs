@@ -3,7 +3,7 @@ using Xunit;
 
 namespace OlympianArsenal.Tests
 {
-    /// <summary>Blade of Olympus (issue 14): its hits, Divine Reckoning, Judgment and Lightning Dash.</summary>
+    /// <summary>Blade of Olympus: its hits, Divine Reckoning, Judgment and Lightning Dash.</summary>
     public class OlympusTests
     {
         [Fact]
