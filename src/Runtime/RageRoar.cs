@@ -27,9 +27,9 @@ internal static class RageRoar
         // The wider, taller one.
         Effects.BuildEffect(BigRingPrefab, SledgeHit, go => BuildRing(go, 2f), 0f, true);
         Effects.SelfCleaning(DefaultSound);
-        string dump = RageSettings.RoarSound != null ? RageSettings.RoarSound.Value : null;
-        if (!string.IsNullOrEmpty(dump) && !Effects.SelfCleaning(dump.Trim()))
-            Jotunn.Logger.LogWarning($"Rage armor: roar sound \"{dump}\" not found; the roar is silent");
+        string sound = RageSettings.RoarSound != null ? RageSettings.RoarSound.Value : null;
+        if (!string.IsNullOrEmpty(sound) && !Effects.SelfCleaning(sound.Trim()))
+            Jotunn.Logger.LogWarning($"Rage armor: roar sound \"{sound}\" not found; the roar is silent");
     }
 
     /// <summary>Play the sound at a spot.</summary>
