@@ -370,17 +370,16 @@ namespace OlympianArsenal.Runtime
         // a page's text, the quiver's numbers filled in and each key token wrapped as a link that carries the token.
         internal static string Text(string id)
         {
-            // Despite its name, this holds the body text, not the topic.
-            string topic = T("$oly_hugin_" + id);
+            string text = T("$oly_hugin_" + id);
             if (id.StartsWith("quiver"))
             {
-                topic = QuiverText(topic, id);
+                text = QuiverText(text, id);
             }
             // For {S1}, the match becomes the link opening, then S1, a closing quote and bracket,
             // the orange key name, and the closing link tag. A token with no label for the current
             // device, such as LIGHT while a keyboard is in use, stays plain text and is never
             // wrapped.
-            return Tokens.Replace(topic, m => {
+            return Tokens.Replace(text, m => {
                     string label = Label(m.Groups[1].Value);
                     return label == null ? m.Value : MarkStart + m.Groups[1].Value + "\">" + label + "</link>";
                 });
