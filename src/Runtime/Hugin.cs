@@ -333,12 +333,7 @@ namespace OlympianArsenal.Runtime
             {
                 UnityEngine.Object.Instantiate(tutorial.m_ravenPrefab, Vector3.zero, Quaternion.identity);
             }
-            string topic = T("$oly_hugin_" + id + "_topic");
-            // StartsWith also catches quiver_2 to quiver_4, whose topics carry {KINDS}.
-            if (id.StartsWith("quiver"))
-            {
-                topic = QuiverText(topic, id);
-            }
+            string topic = Topic(id);
             string text = Text(id);
             // an earlier level whose page is due but was never read goes with it; a page already read is left out.
             int cut = id.LastIndexOf('_');
@@ -365,6 +360,18 @@ namespace OlympianArsenal.Runtime
             // The key handed over is SeenPrefix plus id, the same name Due and SpawnPatch test as
             // the read flag; the topic serves as both topic and label.
             Raven.AddTempText(SeenPrefix + id, topic, text, topic, false);
+        }
+
+        // a page's topic, the quiver's numbers filled in, as the raven and the texts tab show it.
+        static string Topic(string id)
+        {
+            string topic = T("$oly_hugin_" + id + "_topic");
+            // StartsWith also catches quiver_2 to quiver_4, whose topics carry {KINDS}.
+            if (id.StartsWith("quiver"))
+            {
+                topic = QuiverText(topic, id);
+            }
+            return topic;
         }
 
         // a page's text, the quiver's numbers filled in and each key token wrapped as a link that carries the token.
@@ -587,12 +594,7 @@ namespace OlympianArsenal.Runtime
                 var byTopic = new Dictionary<string, string>();
                 foreach (string candidate in AllTextIds())
                 {
-                    // Quiver topics get their numbers filled in by QuiverText, as Queue shows them.
-                    string key = T("$oly_hugin_" + candidate + "_topic");
-                    if (candidate.StartsWith("quiver"))
-                    {
-                        key = QuiverText(key, candidate);
-                    }
+                    string key = Topic(candidate);
                     if (!byTopic.ContainsKey(key))
                     {
                         byTopic[key] = candidate;
@@ -627,12 +629,7 @@ namespace OlympianArsenal.Runtime
             for (int m = k2 - 1; m >= 2; m--)
             {
                 string skipped = item + "_" + m.ToString();
-                string topic = T("$oly_hugin_" + skipped + "_topic");
-                if (skipped.StartsWith("quiver"))
-                {
-                    topic = QuiverText(topic, skipped);
-                }
-                if (Has("$oly_hugin_" + skipped) && p.HaveSeenTutorial(SeenPrefix + skipped) && !shown.Contains(topic))
+                if (Has("$oly_hugin_" + skipped) && p.HaveSeenTutorial(SeenPrefix + skipped) && !shown.Contains(Topic(skipped)))
                 {
                     told = Text(skipped) + "\n\n" + told;
                 }
