@@ -280,7 +280,7 @@ internal static class Hugin
             __state = null;
             try
             {
-                if ((On is not { Value: true } && UpgradeOn is not { Value: true }) || !player || player != Player.m_localPlayer)
+                if ((On is not { Value: true } && UpgradeOn is { Value: false }) || !player || player != Player.m_localPlayer)
                     return;
                 Recipe recipe = s_recipe(__instance);
                 if (!recipe || !recipe.m_item)
@@ -343,7 +343,7 @@ internal static class Hugin
         {
             try
             {
-                if ((On is not { Value: true } && UpgradeOn is not { Value: true }) || __instance != Player.m_localPlayer)
+                if ((On is not { Value: true } && UpgradeOn is { Value: false }) || __instance != Player.m_localPlayer)
                     return;
                 foreach (string id in AllTextIds())
                     if ((On is { Value: true } || id.IndexOf('_') > 0) && __instance.HaveSeenTutorial(DuePrefix + id) && !__instance.HaveSeenTutorial(SeenPrefix + id))
